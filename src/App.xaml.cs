@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using Lantero.Mobile.WindowsPhone.Resources;
 using Lantero.Mobile.WindowsPhone.WPLib;
 using System.Device.Location;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
@@ -23,7 +22,7 @@ using Microsoft.Phone.Tasks;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Runtime.CompilerServices;
-using Extensions;
+using static Lantero.Mobile.WindowsPhone.Extensions;
 
 namespace Lantero.Mobile.WindowsPhone
 {

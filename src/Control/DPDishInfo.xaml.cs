@@ -5,10 +5,7 @@ using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using Lantero.Mobile.WindowsPhone.WPLib.Network;
-using com.lantero.wp.Network;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
-using Lantero.Mobile.WindowsPhone.Common;
 using Lantero.Mobile.WindowsPhone.WPLib;
 using Lantero.Mobile.WindowsPhone.Page;
 

@@ -13,7 +13,7 @@ using Microsoft.Phone.Controls;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Lantero.Mobile.WindowsPhone.WPLib;
-using Extensions;
+using static Lantero.Mobile.WindowsPhone.Extensions;
 
 namespace Lantero.Mobile.WindowsPhone.Page
 {

@@ -12,8 +12,6 @@ using Newtonsoft.Json;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Newtonsoft.Json.Linq;
 using Lantero.Mobile.WindowsPhone.WPLib.Task;
-using Lantero.Mobile.WindowsPhone.WPLib.Constant;
-using Lantero.Mobile.WindowsPhone.WPLib.Inter;
 
 namespace Lantero.Mobile.WindowsPhone.Page
 {

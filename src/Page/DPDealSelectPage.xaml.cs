@@ -11,7 +11,6 @@ using Lantero.Mobile.WindowsPhone.WPLib;
 using Microsoft.Phone.Shell;
 using Lantero.Mobile.WindowsPhone.Control;
 using Microsoft.Phone.Reactive;
-using Lantero.Mobile.WindowsPhone.Control.Map;
 using Microsoft.Phone.Tasks;
 using System.Windows.Media.Media3D;
 

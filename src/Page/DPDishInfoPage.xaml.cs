@@ -13,9 +13,7 @@ using System.Linq;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Microsoft.Phone.Tasks;
 using System.Collections.Generic;
-using Lantero.Mobile.WindowsPhone.WPLib.Extension;
 using Microsoft.Phone.Shell;
-using Lantero.Mobile.WindowsPhone.WPLib.Entity.Action;
 using System.Runtime.CompilerServices;
 
 namespace Lantero.Mobile.WindowsPhone.Page

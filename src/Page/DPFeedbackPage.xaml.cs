@@ -6,7 +6,6 @@ using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
-using Lantero.Mobile.WindowsPhone.Util;
 using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Lantero.Mobile.WindowsPhone.WPLib;
 

@@ -15,7 +15,6 @@ using Lantero.Mobile.WindowsPhone.ViewModel;
 using Newtonsoft.Json.Linq;
 using System.IO.IsolatedStorage;
 using System.Xml.Serialization;
-using Lantero.Mobile.WindowsPhone.WPLib.Util;
 
 namespace Lantero.Mobile.WindowsPhone.Page
 {

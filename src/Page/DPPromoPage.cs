@@ -12,7 +12,6 @@ using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using System.Windows.Navigation;
 using System.Collections.Generic;
 using System.Linq;
-using Lantero.Mobile.WindowsPhone.WPLib.Entity.Extension;
 using Microsoft.Phone.Info;
 using Lantero.Mobile.WindowsPhone.WPLib;
 using Microsoft.Phone.Shell;

@@ -6,15 +6,11 @@ using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
-using com.lantero.wp;
 using Microsoft.Phone.Controls.Primitives;
 using Lantero.Mobile.WindowsPhone.Control;
-using com.lantero.wp.Common;
-using com.lantero.wp.Network;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Lantero.Mobile.WindowsPhone.ViewModel;
 using Lantero.Mobile.WindowsPhone.WPLib;
-using Lantero.Mobile.WindowsPhone.WPLib.Network;
 
 namespace Lantero.Mobile.WindowsPhone.Page
 {

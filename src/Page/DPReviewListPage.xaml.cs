@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
+using System.Windows.Input;
 using Microsoft.Phone.Controls;
 using Lantero.Mobile.WindowsPhone.ViewModel;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;

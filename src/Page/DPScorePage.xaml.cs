@@ -9,7 +9,6 @@ using Microsoft.Phone.Controls;
 using Lantero.Mobile.WindowsPhone.WPLib;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Lantero.Mobile.WindowsPhone.WPLib.Task;
-using Lantero.Mobile.WindowsPhone.WPLib.DataSource;
 
 namespace Lantero.Mobile.WindowsPhone.Page
 {

@@ -6,10 +6,8 @@ using System.Windows.Controls;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Lantero.Mobile.WindowsPhone.ViewModel;
-using com.lantero.wp.Model;
 using System.Windows.Input;
 using System.IO.IsolatedStorage;
-using Lantero.Mobile.WindowsPhone.WPLib.Extension;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Lantero.Mobile.WindowsPhone.WPLib.Task;
 

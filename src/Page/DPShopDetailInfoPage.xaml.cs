@@ -9,7 +9,6 @@ using Microsoft.Phone.Controls;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using System.Text;
-using Lantero.Mobile.WindowsPhone.WPLib.Entity.BusinessServices;
 
 namespace Lantero.Mobile.WindowsPhone.Page
 {

@@ -12,7 +12,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
     using System.Windows.Navigation;
     using Microsoft.Phone.Controls;
     using Newtonsoft.Json;
-    using Lantero.Mobile.WindowsPhone.Utility;
     using Lantero.Mobile.WindowsPhone.ViewModel;
     using Lantero.Mobile.WindowsPhone.WPLib;
     using Lantero.Mobile.WindowsPhone.WPLib.Entity;

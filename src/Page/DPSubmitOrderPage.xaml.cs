@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
-using Lantero.Mobile.WindowsPhone.Util;
 using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Lantero.Mobile.WindowsPhone.WPLib;
 

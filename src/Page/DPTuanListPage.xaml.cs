@@ -14,7 +14,6 @@ using Lantero.Mobile.WindowsPhone.ViewModel;
 using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Lantero.Mobile.WindowsPhone.WPLib;
-using Lantero.Mobile.WindowsPhone.WPLib.Resources;
 using Point = Lantero.Mobile.WindowsPhone.WPLib.Entity.Point;
 
 namespace Lantero.Mobile.WindowsPhone.Page

@@ -6,7 +6,6 @@ using System.IO;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Lantero.Mobile.WindowsPhone.WPLib;
-using Lantero.Mobile.WindowsPhone.WPLib.SDLib;
 using Microsoft.Phone.Info;
 using System.Collections.Generic;
 namespace Lantero.Mobile.WindowsPhone.Page

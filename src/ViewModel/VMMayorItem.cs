@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Windows.Resources;
 using System.Windows;
 using System.Windows.Markup;
-using com.lantero.wp.Model;
 
 namespace Lantero.Mobile.WindowsPhone.ViewModel
 {

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using Lantero.Mobile.WindowsPhone.Resources;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 
 namespace Lantero.Mobile.WindowsPhone.ViewModel

@@ -8,12 +8,9 @@ using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Collections.ObjectModel;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
-using com.lantero.wp.Common;
 using Lantero.Mobile.WindowsPhone.WPLib;
 using Newtonsoft.Json;
 using System.Net.NetworkInformation;
-using com.lantero.wp.Network;
-using Lantero.Mobile.WindowsPhone.WPLib.Network;
 
 namespace Lantero.Mobile.WindowsPhone.ViewModel
 {

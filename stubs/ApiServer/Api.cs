@@ -1,0 +1,84 @@
+// Part of the small working replacement of the app's web API server: answer and form helpers.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Http;
+
+namespace ApiServer
+{
+    public static class Api
+    {
+        public const int PageSize = 10;
+
+        private static readonly JsonSerializerOptions Options = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+        public static IResult Ok(JsonNode body)
+        {
+            return Results.Content(body == null ? "null" : body.ToJsonString(Options), "application/json; charset=utf-8");
+        }
+
+        public static IResult Fail(string title, string content, int status = 400)
+        {
+            var body = new JsonObject { ["Title"] = title, ["Content"] = content };
+            return Results.Content(body.ToJsonString(Options), "application/json; charset=utf-8", null, status);
+        }
+
+        public static JsonObject Page(IEnumerable<JsonNode> items, int start)
+        {
+            var all = items.ToList();
+            if (start < 0)
+            {
+                start = 0;
+            }
+            var list = new JsonArray();
+            foreach (var n in all.Skip(start).Take(PageSize))
+            {
+                list.Add(n == null ? null : n.DeepClone());
+            }
+            int next = start + list.Count;
+            return new JsonObject
+            {
+                ["List"] = list,
+                ["StartIndex"] = start,
+                ["NextStartIndex"] = next,
+                ["IsEnd"] = next >= all.Count,
+                ["RecordCount"] = all.Count
+            };
+        }
+
+        public static string Str(IFormCollection f, string name)
+        {
+            if (f == null || !f.ContainsKey(name))
+            {
+                return null;
+            }
+            return f[name].ToString();
+        }
+
+        public static int Int(IFormCollection f, string name)
+        {
+            int v;
+            return int.TryParse(Str(f, name), NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : 0;
+        }
+
+        public static double Dbl(IFormCollection f, string name)
+        {
+            double v;
+            return double.TryParse(Str(f, name), NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0;
+        }
+
+        public static int Distance(double lat1, double lng1, double lat2, double lng2)
+        {
+            double r = 6371000;
+            double dLat = (lat2 - lat1) * Math.PI / 180;
+            double dLng = (lng2 - lng1) * Math.PI / 180;
+            double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2)
+                + Math.Cos(lat1 * Math.PI / 180) * Math.Cos(lat2 * Math.PI / 180) * Math.Sin(dLng / 2) * Math.Sin(dLng / 2);
+            return (int)Math.Round(r * 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a)));
+        }
+    }
+}

@@ -1,0 +1,196 @@
+// Part of the small working replacement of the app's web API server: cities, config, users, location, tracking, favourites.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
+namespace ApiServer
+{
+    public static class CoreEndpoints
+    {
+        public static void Map(WebApplication app, Store store)
+        {
+            app.MapPost("/getcitylist", () =>
+            {
+                lock (store.Lock)
+                {
+                    return Api.Ok(store.Get("cities").DeepClone());
+                }
+            });
+
+            // The app reads the answer as a raw JSON string; a relative announcement link points at this server.
+            app.MapPost("/getconfig", async (HttpRequest req) =>
+            {
+                var f = await req.ReadFormAsync();
+                lock (store.Lock)
+                {
+                    var config = store.Find("config", Api.Int(f, "cityid")) ?? store.Find("config", 0);
+                    var body = (JsonObject)config.DeepClone();
+                    body.Remove("ID");
+                    string content = (string)body["announceContent"];
+                    if (content != null && content.StartsWith("/"))
+                    {
+                        body["announceContent"] = req.Scheme + "://" + req.Host + content;
+                    }
+                    return Api.Ok(body);
+                }
+            });
+
+            app.MapGet("/announce.html", () =>
+            {
+                return Results.Content("<html><head><title>公告栏</title></head><body><h1>新春美食节开幕啦</h1><p>活动期间签到即送饮料一杯。</p></body></html>", "text/html; charset=utf-8");
+            });
+
+            // userid 0 means the user of the token; the own profile carries the token back.
+            app.MapPost("/getuser", async (HttpRequest req) =>
+            {
+                var f = await req.ReadFormAsync();
+                string token = Api.Str(f, "token");
+                int userId = Api.Int(f, "userid");
+                lock (store.Lock)
+                {
+                    var me = store.UserByToken(token);
+                    var user = userId == 0 ? me : store.Find("users", userId);
+                    if (user == null)
+                    {
+                        return userId == 0 ? Api.Fail("请先登录", "请登录后再查看个人信息", 401) : Api.Fail("用户不存在", "没有找到这个用户", 404);
+                    }
+                    bool self = me != null && (int)me["ID"] == (int)user["ID"];
+                    return Api.Ok(Profile(store, user, self ? token : null));
+                }
+            });
+
+            app.MapPost("/unreadntfcount", async (HttpRequest req) =>
+            {
+                var f = await req.ReadFormAsync();
+                lock (store.Lock)
+                {
+                    var user = store.UserByToken(Api.Str(f, "token"));
+                    if (user == null)
+                    {
+                        return Api.Fail("请先登录", "登录后才能查看消息", 401);
+                    }
+                    int id = (int)user["ID"];
+                    var unread = store.Get("notifications").Where(n => (int)n["UserID"] == id && !(bool)n["IsRead"]).OrderByDescending(n => (string)n["Time"]);
+                    return Api.Ok(Api.Page(unread, 0));
+                }
+            });
+
+            app.MapPost("/getlocation", async (HttpRequest req) =>
+            {
+                var f = await req.ReadFormAsync();
+                double lat = Api.Dbl(f, "lat");
+                double lng = Api.Dbl(f, "lng");
+                lock (store.Lock)
+                {
+                    var city = store.Get("cities").OrderBy(c => Api.Distance(lat, lng, (double)c["Lat"], (double)c["Lng"])).FirstOrDefault();
+                    var shop = store.Get("shops").Where(s => (int)s["CityID"] == (int)city["ID"])
+                        .OrderBy(s => Api.Distance(lat, lng, (double)s["Latitude"], (double)s["Longitude"])).FirstOrDefault();
+                    string address;
+                    if (shop != null && Api.Distance(lat, lng, (double)shop["Latitude"], (double)shop["Longitude"]) <= 1000)
+                    {
+                        address = (string)city["Name"] + (string)shop["RegionName"] + (string)shop["Address"] + "附近";
+                    }
+                    else
+                    {
+                        address = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}({1:0.0000},{2:0.0000})附近", (string)city["Name"], lat, lng);
+                    }
+                    return Api.Ok(new JsonObject
+                    {
+                        ["Lat"] = lat,
+                        ["Lng"] = lng,
+                        ["Accuracy"] = Api.Int(f, "accuracy"),
+                        ["OffsetLat"] = lat,
+                        ["OffsetLng"] = lng,
+                        ["City"] = city.DeepClone(),
+                        ["Address"] = address
+                    });
+                }
+            });
+
+            // rawtext holds the records joined with CR LF.
+            app.MapPost("/sendtrackdata", async (HttpRequest req) =>
+            {
+                var f = await req.ReadFormAsync();
+                string[] lines = (Api.Str(f, "rawtext") ?? "").Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                lock (store.Lock)
+                {
+                    var tracks = store.Get("tracks");
+                    foreach (string line in lines)
+                    {
+                        tracks.Add(new JsonObject { ["ID"] = store.NextId("tracks"), ["Time"] = DateTime.Now.ToString("s"), ["Text"] = line });
+                    }
+                    Console.WriteLine("Track: received " + lines.Length + " records (" + tracks.Count + " stored)");
+                }
+                return Api.Ok(new JsonObject { ["Title"] = "OK", ["Content"] = lines.Length.ToString() });
+            });
+
+            // Favourites are the user's "FavShopIDs" array, oldest first (ShopEndpoints appends and removes).
+            app.MapPost("/getfavoriteshop", async (HttpRequest req) =>
+            {
+                var f = await req.ReadFormAsync();
+                lock (store.Lock)
+                {
+                    var user = store.UserByToken(Api.Str(f, "token"));
+                    if (user == null)
+                    {
+                        return Api.Fail("请先登录", "登录后才能查看收藏的商户", 401);
+                    }
+                    var ids = FavShopIDs(user);
+                    var list = new JsonArray();
+                    DateTime first = new DateTime(2012, 1, 1);
+                    for (int i = 0; i < ids.Count; i++)
+                    {
+                        list.Add(new JsonObject { ["ID"] = ids[i], ["Time"] = first.AddMinutes(i).ToString("s") });
+                    }
+                    return Api.Ok(new JsonObject
+                    {
+                        ["List"] = list,
+                        ["StartIndex"] = 0,
+                        ["NextStartIndex"] = ids.Count,
+                        ["IsEnd"] = true,
+                        ["RecordCount"] = ids.Count
+                    });
+                }
+            });
+        }
+
+        public static List<int> FavShopIDs(JsonObject user)
+        {
+            var arr = user["FavShopIDs"] as JsonArray;
+            return arr == null ? new List<int>() : arr.Select(n => (int)n).ToList();
+        }
+
+        // The UserProfile of a user, with counts from the store; token only on the own profile.
+        public static JsonObject Profile(Store store, JsonObject user, string token)
+        {
+            int id = (int)user["ID"];
+            Func<string, int> count = c => store.Get(c).Count(n => n["UserID"] != null && (int)n["UserID"] == id);
+            var p = new JsonObject
+            {
+                ["UserID"] = id,
+                ["NickName"] = (string)user["NickName"],
+                ["Avatar"] = (string)user["Avatar"],
+                ["Level"] = (int)user["Level"],
+                ["Score"] = (int)user["Score"],
+                ["UserPower"] = (int)user["UserPower"],
+                ["FeedFlag"] = (int)user["FeedFlag"],
+                ["BadgeCount"] = count("userbadges"),
+                ["MayorCount"] = store.Get("shops").Count(s => s["MayorID"] != null && (int)s["MayorID"] == id),
+                ["ReviewCount"] = count("reviews"),
+                ["CheckInCount"] = count("checkins"),
+                ["PhotoCount"] = count("photos"),
+                ["FavShopCount"] = FavShopIDs(user).Count
+            };
+            if (token != null)
+            {
+                p["Token"] = token;
+                p["Email"] = (string)user["Email"];
+                p["Phone"] = (string)user["Phone"];
+            }
+            return p;
+        }
+    }
+}

@@ -1,0 +1,273 @@
+// Stand-in for the Windows Phone platform: Microsoft.Phone.Shell (application bar, lifetime service, tiles, tray).
+//
+// Host API: PhoneApplicationService.Current (the one App.xaml puts in ApplicationLifetimeObjects)
+// with RaiseLaunching(), RaiseActivated(bool preserved), RaiseDeactivated(), RaiseClosing();
+// PhoneInput.Click(button) presses an application-bar button or menu item; ShellTile.ActiveTiles.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Windows;
+
+namespace Microsoft.Phone.Shell
+{
+    public interface IApplicationBar
+    {
+        bool IsVisible { get; set; }
+
+        bool IsMenuEnabled { get; set; }
+
+        IList Buttons { get; }
+
+        IList MenuItems { get; }
+    }
+
+    public interface IApplicationBarMenuItem
+    {
+        bool IsEnabled { get; set; }
+
+        string Text { get; set; }
+
+        event EventHandler Click;
+    }
+
+    public interface IApplicationBarIconButton : IApplicationBarMenuItem
+    {
+        Uri IconUri { get; set; }
+    }
+
+    public sealed class ApplicationBar : IApplicationBar
+    {
+        private readonly ArrayList buttons = new ArrayList();
+        private readonly ArrayList menuItems = new ArrayList();
+
+        public ApplicationBar()
+        {
+            this.IsVisible = true;
+            this.IsMenuEnabled = true;
+            }
+
+        public bool IsVisible { get; set; }
+
+        public bool IsMenuEnabled { get; set; }
+
+        public IList Buttons
+        {
+            get { return this.buttons; }
+        }
+
+        public IList MenuItems
+        {
+            get { return this.menuItems; }
+        }
+    }
+
+    public class ApplicationBarMenuItem : IApplicationBarMenuItem
+    {
+        public ApplicationBarMenuItem()
+        {
+            this.IsEnabled = true;
+        }
+
+        public ApplicationBarMenuItem(string text)
+            : this()
+        {
+            this.Text = text;
+        }
+
+        public bool IsEnabled { get; set; }
+
+        public string Text { get; set; }
+
+        public event EventHandler Click;
+
+        // Used by PhoneInput.Click; a disabled item does nothing.
+        internal void RaiseClick()
+        {
+            if (this.IsEnabled && this.Click != null)
+            {
+                this.Click(this, EventArgs.Empty);
+            }
+        }
+    }
+
+    public class ApplicationBarIconButton : ApplicationBarMenuItem, IApplicationBarIconButton
+    {
+        public ApplicationBarIconButton()
+        {
+        }
+
+        public ApplicationBarIconButton(Uri iconUri)
+        {
+            this.IconUri = iconUri;
+        }
+
+        public Uri IconUri { get; set; }
+    }
+
+    public sealed class LaunchingEventArgs : EventArgs
+    {
+    }
+
+    public sealed class ActivatedEventArgs : EventArgs
+    {
+        public ActivatedEventArgs(bool isApplicationInstancePreserved)
+        {
+            this.IsApplicationInstancePreserved = isApplicationInstancePreserved;
+        }
+
+        public bool IsApplicationInstancePreserved { get; private set; }
+    }
+
+    public sealed class DeactivatedEventArgs : EventArgs
+    {
+    }
+
+    public sealed class ClosingEventArgs : EventArgs
+    {
+    }
+
+    public class PhoneApplicationService
+    {
+        private static PhoneApplicationService current;
+        private readonly Dictionary<string, object> state = new Dictionary<string, object>();
+
+        public PhoneApplicationService()
+        {
+            current = this;
+        }
+
+        public static PhoneApplicationService Current
+        {
+            get { return current; }
+        }
+
+        public IDictionary<string, object> State
+        {
+            get { return this.state; }
+        }
+
+        public event EventHandler<LaunchingEventArgs> Launching;
+
+        public event EventHandler<ActivatedEventArgs> Activated;
+
+        public event EventHandler<DeactivatedEventArgs> Deactivated;
+
+        public event EventHandler<ClosingEventArgs> Closing;
+
+        public void RaiseLaunching()
+        {
+            Application.Guard(delegate
+            {
+                if (this.Launching != null)
+                {
+                    this.Launching(this, new LaunchingEventArgs());
+                }
+            });
+        }
+
+        public void RaiseActivated(bool preserved)
+        {
+            Application.Guard(delegate
+            {
+                if (!preserved)
+                {
+                    this.state.Clear();
+                }
+                if (this.Activated != null)
+                {
+                    this.Activated(this, new ActivatedEventArgs(preserved));
+                }
+            });
+        }
+
+        public void RaiseDeactivated()
+        {
+            Application.Guard(delegate
+            {
+                if (this.Deactivated != null)
+                {
+                    this.Deactivated(this, new DeactivatedEventArgs());
+                }
+            });
+        }
+
+        public void RaiseClosing()
+        {
+            Application.Guard(delegate
+            {
+                if (this.Closing != null)
+                {
+                    this.Closing(this, new ClosingEventArgs());
+                }
+            });
+        }
+    }
+
+    public abstract class ShellTileData
+    {
+        public string Title { get; set; }
+    }
+
+    public class StandardTileData : ShellTileData
+    {
+        public Uri BackgroundImage { get; set; }
+
+        public Uri BackBackgroundImage { get; set; }
+    }
+
+    // Tiles: the primary tile (NavigationUri "/") is always there; Create keeps a secondary tile.
+    public sealed class ShellTile
+    {
+        private static readonly List<ShellTile> tiles = new List<ShellTile> { new ShellTile(new Uri("/", UriKind.Relative), null) };
+
+        private ShellTile(Uri navigationUri, ShellTileData data)
+        {
+            this.NavigationUri = navigationUri;
+            this.Data = data;
+        }
+
+        public static IEnumerable<ShellTile> ActiveTiles
+        {
+            get { return tiles.ToArray(); }
+        }
+
+        public Uri NavigationUri { get; private set; }
+
+        // The data the tile shows (last Create / Update).
+        public ShellTileData Data { get; private set; }
+
+        public static void Create(Uri navigationUri, ShellTileData initialData)
+        {
+            foreach (ShellTile t in tiles)
+            {
+                if (t.NavigationUri.OriginalString == navigationUri.OriginalString)
+                {
+                    throw new InvalidOperationException("Tiles can only be created once for the same navigation uri.");
+                }
+            }
+            tiles.Add(new ShellTile(navigationUri, initialData));
+            Microsoft.Phone.Tasks.Launchers.Record("ShellTile.Create " + navigationUri.OriginalString);
+        }
+
+        public void Update(ShellTileData data)
+        {
+            this.Data = data;
+            Microsoft.Phone.Tasks.Launchers.Record("ShellTile.Update " + this.NavigationUri.OriginalString);
+        }
+    }
+
+    public static class SystemTray
+    {
+        public static readonly DependencyProperty IsVisibleProperty = DependencyProperty.RegisterAttached("IsVisible", typeof(bool), typeof(SystemTray), new PropertyMetadata(true));
+
+        public static void SetIsVisible(DependencyObject element, bool isVisible)
+        {
+            element.SetValue(IsVisibleProperty, isVisible);
+        }
+
+        public static bool GetIsVisible(DependencyObject element)
+        {
+            return (bool)element.GetValue(IsVisibleProperty);
+        }
+    }
+}
