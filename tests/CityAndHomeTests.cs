@@ -1,13 +1,22 @@
+using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Lantero.Mobile.WindowsPhone;
+using Lantero.Mobile.WindowsPhone.WPLib;
+using Microsoft.Phone.Controls;
 using Xunit;
 
 namespace Lantero.Tests
 {
+    /// <summary>
+    /// Start, city choice, home page, announcement, new version, tracking, account flags, about.
+    /// </summary>
     [Collection("phone")]
     public class CityAndHomeTests
     {
+        private const string Consent = "请先确定您同意我们获取您的位置";
+
         private readonly PhoneFixture fx;
 
         public CityAndHomeTests(PhoneFixture fx)
@@ -16,15 +25,171 @@ namespace Lantero.Tests
         }
 
         [Fact]
+        public void FirstStartAsksConsentLocatesAndKeepsCityAcrossRestarts()
+        {
+            string storage = PhoneFixture.NewFolder();
+            string first = PhoneProcess.Run(fx.Url, storage, null, "select lls_CityList 0", "answer cancel", "back", "print", "quit");
+            Assert.Contains(Consent, first);
+            // The located city comes first, under GPS定位, before the hot cities.
+            Assert.Matches(@"\[GPS定位\]\s+0: ID=1, Name=上海", first);
+            Assert.Contains("bt_City [Button] \"上海站\"", first);
+            // Back on home asks before quitting; Cancel stays.
+            Assert.Contains("确定要退出", first);
+            Assert.Contains("== /DPMainPage.xaml", first.Substring(first.LastIndexOf("> print")));
+
+            string second = PhoneProcess.Run(fx.Url, storage, null, "back");
+            Assert.DoesNotContain(Consent, second);
+            Assert.StartsWith("== /DPMainPage.xaml", second.TrimStart());
+            Assert.Contains("(the app has exited)", second);
+        }
+
+        [Fact]
+        public void WithoutConsentNoCityIsLocated()
+        {
+            string output = PhoneProcess.Run(fx.Url, PhoneFixture.NewFolder(), "cancel", "quit");
+            Assert.Contains(Consent, output);
+            Assert.DoesNotContain("GPS定位", output);
+            Assert.Contains("[热门城市]", output);
+        }
+
+        [Fact]
+        public void StartLocatesThePhoneIntoCityAndAddress()
+        {
+            Assert.Equal("上海", App.CurLocation.City.Name);
+            Assert.Contains("上海", App.CurLocation.Address);
+        }
+
+        [Fact]
         public void SwitchingCityFromHomeStoresItAndReturnsHome()
         {
             fx.Home();
             string page = fx.Run("tap bt_City", "select lls_CityList 2");
-            Assert.Contains("DPMainPage", page);
+            Assert.Contains("== /DPMainPage.xaml", page);
             Assert.Equal("北京站", fx.Get<Button>("bt_City").Content);
             Assert.Equal("北京", App.CurCity.Name);
+            // 广州 has no deals and no coupons: their tiles go.
+            fx.Run("tap bt_City", "select lls_CityList 3");
+            Assert.Equal(Visibility.Collapsed, fx.Get<Button>("ht_tuan").Visibility);
+            Assert.Equal(Visibility.Collapsed, fx.Get<Button>("ht_promo").Visibility);
             fx.Run("tap bt_City", "select lls_CityList 0");
             Assert.Equal("上海站", fx.Get<Button>("bt_City").Content);
+            Assert.Equal(Visibility.Visible, fx.Get<Button>("ht_tuan").Visibility);
+        }
+
+        [Fact]
+        public void HomeShowsTheStoredUsersAccountOrLoginButtons()
+        {
+            int unread;
+            lock (fx.Store.Lock)
+            {
+                unread = fx.Store.Get("notifications").Count(n => (int)n["UserID"] == 1 && !(bool)(n["IsRead"] ?? false));
+            }
+            fx.Home(1);
+            Assert.Equal("小明", fx.Get<TextBlock>("tb_Nick").Text);
+            Assert.Equal("3级", fx.Get<TextBlock>("tb_level").Text);
+            Assert.Equal(Visibility.Visible, fx.Get<FrameworkElement>("grid_userinfo").Visibility);
+            Assert.Equal(unread > 0 ? unread + "条新消息" : "消息", fx.Get<Button>("btn_msg").Content);
+
+            fx.Home();
+            Assert.Equal(Visibility.Collapsed, fx.Get<FrameworkElement>("grid_userinfo").Visibility);
+            Assert.Equal(Visibility.Visible, fx.Get<FrameworkElement>("sp_LoginButton").Visibility);
+        }
+
+        [Fact]
+        public void AnnouncementOpensInTheWebPageAndHidesOnceExpired()
+        {
+            fx.Home();
+            Assert.Equal("新春美食节开幕啦", fx.Get<Button>("ht_announce").Content);
+            string page = fx.Run("tap ht_announce");
+            Assert.Contains("== /DPWebPage.xaml", page);
+            Assert.Equal(fx.Url + "announce.html", fx.Get<WebBrowser>("wb_content").Source.ToString());
+
+            SetConfig("announceEndTime", 1325462400000);
+            try
+            {
+                fx.Home();
+                Assert.Equal(Visibility.Collapsed, fx.Get<Button>("ht_announce").Visibility);
+            }
+            finally
+            {
+                SetConfig("announceEndTime", 4102444800000);
+            }
+        }
+
+        [Fact]
+        public void NewerVersionAsksOnceAndOpensTheStore()
+        {
+            SetConfig("versionName", "9.0.0");
+            try
+            {
+                int shown = MessageBox.Log.Count;
+                fx.Home();
+                Assert.Contains(MessageBox.Log.Skip(shown), m => m.Contains("推出9.0.0版"));
+                Assert.Contains(Microsoft.Phone.Tasks.Launchers.Log, l => l.Contains("5a1b7c3e-0000-4000-8000-000000000001"));
+            }
+            finally
+            {
+                SetConfig("versionName", "1.0.0");
+            }
+        }
+
+        [Fact]
+        public void PageViewsReachTheServerAtOnceOrByTheTimer()
+        {
+            fx.Home();
+            fx.Phone.Wait(16);
+            Assert.Equal(0, TrackHelper.GetAllDataCount());
+            int before = Tracks();
+            fx.Run("go /DPAboutPage.xaml");
+            Assert.Equal(before, Tracks());
+            fx.Phone.Wait(16);
+            Assert.True(Tracks() > before);
+            Assert.Equal(0, TrackHelper.GetAllDataCount());
+
+            // Past 15 stored records the send starts without waiting for the timer.
+            before = Tracks();
+            for (int i = 0; i < 16; i++)
+            {
+                fx.Run("go /DPAboutPage.xaml");
+            }
+            Assert.True(Tracks() > before);
+        }
+
+        [Fact]
+        public void AccountChangeSetsOrClearsTheWeiboFlagsAndPhone()
+        {
+            fx.Home(1);
+            Assert.True(App.SinaWeiboFlag);
+            Assert.False(App.TengXunWeiboFlag);
+            App.PhoneNumber = "13800138000";
+            fx.Home();
+            Assert.False(App.SinaWeiboFlag);
+            Assert.Equal("", App.PhoneNumber);
+        }
+
+        [Fact]
+        public void AboutShowsTheVersion()
+        {
+            App.IsDebug = false;
+            fx.Run("go /DPAboutPage.xaml");
+            Assert.Contains("软件版本：1.0.0.0", fx.Get<TextBlock>("tb_about").Text);
+            Assert.Equal(Visibility.Collapsed, fx.Get<Button>("btn_debug").Visibility);
+        }
+
+        private int Tracks()
+        {
+            lock (fx.Store.Lock)
+            {
+                return fx.Store.Get("tracks").Count;
+            }
+        }
+
+        private void SetConfig(string key, object value)
+        {
+            lock (fx.Store.Lock)
+            {
+                fx.Store.Find("config", 0)[key] = System.Text.Json.Nodes.JsonValue.Create(value);
+            }
         }
     }
 }

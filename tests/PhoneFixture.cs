@@ -58,8 +58,12 @@ namespace Lantero.Tests
         /// </summary>
         public string Home(int userId = 0)
         {
-            Lantero.Mobile.WindowsPhone.App.CurUser = userId == 0 ? null : Lantero.Mobile.WindowsPhone.WPLib.Entity.UserProfile.FromJson(
-                "{\"UserID\":" + userId + ",\"Token\":\"" + (string)this.Store.Find("users", userId)["Token"] + "\"}");
+            string json;
+            lock (this.Store.Lock)
+            {
+                json = userId == 0 ? null : this.Store.Find("users", userId).ToJsonString();
+            }
+            Lantero.Mobile.WindowsPhone.App.CurUser = json == null ? null : Lantero.Mobile.WindowsPhone.WPLib.Entity.UserProfile.FromJson(json);
             return this.Run("go /DPMainPage.xaml");
         }
 
@@ -101,7 +105,7 @@ namespace Lantero.Tests
     /// </summary>
     public static class PhoneProcess
     {
-        public static string Run(string api, string storage, string position, params string[] commands)
+        public static string Run(string api, string storage, string answer, params string[] commands)
         {
             ProcessStartInfo psi = new ProcessStartInfo("dotnet")
             {
@@ -115,10 +119,12 @@ namespace Lantero.Tests
             psi.ArgumentList.Add(api);
             psi.ArgumentList.Add("--storage");
             psi.ArgumentList.Add(storage);
-            if (position != null)
+            psi.ArgumentList.Add("--position");
+            psi.ArgumentList.Add(PhoneFixture.Position);
+            if (answer != null)
             {
-                psi.ArgumentList.Add("--position");
-                psi.ArgumentList.Add(position);
+                psi.ArgumentList.Add("--answer");
+                psi.ArgumentList.Add(answer);
             }
             using (Process p = Process.Start(psi))
             {

@@ -398,6 +398,11 @@ namespace Phone
             }
             if (found == null)
             {
+                // An element the view leaves unnamed (DPSearchPage's Pivot) by its type name.
+                found = Descendants(this.Page).OfType<FrameworkElement>().FirstOrDefault(e => e.GetType().Name == name);
+            }
+            if (found == null)
+            {
                 throw new ArgumentException("no element named " + name + " on " + this.Page.GetType().Name);
             }
             return (UIElement)found;
@@ -462,6 +467,12 @@ namespace Phone
             if (panel != null)
             {
                 return panel.Children.Cast<object>().ToList();
+            }
+            // A user control of a row of parts (DPStarLevel's stars): its panel's children.
+            UserControl uc = element as UserControl;
+            if (uc != null && uc.Content is Panel)
+            {
+                return Items((UIElement)uc.Content);
             }
             throw new ArgumentException("not a list: " + element.GetType().Name);
         }
@@ -659,7 +670,41 @@ namespace Phone
             {
                 return Quote(ContentText(cc.Content));
             }
+            WrapPanel wp = e as WrapPanel;
+            if (wp != null)
+            {
+                // Tiles the page adds in code (dishes, photos, badges) show as list items.
+                StringBuilder sb = new StringBuilder(wp.Children.Count + " items");
+                for (int i = 0; i < wp.Children.Count; i++)
+                {
+                    sb.Append("\n    " + i + ": " + ItemText(wp.Children[i]));
+                }
+                return sb.ToString();
+            }
+            if (e is UserControl)
+            {
+                string inner = string.Join(" | ", Descendants(e).Select(d => d is ItemsControl ? null : Describe(d)).Where(t => t != null && t != "\"\""));
+                return inner.Length > 0 ? inner : null;
+            }
+            Nokia.Maps.Map map = e as Nokia.Maps.Map;
+            if (map != null)
+            {
+                StringBuilder sb = new StringBuilder("centre " + Coordinate(map.Center) + ", zoom " + map.ZoomLevel);
+                foreach (Nokia.Maps.MapLayer layer in map.Layers)
+                {
+                    foreach (Nokia.Maps.MapIcon icon in layer.Children)
+                    {
+                        sb.Append("\n    icon " + (icon.Source == null ? string.Empty : icon.Source.OriginalString) + " at " + Coordinate(icon.Coordinate));
+                    }
+                }
+                return sb.ToString();
+            }
             return null;
+        }
+
+        private static string Coordinate(System.Device.Location.GeoCoordinate c)
+        {
+            return c == null ? "-" : c.Latitude.ToString(CultureInfo.InvariantCulture) + "," + c.Longitude.ToString(CultureInfo.InvariantCulture);
         }
 
         private static string TextOf(TextBlock tb)

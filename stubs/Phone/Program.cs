@@ -27,11 +27,16 @@ namespace Phone
                     case "--photo":
                         photo = args[i + 1];
                         break;
+                    case "--answer":
+                        // The answer to a message box shown while the app starts (the location
+                        // consent of the first launch).
+                        System.Windows.MessageBox.Answers.Enqueue(args[i + 1] == "cancel" ? System.Windows.MessageBoxResult.Cancel : System.Windows.MessageBoxResult.OK);
+                        break;
                 }
             }
             if (api == null || storage == null)
             {
-                Console.Error.WriteLine("usage: Phone --api URL --storage DIR [--position LAT,LNG] [--photo FILE]");
+                Console.Error.WriteLine("usage: Phone --api URL --storage DIR [--position LAT,LNG] [--photo FILE] [--answer ok|cancel]");
                 return 2;
             }
             Microsoft.Phone.Tasks.PhotoChooserTask.NextPhotoFile = photo;
