@@ -637,8 +637,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 }
                 startindex2 = dishList.NextStartIndex;
                 IsEnd2 = dishList.IsEnd;
-                // Loads the whole accumulated list, not only the page just received.
-                App.LocalDishListView.LoadData(App.LocalDishList);
+                // LoadData appends, so only the page just received is added (loading the whole
+                // accumulated list repeated the earlier pages).
+                App.LocalDishListView.LoadData(dishList.List);
                 // Setting null raises SelectionChanged with no item, which
                 // LB_LocalDish_SelectionChanged ignores.
                 LB_LocalDish.SelectedItem = null;

@@ -6,13 +6,11 @@ using Lantero.Mobile.WindowsPhone.Page;
 namespace Lantero.Mobile.WindowsPhone.WPLib
 {
     /// <summary>
-    /// Opens lantero:// links, relative page URIs and web links on the given page.
+    /// Opens lantero:// links and relative page URIs on the given page.
     /// </summary>
     public class URLHelper
     {
         private const string Scheme = "lantero";
-
-        private const string WebPage = "/DPWebPage.xaml";
 
         private static URLHelper _instance = new URLHelper();
 
@@ -35,21 +33,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib
             routes.Add("home", "/DPMainPage.xaml");
             routes.Add("debug", "/DPDebugPage.xaml");
             routes.Add("shopinfo", "/DPShopInfoPage.xaml");
-            routes.Add("shoplist", "/DPShopListPage.xaml");
             routes.Add("badgeinfo", "/DPBadgeInfoPage.xaml");
-            routes.Add("badgelist", "/DPBadgeListPage.xaml");
-            routes.Add("user", "/DPUserPage.xaml");
-            routes.Add("mayorlist", "/DPMayorListPage.xaml");
-            routes.Add("score", "/DPScorePage.xaml");
-            routes.Add("checkinlist", "/DPCheckinListPage.xaml");
-            routes.Add("reviewlist", "/DPReviewListPage.xaml");
-            routes.Add("photolist", "/DPPhotoListPage.xaml");
-            routes.Add("favshop", "/DPFavShopPage.xaml");
-            routes.Add("notificationlist", "/DPNotificationListPage.xaml");
-            routes.Add("promo", "/DPPromoPage.xaml");
-            routes.Add("web", WebPage);
-            routes.Add("tuaninfo", "/Page/Tuan/DPTuanInfoPage.xaml");
-            routes.Add("tuanlist", "/Page/Tuan/DPTuanListPage.xaml");
             routes.Add("paymsg", "/Page/Tuan/DPPaymentResultPage.xaml");
         }
 
@@ -70,10 +54,6 @@ namespace Lantero.Mobile.WindowsPhone.WPLib
                 {
                     target = new Uri(path + ProcessQuery(url.Query), UriKind.Relative);
                 }
-            }
-            else if (url.Scheme == Uri.UriSchemeHttp || url.Scheme == Uri.UriSchemeHttps)
-            {
-                target = new Uri(string.Format("{0}?url={1}", WebPage, Uri.EscapeDataString(url.OriginalString)), UriKind.Relative);
             }
 
             if (target == null)

@@ -67,6 +67,12 @@ namespace ApiServer
                     return Api.Ok(new JsonObject { ["Title"] = "发送成功", ["Content"] = "优惠券已通过短信发送到 " + phone + "，请查收。" });
                 }
             });
+
+            // The disclaimer the coupon page links to (DPWebPage, url=disclaimers.html).
+            app.MapGet("/disclaimers.html", () =>
+            {
+                return Results.Content("<html><head><title>免责声明</title></head><body><p>优惠券由商户提供，使用规则以商户说明为准。</p></body></html>", "text/html; charset=utf-8");
+            });
         }
 
         public static bool IsCellNo(string phone)

@@ -317,7 +317,11 @@ namespace Phone
                 object item = Items(element)[int.Parse(index)];
                 if (item is UIElement)
                 {
-                    PhoneInput.Tap((UIElement)item);
+                    // A control put straight into a ListBox is also selected by the tap, when it can be touched.
+                    if (PhoneInput.Tap((UIElement)item) && element is Selector)
+                    {
+                        PhoneInput.Select(element, item);
+                    }
                 }
                 else
                 {
@@ -331,7 +335,12 @@ namespace Phone
             this.Do(delegate
             {
                 UIElement list = this.Element(name);
-                ScrollViewer sv = list as ScrollViewer ?? Descendants(list).OfType<ScrollViewer>().First();
+                ScrollViewer sv = list as ScrollViewer ?? Descendants(list).OfType<ScrollViewer>().FirstOrDefault();
+                // A panel inside a page's ScrollViewer (DPPhotoListPage's wp_pic) scrolls with it.
+                for (DependencyObject d = list; sv == null && d is FrameworkElement; d = ((FrameworkElement)d).Parent)
+                {
+                    sv = d as ScrollViewer;
+                }
                 sv.ScrollableHeight = 1000;
                 sv.VerticalOffset = 1000;
                 PhoneInput.ManipulationCompleted(sv);

@@ -555,7 +555,8 @@ namespace System.Windows.Controls
     {
         public string GroupName { get; set; }
 
-        // Checking a radio button unchecks the others of its group under the same parent.
+        // Checking a radio button unchecks the others of its group: under the same parent, or,
+        // with a GroupName, anywhere under the same root (the page).
         internal override void OnToggle()
         {
             if (this.IsChecked == true)
@@ -571,17 +572,33 @@ namespace System.Windows.Controls
             {
                 return;
             }
-            Panel p = this.Parent as Panel;
-            if (p == null)
+            FrameworkElement scope = this.Parent as Panel;
+            if (scope == null)
             {
                 return;
             }
-            foreach (UIElement e in p.Children)
+            if (!string.IsNullOrEmpty(this.GroupName))
+            {
+                while (scope.Parent is FrameworkElement)
+                {
+                    scope = (FrameworkElement)scope.Parent;
+                }
+            }
+            this.UncheckGroup(scope, scope != this.Parent);
+        }
+
+        private void UncheckGroup(FrameworkElement parent, bool deep)
+        {
+            foreach (FrameworkElement e in parent.LogicalChildren())
             {
                 RadioButton rb = e as RadioButton;
                 if (rb != null && rb != this && rb.GroupName == this.GroupName && rb.IsChecked == true)
                 {
                     rb.IsChecked = false;
+                }
+                if (deep)
+                {
+                    this.UncheckGroup(e, true);
                 }
             }
         }

@@ -350,8 +350,10 @@ namespace System.Windows.Controls
             JournalEntry entry = new JournalEntry(uri, page);
             if (old != null)
             {
-                old.Page.CallNavigatedFrom(new NavigationEventArgs(page, uri, NavigationMode.New));
+                // As on the phone, the page that leaves is already on the back stack when its
+                // OnNavigatedFrom runs (so it can remove itself with RemoveBackEntry).
                 this.back.Add(old);
+                old.Page.CallNavigatedFrom(new NavigationEventArgs(page, uri, NavigationMode.New));
             }
             this.Show(entry, NavigationMode.New);
             return true;

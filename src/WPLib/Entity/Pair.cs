@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Lantero.Mobile.WindowsPhone.WPLib.Entity
 {
     /// <summary>
@@ -14,9 +16,13 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Entity
     }
 
     /// <summary>
-    /// Node of the delivery area tree (App.DeliveryArea).
+    /// Node of the delivery area tree (App.DeliveryArea): the root holds the provinces, each
+    /// province its cities, each city its counties.
     /// </summary>
     public class PairNode
     {
+        public string Name { get; set; }
+
+        public List<PairNode> Children { get; set; }
     }
 }

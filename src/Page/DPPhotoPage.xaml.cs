@@ -1,0 +1,21 @@
+using System;
+using System.Windows;
+using System.Windows.Navigation;
+using Microsoft.Phone.Controls;
+
+namespace Lantero.Mobile.WindowsPhone.Page
+{
+    public partial class DPPhotoPage : DPPageBase
+    {
+        public DPPhotoPage()
+        {
+            InitializeComponent();
+        }
+
+        protected override void OnNavigatedTo(NavigationEventArgs e)
+        {
+            base.OnNavigatedTo(e);
+            lb_Photo.ItemsSource = App.ImageList;
+        }
+    }
+}

@@ -1,0 +1,270 @@
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using ApiServer;
+using Lantero.Mobile.WindowsPhone;
+using Lantero.Mobile.WindowsPhone.Control;
+using Microsoft.Phone.Shell;
+using Microsoft.Phone.Tasks;
+using Nokia.Maps;
+using Xunit;
+
+namespace Lantero.Tests
+{
+    [Collection("phone")]
+    public class ShopPageTests
+    {
+        // Pivot items of a restaurant (ShopType 10): 详情 点评 推荐菜 图片 签到.
+        private const int Reviews = 1, Dishes = 2, Photos = 3, Checkins = 4;
+
+        private readonly PhoneFixture fx;
+
+        public ShopPageTests(PhoneFixture fx)
+        {
+            this.fx = fx;
+        }
+
+        [Fact]
+        public void ShopFromAListShowsDetailsMoreInfoAndCard()
+        {
+            fx.Home();
+            fx.Run("go /DPShopListPage.xaml?type=search&keyword=老弄堂&region=0&category=0", "tap LB_ShopList 0");
+            Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPShopInfoPage>(fx.Phone.Page);
+            Assert.Equal("老弄堂本帮馆(人民广场店)", fx.Get<TextBlock>("tb_ShopName").Text);
+            // the list leaves out the dish tags and write-up: the page fetched the full shop
+            Assert.Equal("红烧肉、油爆虾、腌笃鲜", fx.Get<TextBlock>("tb_DishTagContent").Text);
+            Assert.Equal("南京东路100号", fx.Get<Button>("btn_Address").Content);
+            Assert.Contains("营业时间\n10:00-22:00", fx.Run("tap btn_info", "print").Replace("\\n", "\n"));
+            string card = fx.Run("back", "tap btn_Card");
+            Assert.Contains("老弄堂本帮馆的会员卡", card);
+            Assert.Contains("会员卡9折\\n积分数=可积分消费金额×该商户的积分系数", card);
+        }
+
+        [Fact]
+        public void MapShowsTheShopAndMeAndCallAddsTheAreaCode()
+        {
+            fx.Home();
+            fx.Run("go lantero://shopinfo?id=2", "tap btn_Tel");
+            Assert.Equal("PhoneCallTask 02163210137 蜀香阁", Launchers.Log.Last());
+            fx.Run("tap btn_Address");
+            Map map = fx.Get<Map>("MapControl");
+            Assert.Equal(31.2388, map.Center.Latitude);
+            Assert.Equal(121.49, map.Center.Longitude);
+            Assert.Equal(13, map.ZoomLevel);
+            var icons = map.Layers.SelectMany(l => l.Children).Select(i => i.Source.OriginalString).ToList();
+            Assert.Equal(new[] { "Images/Location.png", "Images/MyLocation.png" }, icons);
+        }
+
+        [Fact]
+        public void ReviewsPageByTenAndOneOpensWithItsNeighbour()
+        {
+            fx.Home();
+            int total;
+            lock (fx.Store.Lock)
+            {
+                total = fx.Store.Get("reviews").Count(r => (int)r["ShopID"] == 1);
+            }
+            fx.Run("go lantero://shopinfo?id=1", "select pvt_root " + Reviews);
+            ListBox list = fx.Get<ListBox>("lb_ReviewList");
+            Assert.Equal(10, Count(list));
+            fx.Run("scroll lb_ReviewList");
+            Assert.Equal(System.Math.Min(total, 20), Count(list));
+            var first = App.ReviewListView.Items[0];
+            var second = App.ReviewListView.Items[1];
+            string page = fx.Run("tap lb_ReviewList 0");
+            Assert.Contains("review0 [DPReview] image " + first.UserAvatar + " | \"" + first.UserName + "\"", page);
+            Assert.Same(first, fx.Get<DPReview>("review0").DataContext);
+            page = fx.Run("select pvt_root 1");
+            Assert.Contains("review1 [DPReview] ", page);
+            Assert.Contains("\"" + second.ReviewBody + "\"", page);
+        }
+
+        [Fact]
+        public void DishesAndPhotosOpenTheirPhotos()
+        {
+            fx.Home();
+            fx.Run("go lantero://shopinfo?id=1", "select pvt_root " + Dishes);
+            var dish = (DPDishImage)fx.Get<Panel>("wp_dish").Children[0];
+            string page = fx.Run("tap wp_dish 0");
+            Assert.Equal(dish.ImgTitle, fx.Get<TextBlock>("ApplicationTitle").Text);
+            Assert.Contains("dishinfo0 [DPDishInfo] image http://127.0.0.1/photo/", page);
+            int photos;
+            lock (fx.Store.Lock)
+            {
+                photos = fx.Store.Get("photos").Count(p => (int)p["ShopID"] == 1);
+            }
+            fx.Run("back", "select pvt_root " + Photos);
+            Panel pics = fx.Get<Panel>("wp_pic");
+            Assert.Equal(System.Math.Min(photos, 24), pics.Children.Count);
+            var photo = ((DPShopImage)pics.Children[1]).Photo;
+            page = fx.Run("tap wp_pic 1");
+            Assert.Contains("/DPDishInfoPage.xaml?index=1", page);
+            Assert.Contains("image " + photo.Url, page);
+        }
+
+        [Fact]
+        public void CheckinsShowTheMayorWhoOpensOnTapAndAgreesWithHisAccount()
+        {
+            // 小肥羊火锅 (3): one check-in of 莉莉 (2), who is its mayor by the rule
+            fx.Home(2);
+            int mayorships;
+            JsonObject mayor;
+            lock (fx.Store.Lock)
+            {
+                mayor = ShopEndpoints.Mayor(fx.Store, 3);
+                mayorships = fx.Store.Get("shops").Count(s => (ShopEndpoints.Mayor(fx.Store, (int)s["ID"]) ?? new JsonObject())["UserID"]?.GetValue<int>() == 2);
+            }
+            fx.Run("select pnrm_root 1");
+            Assert.Equal(mayorships.ToString(), fx.Get<Button>("btn_mayor").Content);
+            string page = fx.Run("go lantero://shopinfo?id=3", "select pvt_root " + Checkins);
+            Assert.Contains("dp_Mayor [DPMayor] image " + (string)mayor["Avatar"] + " | \"酋长\" | \"" + (string)mayor["NickName"] + "\"", page);
+            Assert.Equal(Visibility.Visible, fx.Get<DPMayor>("dp_Mayor").Visibility);
+            Assert.True(Count(fx.Get<ListBox>("lb_CheckinList")) >= 1);
+            Assert.Contains("/DPUserPage.xaml?userid=" + (int)mayor["UserID"], fx.Run("tap dp_Mayor"));
+        }
+
+        [Fact]
+        public void FavouriteWhenLoggedOutLogsInThenAddsAndRemoves()
+        {
+            fx.Home();
+            fx.Run("go lantero://shopinfo?id=9", "appbar 收藏");
+            Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPLoginSignupPage>(fx.Phone.Page);
+            fx.Run("type tb_user dawei@example.com", "type pb_login qwerty", "tap btn_login");
+            // back on the shop page, the pending add ran
+            Assert.Equal("收藏成功: 已将沪上人家加入收藏", Coding4Fun.Phone.Controls.ToastPrompt.Log.Last());
+            Assert.Equal("取消收藏", FavButton().Text);
+            Assert.Contains(9, FavIds(3));
+            Assert.Contains(App.FavShopList.List, f => f.ID == 9);
+            fx.Run("appbar 取消收藏");
+            Assert.Equal("收藏", FavButton().Text);
+            Assert.DoesNotContain(9, FavIds(3));
+            Assert.DoesNotContain(App.FavShopList.List, f => f.ID == 9);
+        }
+
+        [Fact]
+        public void DishPhotoAndCheckinListsPageUntilTheEnd()
+        {
+            int id = NewShop("13800138000", 12, 26, 12, 0);
+            fx.Home();
+            fx.Run("go lantero://shopinfo?id=" + id, "select pvt_root " + Dishes);
+            Panel dishes = fx.Get<Panel>("wp_dish");
+            Assert.Equal(10, dishes.Children.Count);
+            fx.Run("scroll wp_dish");
+            Assert.Equal(12, dishes.Children.Count);
+            fx.Run("select pvt_root " + Photos);
+            Panel pics = fx.Get<Panel>("wp_pic");
+            Assert.Equal(24, pics.Children.Count);
+            fx.Run("scroll wp_pic");
+            Assert.Equal(26, pics.Children.Count);
+            Assert.Equal(25, ((FrameworkElement)pics.Children[25]).Tag);
+            fx.Run("select pvt_root " + Checkins);
+            ListBox checkins = fx.Get<ListBox>("lb_CheckinList");
+            Assert.Equal(10, Count(checkins));
+            fx.Run("scroll lb_CheckinList", "scroll lb_CheckinList");
+            Assert.Equal(12, Count(checkins));
+        }
+
+        [Fact]
+        public void EmptyShopShowsHintsAndNoMayorAndItsPictureLessDishAsksForLogin()
+        {
+            int id = NewShop("4008123123", 0, 0, 0, 1);
+            fx.Home();
+            fx.Run("go lantero://shopinfo?id=" + id, "tap btn_Tel");
+            // service and mobile numbers are dialled as they are
+            Assert.Equal("PhoneCallTask 4008123123 测试小馆" + id, Launchers.Log.Last());
+            Assert.Equal(Visibility.Collapsed, fx.Get<Button>("btn_info").Visibility);
+            fx.Run("select pvt_root " + Reviews);
+            Assert.Equal(Visibility.Visible, fx.Get<TextBlock>("tb_NoReviewResultHint").Visibility);
+            fx.Run("select pvt_root " + Photos);
+            Assert.Equal(Visibility.Visible, fx.Get<TextBlock>("tb_NoPhotoResultHint").Visibility);
+            fx.Run("select pvt_root " + Checkins);
+            Assert.Equal(Visibility.Visible, fx.Get<TextBlock>("tb_NoCheckinResultHint").Visibility);
+            Assert.Equal(Visibility.Collapsed, fx.Get<DPMayor>("dp_Mayor").Visibility);
+            fx.Run("tap dp_Mayor", "select pvt_root " + Dishes);
+            Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPShopInfoPage>(fx.Phone.Page);
+            fx.Run("tap wp_dish 0");
+            Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPLoginSignupPage>(fx.Phone.Page);
+        }
+
+        [Fact]
+        public void UnknownShopAndRefusedFavouriteAreShownToTheUser()
+        {
+            fx.Home();
+            fx.Run("go lantero://shopinfo?id=9999");
+            Assert.Equal("该商户不存在", MessageBox.Log.Last());
+            // a stored user whose token the server no longer knows
+            fx.Home(1);
+            App.CurUser.Token = "expired";
+            fx.Run("go lantero://shopinfo?id=7");
+            fx.Run("appbar " + FavButton().Text);
+            Assert.Equal("请先登录", MessageBox.Log.Last());
+            Assert.True(FavButton().IsEnabled);
+            App.CurUser = null;
+        }
+
+        private ApplicationBarIconButton FavButton()
+        {
+            return (ApplicationBarIconButton)fx.Phone.Page.ApplicationBar.Buttons[0];
+        }
+
+        private int[] FavIds(int userId)
+        {
+            lock (fx.Store.Lock)
+            {
+                return ((JsonArray)fx.Store.Find("users", userId)["FavShopIDs"]).Select(n => (int)n).ToArray();
+            }
+        }
+
+        private static int Count(ItemsControl list)
+        {
+            return Phone.PhoneHost.Items(list).Count;
+        }
+
+        /// <summary>
+        /// A restaurant of this test alone (in no city the app lists) with the given numbers of
+        /// dishes (each with one of the photos as its own), photos and members' check-ins, plus
+        /// dishes without a picture.
+        /// </summary>
+        private int NewShop(string phone, int dishes, int photos, int checkins, int bareDishes)
+        {
+            lock (fx.Store.Lock)
+            {
+                int id = fx.Store.NextId("shops");
+                fx.Store.Get("shops").Add(new JsonObject
+                {
+                    ["ID"] = id, ["Name"] = "测试小馆" + id, ["BranchName"] = "", ["CityID"] = 99, ["ShopType"] = 10, ["Status"] = 0,
+                    ["ShopPower"] = 35, ["PhoneNo"] = phone, ["Address"] = "测试路1号", ["Latitude"] = 31.23, ["Longitude"] = 121.47,
+                    ["DefaultPic"] = "http://127.0.0.1/photo/t.jpg", ["Extra"] = new JsonArray(), ["DishTags"] = "", ["PromoID"] = 0
+                });
+                for (int i = 0; i < photos; i++)
+                {
+                    int pid = fx.Store.NextId("photos");
+                    fx.Store.Get("photos").Add(new JsonObject
+                    {
+                        ["ID"] = pid, ["ShopID"] = id, ["UserID"] = 5000, ["Url"] = "http://127.0.0.1/photo/t" + pid + ".jpg",
+                        ["ThumbUrl"] = "http://127.0.0.1/photo/t" + pid + "_t.jpg", ["Name"] = "图" + i, ["Price"] = 10, ["Star"] = 40,
+                        ["Time"] = "2012-05-01T12:00:00", ["Tag"] = 1
+                    });
+                    if (i < dishes)
+                    {
+                        fx.Store.Get("dishes").Add(new JsonObject { ["ID"] = fx.Store.NextId("dishes"), ["ShopID"] = id, ["Name"] = "图" + i, ["Count"] = 1, ["DefaultPicID"] = pid });
+                    }
+                }
+                for (int i = 0; i < bareDishes; i++)
+                {
+                    fx.Store.Get("dishes").Add(new JsonObject { ["ID"] = fx.Store.NextId("dishes"), ["ShopID"] = id, ["Name"] = "无图菜" + i, ["Count"] = 1, ["DefaultPicID"] = 0 });
+                }
+                for (int i = 0; i < checkins; i++)
+                {
+                    fx.Store.Get("checkins").Add(new JsonObject
+                    {
+                        ["ID"] = fx.Store.NextId("checkins"), ["ShopID"] = id, ["UserID"] = 5000 + i, ["Star"] = 40, ["Tips"] = "",
+                        ["Queuing"] = "", ["ThumbImage"] = "", ["CommentCount"] = 0, ["Time"] = "2012-05-01T12:" + (10 + i) + ":00"
+                    });
+                }
+                return id;
+            }
+        }
+    }
+}
