@@ -62,15 +62,15 @@ namespace Lantero.Tests
         {
             fx.Home();
             fx.Run("tap sp_LoginButton 0");
-            Assert.Equal("请输入用户名！", Shown("tap btn_login"));
-            Assert.Equal("请输入密码！", Shown("type tb_user xiaoming@example.com", "tap btn_login"));
-            Assert.Equal("密码错误，请重新输入", Shown("type pb_login 654321", "tap btn_login"));
+            Assert.Equal("请输入用户名！", fx.Shown("tap btn_login"));
+            Assert.Equal("请输入密码！", fx.Shown("type tb_user xiaoming@example.com", "tap btn_login"));
+            Assert.Equal("密码错误，请重新输入", fx.Shown("type pb_login 654321", "tap btn_login"));
             Assert.Contains("== /DPLoginSignupPage.xaml", fx.Run("print"));
             Assert.True(fx.Get<Button>("btn_login").IsEnabled);
             Assert.Null(App.CurUser);
 
-            Assert.Equal("请输入昵称！", Shown("type tb_email lily@example.com", "tap btn_signup"));
-            Assert.Equal("该邮箱已被注册", Shown("type tb_nick 另一个莉莉", "type pb_signup abcdef", "tap btn_signup"));
+            Assert.Equal("请输入昵称！", fx.Shown("type tb_email lily@example.com", "tap btn_signup"));
+            Assert.Equal("该邮箱已被注册", fx.Shown("type tb_nick 另一个莉莉", "type pb_signup abcdef", "tap btn_signup"));
             Assert.True(fx.Get<Button>("btn_signup").IsEnabled);
             Assert.Null(App.CurUser);
         }
@@ -95,23 +95,23 @@ namespace Lantero.Tests
         [Fact]
         public void LinkingWeiboAccountsSetsFeedFlagsAndShareSwitches()
         {
-            int id = NewUser();
+            int id = fx.NewUser("i7");
             fx.Home(id);
             fx.Run("tap sp_ListButton 5");
             Assert.Contains("== /DPAccountPage.xaml", fx.Run("check ts_tengxun on"));
             Assert.Equal(true, fx.Get<ToggleSwitch>("ts_tengxun").IsChecked);
             Assert.True(App.TengXunWeiboFlag);
             Assert.Equal(4, App.CurUser.FeedFlag);
-            Assert.Equal(4, FeedFlag(id));
+            Assert.Equal(4, (int)fx.Find("users", id)["FeedFlag"]);
 
             fx.Run("check ts_sinaweibo on");
             Assert.True(App.SinaWeiboFlag);
-            Assert.Equal(5, FeedFlag(id));
+            Assert.Equal(5, (int)fx.Find("users", id)["FeedFlag"]);
 
             // Switching off stops sharing; the link stays, and on again needs no new link.
             fx.Run("check ts_tengxun off");
             Assert.False(App.TengXunWeiboFlag);
-            Assert.Equal(5, FeedFlag(id));
+            Assert.Equal(5, (int)fx.Find("users", id)["FeedFlag"]);
             Assert.Contains("== /DPAccountPage.xaml", fx.Run("check ts_tengxun on"));
             Assert.True(App.TengXunWeiboFlag);
         }
@@ -151,7 +151,7 @@ namespace Lantero.Tests
         [Fact]
         public void NotificationsPageOnScrollAndOpenTheirLinks()
         {
-            int id = NewUser();
+            int id = fx.NewUser("i7");
             lock (fx.Store.Lock)
             {
                 for (int i = 1; i <= 12; i++)
@@ -171,17 +171,14 @@ namespace Lantero.Tests
             fx.Run("scroll LB_NotificationList");
             Assert.Equal(12, App.NotificationListView.Items.Count);
             Assert.Equal("消息1", App.NotificationListView.Items[11].Name);
-            lock (fx.Store.Lock)
-            {
-                Assert.All(fx.Store.Get("notifications").Where(n => (int)n["UserID"] == id), n => Assert.True((bool)n["IsRead"]));
-            }
+            Assert.All(fx.Rows("notifications", id), n => Assert.True((bool)n["IsRead"]));
             Assert.Contains("== /DPShopInfoPage.xaml?id=2", fx.Run("tap LB_NotificationList 0"));
         }
 
         [Fact]
         public void NoNotificationsShowsTheHint()
         {
-            fx.Home(NewUser());
+            fx.Home(fx.NewUser("i7"));
             fx.Run("tap btn_msg");
             Assert.Empty(App.NotificationListView.Items);
             Assert.Equal(Visibility.Visible, fx.Get<TextBlock>("tb_NoResultHint").Visibility);
@@ -199,15 +196,12 @@ namespace Lantero.Tests
             fx.Run("go /DPShopInfoPage.xaml?id=2", "appbar 报错");
             Assert.Equal("商户信息报错", fx.Get<TextBlock>("ApplicationTitle").Text);
             Assert.Contains("== /DPShopInfoPage.xaml?id=2", fx.Run("type ptb_Content " + text + " 电话错了", "type ptb_email me@example.com", "appbar 发送"));
-            lock (fx.Store.Lock)
-            {
-                var mine = fx.Store.Get("feedbacks").Where(f => ((string)f["Content"]).StartsWith(text)).ToList();
-                Assert.Equal(2, mine.Count);
-                Assert.Equal(0, (int)mine[0]["ShopID"]);
-                Assert.Equal(text + " 电话错了", (string)mine[1]["Content"]);
-                Assert.Equal(2, (int)mine[1]["ShopID"]);
-                Assert.Equal("me@example.com", (string)mine[1]["Email"]);
-            }
+            var mine = fx.Rows("feedbacks").Where(f => ((string)f["Content"]).StartsWith(text)).ToList();
+            Assert.Equal(2, mine.Count);
+            Assert.Equal(0, (int)mine[0]["ShopID"]);
+            Assert.Equal(text + " 电话错了", (string)mine[1]["Content"]);
+            Assert.Equal(2, (int)mine[1]["ShopID"]);
+            Assert.Equal("me@example.com", (string)mine[1]["Email"]);
         }
 
         [Fact]
@@ -215,12 +209,12 @@ namespace Lantero.Tests
         {
             fx.Home();
             fx.Run("go /DPFeedbackPage.xaml");
-            Assert.Equal("请输入内容！不要超过500字哦！", Shown("appbar 发送"));
-            Assert.Equal("请输入内容！不要超过500字哦！", Shown("type ptb_Content " + new string('长', 501), "appbar 发送"));
-            Assert.Equal("请输入正确的邮箱地址！", Shown("type ptb_Content 好", "type ptb_email me@", "appbar 发送"));
+            Assert.Equal("请输入内容！不要超过500字哦！", fx.Shown("appbar 发送"));
+            Assert.Equal("请输入内容！不要超过500字哦！", fx.Shown("type ptb_Content " + new string('长', 501), "appbar 发送"));
+            Assert.Equal("请输入正确的邮箱地址！", fx.Shown("type ptb_Content 好", "type ptb_email me@", "appbar 发送"));
             // A shop report needs an address.
             fx.Run("go /DPFeedbackPage.xaml?shopid=2", "type ptb_Content 地址错了");
-            Assert.Equal("请输入正确的邮箱地址！", Shown("appbar 发送"));
+            Assert.Equal("请输入正确的邮箱地址！", fx.Shown("appbar 发送"));
             Assert.Contains("== /DPFeedbackPage.xaml?shopid=2", fx.Run("print"));
         }
 
@@ -284,44 +278,6 @@ namespace Lantero.Tests
             App.IsDebug = false;
             fx.Home();
             Assert.Contains("== /DPMainPage.xaml", fx.Run("go /DPDebugPage.xaml"));
-        }
-
-        /// <summary>
-        /// The last message box shown after the commands.
-        /// </summary>
-        private string Shown(params string[] commands)
-        {
-            int before = MessageBox.Log.Count;
-            fx.Run(commands);
-            Assert.True(MessageBox.Log.Count > before, "no message after " + string.Join(", ", commands));
-            return MessageBox.Log.Last();
-        }
-
-        /// <summary>
-        /// A user of this test alone (no links, no notifications) with a token of its own.
-        /// </summary>
-        private int NewUser()
-        {
-            lock (fx.Store.Lock)
-            {
-                int id = fx.Store.NextId("users");
-                fx.Store.Get("users").Add(new JsonObject
-                {
-                    ["ID"] = id, ["UserID"] = id, ["Email"] = "i7-" + id + "@example.com", ["Password"] = "123456",
-                    ["NickName"] = "i7用户" + id, ["Avatar"] = "", ["Level"] = 1, ["Score"] = 0, ["UserPower"] = 0,
-                    ["FeedFlag"] = 0, ["Phone"] = "", ["CityID"] = 1, ["Token"] = "i7-token-" + Guid.NewGuid().ToString("N"),
-                    ["FavShopIDs"] = new JsonArray()
-                });
-                return id;
-            }
-        }
-
-        private int FeedFlag(int id)
-        {
-            lock (fx.Store.Lock)
-            {
-                return (int)fx.Store.Find("users", id)["FeedFlag"];
-            }
         }
     }
 }

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
@@ -8,7 +6,6 @@ using Lantero.Mobile.WindowsPhone;
 using Lantero.Mobile.WindowsPhone.Control;
 using Lantero.Mobile.WindowsPhone.ViewModel;
 using Microsoft.Phone.Controls;
-using Microsoft.Phone.Tasks;
 using Xunit;
 
 namespace Lantero.Tests
@@ -30,77 +27,60 @@ namespace Lantero.Tests
         [Fact]
         public void CheckInWithTipsStarsAndPhotoIsStoredScoredAndListed()
         {
-            int user = NewUser(0), shop = NewShop(31.2310, 121.4740, 0);
-            string file = Path.Combine(PhoneFixture.NewFolder(), "c.jpg");
-            File.WriteAllBytes(file, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x10, 0xFF, 0xD9 });
+            int user = fx.NewUser("i6"), shop = fx.NewShop("签到店", 31.2310, 121.4740);
             fx.Home(user);
             fx.Run("go /DPShopInfoPage.xaml?id=" + shop, "appbar 签到");
             Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPCheckInPage>(fx.Phone.Page);
-            string before = PhotoChooserTask.NextPhotoFile;
-            PhotoChooserTask.NextPhotoFile = file;
-            try
-            {
-                fx.Run("tap img_Upload");
-            }
-            finally
-            {
-                PhotoChooserTask.NextPhotoFile = before;
-            }
-            string msg = Shown("type tb_Tips 红烧肉不错", "tap star4", "select lp_queuing 2", "appbar 签到");
+            fx.RunChoosing(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x10, 0xFF, 0xD9 }, "tap img_Upload");
+            string msg = fx.Shown("type tb_Tips 红烧肉不错", "tap star4", "select lp_queuing 2", "appbar 签到");
             Assert.StartsWith("你已在签到店" + shop + "签到，获得10积分，你成为了这里的酋长，获得徽章【新人】", msg);
             Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPShopInfoPage>(fx.Phone.Page);
-            lock (fx.Store.Lock)
-            {
-                JsonObject c = Checkins(user).Single();
-                Assert.Equal(shop, (int)c["ShopID"]);
-                Assert.Equal("红烧肉不错", (string)c["Tips"]);
-                Assert.Equal(40, (int)c["Star"]);
-                Assert.Equal("1-5人", (string)c["Queuing"]);
-                Assert.Contains("/upload/", (string)c["ThumbImage"]);
-                Assert.Equal(10, (int)fx.Store.Find("users", user)["Score"]);
-                Assert.Equal(user, (int)fx.Store.Find("shops", shop)["MayorID"]);
-                Assert.Contains(fx.Store.Get("userbadges"), b => (int)b["UserID"] == user && (int)b["BadgeID"] == 1);
-            }
+            JsonObject c = fx.Rows("checkins", user).Single();
+            Assert.Equal(shop, (int)c["ShopID"]);
+            Assert.Equal("红烧肉不错", (string)c["Tips"]);
+            Assert.Equal(40, (int)c["Star"]);
+            Assert.Equal("1-5人", (string)c["Queuing"]);
+            Assert.Contains("/upload/", (string)c["ThumbImage"]);
+            Assert.Equal(10, (int)fx.Find("users", user)["Score"]);
+            Assert.Equal(user, (int)fx.Find("shops", shop)["MayorID"]);
+            Assert.Contains(fx.Rows("userbadges", user), b => (int)b["BadgeID"] == 1);
             fx.Run("select pvt_root 4");
-            VMCheckinItem item = Items<VMCheckinItem>("lb_CheckinList").Single();
+            VMCheckinItem item = fx.Items<VMCheckinItem>("lb_CheckinList").Single();
             Assert.Equal("红烧肉不错", item.Tips);
             Assert.Equal("Images/star40.png", item.PowerImg);
             fx.Run("go /DPCheckinListPage.xaml");
             Assert.Equal("共1次签到", fx.Get<TextBlock>("tb_CheckinCount").Text);
-            Assert.Equal("签到店" + shop, Items<VMCheckinItem>("lb_CheckinList").Single().UserName);
+            Assert.Equal("签到店" + shop, fx.Items<VMCheckinItem>("lb_CheckinList").Single().UserName);
         }
 
         // The local rule (config distance + accuracy), the server's rule when it verifies, and the login first.
         [Fact]
         public void CheckInIsRefusedFarAwayLocallyAndByTheServerAndAsksForLoginFirst()
         {
-            int user = NewUser(0), near = NewShop(31.2310, 121.4740, 0), far = NewShop(31.2500, 121.4737, 0);
+            int user = fx.NewUser("i6"), near = fx.NewShop("签到店", 31.2310, 121.4740), far = fx.NewShop("签到店", 31.2500, 121.4737);
             fx.Home(user);
             fx.Run("go /DPShopInfoPage.xaml?id=" + far);
-            Assert.Equal("您到此商户的距离超过1000米了，不能签到哦！", Shown("appbar 签到"));
+            Assert.Equal("您到此商户的距离超过1000米了，不能签到哦！", fx.Shown("appbar 签到"));
             Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPShopInfoPage>(fx.Phone.Page);
-            SetConfig("checkinServerVerify", true);
+            fx.SetConfig("checkinServerVerify", true);
             try
             {
                 fx.Home(user);
                 Assert.True(App.Config.CheckInServerVerify);
                 fx.Run("go /DPShopInfoPage.xaml?id=" + far);
-                Assert.Equal("您到此商户的距离超过1000米了，不能签到哦！", Shown("appbar 签到"));
+                Assert.Equal("您到此商户的距离超过1000米了，不能签到哦！", fx.Shown("appbar 签到"));
                 Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPShopInfoPage>(fx.Phone.Page);
                 // the server allows a wider distance: the local rule would refuse, the server does not
-                SetConfig("checkinDistance", 3000);
+                fx.SetConfig("checkinDistance", 3000);
                 fx.Run("go /DPShopInfoPage.xaml?id=" + far, "appbar 签到");
-                Assert.StartsWith("你已在签到店" + far + "签到", Shown("appbar 签到"));
+                Assert.StartsWith("你已在签到店" + far + "签到", fx.Shown("appbar 签到"));
             }
             finally
             {
-                SetConfig("checkinServerVerify", false);
-                SetConfig("checkinDistance", 1000);
+                fx.SetConfig("checkinServerVerify", false);
+                fx.SetConfig("checkinDistance", 1000);
             }
-            lock (fx.Store.Lock)
-            {
-                Assert.Equal(far, (int)Checkins(user).Single()["ShopID"]);
-            }
+            Assert.Equal(far, (int)fx.Rows("checkins", user).Single()["ShopID"]);
             fx.Home();
             fx.Run("go /DPShopInfoPage.xaml?id=" + near, "appbar 签到");
             Assert.StartsWith("/DPLoginSignupPage.xaml?page=login", fx.Phone.Frame.Source.OriginalString);
@@ -109,15 +89,15 @@ namespace Lantero.Tests
         [Fact]
         public void CheckinHistoryPagesForMeAndForAnotherUser()
         {
-            int me = NewUser(0), other = NewUser(0), shop = NewShop(31.2310, 121.4740, 0);
+            int me = fx.NewUser("i6"), other = fx.NewUser("i6"), shop = fx.NewShop("签到店", 31.2310, 121.4740);
             AddCheckins(me, shop, 12);
             fx.Home(me);
             fx.Run("go /DPCheckinListPage.xaml");
             Assert.Equal("我的签到", fx.Get<TextBlock>("ApplicationTitle").Text);
             Assert.Equal("共12次签到", fx.Get<TextBlock>("tb_CheckinCount").Text);
-            Assert.Equal(10, Items<VMCheckinItem>("lb_CheckinList").Count);
+            Assert.Equal(10, fx.Items<VMCheckinItem>("lb_CheckinList").Count);
             fx.Run("scroll lb_CheckinList");
-            Assert.Equal(new[] { "第11次", "第0次" }, Items<VMCheckinItem>("lb_CheckinList").Where((c, i) => i == 0 || i == 11).Select(c => c.Tips).ToArray());
+            Assert.Equal(new[] { "第11次", "第0次" }, fx.Items<VMCheckinItem>("lb_CheckinList").Where((c, i) => i == 0 || i == 11).Select(c => c.Tips).ToArray());
             fx.Run("tap lb_CheckinList 0");
             Assert.Equal("/DPShopInfoPage.xaml?id=" + shop, fx.Phone.Frame.Source.OriginalString);
             fx.Home(other);
@@ -136,7 +116,7 @@ namespace Lantero.Tests
         [Fact]
         public void AnotherUsersProfileShowsCountsAndOpensTheirListsOrSaysUnknown()
         {
-            int me = NewUser(0), other = NewUser(650), shop = NewShop(31.2310, 121.4740, other);
+            int me = fx.NewUser("i6"), other = fx.NewUser("i6", 650), shop = fx.NewShop("签到店", 31.2310, 121.4740, other);
             GiveBadge(other, 1);
             fx.Home(me);
             fx.Run("go /DPUserPage.xaml?userid=" + other);
@@ -145,17 +125,17 @@ namespace Lantero.Tests
             Assert.Equal(new object[] { "1", "1", "650" }, new[] { "btn_badge", "btn_mayor", "btn_score" }.Select(b => fx.Get<Button>(b).Content).ToArray());
             fx.Run("tap btn_mayor");
             Assert.Equal("/DPMayorListPage.xaml?userid=" + other, fx.Phone.Frame.Source.OriginalString);
-            Assert.Equal(shop, Items<VMMayorItem>("LB_MayorList").Single().ID);
+            Assert.Equal(shop, fx.Items<VMMayorItem>("LB_MayorList").Single().ID);
             fx.Run("back", "tap btn_badge");
             Assert.Equal("TA的徽章", fx.Get<Pivot>("pvt_root").Title);
             Assert.Equal("1枚个性徽章", fx.Get<TextBlock>("tb_perBadgeCount").Text);
-            Assert.Equal("没有找到这个用户", Shown("go /DPUserPage.xaml?userid=987654"));
+            Assert.Equal("没有找到这个用户", fx.Shown("go /DPUserPage.xaml?userid=987654"));
         }
 
         [Fact]
         public void BadgeListAndOwnBadgePageWithItsRewards()
         {
-            int user = NewUser(0);
+            int user = fx.NewUser("i6");
             GiveBadge(user, 3);
             fx.Home(user);
             fx.Run("go /DPBadgeListPage.xaml");
@@ -169,7 +149,7 @@ namespace Lantero.Tests
             Assert.Equal("凭徽章可在老弄堂本帮馆兑换饮料一杯", fx.Get<TextBlock>("tb_memo").Text);
             Assert.Equal("使用优惠(2次)", fx.Get<Button>("btn_useBadge").Content);
             // someone else's badge shows no rewards
-            int other = NewUser(0);
+            int other = fx.NewUser("i6");
             fx.Home(other);
             fx.Run("go lantero://badgeinfo?userid=" + user + "&id=3");
             Assert.Equal("美食节", fx.Get<TextBlock>("tb_title").Text);
@@ -180,7 +160,7 @@ namespace Lantero.Tests
         [Fact]
         public void RedeemingARewardUsesItOnceAndTheServerRefusesItAgain()
         {
-            int user = NewUser(0);
+            int user = fx.NewUser("i6");
             JsonArray rewards = GiveBadge(user, 3);
             fx.Home(user);
             fx.Run("go lantero://badgeinfo?userid=" + user + "&id=3", "answer cancel", "tap btn_useBadge");
@@ -195,7 +175,7 @@ namespace Lantero.Tests
                 rewards[1]["Type"] = 1;
                 rewards[1]["Name"] = "2012-05-01 12:00:00";
             }
-            Assert.Equal("该优惠已经使用过了（2012-05-01 12:00:00）", Shown("tap btn_useBadge"));
+            Assert.Equal("该优惠已经使用过了（2012-05-01 12:00:00）", fx.Shown("tap btn_useBadge"));
             Assert.Equal("优惠已使用", fx.Get<TextBlock>("tb_memo").Text);
             fx.Run("back", "go lantero://badgeinfo?userid=" + user + "&id=3");
             Assert.Equal(Visibility.Collapsed, fx.Get<Button>("btn_useBadge").Visibility);
@@ -204,35 +184,31 @@ namespace Lantero.Tests
         [Fact]
         public void MayorshipsArePagedAndOpenTheShop()
         {
-            int user = NewUser(0), none = NewUser(0);
-            int first = NewShop(31.2310, 121.4740, user);
+            int user = fx.NewUser("i6"), none = fx.NewUser("i6");
+            int first = fx.NewShop("签到店", 31.2310, 121.4740, user);
             for (int i = 1; i < 12; i++)
             {
-                NewShop(31.2310, 121.4740, user);
+                fx.NewShop("签到店", 31.2310, 121.4740, user);
             }
             fx.Home(user);
             fx.Run("go /DPMayorListPage.xaml");
             Assert.Equal("12个商户的酋长", fx.Get<TextBlock>("PageTitle").Text);
-            Assert.Equal(10, Items<VMMayorItem>("LB_MayorList").Count);
+            Assert.Equal(10, fx.Items<VMMayorItem>("LB_MayorList").Count);
             fx.Run("scroll LB_MayorList");
-            Assert.Equal(12, Items<VMMayorItem>("LB_MayorList").Count);
-            Assert.Equal(first, Items<VMMayorItem>("LB_MayorList")[11].ID);
+            Assert.Equal(12, fx.Items<VMMayorItem>("LB_MayorList").Count);
+            Assert.Equal(first, fx.Items<VMMayorItem>("LB_MayorList")[11].ID);
             fx.Run("tap LB_MayorList 11");
             Assert.Equal("/DPShopInfoPage.xaml?id=" + first + "&pid=0", fx.Phone.Frame.Source.OriginalString);
             fx.Run("go /DPMayorListPage.xaml?userid=" + none);
             Assert.Equal(Visibility.Visible, fx.Get<TextBlock>("tb_NoResultHint").Visibility);
-            Assert.Empty(Items<VMMayorItem>("LB_MayorList"));
+            Assert.Empty(fx.Items<VMMayorItem>("LB_MayorList"));
         }
 
         [Fact]
         public void ScoreShowsLevelProgressAndRanks()
         {
-            int user = NewUser(440);
-            int rank;
-            lock (fx.Store.Lock)
-            {
-                rank = 1 + fx.Store.Get("users").Count(u => (int)u["Score"] > 440);
-            }
+            int user = fx.NewUser("i6", 440);
+            int rank = 1 + fx.Rows("users").Count(u => (int)u["Score"] > 440);
             fx.Home(user);
             fx.Run("go /DPScorePage.xaml");
             Assert.Equal("3级", fx.Get<TextBlock>("tb_LowLevel").Text);
@@ -245,68 +221,6 @@ namespace Lantero.Tests
         }
 
         #region helpers
-
-        private string Shown(params string[] commands)
-        {
-            int before = MessageBox.Log.Count;
-            fx.Run(commands);
-            Assert.True(MessageBox.Log.Count > before, "no message after " + string.Join(", ", commands));
-            return MessageBox.Log.Last();
-        }
-
-        private System.Collections.Generic.List<T> Items<T>(string list)
-        {
-            return Phone.PhoneHost.Items(fx.Get<UIElement>(list)).Cast<T>().ToList();
-        }
-
-        private System.Collections.Generic.List<JsonObject> Checkins(int user)
-        {
-            return fx.Store.Get("checkins").OfType<JsonObject>().Where(c => (int)c["UserID"] == user).ToList();
-        }
-
-        private void SetConfig(string key, object value)
-        {
-            lock (fx.Store.Lock)
-            {
-                fx.Store.Find("config", 0)[key] = JsonValue.Create(value);
-            }
-        }
-
-        private int NewUser(int score)
-        {
-            lock (fx.Store.Lock)
-            {
-                int id = fx.Store.NextId("users");
-                fx.Store.Get("users").Add(new JsonObject
-                {
-                    ["ID"] = id, ["UserID"] = id, ["Email"] = "i6-" + id + "@example.com", ["Password"] = "123456",
-                    ["NickName"] = "i6用户" + id, ["Avatar"] = "", ["Level"] = ApiServer.CheckinEndpoints.LevelOf(score), ["Score"] = score,
-                    ["UserPower"] = 0, ["FeedFlag"] = 0, ["Phone"] = "", ["CityID"] = 1, ["Token"] = "i6-token-" + Guid.NewGuid().ToString("N"),
-                    ["FavShopIDs"] = new JsonArray()
-                });
-                return id;
-            }
-        }
-
-        // A restaurant in no listed city (so no shop list shows it), with the given mayor (0 none).
-        private int NewShop(double lat, double lng, int mayor)
-        {
-            lock (fx.Store.Lock)
-            {
-                int id = fx.Store.NextId("shops");
-                JsonObject s = (JsonObject)fx.Store.Find("shops", 9).DeepClone();
-                s["ID"] = id;
-                s["Name"] = "签到店" + id;
-                s["BranchName"] = "";
-                s["CityID"] = 99;
-                s["Latitude"] = lat;
-                s["Longitude"] = lng;
-                s["MayorID"] = mayor;
-                s["MayorTime"] = new DateTime(2012, 5, 1).AddMinutes(id).ToString("s");
-                fx.Store.Get("shops").Add(s);
-                return id;
-            }
-        }
 
         // Check-ins 第0次 .. 第n-1次 of the user at the shop, oldest first.
         private void AddCheckins(int user, int shop, int n)

@@ -79,11 +79,7 @@ namespace Lantero.Tests
         [Fact]
         public void HomeShowsTheStoredUsersAccountOrLoginButtons()
         {
-            int unread;
-            lock (fx.Store.Lock)
-            {
-                unread = fx.Store.Get("notifications").Count(n => (int)n["UserID"] == 1 && !(bool)(n["IsRead"] ?? false));
-            }
+            int unread = fx.Rows("notifications", 1).Count(n => !(bool)(n["IsRead"] ?? false));
             fx.Home(1);
             Assert.Equal("小明", fx.Get<TextBlock>("tb_Nick").Text);
             Assert.Equal("3级", fx.Get<TextBlock>("tb_level").Text);
@@ -104,7 +100,7 @@ namespace Lantero.Tests
             Assert.Contains("== /DPWebPage.xaml", page);
             Assert.Equal(fx.Url + "announce.html", fx.Get<WebBrowser>("wb_content").Source.ToString());
 
-            SetConfig("announceEndTime", 1325462400000);
+            fx.SetConfig("announceEndTime", 1325462400000);
             try
             {
                 fx.Home();
@@ -112,14 +108,14 @@ namespace Lantero.Tests
             }
             finally
             {
-                SetConfig("announceEndTime", 4102444800000);
+                fx.SetConfig("announceEndTime", 4102444800000);
             }
         }
 
         [Fact]
         public void NewerVersionAsksOnceAndOpensTheStore()
         {
-            SetConfig("versionName", "9.0.0");
+            fx.SetConfig("versionName", "9.0.0");
             try
             {
                 int shown = MessageBox.Log.Count;
@@ -129,7 +125,7 @@ namespace Lantero.Tests
             }
             finally
             {
-                SetConfig("versionName", "1.0.0");
+                fx.SetConfig("versionName", "1.0.0");
             }
         }
 
@@ -139,20 +135,20 @@ namespace Lantero.Tests
             fx.Home();
             fx.Phone.Wait(16);
             Assert.Equal(0, TrackHelper.GetAllDataCount());
-            int before = Tracks();
+            int before = fx.Rows("tracks").Count;
             fx.Run("go /DPAboutPage.xaml");
-            Assert.Equal(before, Tracks());
+            Assert.Equal(before, fx.Rows("tracks").Count);
             fx.Phone.Wait(16);
-            Assert.True(Tracks() > before);
+            Assert.True(fx.Rows("tracks").Count > before);
             Assert.Equal(0, TrackHelper.GetAllDataCount());
 
             // Past 15 stored records the send starts without waiting for the timer.
-            before = Tracks();
+            before = fx.Rows("tracks").Count;
             for (int i = 0; i < 16; i++)
             {
                 fx.Run("go /DPAboutPage.xaml");
             }
-            Assert.True(Tracks() > before);
+            Assert.True(fx.Rows("tracks").Count > before);
         }
 
         [Fact]
@@ -174,22 +170,6 @@ namespace Lantero.Tests
             fx.Run("go /DPAboutPage.xaml");
             Assert.Contains("软件版本：1.0.0.0", fx.Get<TextBlock>("tb_about").Text);
             Assert.Equal(Visibility.Collapsed, fx.Get<Button>("btn_debug").Visibility);
-        }
-
-        private int Tracks()
-        {
-            lock (fx.Store.Lock)
-            {
-                return fx.Store.Get("tracks").Count;
-            }
-        }
-
-        private void SetConfig(string key, object value)
-        {
-            lock (fx.Store.Lock)
-            {
-                fx.Store.Find("config", 0)[key] = System.Text.Json.Nodes.JsonValue.Create(value);
-            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -34,26 +35,22 @@ namespace Lantero.Tests
             fx.Run("tap ht_promo");
             // 附近1000米 by default, nearest first.
             Assert.Equal(new[] { "老弄堂本帮馆", "沪上人家", "欢唱KTV" }, Titles("LB_LocalPromoList"));
-            Assert.Equal("310m", Items("LB_LocalPromoList")[0].Distance);
+            Assert.Equal("310m", fx.Items<VMPromoItem>("LB_LocalPromoList")[0].Distance);
             fx.Run("select LP_Category 2");
             Assert.Equal("休闲娱乐", ((Pair)fx.Get<ListPicker>("LP_Category").SelectedItem).Name);
             Assert.Equal(new[] { "欢唱KTV" }, Titles("LB_LocalPromoList"));
             fx.Run("select LP_Range 3");
             Assert.Equal(new[] { "欢唱KTV", "星光影城" }, Titles("LB_LocalPromoList"));
 
-            int inCity;
-            lock (fx.Store.Lock)
-            {
-                inCity = fx.Store.Get("promos").Count(p => (int)p["CityID"] == 1);
-            }
+            int inCity = fx.Rows("promos").Count(p => (int)p["CityID"] == 1);
             fx.Run("select pvt_root 1");
-            Assert.Equal(10, Items("LB_HotPromoList").Length);
+            Assert.Equal(10, fx.Items<VMPromoItem>("LB_HotPromoList").Count);
             fx.Run("scroll LB_HotPromoList");
-            VMPromoItem[] hot = Items("LB_HotPromoList");
-            Assert.Equal(inCity, hot.Length);
+            List<VMPromoItem> hot = fx.Items<VMPromoItem>("LB_HotPromoList");
+            Assert.Equal(inCity, hot.Count);
             Assert.Equal(hot.OrderByDescending(p => p.DownloadCount).Select(p => p.CID), hot.Select(p => p.CID));
 
-            string page = fx.Run("tap LB_HotPromoList " + (hot.Length - 1));
+            string page = fx.Run("tap LB_HotPromoList " + (hot.Count - 1));
             Assert.Contains("== /DPShopInfoPage.xaml?id=" + hot.Last().ShopID + "&pid=" + hot.Last().CID, page);
             Assert.Equal(hot.Last().Body, fx.Get<Button>("btn_Promo").Content);
         }
@@ -102,8 +99,7 @@ namespace Lantero.Tests
             fx.Home();
             fx.Run("go /DPShopInfoPage.xaml?id=9&pid=6", "tap btn_Promo");
             int before = Count(6);
-            fx.Run("type ptb_PhoneNumber 1390000111", "appbar 发送");
-            Assert.Equal("请输入正确的手机号！", MessageBox.Log.Last());
+            Assert.Equal("请输入正确的手机号！", fx.Shown("type ptb_PhoneNumber 1390000111", "appbar 发送"));
             Assert.Equal(before, Count(6));
             Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPPromoInfoPage>(fx.Phone.Page);
         }
@@ -124,8 +120,7 @@ namespace Lantero.Tests
             }
             try
             {
-                fx.Run("appbar 发送");
-                Assert.Equal("该优惠券不存在", MessageBox.Log.Last());
+                Assert.Equal("该优惠券不存在", fx.Shown("appbar 发送"));
                 Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPPromoInfoPage>(fx.Phone.Page);
                 Assert.Equal(Visibility.Collapsed, fx.Get<TextBlock>("tb_loadHint").Visibility);
             }
@@ -174,8 +169,7 @@ namespace Lantero.Tests
             App.IsGPSAvailable = false;
             try
             {
-                fx.Run("answer cancel", "tap ht_promo");
-                Assert.Equal("附近优惠券需要打开定位才能获取信息，请允许我们打开您的定位开关:)", MessageBox.Log.Last());
+                Assert.Equal("附近优惠券需要打开定位才能获取信息，请允许我们打开您的定位开关:)", fx.Shown("answer cancel", "tap ht_promo"));
                 Assert.DoesNotContain(fx.Get<PivotItem>("PI_Local"), fx.Get<Pivot>("pvt_root").Items.Cast<object>());
             }
             finally
@@ -214,22 +208,14 @@ namespace Lantero.Tests
             Assert.Contains("== /DPPromoPage.xaml", page);
         }
 
-        private VMPromoItem[] Items(string list)
-        {
-            return fx.Get<ListBox>(list).Items.Cast<VMPromoItem>().ToArray();
-        }
-
         private string[] Titles(string list)
         {
-            return Items(list).Select(p => p.Title).ToArray();
+            return fx.Items<VMPromoItem>(list).Select(p => p.Title).ToArray();
         }
 
         private int Count(int promoId)
         {
-            lock (fx.Store.Lock)
-            {
-                return (int)fx.Store.Find("promos", promoId)["DownloadCount"];
-            }
+            return (int)fx.Find("promos", promoId)["DownloadCount"];
         }
 
         /// <summary>

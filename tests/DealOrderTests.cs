@@ -43,9 +43,9 @@ namespace Lantero.Tests
             {
                 fx.Home();
                 fx.Run("tap ht_tuan");
-                Assert.Equal(10, Count("LB_DealList"));
+                Assert.Equal(10, fx.Items<object>("LB_DealList").Count);
                 fx.Run("scroll LB_DealList");
-                Assert.Equal(11, Count("LB_DealList"));
+                Assert.Equal(11, fx.Items<object>("LB_DealList").Count);
             }
             finally
             {
@@ -62,7 +62,7 @@ namespace Lantero.Tests
             string page = fx.Run("tap ht_tuan");
             Assert.Contains("5: ID=22, Name=电影院", page);
             page = fx.Run("select LP_Category 5");
-            Assert.Equal(1, Count("LB_DealList"));
+            Assert.Single(fx.Items<object>("LB_DealList"));
             Assert.Contains("ShortTitle=电影票抽奖", page);
             page = fx.Run("select LP_Category 0", "select LP_Sort 2");
             Assert.Matches(@"LB_DealList \[ListBox\] 4 items\s+0: ShortTitle=电影票抽奖.*\s+1: ShortTitle=双人下午茶", page);
@@ -82,7 +82,7 @@ namespace Lantero.Tests
         [Fact]
         public void BuysAShippedDealWithAddressAndCodeAndTheOrderStaysUnpaid()
         {
-            int user = NewUser("13700000001");
+            int user = fx.NewUser("deal", phone: "13700000001");
             fx.Home(user);
             fx.Run("go /Page/Tuan/DPTuanInfoPage.xaml?id=3&type=deal", "tap btn_buy", "tap btn_address",
                 "type ptb_Receiver 王五", "type ptb_PhoneNo 0755-12345678", "select lp_Province 3", "select lp_City 1",
@@ -100,17 +100,14 @@ namespace Lantero.Tests
             Assert.Contains("== /Page/Tuan/DPPaymentResultPage.xaml", page);
             Assert.Equal(Unpaid, fx.Get<TextBlock>("tb_title").Text);
             Assert.Equal(Visibility.Collapsed, fx.Get<Image>("img_succ").Visibility);
-            JsonObject order = Orders(user).Single();
+            JsonObject order = fx.Rows("orders", user).Single();
             Assert.Contains("订单" + order["ID"] + "尚未付款", fx.Get<TextBlock>("tb_content").Text);
-            lock (fx.Store.Lock)
-            {
-                Assert.Equal(1, (int)order["Status"]);
-                Assert.Equal(2, (int)order["Count"]);
-                Assert.Equal(5m, (decimal)order["Price"]);
-                Assert.Equal("2", (string)order["DeliveryType"]["ID"]);
-                Assert.Equal("请下午送", (string)order["ExtraInfo"]);
-                Assert.Contains(order["Extra"].AsArray(), e => (string)e["ID"] == "地址" && (string)e["Name"] == "广东深圳南山区科技园路1号");
-            }
+            Assert.Equal(1, (int)order["Status"]);
+            Assert.Equal(2, (int)order["Count"]);
+            Assert.Equal(5m, (decimal)order["Price"]);
+            Assert.Equal("2", (string)order["DeliveryType"]["ID"]);
+            Assert.Equal("请下午送", (string)order["ExtraInfo"]);
+            Assert.Contains(order["Extra"].AsArray(), e => (string)e["ID"] == "地址" && (string)e["Name"] == "广东深圳南山区科技园路1号");
             // 确定 goes back to the deal, past the order pages.
             Assert.Contains("== /Page/Tuan/DPTuanInfoPage.xaml?id=3&type=deal", fx.Run("appbar 确定"));
         }
@@ -118,7 +115,7 @@ namespace Lantero.Tests
         [Fact]
         public void BindsAPhoneWithTheCodeTheSmsSent()
         {
-            int user = NewUser("");
+            int user = fx.NewUser("deal");
             fx.Home(user);
             fx.Run("go /Page/Tuan/DPTuanInfoPage.xaml?id=1&type=deal", "tap btn_buy", "tap btn_phone",
                 "type ptb_Phone 13700000003", "tap btn_Send");
@@ -127,50 +124,36 @@ namespace Lantero.Tests
             Assert.Contains("== /Page/Tuan/DPSubmitOrderPage.xaml", page);
             Assert.Equal("13700000003", fx.Get<Button>("btn_phone").Content);
             Assert.False(fx.Get<Button>("btn_phone").IsEnabled);
-            lock (fx.Store.Lock)
-            {
-                Assert.Equal("13700000003", (string)fx.Store.Find("users", user)["Phone"]);
-            }
+            Assert.Equal("13700000003", (string)fx.Find("users", user)["Phone"]);
         }
 
         [Fact]
         public void BindingRefusesAWrongNumberOrCode()
         {
-            int user = NewUser("");
+            int user = fx.NewUser("deal");
             fx.Home(user);
             fx.Run("go /Page/Tuan/DPTuanInfoPage.xaml?id=1&type=deal", "tap btn_buy");
-            fx.Run("tap btn_Submit");
-            Assert.Equal("请填写手机号码", MessageBox.Log.Last());
-            fx.Run("tap btn_phone", "type ptb_Phone 1370000", "tap btn_Send");
-            Assert.Equal("请正确填写11位手机号码", MessageBox.Log.Last());
+            Assert.Equal("请填写手机号码", fx.Shown("tap btn_Submit"));
+            Assert.Equal("请正确填写11位手机号码", fx.Shown("tap btn_phone", "type ptb_Phone 1370000", "tap btn_Send"));
             Assert.Equal("发送验证码", fx.Get<Button>("btn_Send").Content);
-            fx.Run("type ptb_Phone 13700000004", "tap btn_Send", "appbar 确定");
-            Assert.Equal("请输入验证码", MessageBox.Log.Last());
+            Assert.Equal("请输入验证码", fx.Shown("type ptb_Phone 13700000004", "tap btn_Send", "appbar 确定"));
             string code = SentCode(user);
-            fx.Run("type ptb_Code " + (code == "111111" ? "222222" : "111111"), "appbar 确定");
-            Assert.Equal("验证码错误", MessageBox.Log.Last());
+            Assert.Equal("验证码错误", fx.Shown("type ptb_Code " + (code == "111111" ? "222222" : "111111"), "appbar 确定"));
             // The code belongs to the number it was sent to.
             string page = fx.Run("type ptb_Phone 13700000005", "type ptb_Code " + code, "appbar 确定");
             Assert.Equal("请先获取该手机号的验证码", MessageBox.Log.Last());
             Assert.Contains("== /Page/Tuan/DPBindPhonePage.xaml", page);
-            lock (fx.Store.Lock)
-            {
-                Assert.Equal("", (string)fx.Store.Find("users", user)["Phone"]);
-            }
+            Assert.Equal("", (string)fx.Find("users", user)["Phone"]);
         }
 
         [Fact]
         public void EntersALotteryAndSeesItsNumber()
         {
-            int user = NewUser("13700000006");
+            int user = fx.NewUser("deal", phone: "13700000006");
             fx.Home(user);
             string page = fx.Run("go /Page/Tuan/DPTuanInfoPage.xaml?id=4&type=deal", "tap btn_buy", "tap btn_Submit");
             Assert.Contains("== /Page/Tuan/DPPaymentResultPage.xaml", page);
-            string no;
-            lock (fx.Store.Lock)
-            {
-                no = (string)fx.Store.Get("lotteries").Single(l => (int)l["UserID"] == user)["No"];
-            }
+            string no = (string)fx.Rows("lotteries", user).Single()["No"];
             Assert.Equal("参与成功！", fx.Get<TextBlock>("tb_title").Text);
             Assert.Equal("恭喜您成功参与本次抽奖活动！\n您的抽奖号是：" + no, fx.Get<TextBlock>("tb_content").Text);
             Assert.Equal(Visibility.Visible, fx.Get<Image>("img_succ").Visibility);
@@ -179,7 +162,7 @@ namespace Lantero.Tests
         [Fact]
         public void ShowsTheCouponsOfAPaidOrderAndSendsOneToAPhone()
         {
-            int user = NewUser("13700000007");
+            int user = fx.NewUser("deal", phone: "13700000007");
             fx.Home(user);
             fx.Run("tap ht_tuan", "select pvt_root 1");
             Assert.Equal(Visibility.Visible, fx.Get<TextBlock>("tb_NoResultCouponHint").Visibility);
@@ -187,24 +170,18 @@ namespace Lantero.Tests
 
             fx.Home(user);
             string page = fx.Run("tap ht_tuan", "select pvt_root 1");
-            string code;
-            lock (fx.Store.Lock)
-            {
-                code = (string)fx.Store.Get("coupons").Single(c => (int)c["UserID"] == user)["Code"]["Name"];
-            }
+            string code = (string)fx.Rows("coupons", user).Single()["Code"]["Name"];
             Assert.Contains("Title=老弄堂4人套餐, Region=人民广场, Time=2030-06-30 到期", page);
             fx.Run("tap LB_CouponList 0");
             Assert.Equal(code, fx.Get<TextBlock>("tb_counponNumber").Text);
-            fx.Run("tap ptb_Number", "type ptb_Number 1390000", "appbar 发送");
-            Assert.Equal("请输入正确的手机号！", MessageBox.Log.Last());
-            fx.Run("type ptb_Number 13900000007", "appbar 发送");
-            Assert.Equal("团购券已通过短信发送到 13900000007", MessageBox.Log.Last());
+            Assert.Equal("请输入正确的手机号！", fx.Shown("tap ptb_Number", "type ptb_Number 1390000", "appbar 发送"));
+            Assert.Equal("团购券已通过短信发送到 13900000007", fx.Shown("type ptb_Number 13900000007", "appbar 发送"));
         }
 
         [Fact]
         public void MyOrdersShowUnpaidAndPaidAndPayingAgainStaysUnpaid()
         {
-            int user = NewUser("13700000008");
+            int user = fx.NewUser("deal", phone: "13700000008");
             int id = BuyDealOne(user);
             fx.Home(user);
             string page = fx.Run("tap ht_tuan", "select pvt_root 2");
@@ -215,13 +192,13 @@ namespace Lantero.Tests
             Assert.Equal("￥198", fx.Get<TextBlock>("tb_payPrice").Text);
             fx.Run("tap bt_buy");
             Assert.Equal(Unpaid, fx.Get<TextBlock>("tb_title").Text);
-            Assert.Equal(1, Status(id));
+            Assert.Equal(1, (int)fx.Find("orders", id)["Status"]);
             // 确定 returns to the list, which reloads.
             Assert.Contains("== /Page/Tuan/DPTuanListPage.xaml", fx.Run("appbar 确定"));
 
             ApiServer.DealEndpoints.MarkPaid(fx.Store, id);
             fx.Run("select LP_OrderStatus 1");
-            Assert.Equal(1, Count("LB_OrderList"));
+            Assert.Single(fx.Items<object>("LB_OrderList"));
             fx.Run("tap LB_OrderList 0");
             Assert.Equal(id.ToString(), fx.Get<TextBlock>("tb_couponId").Text);
             Assert.Equal("已付款", fx.Get<TextBlock>("tb_StatusMemo").Text);
@@ -231,38 +208,32 @@ namespace Lantero.Tests
         [Fact]
         public void AddressPageRefusesBadFieldsAndAShippedDealNeedsAnAddress()
         {
-            int user = NewUser("13700000009");
+            int user = fx.NewUser("deal", phone: "13700000009");
             fx.Home(user);
-            fx.Run("go /Page/Tuan/DPTuanInfoPage.xaml?id=3&type=deal", "tap btn_buy", "tap btn_Submit");
-            Assert.Equal("请填写收获地址", MessageBox.Log.Last());
-            fx.Run("tap btn_address", "appbar 确定");
-            Assert.Equal("请填写收货人姓名", MessageBox.Log.Last());
-            fx.Run("type ptb_Receiver 赵六", "type ptb_PhoneNo 021-123", "appbar 确定");
-            Assert.Equal("请正确填写联系电话", MessageBox.Log.Last());
-            fx.Run("type ptb_PhoneNo 13700000009", "appbar 确定");
-            Assert.Equal("请填写详细地址", MessageBox.Log.Last());
+            Assert.Equal("请填写收获地址", fx.Shown("go /Page/Tuan/DPTuanInfoPage.xaml?id=3&type=deal", "tap btn_buy", "tap btn_Submit"));
+            Assert.Equal("请填写收货人姓名", fx.Shown("tap btn_address", "appbar 确定"));
+            Assert.Equal("请正确填写联系电话", fx.Shown("type ptb_Receiver 赵六", "type ptb_PhoneNo 021-123", "appbar 确定"));
+            Assert.Equal("请填写详细地址", fx.Shown("type ptb_PhoneNo 13700000009", "appbar 确定"));
             string page = fx.Run("type ptb_Address 南京东路1号", "type ptb_PostCode 20000", "appbar 确定");
             Assert.Equal("请正确填写6位邮政编码", MessageBox.Log.Last());
             Assert.Contains("== /Page/Tuan/DPEditAddressPage.xaml", page);
             Assert.Null(App.curDelivery);
             // Back without confirming leaves the address unfilled.
-            fx.Run("back", "tap btn_Submit");
-            Assert.Equal("请填写收获地址", MessageBox.Log.Last());
-            Assert.Empty(Orders(user));
+            Assert.Equal("请填写收获地址", fx.Shown("back", "tap btn_Submit"));
+            Assert.Empty(fx.Rows("orders", user));
         }
 
         [Fact]
         public void DiscountPageRefusesABadCodeAndTakesASavedDiscount()
         {
-            int user = NewUser("13700000010");
+            int user = fx.NewUser("deal", phone: "13700000010");
             lock (fx.Store.Lock)
             {
                 fx.Store.Get("discounts").Add(new JsonObject { ["ID"] = fx.Store.NextId("discounts"), ["UserID"] = user, ["Title"] = "20元抵用券", ["Price"] = 20, ["Date"] = "2030-12-31T00:00:00", ["Code"] = "I9-20" });
             }
             fx.Home(user);
-            fx.Run("go /Page/Tuan/DPTuanInfoPage.xaml?id=1&type=deal", "tap btn_buy", "tap btn_Submit", "tap bt_coupon",
-                "tap PhoneTextBox", "type PhoneTextBox NOPE", "tap Button");
-            Assert.Equal("优惠码无效或已过期", MessageBox.Log.Last());
+            Assert.Equal("优惠码无效或已过期", fx.Shown("go /Page/Tuan/DPTuanInfoPage.xaml?id=1&type=deal", "tap btn_buy", "tap btn_Submit", "tap bt_coupon",
+                "tap PhoneTextBox", "type PhoneTextBox NOPE", "tap Button"));
             Assert.Single(fx.Get<StackPanel>("sp_discount").Children);
             fx.Run("tap sp_discount 0");
             Assert.False(fx.Get<DPRadioButton>("rb_coupon").IsChecked);
@@ -270,10 +241,7 @@ namespace Lantero.Tests
             Assert.Equal("20元抵用券", fx.Get<Button>("bt_coupon").Content);
             Assert.Equal("￥178", fx.Get<TextBlock>("tb_payPrice").Text);
             fx.Run("tap bt_buy");
-            lock (fx.Store.Lock)
-            {
-                Assert.Equal(20m, (decimal)Orders(user).Single()["Price"]);
-            }
+            Assert.Equal(20m, (decimal)fx.Rows("orders", user).Single()["Price"]);
         }
 
         [Fact]
@@ -287,64 +255,18 @@ namespace Lantero.Tests
             Assert.Equal("¥59", fx.Get<TextBlock>("tb_UtilPrice").Text);
         }
 
-        /// <summary>
-        /// A user of this test's own (a copy of seed user 2), with the given bound phone.
-        /// </summary>
-        private int NewUser(string phone)
-        {
-            lock (fx.Store.Lock)
-            {
-                JsonObject u = (JsonObject)fx.Store.Find("users", 2).DeepClone();
-                int id = fx.Store.NextId("users");
-                u["ID"] = id;
-                u["UserID"] = id;
-                u["Email"] = "deal" + id + "@example.com";
-                u["Token"] = "deal-token-" + id;
-                u["Phone"] = phone;
-                fx.Store.Get("users").Add(u);
-                return id;
-            }
-        }
-
         // Buys deal 1 once through the app (the pay page answers unpaid); the new order's id.
         private int BuyDealOne(int user)
         {
             fx.Home(user);
             fx.Run("go /Page/Tuan/DPTuanInfoPage.xaml?id=1&type=deal", "tap btn_buy", "tap btn_Submit", "tap bt_buy");
             Assert.Equal(Unpaid, fx.Get<TextBlock>("tb_title").Text);
-            lock (fx.Store.Lock)
-            {
-                return (int)Orders(user).Single(o => (int)o["Status"] == 1)["ID"];
-            }
-        }
-
-        private JsonObject[] Orders(int user)
-        {
-            lock (fx.Store.Lock)
-            {
-                return fx.Store.Get("orders").OfType<JsonObject>().Where(o => (int)o["UserID"] == user).ToArray();
-            }
-        }
-
-        private int Status(int order)
-        {
-            lock (fx.Store.Lock)
-            {
-                return (int)fx.Store.Find("orders", order)["Status"];
-            }
-        }
-
-        private int Count(string list)
-        {
-            return Phone.PhoneHost.Items(fx.Get<UIElement>(list)).Count;
+            return (int)fx.Rows("orders", user).Single(o => (int)o["Status"] == 1)["ID"];
         }
 
         private string SentCode(int user)
         {
-            lock (fx.Store.Lock)
-            {
-                return (string)fx.Store.Get("smscodes").Single(c => (int)c["UserID"] == user)["Code"];
-            }
+            return (string)fx.Rows("smscodes", user).Single()["Code"];
         }
     }
 }

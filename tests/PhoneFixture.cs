@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using System.Windows;
 using ApiServer;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Phone.Tasks;
 using Phone;
 using Xunit;
 
@@ -70,6 +75,116 @@ namespace Lantero.Tests
         public T Get<T>(string name) where T : class
         {
             return this.Phone.Get<T>(name);
+        }
+
+        /// <summary>
+        /// The items that a list, picker or selector of the page shows.
+        /// </summary>
+        public List<T> Items<T>(string name)
+        {
+            return PhoneHost.Items(this.Get<UIElement>(name)).Cast<T>().ToList();
+        }
+
+        /// <summary>
+        /// The last message box shown after the commands (one must be shown).
+        /// </summary>
+        public string Shown(params string[] commands)
+        {
+            int before = MessageBox.Log.Count;
+            this.Run(commands);
+            Assert.True(MessageBox.Log.Count > before, "no message after " + string.Join(", ", commands));
+            return MessageBox.Log.Last();
+        }
+
+        /// <summary>
+        /// Runs the commands with the photo chooser answering a new file that holds the given bytes.
+        /// </summary>
+        public string RunChoosing(byte[] photo, params string[] commands)
+        {
+            string before = PhotoChooserTask.NextPhotoFile;
+            PhotoChooserTask.NextPhotoFile = Path.Combine(NewFolder(), "photo.jpg");
+            File.WriteAllBytes(PhotoChooserTask.NextPhotoFile, photo);
+            try
+            {
+                return this.Run(commands);
+            }
+            finally
+            {
+                PhotoChooserTask.NextPhotoFile = before;
+            }
+        }
+
+        /// <summary>
+        /// Copies of the stored rows of a collection, all or those of one user.
+        /// </summary>
+        public List<JsonObject> Rows(string collection, int userId = 0)
+        {
+            lock (this.Store.Lock)
+            {
+                return this.Store.Get(collection).OfType<JsonObject>().Where(r => userId == 0 || (int)r["UserID"] == userId)
+                    .Select(r => (JsonObject)r.DeepClone()).ToList();
+            }
+        }
+
+        /// <summary>
+        /// A copy of one stored row.
+        /// </summary>
+        public JsonObject Find(string collection, int id)
+        {
+            lock (this.Store.Lock)
+            {
+                return (JsonObject)this.Store.Find(collection, id).DeepClone();
+            }
+        }
+
+        /// <summary>
+        /// Sets a value in the server's config.
+        /// </summary>
+        public void SetConfig(string key, object value)
+        {
+            lock (this.Store.Lock)
+            {
+                this.Store.Find("config", 0)[key] = JsonValue.Create(value);
+            }
+        }
+
+        /// <summary>
+        /// A user of the calling test alone (no links, no notifications) with a token of its own.
+        /// </summary>
+        public int NewUser(string prefix, int score = 0, string phone = "")
+        {
+            lock (this.Store.Lock)
+            {
+                int id = this.Store.NextId("users");
+                this.Store.Get("users").Add(new JsonObject
+                {
+                    ["ID"] = id, ["UserID"] = id, ["Email"] = prefix + "-" + id + "@example.com", ["Password"] = "123456",
+                    ["NickName"] = prefix + "用户" + id, ["Avatar"] = "", ["Level"] = CheckinEndpoints.LevelOf(score), ["Score"] = score,
+                    ["UserPower"] = 0, ["FeedFlag"] = 0, ["Phone"] = phone, ["CityID"] = 1, ["Token"] = prefix + "-token-" + Guid.NewGuid().ToString("N"),
+                    ["FavShopIDs"] = new JsonArray()
+                });
+                return id;
+            }
+        }
+
+        /// <summary>
+        /// A restaurant of the calling test alone, named name + id, in no city the app lists (so no
+        /// shop list shows it), without reviews, photos or check-ins, with the given mayor (0 none).
+        /// </summary>
+        public int NewShop(string name, double lat = 31.23, double lng = 121.47, int mayor = 0, string phone = "")
+        {
+            lock (this.Store.Lock)
+            {
+                int id = this.Store.NextId("shops");
+                this.Store.Get("shops").Add(new JsonObject
+                {
+                    ["ID"] = id, ["Name"] = name + id, ["BranchName"] = "", ["CityID"] = 99, ["ShopType"] = 10, ["Status"] = 0,
+                    ["ShopPower"] = 35, ["PhoneNo"] = phone, ["Address"] = "测试路1号", ["Latitude"] = lat, ["Longitude"] = lng,
+                    ["DefaultPic"] = "http://127.0.0.1/photo/t.jpg", ["Extra"] = new JsonArray(), ["DishTags"] = "", ["PromoID"] = 0,
+                    ["MayorID"] = mayor, ["MayorTime"] = new DateTime(2012, 5, 1).AddMinutes(id).ToString("s")
+                });
+                return id;
+            }
         }
 
         public static int FreePort()

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Lantero.Mobile.WindowsPhone.Control;
 using Lantero.Mobile.WindowsPhone.Page;
-using Microsoft.Phone.Tasks;
 using Xunit;
 
 namespace Lantero.Tests
@@ -31,7 +30,7 @@ namespace Lantero.Tests
         [Fact]
         public void ReviewWrittenFromTheShopShowsInItsReviewsAndMyReviews()
         {
-            int user = NewUser(), shop = NewShop();
+            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆");
             fx.Home(user);
             fx.Run("go /DPShopInfoPage.xaml?id=" + shop, "select pvt_root 1", "appbar 添加点评");
             Assert.Equal("添加点评@面馆" + shop, fx.Get<TextBlock>("ApplicationTitle").Text);
@@ -41,12 +40,9 @@ namespace Lantero.Tests
             Assert.StartsWith("感谢您的点评", MessageBox.Log.Last());
             Assert.IsType<DPShopInfoPage>(fx.Phone.Page);
             Assert.Contains("PowerImg=Images/star40.png, Price=人均￥35", page);
-            lock (fx.Store.Lock)
-            {
-                JsonNode r = fx.Store.Get("reviews").Single(n => (int)n["UserID"] == user);
-                Assert.Equal(new object[] { shop, 40, 4, 3, 5, "35", "不推荐", Body },
-                    new object[] { (int)r["ShopID"], (int)r["Star"], (int)r["Score1"], (int)r["Score2"], (int)r["Score3"], (string)r["AvgPrice"], (string)r["Setag"], (string)r["ReviewBody"] });
-            }
+            JsonObject r = fx.Rows("reviews", user).Single();
+            Assert.Equal(new object[] { shop, 40, 4, 3, 5, "35", "不推荐", Body },
+                new object[] { (int)r["ShopID"], (int)r["Star"], (int)r["Score1"], (int)r["Score2"], (int)r["Score3"], (string)r["AvgPrice"], (string)r["Setag"], (string)r["ReviewBody"] });
             page = fx.Run("go /DPReviewListPage.xaml");
             Assert.Equal("我的点评", fx.Get<TextBlock>("ApplicationTitle").Text);
             Assert.Equal("共1次点评", fx.Get<TextBlock>("tb_ReviewCount").Text);
@@ -56,26 +52,23 @@ namespace Lantero.Tests
         [Fact]
         public void ReviewPageChecksStarsScoresPriceAndBodyBeforeSending()
         {
-            int user = NewUser(), shop = NewShop();
+            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆");
             fx.Home(user);
             fx.Run("go /DPShopInfoPage.xaml?id=" + shop, "select pvt_root 1", "appbar 添加点评");
-            Assert.Equal("请选择总体评价", Shown("appbar 提交"));
-            Assert.Equal("请选择口味", Shown("tap sl_star 1", "appbar 提交"));
-            Assert.Equal("请选择服务", Shown("tap sl_score1 0", "tap sl_score2 0", "appbar 提交"));
-            Assert.Equal("请输入0-999999范围的数字", Shown("tap sl_score3 0", "type ptb_avgPrice 1000000", "appbar 提交"));
-            Assert.Equal("你还需要输入46字！", Shown("type ptb_avgPrice 20", "type ptb_body 面条好吃", "appbar 提交"));
-            Assert.Equal("你的输入超过了2000个字符，请重新输入", Shown("type ptb_body " + new string('好', 2001), "appbar 提交"));
+            Assert.Equal("请选择总体评价", fx.Shown("appbar 提交"));
+            Assert.Equal("请选择口味", fx.Shown("tap sl_star 1", "appbar 提交"));
+            Assert.Equal("请选择服务", fx.Shown("tap sl_score1 0", "tap sl_score2 0", "appbar 提交"));
+            Assert.Equal("请输入0-999999范围的数字", fx.Shown("tap sl_score3 0", "type ptb_avgPrice 1000000", "appbar 提交"));
+            Assert.Equal("你还需要输入46字！", fx.Shown("type ptb_avgPrice 20", "type ptb_body 面条好吃", "appbar 提交"));
+            Assert.Equal("你的输入超过了2000个字符，请重新输入", fx.Shown("type ptb_body " + new string('好', 2001), "appbar 提交"));
             Assert.IsType<DPAddReviewPage>(fx.Phone.Page);
-            lock (fx.Store.Lock)
-            {
-                Assert.DoesNotContain(fx.Store.Get("reviews"), n => (int)n["UserID"] == user);
-            }
+            Assert.Empty(fx.Rows("reviews", user));
         }
 
         [Fact]
         public void ReviewingTheShopAgainStartsFromMyReviewAndReplacesIt()
         {
-            int user = NewUser(), shop = NewShop();
+            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆");
             lock (fx.Store.Lock)
             {
                 fx.Store.Get("reviews").Add(new JsonObject
@@ -91,41 +84,23 @@ namespace Lantero.Tests
             Assert.Equal(new[] { 30, 20, 30, 40 }, new[] { "sl_star", "sl_score1", "sl_score2", "sl_score3" }.Select(n => fx.Get<DPStarLevel>(n).StarLevel));
             Assert.True(fx.Get<RadioButton>("rb_yes").IsChecked.Value);
             Assert.Equal("50", fx.Get<TextBox>("ptb_avgPrice").Text);
-            Assert.Equal("你还需要输入1字！", Shown("type ptb_body " + Body.Substring(0, 49), "appbar 提交"));
-            Assert.Equal("您的点评已更新！", Shown("tap sl_star 4", "type ptb_body " + Body, "appbar 提交"));
-            lock (fx.Store.Lock)
-            {
-                JsonNode r = fx.Store.Get("reviews").Single(n => (int)n["UserID"] == user);
-                Assert.Equal(50, (int)r["Star"]);
-                Assert.Equal(Body, (string)r["ReviewBody"]);
-            }
+            Assert.Equal("你还需要输入1字！", fx.Shown("type ptb_body " + Body.Substring(0, 49), "appbar 提交"));
+            Assert.Equal("您的点评已更新！", fx.Shown("tap sl_star 4", "type ptb_body " + Body, "appbar 提交"));
+            JsonObject r = fx.Rows("reviews", user).Single();
+            Assert.Equal(50, (int)r["Star"]);
+            Assert.Equal(Body, (string)r["ReviewBody"]);
         }
 
         [Fact]
         public void PhotoFromTheChooserIsUploadedAndShowsInShopPhotosAndMyPhotos()
         {
-            int user = NewUser(), shop = NewShop();
-            string file = Path.Combine(PhoneFixture.NewFolder(), "dish.jpg");
+            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆");
             byte[] jpeg = { 0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x10, 0x4A, 0x46, 0x49, 0x46, 0x00, 0x01, 0xFF, 0xD9 };
-            File.WriteAllBytes(file, jpeg);
-            string before = PhotoChooserTask.NextPhotoFile;
-            PhotoChooserTask.NextPhotoFile = file;
-            try
-            {
-                fx.Home(user);
-                fx.Run("go /DPShopInfoPage.xaml?id=" + shop, "appbar 上传照片");
-            }
-            finally
-            {
-                PhotoChooserTask.NextPhotoFile = before;
-            }
+            fx.Home(user);
+            fx.RunChoosing(jpeg, "go /DPShopInfoPage.xaml?id=" + shop, "appbar 上传照片");
             Assert.Equal("上传图片@面馆" + shop, fx.Get<TextBlock>("ApplicationTitle").Text);
-            Assert.StartsWith("照片已上传", Shown("type ptb_Name 黄鱼面", "type ptb_price 28", "tap sl_StarLevel 3", "appbar 上传"));
-            JsonObject p;
-            lock (fx.Store.Lock)
-            {
-                p = (JsonObject)fx.Store.Get("photos").Single(n => (int)n["UserID"] == user).DeepClone();
-            }
+            Assert.StartsWith("照片已上传", fx.Shown("type ptb_Name 黄鱼面", "type ptb_price 28", "tap sl_StarLevel 3", "appbar 上传"));
+            JsonObject p = fx.Rows("photos", user).Single();
             Assert.Equal(new object[] { shop, "黄鱼面", 28, 40, 1 }, new object[] { (int)p["ShopID"], (string)p["Name"], (int)p["Price"], (int)p["Star"], (int)p["Tag"] });
             using (HttpClient http = new HttpClient())
             {
@@ -143,26 +118,23 @@ namespace Lantero.Tests
         [Fact]
         public void MyPhotoIsEditedFromMyPhotosWithNameTagAndPrice()
         {
-            int user = NewUser(), shop = NewShop();
+            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆");
             int id = AddPhotos(user, shop, 1, 2);
             fx.Home(user);
             fx.Run("go /DPPhotoListPage.xaml", "tap wp_pic 0", "appbar 编辑");
             Assert.Equal("编辑图片@面馆" + shop, fx.Get<TextBlock>("ApplicationTitle").Text);
             Assert.Equal("图0", fx.Get<TextBox>("ptb_title").Text);
-            Assert.Equal("照片信息已更新", Shown("select lp_pictype 0", "type ptb_Name 大排面", "type ptb_price 32", "tap sl_StarLevel 1", "appbar 上传"));
+            Assert.Equal("照片信息已更新", fx.Shown("select lp_pictype 0", "type ptb_Name 大排面", "type ptb_price 32", "tap sl_StarLevel 1", "appbar 上传"));
             Assert.IsType<DPDishInfoPage>(fx.Phone.Page);
             Assert.Equal("大排面", fx.Get<TextBlock>("ApplicationTitle").Text);
-            lock (fx.Store.Lock)
-            {
-                JsonNode p = fx.Store.Find("photos", id);
-                Assert.Equal(new object[] { "大排面", 1, 32, 20 }, new object[] { (string)p["Name"], (int)p["Tag"], (int)p["Price"], (int)p["Star"] });
-            }
+            JsonObject p = fx.Find("photos", id);
+            Assert.Equal(new object[] { "大排面", 1, 32, 20 }, new object[] { (string)p["Name"], (int)p["Tag"], (int)p["Price"], (int)p["Star"] });
         }
 
         [Fact]
         public void MyReviewsAndSomeonesArePaged()
         {
-            int user = NewUser(), other = NewUser(), shop = NewShop();
+            int user = fx.NewUser("i5"), other = fx.NewUser("i5"), shop = fx.NewShop("面馆");
             lock (fx.Store.Lock)
             {
                 for (int i = 0; i < 12; i++)
@@ -189,7 +161,7 @@ namespace Lantero.Tests
         [Fact]
         public void MyPhotosAndSomeonesArePaged()
         {
-            int user = NewUser(), other = NewUser(), shop = NewShop();
+            int user = fx.NewUser("i5"), other = fx.NewUser("i5"), shop = fx.NewShop("面馆");
             AddPhotos(user, shop, 12, 1);
             fx.Home(user);
             fx.Run("go /DPPhotoListPage.xaml");
@@ -211,7 +183,7 @@ namespace Lantero.Tests
         [Fact]
         public void RefusalsOfTheServerAreShownAndNothingIsStored()
         {
-            int user = NewUser(), shop = NewShop();
+            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆");
             fx.Home(user);
             lock (fx.Store.Lock)
             {
@@ -219,69 +191,16 @@ namespace Lantero.Tests
                 fx.Store.Find("users", user)["Token"] = "i5-stale-" + Guid.NewGuid().ToString("N");
             }
             fx.Run("go /DPShopInfoPage.xaml?id=" + shop, "select pvt_root 1");
-            Assert.Equal("请先登录", Shown("appbar 添加点评"));
+            Assert.Equal("请先登录", fx.Shown("appbar 添加点评"));
             // the form stays hidden; what is sent is refused too
-            Assert.Equal("请先登录", Shown("appbar 提交"));
+            Assert.Equal("请先登录", fx.Shown("appbar 提交"));
             Assert.IsType<DPAddReviewPage>(fx.Phone.Page);
-            string before = PhotoChooserTask.NextPhotoFile;
-            PhotoChooserTask.NextPhotoFile = Path.Combine(PhoneFixture.NewFolder(), "a.jpg");
-            File.WriteAllBytes(PhotoChooserTask.NextPhotoFile, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
-            try
-            {
-                fx.Run("back", "select pvt_root 0", "appbar 上传照片");
-            }
-            finally
-            {
-                PhotoChooserTask.NextPhotoFile = before;
-            }
-            Assert.Equal("请先登录", Shown("type ptb_Name 小馄饨", "appbar 上传"));
+            fx.RunChoosing(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }, "back", "select pvt_root 0", "appbar 上传照片");
+            Assert.Equal("请先登录", fx.Shown("type ptb_Name 小馄饨", "appbar 上传"));
             Assert.IsType<DPUploadPhotoPage>(fx.Phone.Page);
-            lock (fx.Store.Lock)
-            {
-                Assert.DoesNotContain(fx.Store.Get("reviews"), n => (int)n["UserID"] == user);
-                Assert.DoesNotContain(fx.Store.Get("photos"), n => (int)n["UserID"] == user);
-            }
-            Assert.Equal("没有找到这个用户", Shown("go /DPReviewListPage.xaml?userid=987654"));
-        }
-
-        private string Shown(params string[] commands)
-        {
-            int before = MessageBox.Log.Count;
-            fx.Run(commands);
-            Assert.True(MessageBox.Log.Count > before, "no message after " + string.Join(", ", commands));
-            return MessageBox.Log.Last();
-        }
-
-        private int NewUser()
-        {
-            lock (fx.Store.Lock)
-            {
-                int id = fx.Store.NextId("users");
-                fx.Store.Get("users").Add(new JsonObject
-                {
-                    ["ID"] = id, ["UserID"] = id, ["Email"] = "i5-" + id + "@example.com", ["Password"] = "123456",
-                    ["NickName"] = "i5用户" + id, ["Avatar"] = "", ["Level"] = 1, ["Score"] = 0, ["UserPower"] = 0,
-                    ["FeedFlag"] = 0, ["Phone"] = "", ["CityID"] = 1, ["Token"] = "i5-token-" + Guid.NewGuid().ToString("N"),
-                    ["FavShopIDs"] = new JsonArray()
-                });
-                return id;
-            }
-        }
-
-        // A restaurant in no listed city, without reviews or photos.
-        private int NewShop()
-        {
-            lock (fx.Store.Lock)
-            {
-                int id = fx.Store.NextId("shops");
-                fx.Store.Get("shops").Add(new JsonObject
-                {
-                    ["ID"] = id, ["Name"] = "面馆" + id, ["BranchName"] = "", ["CityID"] = 99, ["ShopType"] = 10, ["Status"] = 0,
-                    ["ShopPower"] = 35, ["PhoneNo"] = "", ["Address"] = "测试路5号", ["Latitude"] = 31.23, ["Longitude"] = 121.47,
-                    ["DefaultPic"] = "http://127.0.0.1/photo/t.jpg", ["Extra"] = new JsonArray(), ["DishTags"] = "", ["PromoID"] = 0
-                });
-                return id;
-            }
+            Assert.Empty(fx.Rows("reviews", user));
+            Assert.Empty(fx.Rows("photos", user));
+            Assert.Equal("没有找到这个用户", fx.Shown("go /DPReviewListPage.xaml?userid=987654"));
         }
 
         // Photos of the user at the shop, newest first by name 图0, 图1, ...; returns the first id.

@@ -60,16 +60,11 @@ namespace Lantero.Tests
         public void ReviewsPageByTenAndOneOpensWithItsNeighbour()
         {
             fx.Home();
-            int total;
-            lock (fx.Store.Lock)
-            {
-                total = fx.Store.Get("reviews").Count(r => (int)r["ShopID"] == 1);
-            }
+            int total = fx.Rows("reviews").Count(r => (int)r["ShopID"] == 1);
             fx.Run("go lantero://shopinfo?id=1", "select pvt_root " + Reviews);
-            ListBox list = fx.Get<ListBox>("lb_ReviewList");
-            Assert.Equal(10, Count(list));
+            Assert.Equal(10, fx.Items<object>("lb_ReviewList").Count);
             fx.Run("scroll lb_ReviewList");
-            Assert.Equal(System.Math.Min(total, 20), Count(list));
+            Assert.Equal(System.Math.Min(total, 20), fx.Items<object>("lb_ReviewList").Count);
             var first = App.ReviewListView.Items[0];
             var second = App.ReviewListView.Items[1];
             string page = fx.Run("tap lb_ReviewList 0");
@@ -89,11 +84,7 @@ namespace Lantero.Tests
             string page = fx.Run("tap wp_dish 0");
             Assert.Equal(dish.ImgTitle, fx.Get<TextBlock>("ApplicationTitle").Text);
             Assert.Contains("dishinfo0 [DPDishInfo] image http://127.0.0.1/photo/", page);
-            int photos;
-            lock (fx.Store.Lock)
-            {
-                photos = fx.Store.Get("photos").Count(p => (int)p["ShopID"] == 1);
-            }
+            int photos = fx.Rows("photos").Count(p => (int)p["ShopID"] == 1);
             fx.Run("back", "select pvt_root " + Photos);
             Panel pics = fx.Get<Panel>("wp_pic");
             Assert.Equal(System.Math.Min(photos, 24), pics.Children.Count);
@@ -120,7 +111,7 @@ namespace Lantero.Tests
             string page = fx.Run("go lantero://shopinfo?id=3", "select pvt_root " + Checkins);
             Assert.Contains("dp_Mayor [DPMayor] image " + (string)mayor["Avatar"] + " | \"酋长\" | \"" + (string)mayor["NickName"] + "\"", page);
             Assert.Equal(Visibility.Visible, fx.Get<DPMayor>("dp_Mayor").Visibility);
-            Assert.True(Count(fx.Get<ListBox>("lb_CheckinList")) >= 1);
+            Assert.True(fx.Items<object>("lb_CheckinList").Count >= 1);
             Assert.Contains("/DPUserPage.xaml?userid=" + (int)mayor["UserID"], fx.Run("tap dp_Mayor"));
         }
 
@@ -145,7 +136,7 @@ namespace Lantero.Tests
         [Fact]
         public void DishPhotoAndCheckinListsPageUntilTheEnd()
         {
-            int id = NewShop("13800138000", 12, 26, 12, 0);
+            int id = ShopWith("13800138000", 12, 26, 12, 0);
             fx.Home();
             fx.Run("go lantero://shopinfo?id=" + id, "select pvt_root " + Dishes);
             Panel dishes = fx.Get<Panel>("wp_dish");
@@ -159,16 +150,15 @@ namespace Lantero.Tests
             Assert.Equal(26, pics.Children.Count);
             Assert.Equal(25, ((FrameworkElement)pics.Children[25]).Tag);
             fx.Run("select pvt_root " + Checkins);
-            ListBox checkins = fx.Get<ListBox>("lb_CheckinList");
-            Assert.Equal(10, Count(checkins));
+            Assert.Equal(10, fx.Items<object>("lb_CheckinList").Count);
             fx.Run("scroll lb_CheckinList", "scroll lb_CheckinList");
-            Assert.Equal(12, Count(checkins));
+            Assert.Equal(12, fx.Items<object>("lb_CheckinList").Count);
         }
 
         [Fact]
         public void EmptyShopShowsHintsAndNoMayorAndItsPictureLessDishAsksForLogin()
         {
-            int id = NewShop("4008123123", 0, 0, 0, 1);
+            int id = ShopWith("4008123123", 0, 0, 0, 1);
             fx.Home();
             fx.Run("go lantero://shopinfo?id=" + id, "tap btn_Tel");
             // service and mobile numbers are dialled as they are
@@ -191,14 +181,12 @@ namespace Lantero.Tests
         public void UnknownShopAndRefusedFavouriteAreShownToTheUser()
         {
             fx.Home();
-            fx.Run("go lantero://shopinfo?id=9999");
-            Assert.Equal("该商户不存在", MessageBox.Log.Last());
+            Assert.Equal("该商户不存在", fx.Shown("go lantero://shopinfo?id=9999"));
             // a stored user whose token the server no longer knows
             fx.Home(1);
             App.CurUser.Token = "expired";
             fx.Run("go lantero://shopinfo?id=7");
-            fx.Run("appbar " + FavButton().Text);
-            Assert.Equal("请先登录", MessageBox.Log.Last());
+            Assert.Equal("请先登录", fx.Shown("appbar " + FavButton().Text));
             Assert.True(FavButton().IsEnabled);
             App.CurUser = null;
         }
@@ -210,33 +198,18 @@ namespace Lantero.Tests
 
         private int[] FavIds(int userId)
         {
-            lock (fx.Store.Lock)
-            {
-                return ((JsonArray)fx.Store.Find("users", userId)["FavShopIDs"]).Select(n => (int)n).ToArray();
-            }
-        }
-
-        private static int Count(ItemsControl list)
-        {
-            return Phone.PhoneHost.Items(list).Count;
+            return ((JsonArray)fx.Find("users", userId)["FavShopIDs"]).Select(n => (int)n).ToArray();
         }
 
         /// <summary>
-        /// A restaurant of this test alone (in no city the app lists) with the given numbers of
-        /// dishes (each with one of the photos as its own), photos and members' check-ins, plus
-        /// dishes without a picture.
+        /// A restaurant of this test alone (fx.NewShop) with the given numbers of dishes (each with
+        /// one of the photos as its own), photos and members' check-ins, plus dishes without a picture.
         /// </summary>
-        private int NewShop(string phone, int dishes, int photos, int checkins, int bareDishes)
+        private int ShopWith(string phone, int dishes, int photos, int checkins, int bareDishes)
         {
+            int id = fx.NewShop("测试小馆", phone: phone);
             lock (fx.Store.Lock)
             {
-                int id = fx.Store.NextId("shops");
-                fx.Store.Get("shops").Add(new JsonObject
-                {
-                    ["ID"] = id, ["Name"] = "测试小馆" + id, ["BranchName"] = "", ["CityID"] = 99, ["ShopType"] = 10, ["Status"] = 0,
-                    ["ShopPower"] = 35, ["PhoneNo"] = phone, ["Address"] = "测试路1号", ["Latitude"] = 31.23, ["Longitude"] = 121.47,
-                    ["DefaultPic"] = "http://127.0.0.1/photo/t.jpg", ["Extra"] = new JsonArray(), ["DishTags"] = "", ["PromoID"] = 0
-                });
                 for (int i = 0; i < photos; i++)
                 {
                     int pid = fx.Store.NextId("photos");

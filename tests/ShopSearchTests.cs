@@ -32,7 +32,7 @@ namespace Lantero.Tests
             fx.Home();
             string page = fx.Run("tap ht_nearby");
             Assert.Contains("txtCurAddress [TextBlock] \"上海", page);
-            int food = Items<VMIconItem>("LB_LocalCategory").FindIndex(i => i.Text == "美食");
+            int food = fx.Items<VMIconItem>("LB_LocalCategory").FindIndex(i => i.Text == "美食");
             page = fx.Run("tap LB_LocalCategory " + food);
             Assert.Contains("== /DPShopListPage.xaml?type=local", page);
             Assert.Equal("附近商户", fx.Get<TextBlock>("ApplicationTitle").Text);
@@ -50,7 +50,7 @@ namespace Lantero.Tests
             fx.Run("back", "type tb_keyword 南京东路", "enter tb_keyword");
             List<int> byKeyword = Shops();
             Assert.Equal(new[] { 1 }, byKeyword);
-            Assert.Contains("南京东路", Shop(1)["Address"].ToString());
+            Assert.Contains("南京东路", fx.Find("shops", 1)["Address"].ToString());
         }
 
         [Fact]
@@ -99,7 +99,7 @@ namespace Lantero.Tests
             List<int> found = Shops();
             Assert.NotEmpty(found);
             // 三里屯咖啡 is in 北京: only shops of the chosen city.
-            Assert.All(found, id => Assert.True(City(id) == 1 && (Shop(id)["Name"] + "" + Shop(id)["Address"]).Contains("咖啡")));
+            Assert.All(found, id => Assert.True(City(id) == 1 && (fx.Find("shops", id)["Name"] + "" + fx.Find("shops", id)["Address"]).Contains("咖啡")));
 
             fx.Run("back", "tap ht_search", "enter tb_keyword_c");
             Assert.Equal("商户列表", fx.Get<TextBlock>("ApplicationTitle").Text);
@@ -112,24 +112,24 @@ namespace Lantero.Tests
         {
             fx.Home();
             fx.Run("tap ht_search");
-            int fun = Items<VMIconItem>("LB_ShopType").FindIndex(i => i.Text == "休闲娱乐");
+            int fun = fx.Items<VMIconItem>("LB_ShopType").FindIndex(i => i.Text == "休闲娱乐");
             fx.Run("tap LB_ShopType " + fun);
             Assert.Equal("休闲娱乐", ((Pair)fx.Get<ListPicker>("LP_Category").SelectedItem).Name);
             Assert.True(Shops().Count >= 3);
             Assert.All(Shops(), id => Assert.True(City(id) == 1 && InTree("categories", id, 20)));
 
-            fx.Run("select LP_Category " + Items<Pair>("LP_Category").FindIndex(p => p.Name == "KTV"));
+            fx.Run("select LP_Category " + fx.Items<Pair>("LP_Category").FindIndex(p => p.Name == "KTV"));
             Assert.NotEmpty(Shops());
-            Assert.All(Shops(), id => Assert.Equal(21, (int)Shop(id)["CategoryID"]));
+            Assert.All(Shops(), id => Assert.Equal(21, (int)fx.Find("shops", id)["CategoryID"]));
 
             fx.Run("back", "select Pivot 1");
-            int pudong = Items<VMIconItem>("LB_Region").FindIndex(i => i.Text == "浦东新区");
+            int pudong = fx.Items<VMIconItem>("LB_Region").FindIndex(i => i.Text == "浦东新区");
             fx.Run("tap LB_Region " + pudong);
             Assert.Equal("浦东新区", ((Pair)fx.Get<ListPicker>("LP_Region").SelectedItem).Name);
             Assert.All(Shops(), id => Assert.True(InTree("regions", id, 120)));
 
-            fx.Run("select LP_Sort " + Items<Pair>("LP_Sort").FindIndex(p => p.Name == "人均价格"));
-            List<double> prices = Shops().Select(id => (double)Shop(id)["AvgPrice"]).ToList();
+            fx.Run("select LP_Sort " + fx.Items<Pair>("LP_Sort").FindIndex(p => p.Name == "人均价格"));
+            List<double> prices = Shops().Select(id => (double)fx.Find("shops", id)["AvgPrice"]).ToList();
             Assert.True(prices.Count >= 2);
             Assert.Equal(prices.OrderBy(p => p), prices);
         }
@@ -139,17 +139,13 @@ namespace Lantero.Tests
         {
             fx.Home();
             fx.Run("tap ht_more");
-            List<Pair> ranks = Items<Pair>("lls_RankType");
+            List<Pair> ranks = fx.Items<Pair>("lls_RankType");
             Assert.DoesNotContain(ranks, r => r.Type == 0);
             int fun = ranks.FindIndex(r => r.ID == "1_fun");
             string page = fx.Run("tap lls_RankType " + fun);
             Assert.Contains("热门娱乐场所", page);
             Assert.Equal(Visibility.Collapsed, fx.Get<StackPanel>("sp_nav").Visibility);
-            JsonArray ids;
-            lock (fx.Store.Lock)
-            {
-                ids = (JsonArray)((JsonObject)fx.Store.Get("rankindex").First(r => (string)r["ID"] == "1_fun"))["ShopIDs"].DeepClone();
-            }
+            JsonArray ids = (JsonArray)fx.Rows("rankindex").First(r => (string)r["ID"] == "1_fun")["ShopIDs"];
             Assert.Equal(ids.Select(n => (int)n), Shops());
             page = fx.Run("tap LB_ShopList 1");
             Assert.Contains("== /DPShopInfoPage.xaml?id=" + (int)ids[1] + "&pid=0", page);
@@ -182,12 +178,12 @@ namespace Lantero.Tests
         {
             fx.Home();
             fx.Run("tap ht_nearby", "select pvt_root 2");
-            List<VMIconItem> dishes = Items<VMIconItem>("LB_LocalDish");
+            List<VMIconItem> dishes = fx.Items<VMIconItem>("LB_LocalDish");
             Assert.Equal(10, dishes.Count);
             Assert.Contains("@老弄堂本帮馆", dishes[0].Text);
             fx.Run("scroll LB_LocalDish");
             // The second page is added once (13 dishes within 5 km), not after a repeat of the first.
-            dishes = Items<VMIconItem>("LB_LocalDish");
+            dishes = fx.Items<VMIconItem>("LB_LocalDish");
             Assert.InRange(dishes.Count, 11, 20);
             List<int> distances = dishes.Select(d => Distance(int.Parse(d.CID))).ToList();
             Assert.Equal(distances.OrderBy(d => d), distances);
@@ -202,11 +198,7 @@ namespace Lantero.Tests
         {
             fx.Home(1);
             fx.Run("tap sp_ListButton 1", "appbar 刷新");
-            List<int> expected;
-            lock (fx.Store.Lock)
-            {
-                expected = ((JsonArray)fx.Store.Find("users", 1)["FavShopIDs"]).Select(n => (int)n).Reverse().ToList();
-            }
+            List<int> expected = ((JsonArray)fx.Find("users", 1)["FavShopIDs"]).Select(n => (int)n).Reverse().ToList();
             Assert.NotEmpty(expected);
             Assert.Equal(expected, Shops());
             string page = fx.Run("tap LB_ShopList 0");
@@ -225,11 +217,7 @@ namespace Lantero.Tests
         [Fact]
         public void ScrollingLoadsTheNextPageAndStopsAtTheEnd()
         {
-            int total;
-            lock (fx.Store.Lock)
-            {
-                total = fx.Store.Get("shops").Count(s => (int)s["CityID"] == 1);
-            }
+            int total = fx.Rows("shops").Count(s => (int)s["CityID"] == 1);
             Assert.True(total > 10 && total <= 20);
             fx.Home();
             fx.Run("enter tb_keyword");
@@ -254,45 +242,29 @@ namespace Lantero.Tests
 
         #region Helpers
 
-        private List<T> Items<T>(string name)
-        {
-            return Phone.PhoneHost.Items(fx.Get<UIElement>(name)).Cast<T>().ToList();
-        }
-
         private List<int> Shops()
         {
-            return Items<VMShopItem>("LB_ShopList").Select(s => s.CID).ToList();
-        }
-
-        private JsonObject Shop(int id)
-        {
-            lock (fx.Store.Lock)
-            {
-                return (JsonObject)fx.Store.Find("shops", id).DeepClone();
-            }
+            return fx.Items<VMShopItem>("LB_ShopList").Select(s => s.CID).ToList();
         }
 
         private int City(int id)
         {
-            return (int)Shop(id)["CityID"];
+            return (int)fx.Find("shops", id)["CityID"];
         }
 
         private int Distance(int id)
         {
-            JsonObject s = Shop(id);
+            JsonObject s = fx.Find("shops", id);
             return ApiServer.Api.Distance(App.CurLocation.Lat, App.CurLocation.Lng, (double)s["Latitude"], (double)s["Longitude"]);
         }
 
         // whether the shop's category / region is the given one or below it
         private bool InTree(string collection, int shopId, int top)
         {
-            int id = (int)Shop(shopId)[collection == "categories" ? "CategoryID" : "RegionID"];
-            lock (fx.Store.Lock)
+            int id = (int)fx.Find("shops", shopId)[collection == "categories" ? "CategoryID" : "RegionID"];
+            while (id != 0 && id != top)
             {
-                while (id != 0 && id != top)
-                {
-                    id = (int)fx.Store.Find(collection, id)["ParentID"];
-                }
+                id = (int)fx.Find(collection, id)["ParentID"];
             }
             return id == top;
         }

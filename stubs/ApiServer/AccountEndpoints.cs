@@ -27,30 +27,25 @@ namespace ApiServer
         public static void Map(WebApplication app, Store store)
         {
             // user is the e-mail or the nick name.
-            app.MapPost("/login", async (HttpRequest req) =>
+            Api.Post(app, store, "/login", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
                 string name = (Api.Str(f, "user") ?? "").Trim();
                 string password = Api.Str(f, "password") ?? "";
-                lock (store.Lock)
+                var user = store.Get("users").OfType<JsonObject>().FirstOrDefault(u =>
+                    string.Equals((string)u["Email"], name, StringComparison.OrdinalIgnoreCase) || (string)u["NickName"] == name);
+                if (user == null)
                 {
-                    var user = store.Get("users").OfType<JsonObject>().FirstOrDefault(u =>
-                        string.Equals((string)u["Email"], name, StringComparison.OrdinalIgnoreCase) || (string)u["NickName"] == name);
-                    if (user == null)
-                    {
-                        return Api.Fail("登录失败", "用户名不存在");
-                    }
-                    if ((string)user["Password"] != password)
-                    {
-                        return Api.Fail("登录失败", "密码错误，请重新输入");
-                    }
-                    return Api.Ok(CoreEndpoints.Profile(store, user, store.IssueToken(user)));
+                    return Api.Fail("登录失败", "用户名不存在");
                 }
+                if ((string)user["Password"] != password)
+                {
+                    return Api.Fail("登录失败", "密码错误，请重新输入");
+                }
+                return Api.Ok(CoreEndpoints.Profile(store, user, store.IssueToken(user)));
             });
 
-            app.MapPost("/signup", async (HttpRequest req) =>
+            Api.Post(app, store, "/signup", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
                 string email = (Api.Str(f, "email") ?? "").Trim();
                 string nick = (Api.Str(f, "nick") ?? "").Trim();
                 string password = Api.Str(f, "password") ?? "";
@@ -66,77 +61,57 @@ namespace ApiServer
                 {
                     return Api.Fail("注册失败", "密码至少需要6位");
                 }
-                lock (store.Lock)
+                var users = store.Get("users");
+                if (users.Any(u => string.Equals((string)u["Email"], email, StringComparison.OrdinalIgnoreCase)))
                 {
-                    var users = store.Get("users");
-                    if (users.Any(u => string.Equals((string)u["Email"], email, StringComparison.OrdinalIgnoreCase)))
-                    {
-                        return Api.Fail("注册失败", "该邮箱已被注册");
-                    }
-                    if (users.Any(u => (string)u["NickName"] == nick))
-                    {
-                        return Api.Fail("注册失败", "该昵称已被使用");
-                    }
-                    int id = store.NextId("users");
-                    var user = new JsonObject
-                    {
-                        ["ID"] = id,
-                        ["UserID"] = id,
-                        ["Email"] = email,
-                        ["Password"] = password,
-                        ["NickName"] = nick,
-                        ["Avatar"] = "",
-                        ["Level"] = 1,
-                        ["Score"] = 0,
-                        ["UserPower"] = 0,
-                        ["FeedFlag"] = 0,
-                        ["Phone"] = "",
-                        ["CityID"] = Api.Int(f, "cityid"),
-                        ["FavShopIDs"] = new JsonArray()
-                    };
-                    users.Add(user);
-                    Members.Notify(store, id, "系统消息", "欢迎加入，" + nick + "！", "", "lantero://home");
-                    return Api.Ok(CoreEndpoints.Profile(store, user, store.IssueToken(user)));
+                    return Api.Fail("注册失败", "该邮箱已被注册");
                 }
-            });
-
-            app.MapPost("/getnotification", async (HttpRequest req) =>
-            {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
+                if (users.Any(u => (string)u["NickName"] == nick))
                 {
-                    var user = store.UserByToken(Api.Str(f, "token"));
-                    if (user == null)
-                    {
-                        return Api.Fail("请先登录", "请先登录", 401);
-                    }
-                    var mine = store.Get("notifications").OfType<JsonObject>().Where(n => (int)n["UserID"] == (int)user["ID"])
-                        .OrderByDescending(n => (string)n["Time"]).ThenByDescending(n => (int)n["ID"]).ToList();
-                    var page = Api.Page(mine, Api.Int(f, "start"));
-                    foreach (var n in mine.Skip((int)page["StartIndex"]).Take(Api.PageSize))
-                    {
-                        n["IsRead"] = true;
-                    }
-                    return Api.Ok(page);
+                    return Api.Fail("注册失败", "该昵称已被使用");
                 }
+                int id = store.NextId("users");
+                var user = new JsonObject
+                {
+                    ["ID"] = id,
+                    ["UserID"] = id,
+                    ["Email"] = email,
+                    ["Password"] = password,
+                    ["NickName"] = nick,
+                    ["Avatar"] = "",
+                    ["Level"] = 1,
+                    ["Score"] = 0,
+                    ["UserPower"] = 0,
+                    ["FeedFlag"] = 0,
+                    ["Phone"] = "",
+                    ["CityID"] = Api.Int(f, "cityid"),
+                    ["FavShopIDs"] = new JsonArray()
+                };
+                users.Add(user);
+                Members.Notify(store, id, "系统消息", "欢迎加入，" + nick + "！", "", "lantero://home");
+                return Api.Ok(CoreEndpoints.Profile(store, user, store.IssueToken(user)));
             });
 
-            app.MapPost("/addfeedback", async (HttpRequest req) =>
+            Api.Post(app, store, "/getnotification", "请先登录", "请先登录", (f, user, req) =>
             {
-                var f = await req.ReadFormAsync();
-                return Feedback(store, f, 0);
+                var mine = store.Get("notifications").OfType<JsonObject>().Where(n => (int)n["UserID"] == (int)user["ID"])
+                    .OrderByDescending(n => (string)n["Time"]).ThenByDescending(n => (int)n["ID"]).ToList();
+                var page = Api.Page(mine, Api.Int(f, "start"));
+                foreach (var n in mine.Skip((int)page["StartIndex"]).Take(Api.PageSize))
+                {
+                    n["IsRead"] = true;
+                }
+                return Api.Ok(page);
             });
 
-            app.MapPost("/addshopfeedback", async (HttpRequest req) =>
+            Api.Post(app, store, "/addfeedback", (f, req) => Feedback(store, f, 0));
+
+            Api.Post(app, store, "/addshopfeedback", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
                 int shopId = Api.Int(f, "shopid");
-                lock (store.Lock)
+                if (store.Find("shops", shopId) == null)
                 {
-                    if (store.Find("shops", shopId) == null)
-                    {
-                        return Api.Fail("提交失败", "没有找到这个商户", 404);
-                    }
+                    return Api.Fail("提交失败", "没有找到这个商户", 404);
                 }
                 return Feedback(store, f, shopId);
             });
@@ -185,29 +160,20 @@ namespace ApiServer
                 return Results.Content("<html><body>授权成功，请返回应用</body></html>", "text/html; charset=utf-8");
             });
 
-            app.MapPost("/bindthird", async (HttpRequest req) =>
+            Api.Post(app, store, "/bindthird", "请先登录", "请先登录", (f, user, req) =>
             {
-                var f = await req.ReadFormAsync();
                 Grant grant;
                 string auth = Api.Str(f, "auth") ?? "";
-                lock (store.Lock)
+                if (!Requests.TryGetValue(auth, out grant) || grant.Feed != Api.Int(f, "feed"))
                 {
-                    var user = store.UserByToken(Api.Str(f, "token"));
-                    if (user == null)
-                    {
-                        return Api.Fail("请先登录", "请先登录", 401);
-                    }
-                    if (!Requests.TryGetValue(auth, out grant) || grant.Feed != Api.Int(f, "feed"))
-                    {
-                        return Api.Fail("绑定失败", "授权已失效，请重新授权");
-                    }
-                    if (grant.Verifier == null || grant.Verifier != Api.Str(f, "verifier"))
-                    {
-                        return Api.Fail("绑定失败", "授权码错误，请重新授权");
-                    }
-                    Requests.TryRemove(auth, out grant);
-                    return Bind(user, grant.Feed);
+                    return Api.Fail("绑定失败", "授权已失效，请重新授权");
                 }
+                if (grant.Verifier == null || grant.Verifier != Api.Str(f, "verifier"))
+                {
+                    return Api.Fail("绑定失败", "授权码错误，请重新授权");
+                }
+                Requests.TryRemove(auth, out grant);
+                return Bind(user, grant.Feed);
             });
 
             // OAuth 1.0 steps of the stand-in provider (the url names the provider's endpoint; the answer is form-encoded).
@@ -239,24 +205,15 @@ namespace ApiServer
             });
 
             // auth is "key|secret" of an access token.
-            app.MapPost("/feedauth", async (HttpRequest req) =>
+            Api.Post(app, store, "/feedauth", "请先登录", "请先登录", (f, user, req) =>
             {
-                var f = await req.ReadFormAsync();
                 string[] parts = (Api.Str(f, "auth") ?? "").Split('|');
                 Grant grant;
-                lock (store.Lock)
+                if (parts.Length != 2 || !Accesses.TryGetValue(parts[0], out grant) || grant.Secret != parts[1] || grant.Feed != Api.Int(f, "feed"))
                 {
-                    var user = store.UserByToken(Api.Str(f, "token"));
-                    if (user == null)
-                    {
-                        return Api.Fail("请先登录", "请先登录", 401);
-                    }
-                    if (parts.Length != 2 || !Accesses.TryGetValue(parts[0], out grant) || grant.Secret != parts[1] || grant.Feed != Api.Int(f, "feed"))
-                    {
-                        return Api.Fail("绑定失败", "授权已失效，请重新授权");
-                    }
-                    return Bind(user, grant.Feed);
+                    return Api.Fail("绑定失败", "授权已失效，请重新授权");
                 }
+                return Bind(user, grant.Feed);
             });
 
             #endregion
@@ -266,10 +223,10 @@ namespace ApiServer
         {
             user["FeedFlag"] = (int)user["FeedFlag"] | feed;
             string name = feed == 1 ? "新浪微博" : "腾讯微博";
-            return Api.Ok(new JsonObject { ["Title"] = "绑定成功", ["Content"] = "已绑定" + name });
+            return Api.Ok(Api.Msg("绑定成功", "已绑定" + name));
         }
 
-        // content arrives escaped once more by the app (Uri.EscapeDataString).
+        // content arrives escaped once more by the app (Uri.EscapeDataString). Runs under the store lock.
         private static IResult Feedback(Store store, IFormCollection f, int shopId)
         {
             string content = Api.Str(f, "content") ?? "";
@@ -290,19 +247,16 @@ namespace ApiServer
             {
                 return Api.Fail("提交失败", "请输入正确的邮箱地址！");
             }
-            lock (store.Lock)
+            store.Get("feedbacks").Add(new JsonObject
             {
-                store.Get("feedbacks").Add(new JsonObject
-                {
-                    ["ID"] = store.NextId("feedbacks"),
-                    ["ShopID"] = shopId,
-                    ["Content"] = content,
-                    ["Email"] = email,
-                    ["Time"] = Members.Now()
-                });
-            }
+                ["ID"] = store.NextId("feedbacks"),
+                ["ShopID"] = shopId,
+                ["Content"] = content,
+                ["Email"] = email,
+                ["Time"] = Members.Now()
+            });
             Console.WriteLine("Feedback" + (shopId > 0 ? " on shop " + shopId : "") + " from " + (email.Length > 0 ? email : "anonymous") + ": " + content);
-            return Api.Ok(new JsonObject { ["Title"] = "提交成功", ["Content"] = shopId > 0 ? "感谢您的报错，我们会尽快核实！" : "感谢您的反馈！" });
+            return Api.Ok(Api.Msg("提交成功", shopId > 0 ? "感谢您的报错，我们会尽快核实！" : "感谢您的反馈！"));
         }
 
         private static string Base(HttpRequest req)

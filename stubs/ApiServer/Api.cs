@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
 namespace ApiServer
@@ -23,11 +24,46 @@ namespace ApiServer
 
         public static IResult Fail(string title, string content, int status = 400)
         {
-            var body = new JsonObject { ["Title"] = title, ["Content"] = content };
-            return Results.Content(body.ToJsonString(Options), "application/json; charset=utf-8", null, status);
+            return Results.Content(Msg(title, content).ToJsonString(Options), "application/json; charset=utf-8", null, status);
         }
 
-        public static JsonObject Page(IEnumerable<JsonNode> items, int start)
+        // The {Title, Content} message of an answer.
+        public static JsonObject Msg(string title, string content)
+        {
+            return new JsonObject { ["Title"] = title, ["Content"] = content };
+        }
+
+        // An {ID, Name, Type} item (navigation entries, choices, actions).
+        public static JsonObject Pair(string id, string name, int type)
+        {
+            return new JsonObject { ["ID"] = id, ["Name"] = name, ["Type"] = type };
+        }
+
+        // Maps POST path: the form is read and the handler run under the store lock.
+        public static void Post(WebApplication app, Store store, string path, Func<IFormCollection, HttpRequest, IResult> handler)
+        {
+            app.MapPost(path, async (HttpRequest req) =>
+            {
+                var f = await req.ReadFormAsync();
+                lock (store.Lock)
+                {
+                    return handler(f, req);
+                }
+            });
+        }
+
+        // The same for the user of the form's token; an unknown token is answered 401 with the title and content.
+        public static void Post(WebApplication app, Store store, string path, string title, string content, Func<IFormCollection, JsonObject, HttpRequest, IResult> handler)
+        {
+            Post(app, store, path, (f, req) =>
+            {
+                var user = store.UserByToken(Str(f, "token"));
+                return user == null ? Fail(title, content, 401) : handler(f, user, req);
+            });
+        }
+
+        // size 0 means PageSize; int.MaxValue gives all items as one page.
+        public static JsonObject Page(IEnumerable<JsonNode> items, int start, int size = PageSize)
         {
             var all = items.ToList();
             if (start < 0)
@@ -35,7 +71,7 @@ namespace ApiServer
                 start = 0;
             }
             var list = new JsonArray();
-            foreach (var n in all.Skip(start).Take(PageSize))
+            foreach (var n in all.Skip(start).Take(size <= 0 ? PageSize : size))
             {
                 list.Add(n == null ? null : n.DeepClone());
             }

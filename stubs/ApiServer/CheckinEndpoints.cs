@@ -12,27 +12,23 @@ namespace ApiServer
 {
     public static class CheckinEndpoints
     {
-        private static readonly string[] Queuings = { "", "无人等位", "1-5人", "5-10人", "10-20人", "20人以上" };
+        public static readonly string[] Queuings = { "", "无人等位", "1-5人", "5-10人", "10-20人", "20人以上" };
 
         public static void Map(WebApplication app, Store store)
         {
-            app.MapPost("/verifycheckin", async (HttpRequest req) =>
+            Api.Post(app, store, "/verifycheckin", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
+                var shop = store.Find("shops", Api.Int(f, "shopid"));
+                if (shop == null)
                 {
-                    var shop = store.Find("shops", Api.Int(f, "shopid"));
-                    if (shop == null)
-                    {
-                        return Api.Fail("签到失败", "没有找到这个商户", 404);
-                    }
-                    string refused = TooFar(store, shop, f);
-                    if (refused != null)
-                    {
-                        return Api.Fail("签到失败", refused);
-                    }
-                    return Api.Ok(new JsonObject { ["Title"] = "可以签到", ["Content"] = "您就在" + (string)shop["Name"] + "附近" });
+                    return Api.Fail("签到失败", "没有找到这个商户", 404);
                 }
+                string refused = TooFar(store, shop, f);
+                if (refused != null)
+                {
+                    return Api.Fail("签到失败", refused);
+                }
+                return Api.Ok(Api.Msg("可以签到", "您就在" + (string)shop["Name"] + "附近"));
             });
 
             app.MapPost("/addcheckin", async (HttpRequest req) =>
@@ -53,127 +49,70 @@ namespace ApiServer
             });
 
             // userid 0 (the only value the app sends here) means the user of the token.
-            app.MapPost("/getcheckinlist", async (HttpRequest req) =>
-            {
-                var f = await req.ReadFormAsync();
-                return CheckinList(store, f);
-            });
-
-            app.MapPost("/getusercheckinlist", async (HttpRequest req) =>
-            {
-                var f = await req.ReadFormAsync();
-                return CheckinList(store, f);
-            });
+            Members.Post(app, store, "/getcheckinlist", (f, user) => CheckinList(store, f, user));
+            Members.Post(app, store, "/getusercheckinlist", (f, user) => CheckinList(store, f, user));
 
             // type 1 personal, 2 event badges; all badges of the type, Active for those the user holds.
-            app.MapPost("/getbadgelist", async (HttpRequest req) =>
+            Members.Post(app, store, "/getbadgelist", (f, user) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
-                {
-                    var user = Members.UserOf(store, f);
-                    if (user == null)
-                    {
-                        return Members.NoUser(f);
-                    }
-                    int type = Api.Int(f, "type");
-                    var held = store.Get("userbadges").Where(b => (int)b["UserID"] == (int)user["ID"]).Select(b => (int)b["BadgeID"]).ToList();
-                    var list = store.Get("badges").Where(b => type == 0 || (int)b["Type"] == type)
-                        .OrderByDescending(b => held.Contains((int)b["ID"])).ThenBy(b => (int)b["ID"])
-                        .Select(b => (JsonNode)BadgeJson(store, (JsonObject)b, user, false)).ToList();
-                    return Api.Ok(Api.Page(list, Api.Int(f, "start")));
-                }
+                int type = Api.Int(f, "type");
+                var held = store.Get("userbadges").Where(b => (int)b["UserID"] == (int)user["ID"]).Select(b => (int)b["BadgeID"]).ToList();
+                var list = store.Get("badges").Where(b => type == 0 || (int)b["Type"] == type)
+                    .OrderByDescending(b => held.Contains((int)b["ID"])).ThenBy(b => (int)b["ID"])
+                    .Select(b => (JsonNode)BadgeJson(store, (JsonObject)b, user, false)).ToList();
+                return Api.Ok(Api.Page(list, Api.Int(f, "start")));
             });
 
             // Rewards (credits Type 0, used Type 1 with the time as Name) only for the own badge.
-            app.MapPost("/getbadgeinfo", async (HttpRequest req) =>
+            Members.Post(app, store, "/getbadgeinfo", (f, user) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
+                var badge = store.Find("badges", Api.Int(f, "badgeid"));
+                if (badge == null)
                 {
-                    var user = Members.UserOf(store, f);
-                    if (user == null)
-                    {
-                        return Members.NoUser(f);
-                    }
-                    var badge = store.Find("badges", Api.Int(f, "badgeid"));
-                    if (badge == null)
-                    {
-                        return Api.Fail("徽章不存在", "没有找到这枚徽章", 404);
-                    }
-                    return Api.Ok(BadgeJson(store, badge, user, Api.Int(f, "userid") == 0));
+                    return Api.Fail("徽章不存在", "没有找到这枚徽章", 404);
                 }
+                return Api.Ok(BadgeJson(store, badge, user, Api.Int(f, "userid") == 0));
             });
 
-            app.MapPost("/usebadgereward", async (HttpRequest req) =>
+            Api.Post(app, store, "/usebadgereward", "请先登录", "请先登录", (f, user, req) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
+                string id = Api.Str(f, "rewardid");
+                foreach (var ub in store.Get("userbadges").Where(b => (int)b["UserID"] == (int)user["ID"]))
                 {
-                    var user = store.UserByToken(Api.Str(f, "token"));
-                    if (user == null)
+                    foreach (var r in ((JsonArray)ub["Rewards"]).OfType<JsonObject>())
                     {
-                        return Api.Fail("请先登录", "请先登录", 401);
-                    }
-                    string id = Api.Str(f, "rewardid");
-                    foreach (var ub in store.Get("userbadges").Where(b => (int)b["UserID"] == (int)user["ID"]))
-                    {
-                        foreach (var r in ((JsonArray)ub["Rewards"]).OfType<JsonObject>())
+                        if ((string)r["ID"] != id)
                         {
-                            if ((string)r["ID"] != id)
-                            {
-                                continue;
-                            }
-                            var badge = store.Find("badges", (int)ub["BadgeID"]);
-                            if (badge != null && (bool)badge["RewardsExpired"])
-                            {
-                                return Api.Fail("使用失败", "该优惠已过期");
-                            }
-                            if ((int)r["Type"] == 1)
-                            {
-                                return Api.Fail("使用失败", "该优惠已经使用过了（" + (string)r["Name"] + "）");
-                            }
-                            r["Type"] = 1;
-                            r["Name"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                            return Api.Ok(new JsonObject { ["Title"] = "使用成功", ["Content"] = "优惠已使用，序列号：" + id });
+                            continue;
                         }
+                        var badge = store.Find("badges", (int)ub["BadgeID"]);
+                        if (badge != null && (bool)badge["RewardsExpired"])
+                        {
+                            return Api.Fail("使用失败", "该优惠已过期");
+                        }
+                        if ((int)r["Type"] == 1)
+                        {
+                            return Api.Fail("使用失败", "该优惠已经使用过了（" + (string)r["Name"] + "）");
+                        }
+                        r["Type"] = 1;
+                        r["Name"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                        return Api.Ok(Api.Msg("使用成功", "优惠已使用，序列号：" + id));
                     }
-                    return Api.Fail("使用失败", "没有找到这项优惠", 404);
                 }
+                return Api.Fail("使用失败", "没有找到这项优惠", 404);
             });
 
             // The shops whose mayor (most check-ins, kept on the shop as MayorID/MayorTime) is the user.
-            app.MapPost("/getmayor", async (HttpRequest req) =>
+            Members.Post(app, store, "/getmayor", (f, user) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
-                {
-                    var user = Members.UserOf(store, f);
-                    if (user == null)
-                    {
-                        return Members.NoUser(f);
-                    }
-                    var list = store.Get("shops").Where(s => s["MayorID"] != null && (int)s["MayorID"] == (int)user["ID"])
-                        .OrderByDescending(s => (string)s["MayorTime"])
-                        .Select(s => (JsonNode)new JsonObject { ["Shop"] = s.DeepClone(), ["Time"] = (string)s["MayorTime"] ?? "2012-01-01T00:00:00" })
-                        .ToList();
-                    return Api.Ok(Api.Page(list, Api.Int(f, "start")));
-                }
+                var list = store.Get("shops").Where(s => s["MayorID"] != null && (int)s["MayorID"] == (int)user["ID"])
+                    .OrderByDescending(s => (string)s["MayorTime"])
+                    .Select(s => (JsonNode)new JsonObject { ["Shop"] = s.DeepClone(), ["Time"] = (string)s["MayorTime"] ?? "2012-01-01T00:00:00" })
+                    .ToList();
+                return Api.Ok(Api.Page(list, Api.Int(f, "start")));
             });
 
-            app.MapPost("/getuserscore", async (HttpRequest req) =>
-            {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
-                {
-                    var user = Members.UserOf(store, f);
-                    if (user == null)
-                    {
-                        return Members.NoUser(f);
-                    }
-                    return Api.Ok(Score(store, user));
-                }
-            });
+            Members.Post(app, store, "/getuserscore", (f, user) => Api.Ok(Score(store, user)));
         }
 
         // null when allowed; the refusal text otherwise.
@@ -221,7 +160,7 @@ namespace ApiServer
                 var checkins = store.Get("checkins");
                 if (!string.IsNullOrEmpty(callId) && checkins.Any(c => (string)c["CallID"] == callId))
                 {
-                    return Api.Ok(new JsonObject { ["Title"] = "签到成功", ["Content"] = "你已在" + (string)shop["Name"] + "签到" });
+                    return Api.Ok(Api.Msg("签到成功", "你已在" + (string)shop["Name"] + "签到"));
                 }
                 int queuing = Api.Int(f, "queuing");
                 int id = store.NextId("checkins");
@@ -254,48 +193,26 @@ namespace ApiServer
                 {
                     Console.WriteLine("Feed " + (int)checkin["Feed"] + ": " + (string)user["NickName"] + " 在" + (string)shop["Name"] + "签到");
                 }
-                return Api.Ok(new JsonObject { ["Title"] = "签到成功", ["Content"] = string.Join("，", text) + "！" });
+                return Api.Ok(Api.Msg("签到成功", string.Join("，", text) + "！"));
             }
         }
 
-        private static IResult CheckinList(Store store, IFormCollection f)
+        // Stored check-ins in the shape of the CheckIn entity (User filled in).
+        private static IResult CheckinList(Store store, IFormCollection f, JsonObject user)
         {
-            lock (store.Lock)
+            int userId = (int)user["ID"];
+            var mine = store.Get("checkins").Where(c => (int)c["UserID"] == userId).OrderBy(c => (string)c["Time"]).ToList();
+            var list = new List<JsonNode>();
+            foreach (JsonObject c in mine)
             {
-                var user = Members.UserOf(store, f);
-                if (user == null)
-                {
-                    return Members.NoUser(f);
-                }
-                int userId = (int)user["ID"];
-                var mine = store.Get("checkins").Where(c => (int)c["UserID"] == userId).OrderBy(c => (string)c["Time"]).ToList();
-                var list = new List<JsonNode>();
-                foreach (JsonObject c in mine)
-                {
-                    var shop = store.Find("shops", (int)c["ShopID"]);
-                    var o = CheckinJson(store, c);
-                    o["ShopName"] = shop == null ? "" : (string)shop["Name"];
-                    o["Count"] = list.Count(x => (int)x["ShopID"] == (int)c["ShopID"]) + 1;
-                    list.Add(o);
-                }
-                list.Reverse();
-                return Api.Ok(Api.Page(list, Api.Int(f, "start")));
+                var shop = store.Find("shops", (int)c["ShopID"]);
+                var o = Members.WithUser(store, c, "CallID", "Feed");
+                o["ShopName"] = shop == null ? "" : (string)shop["Name"];
+                o["Count"] = list.Count(x => (int)x["ShopID"] == (int)c["ShopID"]) + 1;
+                list.Add(o);
             }
-        }
-
-        // A stored check-in in the shape of the CheckIn entity (User filled in).
-        public static JsonObject CheckinJson(Store store, JsonObject c)
-        {
-            var o = new JsonObject();
-            foreach (var kv in c)
-            {
-                if (kv.Key != "CallID" && kv.Key != "Feed")
-                {
-                    o[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
-                }
-            }
-            o["User"] = Members.UserJson(store, (int)c["UserID"]);
-            return o;
+            list.Reverse();
+            return Api.Ok(Api.Page(list, Api.Int(f, "start")));
         }
 
         // The mayor is the user with the most check-ins; a challenger must pass the current mayor.
@@ -372,7 +289,7 @@ namespace ApiServer
                 foreach (JsonObject r in (JsonArray)badge["Rewards"])
                 {
                     n++;
-                    rewards.Add(new JsonObject { ["ID"] = string.Format("R{0}-{1}-{2}", (int)badge["ID"], userId, n), ["Name"] = (string)r["Name"], ["Type"] = 0 });
+                    rewards.Add(Api.Pair(string.Format("R{0}-{1}-{2}", (int)badge["ID"], userId, n), (string)r["Name"], 0));
                 }
                 store.Get("userbadges").Add(new JsonObject
                 {
@@ -445,7 +362,7 @@ namespace ApiServer
         #endregion
     }
 
-    // Helpers shared by the review, check-in and account endpoints.
+    // Helpers shared by the review, check-in and account endpoints (and the shop pages' authors).
     public static class Members
     {
         // Uploaded pictures by file name, served at GET /upload/{name}.
@@ -480,34 +397,53 @@ namespace ApiServer
             return DateTime.Now.ToString("s");
         }
 
-        // userid 0 means the user of the token; otherwise the user with that id (token not needed).
-        public static JsonObject UserOf(Store store, IFormCollection f)
+        // Maps POST path for a member's page: userid 0 means the user of the token (401 without one), otherwise
+        // the user with that id (token not needed; 404 when unknown).
+        public static void Post(WebApplication app, Store store, string path, Func<IFormCollection, JsonObject, IResult> handler)
         {
-            int userId = Api.Int(f, "userid");
-            return userId == 0 ? store.UserByToken(Api.Str(f, "token")) : store.Find("users", userId);
+            Api.Post(app, store, path, (f, req) =>
+            {
+                int userId = Api.Int(f, "userid");
+                var user = userId == 0 ? store.UserByToken(Api.Str(f, "token")) : store.Find("users", userId);
+                if (user == null)
+                {
+                    return userId == 0 ? Api.Fail("请先登录", "请先登录", 401) : Api.Fail("用户不存在", "没有找到这个用户", 404);
+                }
+                return handler(f, user);
+            });
         }
 
-        public static IResult NoUser(IFormCollection f)
-        {
-            return Api.Int(f, "userid") == 0 ? Api.Fail("请先登录", "请先登录", 401) : Api.Fail("用户不存在", "没有找到这个用户", 404);
-        }
-
-        // The author shown with a review, photo or check-in.
+        // The public part of a member (never the password or token): the author shown with a review, photo or check-in.
         public static JsonObject UserJson(Store store, int userId)
         {
             var u = store.Find("users", userId);
             if (u == null)
             {
-                return new JsonObject { ["UserID"] = userId, ["NickName"] = "", ["Avatar"] = "", ["UserPower"] = 0 };
+                return new JsonObject { ["UserID"] = userId, ["NickName"] = "匿名用户", ["Avatar"] = "", ["UserPower"] = 0, ["Level"] = 0 };
             }
             return new JsonObject
             {
                 ["UserID"] = userId,
                 ["NickName"] = (string)u["NickName"],
-                ["Avatar"] = (string)u["Avatar"],
+                ["Avatar"] = (string)u["Avatar"] ?? "",
                 ["UserPower"] = (int)u["UserPower"],
                 ["Level"] = (int)u["Level"]
             };
+        }
+
+        // A stored review, photo or check-in as the app reads it: all its fields but the ones left out, with the author as User.
+        public static JsonObject WithUser(Store store, JsonObject stored, params string[] leaveOut)
+        {
+            var o = new JsonObject();
+            foreach (var kv in stored)
+            {
+                if (!leaveOut.Contains(kv.Key))
+                {
+                    o[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
+                }
+            }
+            o["User"] = UserJson(store, (int)stored["UserID"]);
+            return o;
         }
 
         // Adds points to the user's score (and the week's log) and moves the level along; returns the points.
@@ -538,7 +474,7 @@ namespace ApiServer
                 ["Image"] = image ?? "",
                 ["Time"] = Now(),
                 ["IsRead"] = false,
-                ["Actions"] = new JsonArray(new JsonObject { ["ID"] = "1", ["Name"] = action, ["Type"] = 0 })
+                ["Actions"] = new JsonArray(Api.Pair("1", action, 0))
             });
         }
     }

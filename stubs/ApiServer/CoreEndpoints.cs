@@ -21,21 +21,17 @@ namespace ApiServer
             });
 
             // The app reads the answer as a raw JSON string; a relative announcement link points at this server.
-            app.MapPost("/getconfig", async (HttpRequest req) =>
+            Api.Post(app, store, "/getconfig", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
+                var config = store.Find("config", Api.Int(f, "cityid")) ?? store.Find("config", 0);
+                var body = (JsonObject)config.DeepClone();
+                body.Remove("ID");
+                string content = (string)body["announceContent"];
+                if (content != null && content.StartsWith("/"))
                 {
-                    var config = store.Find("config", Api.Int(f, "cityid")) ?? store.Find("config", 0);
-                    var body = (JsonObject)config.DeepClone();
-                    body.Remove("ID");
-                    string content = (string)body["announceContent"];
-                    if (content != null && content.StartsWith("/"))
-                    {
-                        body["announceContent"] = req.Scheme + "://" + req.Host + content;
-                    }
-                    return Api.Ok(body);
+                    body["announceContent"] = req.Scheme + "://" + req.Host + content;
                 }
+                return Api.Ok(body);
             });
 
             app.MapGet("/announce.html", () =>
@@ -44,116 +40,75 @@ namespace ApiServer
             });
 
             // userid 0 means the user of the token; the own profile carries the token back.
-            app.MapPost("/getuser", async (HttpRequest req) =>
+            Api.Post(app, store, "/getuser", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
                 string token = Api.Str(f, "token");
                 int userId = Api.Int(f, "userid");
-                lock (store.Lock)
+                var me = store.UserByToken(token);
+                var user = userId == 0 ? me : store.Find("users", userId);
+                if (user == null)
                 {
-                    var me = store.UserByToken(token);
-                    var user = userId == 0 ? me : store.Find("users", userId);
-                    if (user == null)
-                    {
-                        return userId == 0 ? Api.Fail("请先登录", "请登录后再查看个人信息", 401) : Api.Fail("用户不存在", "没有找到这个用户", 404);
-                    }
-                    bool self = me != null && (int)me["ID"] == (int)user["ID"];
-                    return Api.Ok(Profile(store, user, self ? token : null));
+                    return userId == 0 ? Api.Fail("请先登录", "请登录后再查看个人信息", 401) : Api.Fail("用户不存在", "没有找到这个用户", 404);
                 }
+                bool self = me != null && (int)me["ID"] == (int)user["ID"];
+                return Api.Ok(Profile(store, user, self ? token : null));
             });
 
-            app.MapPost("/unreadntfcount", async (HttpRequest req) =>
+            Api.Post(app, store, "/unreadntfcount", "请先登录", "登录后才能查看消息", (f, user, req) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
-                {
-                    var user = store.UserByToken(Api.Str(f, "token"));
-                    if (user == null)
-                    {
-                        return Api.Fail("请先登录", "登录后才能查看消息", 401);
-                    }
-                    int id = (int)user["ID"];
-                    var unread = store.Get("notifications").Where(n => (int)n["UserID"] == id && !(bool)n["IsRead"]).OrderByDescending(n => (string)n["Time"]);
-                    return Api.Ok(Api.Page(unread, 0));
-                }
+                int id = (int)user["ID"];
+                var unread = store.Get("notifications").Where(n => (int)n["UserID"] == id && !(bool)n["IsRead"]).OrderByDescending(n => (string)n["Time"]);
+                return Api.Ok(Api.Page(unread, 0));
             });
 
-            app.MapPost("/getlocation", async (HttpRequest req) =>
+            Api.Post(app, store, "/getlocation", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
                 double lat = Api.Dbl(f, "lat");
                 double lng = Api.Dbl(f, "lng");
-                lock (store.Lock)
+                var city = store.Get("cities").OrderBy(c => Api.Distance(lat, lng, (double)c["Lat"], (double)c["Lng"])).FirstOrDefault();
+                var shop = store.Get("shops").Where(s => (int)s["CityID"] == (int)city["ID"])
+                    .OrderBy(s => Api.Distance(lat, lng, (double)s["Latitude"], (double)s["Longitude"])).FirstOrDefault();
+                string address;
+                if (shop != null && Api.Distance(lat, lng, (double)shop["Latitude"], (double)shop["Longitude"]) <= 1000)
                 {
-                    var city = store.Get("cities").OrderBy(c => Api.Distance(lat, lng, (double)c["Lat"], (double)c["Lng"])).FirstOrDefault();
-                    var shop = store.Get("shops").Where(s => (int)s["CityID"] == (int)city["ID"])
-                        .OrderBy(s => Api.Distance(lat, lng, (double)s["Latitude"], (double)s["Longitude"])).FirstOrDefault();
-                    string address;
-                    if (shop != null && Api.Distance(lat, lng, (double)shop["Latitude"], (double)shop["Longitude"]) <= 1000)
-                    {
-                        address = (string)city["Name"] + (string)shop["RegionName"] + (string)shop["Address"] + "附近";
-                    }
-                    else
-                    {
-                        address = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}({1:0.0000},{2:0.0000})附近", (string)city["Name"], lat, lng);
-                    }
-                    return Api.Ok(new JsonObject
-                    {
-                        ["Lat"] = lat,
-                        ["Lng"] = lng,
-                        ["Accuracy"] = Api.Int(f, "accuracy"),
-                        ["OffsetLat"] = lat,
-                        ["OffsetLng"] = lng,
-                        ["City"] = city.DeepClone(),
-                        ["Address"] = address
-                    });
+                    address = (string)city["Name"] + (string)shop["RegionName"] + (string)shop["Address"] + "附近";
                 }
+                else
+                {
+                    address = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}({1:0.0000},{2:0.0000})附近", (string)city["Name"], lat, lng);
+                }
+                return Api.Ok(new JsonObject
+                {
+                    ["Lat"] = lat,
+                    ["Lng"] = lng,
+                    ["Accuracy"] = Api.Int(f, "accuracy"),
+                    ["OffsetLat"] = lat,
+                    ["OffsetLng"] = lng,
+                    ["City"] = city.DeepClone(),
+                    ["Address"] = address
+                });
             });
 
             // rawtext holds the records joined with CR LF.
-            app.MapPost("/sendtrackdata", async (HttpRequest req) =>
+            Api.Post(app, store, "/sendtrackdata", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
                 string[] lines = (Api.Str(f, "rawtext") ?? "").Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                lock (store.Lock)
+                var tracks = store.Get("tracks");
+                foreach (string line in lines)
                 {
-                    var tracks = store.Get("tracks");
-                    foreach (string line in lines)
-                    {
-                        tracks.Add(new JsonObject { ["ID"] = store.NextId("tracks"), ["Time"] = DateTime.Now.ToString("s"), ["Text"] = line });
-                    }
-                    Console.WriteLine("Track: received " + lines.Length + " records (" + tracks.Count + " stored)");
+                    tracks.Add(new JsonObject { ["ID"] = store.NextId("tracks"), ["Time"] = DateTime.Now.ToString("s"), ["Text"] = line });
                 }
-                return Api.Ok(new JsonObject { ["Title"] = "OK", ["Content"] = lines.Length.ToString() });
+                Console.WriteLine("Track: received " + lines.Length + " records (" + tracks.Count + " stored)");
+                return Api.Ok(Api.Msg("OK", lines.Length.ToString()));
             });
 
             // Favourites are the user's "FavShopIDs" array, oldest first (ShopEndpoints appends and removes).
-            app.MapPost("/getfavoriteshop", async (HttpRequest req) =>
+            Api.Post(app, store, "/getfavoriteshop", "请先登录", "登录后才能查看收藏的商户", (f, user, req) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
-                {
-                    var user = store.UserByToken(Api.Str(f, "token"));
-                    if (user == null)
-                    {
-                        return Api.Fail("请先登录", "登录后才能查看收藏的商户", 401);
-                    }
-                    var ids = FavShopIDs(user);
-                    var list = new JsonArray();
-                    DateTime first = new DateTime(2012, 1, 1);
-                    for (int i = 0; i < ids.Count; i++)
-                    {
-                        list.Add(new JsonObject { ["ID"] = ids[i], ["Time"] = first.AddMinutes(i).ToString("s") });
-                    }
-                    return Api.Ok(new JsonObject
-                    {
-                        ["List"] = list,
-                        ["StartIndex"] = 0,
-                        ["NextStartIndex"] = ids.Count,
-                        ["IsEnd"] = true,
-                        ["RecordCount"] = ids.Count
-                    });
-                }
+                var ids = FavShopIDs(user);
+                DateTime first = new DateTime(2012, 1, 1);
+                var list = ids.Select((id, i) => (JsonNode)new JsonObject { ["ID"] = id, ["Time"] = first.AddMinutes(i).ToString("s") });
+                return Api.Ok(Api.Page(list, 0, int.MaxValue));
             });
         }
 

@@ -17,7 +17,7 @@ namespace ApiServer
         public static void Map(WebApplication app, Store store)
         {
             // getPageDealList(cityId, sort, lat, lng, startIndex, parentRegionId, regionId, categoryId)
-            Post(app, store, "getpagedeallist", false, (f, user, req) =>
+            Api.Post(app, store, "/getpagedeallist", (f, req) =>
             {
                 int city = Api.Int(f, "cityid"), sort = Api.Int(f, "sort"), region = Api.Int(f, "regionid"), category = Api.Int(f, "categoryid");
                 double lat = Api.Dbl(f, "lat"), lng = Api.Dbl(f, "lng");
@@ -40,19 +40,19 @@ namespace ApiServer
                 page["Revision"] = 1;
                 page["RegionNavs"] = Navs(store, "regions", deals.Select(d => (int)d["RegionID"]), true);
                 page["CategoryNavs"] = Navs(store, "categories", deals.Select(d => (int)d["CategoryID"]), false);
-                page["FilterNavs"] = new JsonArray(Pair("1", "默认排序", 1), Pair("2", "离我最近", 1), Pair("3", "价格最低", 1), Pair("4", "人气最高", 1));
+                page["FilterNavs"] = new JsonArray(Api.Pair("1", "默认排序", 1), Api.Pair("2", "离我最近", 1), Api.Pair("3", "价格最低", 1), Api.Pair("4", "人气最高", 1));
                 return Api.Ok(page);
             });
 
             // getDeal(dealId, cityId, token): one deal with its options; the token may be absent.
-            Post(app, store, "getdeal", false, (f, user, req) =>
+            Api.Post(app, store, "/getdeal", (f, req) =>
             {
                 var deal = store.Find("deals", Api.Int(f, "dealid"));
                 return deal == null ? Api.Fail("团购", "该团购不存在", 404) : Api.Ok(deal.DeepClone());
             });
 
             // BuyGroupon(dealId, dealSelectId, token): the sale terms of one option for this user.
-            Post(app, store, "buygroupon", true, (f, user, req) =>
+            Api.Post(app, store, "/buygroupon", "提示", "请先登录", (f, user, req) =>
             {
                 JsonObject deal, option;
                 IResult refusal = Buyable(store, f, out deal, out option);
@@ -64,13 +64,13 @@ namespace ApiServer
                 {
                     ["Phone"] = (string)user["Phone"] ?? "",
                     ["DeliveryList"] = new JsonArray(Mine(store, "deliveries", user).Select(d => d.DeepClone()).ToArray()),
-                    ["DeliveryType"] = new JsonArray(Times.Select((t, i) => (JsonNode)Pair((i + 1).ToString(), t, 0)).ToArray()),
+                    ["DeliveryType"] = new JsonArray(Times.Select((t, i) => (JsonNode)Api.Pair((i + 1).ToString(), t, 0)).ToArray()),
                     ["BuyLimit"] = ((int?)option["BuyLimit"] ?? 0)
                 });
             });
 
             // SubmitOrder(token, dealId, dealSelectId, count, cityId): how the order can be paid.
-            Post(app, store, "submitorder", true, (f, user, req) =>
+            Api.Post(app, store, "/submitorder", "提示", "请先登录", (f, user, req) =>
             {
                 JsonObject deal, option;
                 IResult refusal = Buyable(store, f, out deal, out option) ?? CountRefusal(option, Api.Int(f, "count"));
@@ -78,7 +78,7 @@ namespace ApiServer
             });
 
             // VerifyCouponCode(token, dealId, dealSelectId, cityId, count, code): a discount code turned into its discount.
-            Post(app, store, "verifycouponcode", true, (f, user, req) =>
+            Api.Post(app, store, "/verifycouponcode", "提示", "请先登录", (f, user, req) =>
             {
                 string code = (Api.Str(f, "code") ?? "").Trim();
                 var discount = store.Get("discounts").Cast<JsonObject>().FirstOrDefault(d => string.Equals((string)d["Code"], code, StringComparison.OrdinalIgnoreCase));
@@ -90,7 +90,7 @@ namespace ApiServer
             });
 
             // CheckOutOrder: a new order from the cart (dealid ...) or an unpaid order (orderid); answers the pay page URL.
-            Post(app, store, "checkoutorder", true, (f, user, req) =>
+            Api.Post(app, store, "/checkoutorder", "提示", "请先登录", (f, user, req) =>
             {
                 JsonObject order;
                 if (f.ContainsKey("orderid"))
@@ -115,7 +115,7 @@ namespace ApiServer
                 }
                 order["Payment"] = Api.Str(f, "payment");
                 string url = "http://" + req.Host + "/pay?orderid=" + order["ID"] + "&amount=" + Api.Str(f, "totalprice");
-                return Api.Ok(Msg("订单已提交", url));
+                return Api.Ok(Api.Msg("订单已提交", url));
             });
 
             // The payment stand-in: answers unpaid and sends the browser straight back to the app's result link.
@@ -127,7 +127,7 @@ namespace ApiServer
             });
 
             // VerifyOrder(token, orderId): how an unpaid order can be paid.
-            Post(app, store, "verifyorder", true, (f, user, req) =>
+            Api.Post(app, store, "/verifyorder", "提示", "请先登录", (f, user, req) =>
             {
                 var order = store.Find("orders", Api.Int(f, "orderid"));
                 if (order == null || (int)order["UserID"] != (int)user["ID"])
@@ -138,7 +138,7 @@ namespace ApiServer
             });
 
             // getOrderList(token, startIndex, status): 1 unpaid, 2 paid; newest first.
-            Post(app, store, "getorderlist", true, (f, user, req) =>
+            Api.Post(app, store, "/getorderlist", "提示", "请先登录", (f, user, req) =>
             {
                 int status = Api.Int(f, "status");
                 var mine = Mine(store, "orders", user).Where(o => (int)o["Status"] == status);
@@ -146,7 +146,7 @@ namespace ApiServer
             });
 
             // getCouponList(token, status, startIndex): 1 unused, 2 used, 4 expired; each with its deal.
-            Post(app, store, "getcouponlist", true, (f, user, req) =>
+            Api.Post(app, store, "/getcouponlist", "提示", "请先登录", (f, user, req) =>
             {
                 int status = Api.Int(f, "status");
                 var list = new List<JsonNode>();
@@ -164,7 +164,7 @@ namespace ApiServer
             });
 
             // SendGroupon(couponId, token, phone, callId): an unused deal coupon sent to a phone by SMS.
-            Post(app, store, "sendgroupon", true, (f, user, req) =>
+            Api.Post(app, store, "/sendgroupon", "提示", "请先登录", (f, user, req) =>
             {
                 var coupon = store.Find("coupons", Api.Int(f, "couponid"));
                 string phone = Api.Str(f, "phone");
@@ -181,11 +181,11 @@ namespace ApiServer
                     return Api.Fail("团购券", "请输入正确的手机号！");
                 }
                 SendCoupon(phone, coupon);
-                return Api.Ok(Msg("发送成功", "团购券已通过短信发送到 " + phone));
+                return Api.Ok(Api.Msg("发送成功", "团购券已通过短信发送到 " + phone));
             });
 
             // SubmitLottery(token, dealId, dealSelectId, cityId, callId): one numbered entry per user and deal.
-            Post(app, store, "submitlottery", true, (f, user, req) =>
+            Api.Post(app, store, "/submitlottery", "提示", "请先登录", (f, user, req) =>
             {
                 JsonObject deal, option;
                 IResult refusal = Buyable(store, f, out deal, out option);
@@ -210,11 +210,11 @@ namespace ApiServer
                     entries.Add(entry);
                     deal["Count"] = (int)deal["Count"] + 1;
                 }
-                return Api.Ok(Msg("参与成功", (string)entry["No"]));
+                return Api.Ok(Api.Msg("参与成功", (string)entry["No"]));
             });
 
             // SendVerifyCode(token, phone, callId): a fresh code for this user and phone, sent by SMS.
-            Post(app, store, "sendverifycode", true, (f, user, req) =>
+            Api.Post(app, store, "/sendverifycode", "提示", "请先登录", (f, user, req) =>
             {
                 string phone = Api.Str(f, "phone");
                 if (!PromoEndpoints.IsCellNo(phone))
@@ -229,11 +229,11 @@ namespace ApiServer
                 string code = random.Next(100000, 1000000).ToString();
                 codes.Add(new JsonObject { ["ID"] = store.NextId("smscodes"), ["UserID"] = (int)user["ID"], ["Phone"] = phone, ["Code"] = code });
                 Sms.Send(phone, "您的验证码是 " + code + "，请在绑定手机页面输入。");
-                return Api.Ok(Msg("绑定手机号", "验证码已发送到 " + phone + "，请查收短信。"));
+                return Api.Ok(Api.Msg("绑定手机号", "验证码已发送到 " + phone + "，请查收短信。"));
             });
 
             // BindPhone(token, phone, code, callId): binds the phone the code was sent to.
-            Post(app, store, "bindphone", true, (f, user, req) =>
+            Api.Post(app, store, "/bindphone", "提示", "请先登录", (f, user, req) =>
             {
                 string phone = Api.Str(f, "phone"), code = Api.Str(f, "code");
                 var codes = store.Get("smscodes");
@@ -248,7 +248,7 @@ namespace ApiServer
                 }
                 codes.Remove(sent);
                 user["Phone"] = phone;
-                return Api.Ok(Msg("绑定成功", "手机号 " + phone + " 已绑定"));
+                return Api.Ok(Api.Msg("绑定成功", "手机号 " + phone + " 已绑定"));
             });
         }
 
@@ -299,7 +299,7 @@ namespace ApiServer
                         ["ID"] = store.NextId("coupons"), ["UserID"] = (int)user["ID"], ["DealID"] = (int)deal["ID"], ["OrderID"] = orderId,
                         ["Title"] = (string)deal["ShortTitle"], ["RegionName"] = (string)deal["RegionName"],
                         ["Date"] = (string)deal["Time"], ["IsUsed"] = false, ["IsExpired"] = false,
-                        ["Code"] = Pair(store.NextId("coupons").ToString(), code, 0)
+                        ["Code"] = Api.Pair(store.NextId("coupons").ToString(), code, 0)
                     };
                     coupons.Add(coupon);
                     if (!string.IsNullOrEmpty((string)user["Phone"]))
@@ -308,24 +308,6 @@ namespace ApiServer
                     }
                 }
             }
-        }
-
-        // Maps POST /name; a protected endpoint answers 401 without a known token. Handlers run under the store lock.
-        private static void Post(WebApplication app, Store store, string name, bool login, Func<IFormCollection, JsonObject, HttpRequest, IResult> handler)
-        {
-            app.MapPost("/" + name, async (HttpRequest req) =>
-            {
-                var f = await req.ReadFormAsync();
-                var user = store.UserByToken(Api.Str(f, "token"));
-                if (login && user == null)
-                {
-                    return Api.Fail("提示", "请先登录", 401);
-                }
-                lock (store.Lock)
-                {
-                    return handler(f, user, req);
-                }
-            });
         }
 
         // The Delivery members; the cart sends each as its lower-case form field.
@@ -372,10 +354,10 @@ namespace ApiServer
                     delivery["ID"] = store.NextId("deliveries");
                     store.Get("deliveries").Add(delivery);
                 }
-                extra.Add(Pair("姓名", (string)delivery["Receiver"], 0));
-                extra.Add(Pair("地址", (string)delivery["Province"] + (string)delivery["City"] + (string)delivery["County"] + (string)delivery["Address"], 0));
-                extra.Add(Pair("邮编", (string)delivery["PostCode"], 0));
-                extra.Add(Pair("电话", (string)delivery["PhoneNo"], 0));
+                extra.Add(Api.Pair("姓名", (string)delivery["Receiver"], 0));
+                extra.Add(Api.Pair("地址", (string)delivery["Province"] + (string)delivery["City"] + (string)delivery["County"] + (string)delivery["Address"], 0));
+                extra.Add(Api.Pair("邮编", (string)delivery["PostCode"], 0));
+                extra.Add(Api.Pair("电话", (string)delivery["PhoneNo"], 0));
             }
             decimal unit = Dec(option["Price"]), total = unit * count, off = discount == null ? 0 : Dec(discount["Price"]);
             decimal due = Math.Max(0, total - off), balance = Math.Min(due, Dec(user["Balance"]));
@@ -386,7 +368,7 @@ namespace ApiServer
                 ["Title"] = (string)deal["ShortTitle"], ["Photo"] = (string)deal["Photo"], ["DealType"] = type,
                 ["Count"] = count, ["UnitPrice"] = unit, ["TotalPrice"] = total, ["Price"] = off, ["Balance"] = balance,
                 ["Discount"] = discount == null ? null : Discount(discount),
-                ["DeliveryType"] = type == 2 && time >= 1 && time <= Times.Length ? Pair(time.ToString(), Times[time - 1], 0) : null,
+                ["DeliveryType"] = type == 2 && time >= 1 && time <= Times.Length ? Api.Pair(time.ToString(), Times[time - 1], 0) : null,
                 ["Extra"] = extra, ["ExtraTitle"] = type == 2 ? "收货信息" : null, ["ExtraInfo"] = Api.Str(f, "extrainfo"),
                 ["date"] = DateTime.Now.ToString("s"), ["Status"] = 1, ["StatusMemo"] = "未付款"
             };
@@ -436,7 +418,7 @@ namespace ApiServer
             return new JsonObject
             {
                 ["Balance"] = Dec(user["Balance"]),
-                ["PaymentType"] = new JsonArray(Pair("1", "储蓄卡支付", 0), Pair("2", "信用卡支付", 0)),
+                ["PaymentType"] = new JsonArray(Api.Pair("1", "储蓄卡支付", 0), Api.Pair("2", "信用卡支付", 0)),
                 ["DiscountList"] = list
             };
         }
@@ -508,16 +490,6 @@ namespace ApiServer
         public static DateTime Date(JsonNode n)
         {
             return DateTime.Parse((string)n, CultureInfo.InvariantCulture);
-        }
-
-        private static JsonObject Pair(string id, string name, int type)
-        {
-            return new JsonObject { ["ID"] = id, ["Name"] = name, ["Type"] = type };
-        }
-
-        private static JsonObject Msg(string title, string content)
-        {
-            return new JsonObject { ["Title"] = title, ["Content"] = content };
         }
     }
 }

@@ -14,58 +14,46 @@ namespace ApiServer
         public static void Map(WebApplication app, Store store)
         {
             // getLocalPromo(cityId, lat, lng, range, startIndex, category): the city's coupons within range, nearest first.
-            app.MapPost("/getlocalpromo", async (HttpRequest req) =>
+            Api.Post(app, store, "/getlocalpromo", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
                 int city = Api.Int(f, "cityid"), range = Api.Int(f, "range"), category = Api.Int(f, "category");
                 double lat = Api.Dbl(f, "lat"), lng = Api.Dbl(f, "lng");
-                lock (store.Lock)
-                {
-                    var near = Promos(store, city)
-                        .Select(p => new { P = p, D = Api.Distance(lat, lng, (double)p["Latitude"], (double)p["Longitude"]) })
-                        .Where(x => range <= 0 || x.D <= range).OrderBy(x => x.D).Select(x => x.P).ToList();
-                    var page = Api.Page(near.Where(p => category == 0 || InCategory(store, p, category)), Api.Int(f, "start"));
-                    page["CategoryNavs"] = Navs(store, near);
-                    return Api.Ok(page);
-                }
+                var near = Promos(store, city)
+                    .Select(p => new { P = p, D = Api.Distance(lat, lng, (double)p["Latitude"], (double)p["Longitude"]) })
+                    .Where(x => range <= 0 || x.D <= range).OrderBy(x => x.D).Select(x => x.P).ToList();
+                var page = Api.Page(near.Where(p => category == 0 || InCategory(store, p, category)), Api.Int(f, "start"));
+                page["CategoryNavs"] = Navs(store, near);
+                return Api.Ok(page);
             });
 
             // SearchPromo("<cityId>_2", startIndex, keyword): the city's hottest coupons, most used first.
-            app.MapPost("/searchpromo", async (HttpRequest req) =>
+            Api.Post(app, store, "/searchpromo", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
                 string key = Api.Str(f, "citykey") ?? "", keyword = Api.Str(f, "keyword");
                 int city;
                 int.TryParse(key.Split('_')[0], out city);
-                lock (store.Lock)
-                {
-                    var hot = Promos(store, city)
-                        .Where(p => string.IsNullOrEmpty(keyword) || ((string)p["PromoTitle"] + (string)p["ShopName"]).Contains(keyword))
-                        .OrderByDescending(p => (int)p["DownloadCount"]);
-                    return Api.Ok(Api.Page(hot, Api.Int(f, "start")));
-                }
+                var hot = Promos(store, city)
+                    .Where(p => string.IsNullOrEmpty(keyword) || ((string)p["PromoTitle"] + (string)p["ShopName"]).Contains(keyword))
+                    .OrderByDescending(p => (int)p["DownloadCount"]);
+                return Api.Ok(Api.Page(hot, Api.Int(f, "start")));
             });
 
             // SendPromo(promoId, phone, smsText, deviceId, callId): the coupon goes to the phone by SMS and counts as used once more.
-            app.MapPost("/sendpromo", async (HttpRequest req) =>
+            Api.Post(app, store, "/sendpromo", (f, req) =>
             {
-                var f = await req.ReadFormAsync();
                 string phone = Api.Str(f, "phone");
-                lock (store.Lock)
+                var promo = store.Find("promos", Api.Int(f, "promoid"));
+                if (promo == null)
                 {
-                    var promo = store.Find("promos", Api.Int(f, "promoid"));
-                    if (promo == null)
-                    {
-                        return Api.Fail("优惠券", "该优惠券不存在", 404);
-                    }
-                    if (!IsCellNo(phone))
-                    {
-                        return Api.Fail("优惠券", "请输入正确的手机号！");
-                    }
-                    Sms.Send(phone, (string)promo["SMSText"]);
-                    promo["DownloadCount"] = (int)promo["DownloadCount"] + 1;
-                    return Api.Ok(new JsonObject { ["Title"] = "发送成功", ["Content"] = "优惠券已通过短信发送到 " + phone + "，请查收。" });
+                    return Api.Fail("优惠券", "该优惠券不存在", 404);
                 }
+                if (!IsCellNo(phone))
+                {
+                    return Api.Fail("优惠券", "请输入正确的手机号！");
+                }
+                Sms.Send(phone, (string)promo["SMSText"]);
+                promo["DownloadCount"] = (int)promo["DownloadCount"] + 1;
+                return Api.Ok(Api.Msg("发送成功", "优惠券已通过短信发送到 " + phone + "，请查收。"));
             });
 
             // The disclaimer the coupon page links to (DPWebPage, url=disclaimers.html).

@@ -16,234 +16,164 @@ namespace ApiServer
             Members.MapUploads(app);
 
             // The form template ("reviewform"), filled with the user's own review of the shop when there is one.
-            app.MapPost("/getreviewform", async (HttpRequest req) =>
+            Api.Post(app, store, "/getreviewform", "请先登录", "请先登录", (f, user, req) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
+                var shop = store.Find("shops", Api.Int(f, "shopid"));
+                if (shop == null)
                 {
-                    var user = store.UserByToken(Api.Str(f, "token"));
-                    if (user == null)
-                    {
-                        return Api.Fail("请先登录", "请先登录", 401);
-                    }
-                    var shop = store.Find("shops", Api.Int(f, "shopid"));
-                    if (shop == null)
-                    {
-                        return Api.Fail("点评失败", "没有找到这个商户", 404);
-                    }
-                    var own = OwnReview(store, (int)shop["ID"], (int)user["ID"]);
-                    var list = new JsonArray();
-                    foreach (JsonObject item in store.Get("reviewform"))
-                    {
-                        var o = (JsonObject)item.DeepClone();
-                        if (own != null)
-                        {
-                            string key = FieldOf((string)o["Param"]);
-                            if (own[key] != null)
-                            {
-                                o["Value"] = own[key].ToString();
-                            }
-                        }
-                        list.Add(o);
-                    }
-                    return Api.Ok(new JsonObject { ["List"] = list });
+                    return Api.Fail("点评失败", "没有找到这个商户", 404);
                 }
+                var own = OwnReview(store, (int)shop["ID"], (int)user["ID"]);
+                var list = new JsonArray();
+                foreach (JsonObject item in store.Get("reviewform"))
+                {
+                    var o = (JsonObject)item.DeepClone();
+                    if (own != null)
+                    {
+                        string key = FieldOf((string)o["Param"]);
+                        if (own[key] != null)
+                        {
+                            o["Value"] = own[key].ToString();
+                        }
+                    }
+                    list.Add(o);
+                }
+                return Api.Ok(new JsonObject { ["List"] = list });
             });
 
             // A second review of the same shop by the same user replaces the first (the app's 修改点评).
-            app.MapPost("/addreview", async (HttpRequest req) =>
+            Api.Post(app, store, "/addreview", "请先登录", "请先登录", (f, user, req) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
+                var shop = store.Find("shops", Api.Int(f, "shopid"));
+                if (shop == null)
                 {
-                    var user = store.UserByToken(Api.Str(f, "token"));
-                    if (user == null)
-                    {
-                        return Api.Fail("请先登录", "请先登录", 401);
-                    }
-                    var shop = store.Find("shops", Api.Int(f, "shopid"));
-                    if (shop == null)
-                    {
-                        return Api.Fail("点评失败", "没有找到这个商户", 404);
-                    }
-                    if (shop["Status"] != null && ((int)shop["Status"] == 1 || (int)shop["Status"] == 4))
-                    {
-                        return Api.Fail("点评失败", "该商户暂停点评");
-                    }
-                    int star = Api.Int(f, "star");
-                    if (star < 1 || star > 50)
-                    {
-                        return Api.Fail("点评失败", "请为商户打分");
-                    }
-                    int[] scores = { Api.Int(f, "score1"), Api.Int(f, "score2"), Api.Int(f, "score3") };
-                    if (scores.Any(s => s < 0 || s > 5))
-                    {
-                        return Api.Fail("点评失败", "评分应在1到5之间");
-                    }
-                    string body = (Api.Str(f, "body") ?? "").Trim();
-                    if (body.Length < 50 || body.Length > 2000)
-                    {
-                        return Api.Fail("点评失败", "点评内容应在50到2000字之间");
-                    }
-                    string avg = (Api.Str(f, "avgprice") ?? "").Trim();
-                    double price = 0;
-                    if (avg.Length > 0 && (!double.TryParse(avg, NumberStyles.Float, CultureInfo.InvariantCulture, out price) || price < 0 || price > 999999))
-                    {
-                        return Api.Fail("点评失败", "请输入0-999999范围的数字");
-                    }
-                    string callId = Api.Str(f, "callid");
-                    var reviews = store.Get("reviews");
-                    if (!string.IsNullOrEmpty(callId) && reviews.Any(r => (string)r["CallID"] == callId))
-                    {
-                        return Api.Ok(new JsonObject { ["Title"] = "点评成功", ["Content"] = "感谢您的点评！" });
-                    }
-                    var review = OwnReview(store, (int)shop["ID"], (int)user["ID"]);
-                    bool isNew = review == null;
-                    if (isNew)
-                    {
-                        review = new JsonObject { ["ID"] = store.NextId("reviews"), ["ShopID"] = (int)shop["ID"], ["UserID"] = (int)user["ID"] };
-                        reviews.Add(review);
-                    }
-                    review["Star"] = star;
-                    review["Score1"] = scores[0];
-                    review["Score2"] = scores[1];
-                    review["Score3"] = scores[2];
-                    review["AvgPrice"] = avg;
-                    review["PriceText"] = avg.Length > 0 ? "人均￥" + avg : "";
-                    review["Setag"] = Api.Str(f, "setag") ?? "";
-                    review["ReviewBody"] = body;
-                    review["Time"] = Members.Now();
-                    review["CallID"] = callId;
-                    if (isNew)
-                    {
-                        int points = Members.AddScore(store, user, 20, "点评");
-                        return Api.Ok(new JsonObject { ["Title"] = "点评成功", ["Content"] = "感谢您的点评，获得" + points + "积分！" });
-                    }
-                    return Api.Ok(new JsonObject { ["Title"] = "修改成功", ["Content"] = "您的点评已更新！" });
+                    return Api.Fail("点评失败", "没有找到这个商户", 404);
                 }
+                if (shop["Status"] != null && ((int)shop["Status"] == 1 || (int)shop["Status"] == 4))
+                {
+                    return Api.Fail("点评失败", "该商户暂停点评");
+                }
+                int star = Api.Int(f, "star");
+                if (star < 1 || star > 50)
+                {
+                    return Api.Fail("点评失败", "请为商户打分");
+                }
+                int[] scores = { Api.Int(f, "score1"), Api.Int(f, "score2"), Api.Int(f, "score3") };
+                if (scores.Any(s => s < 0 || s > 5))
+                {
+                    return Api.Fail("点评失败", "评分应在1到5之间");
+                }
+                string body = (Api.Str(f, "body") ?? "").Trim();
+                if (body.Length < 50 || body.Length > 2000)
+                {
+                    return Api.Fail("点评失败", "点评内容应在50到2000字之间");
+                }
+                string avg = (Api.Str(f, "avgprice") ?? "").Trim();
+                double price = 0;
+                if (avg.Length > 0 && (!double.TryParse(avg, NumberStyles.Float, CultureInfo.InvariantCulture, out price) || price < 0 || price > 999999))
+                {
+                    return Api.Fail("点评失败", "请输入0-999999范围的数字");
+                }
+                string callId = Api.Str(f, "callid");
+                var reviews = store.Get("reviews");
+                if (!string.IsNullOrEmpty(callId) && reviews.Any(r => (string)r["CallID"] == callId))
+                {
+                    return Api.Ok(Api.Msg("点评成功", "感谢您的点评！"));
+                }
+                var review = OwnReview(store, (int)shop["ID"], (int)user["ID"]);
+                bool isNew = review == null;
+                if (isNew)
+                {
+                    review = new JsonObject { ["ID"] = store.NextId("reviews"), ["ShopID"] = (int)shop["ID"], ["UserID"] = (int)user["ID"] };
+                    reviews.Add(review);
+                }
+                review["Star"] = star;
+                review["Score1"] = scores[0];
+                review["Score2"] = scores[1];
+                review["Score3"] = scores[2];
+                review["AvgPrice"] = avg;
+                review["PriceText"] = avg.Length > 0 ? "人均￥" + avg : "";
+                review["Setag"] = Api.Str(f, "setag") ?? "";
+                review["ReviewBody"] = body;
+                review["Time"] = Members.Now();
+                review["CallID"] = callId;
+                if (isNew)
+                {
+                    int points = Members.AddScore(store, user, 20, "点评");
+                    return Api.Ok(Api.Msg("点评成功", "感谢您的点评，获得" + points + "积分！"));
+                }
+                return Api.Ok(Api.Msg("修改成功", "您的点评已更新！"));
             });
 
-            app.MapPost("/addshopphoto", async (HttpRequest req) =>
+            Api.Post(app, store, "/addshopphoto", "请先登录", "请先登录", (f, user, req) =>
             {
-                var f = await req.ReadFormAsync();
                 var file = f.Files.GetFile("photo");
-                lock (store.Lock)
+                var shop = store.Find("shops", Api.Int(f, "shopid"));
+                if (shop == null)
                 {
-                    var user = store.UserByToken(Api.Str(f, "token"));
-                    if (user == null)
-                    {
-                        return Api.Fail("请先登录", "请先登录", 401);
-                    }
-                    var shop = store.Find("shops", Api.Int(f, "shopid"));
-                    if (shop == null)
-                    {
-                        return Api.Fail("上传失败", "没有找到这个商户", 404);
-                    }
-                    if (file == null || file.Length == 0)
-                    {
-                        return Api.Fail("上传失败", "请选择照片");
-                    }
-                    string callId = Api.Str(f, "callid");
-                    var photos = store.Get("photos");
-                    if (!string.IsNullOrEmpty(callId) && photos.Any(p => (string)p["CallID"] == callId))
-                    {
-                        return Api.Ok(new JsonObject { ["Title"] = "上传成功", ["Content"] = "照片已上传" });
-                    }
-                    int id = store.NextId("photos");
-                    string url = Members.SavePhoto(req, "p" + id, Members.ReadAll(file));
-                    photos.Add(new JsonObject
-                    {
-                        ["ID"] = id,
-                        ["ShopID"] = (int)shop["ID"],
-                        ["UserID"] = (int)user["ID"],
-                        ["Url"] = url,
-                        ["ThumbUrl"] = url,
-                        ["Name"] = Api.Str(f, "name") ?? "",
-                        ["Price"] = ParsePrice(Api.Str(f, "price")),
-                        ["Star"] = Api.Int(f, "star"),
-                        ["Time"] = Members.Now(),
-                        ["Tag"] = Api.Int(f, "tag"),
-                        ["CallID"] = callId
-                    });
-                    int sync = Api.Int(f, "sync") & (int)user["FeedFlag"];
-                    if (sync != 0)
-                    {
-                        Console.WriteLine("Feed " + sync + ": " + (string)user["NickName"] + " 上传了" + (string)shop["Name"] + "的照片");
-                    }
-                    int points = Members.AddScore(store, user, 5, "上传照片");
-                    return Api.Ok(new JsonObject { ["Title"] = "上传成功", ["Content"] = "照片已上传，获得" + points + "积分！" });
+                    return Api.Fail("上传失败", "没有找到这个商户", 404);
                 }
+                if (file == null || file.Length == 0)
+                {
+                    return Api.Fail("上传失败", "请选择照片");
+                }
+                string callId = Api.Str(f, "callid");
+                var photos = store.Get("photos");
+                if (!string.IsNullOrEmpty(callId) && photos.Any(p => (string)p["CallID"] == callId))
+                {
+                    return Api.Ok(Api.Msg("上传成功", "照片已上传"));
+                }
+                int id = store.NextId("photos");
+                string url = Members.SavePhoto(req, "p" + id, Members.ReadAll(file));
+                photos.Add(new JsonObject
+                {
+                    ["ID"] = id,
+                    ["ShopID"] = (int)shop["ID"],
+                    ["UserID"] = (int)user["ID"],
+                    ["Url"] = url,
+                    ["ThumbUrl"] = url,
+                    ["Name"] = Api.Str(f, "name") ?? "",
+                    ["Price"] = ParsePrice(Api.Str(f, "price")),
+                    ["Star"] = Api.Int(f, "star"),
+                    ["Time"] = Members.Now(),
+                    ["Tag"] = Api.Int(f, "tag"),
+                    ["CallID"] = callId
+                });
+                int sync = Api.Int(f, "sync") & (int)user["FeedFlag"];
+                if (sync != 0)
+                {
+                    Console.WriteLine("Feed " + sync + ": " + (string)user["NickName"] + " 上传了" + (string)shop["Name"] + "的照片");
+                }
+                int points = Members.AddScore(store, user, 5, "上传照片");
+                return Api.Ok(Api.Msg("上传成功", "照片已上传，获得" + points + "积分！"));
             });
 
             // Only the uploader edits; an empty price keeps the old one.
-            app.MapPost("/updatephoto", async (HttpRequest req) =>
+            Api.Post(app, store, "/updatephoto", "请先登录", "请先登录", (f, user, req) =>
             {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
+                var photo = store.Find("photos", Api.Int(f, "photoid"));
+                if (photo == null)
                 {
-                    var user = store.UserByToken(Api.Str(f, "token"));
-                    if (user == null)
-                    {
-                        return Api.Fail("请先登录", "请先登录", 401);
-                    }
-                    var photo = store.Find("photos", Api.Int(f, "photoid"));
-                    if (photo == null)
-                    {
-                        return Api.Fail("编辑失败", "没有找到这张照片", 404);
-                    }
-                    if ((int)photo["UserID"] != (int)user["ID"])
-                    {
-                        return Api.Fail("编辑失败", "只能编辑自己上传的照片", 403);
-                    }
-                    photo["Name"] = Api.Str(f, "name") ?? "";
-                    photo["Star"] = Api.Int(f, "star");
-                    photo["Tag"] = Api.Int(f, "tag");
-                    string price = Api.Str(f, "price");
-                    if (!string.IsNullOrEmpty(price))
-                    {
-                        photo["Price"] = ParsePrice(price);
-                    }
-                    return Api.Ok(new JsonObject { ["Title"] = "修改成功", ["Content"] = "照片信息已更新" });
+                    return Api.Fail("编辑失败", "没有找到这张照片", 404);
                 }
+                if ((int)photo["UserID"] != (int)user["ID"])
+                {
+                    return Api.Fail("编辑失败", "只能编辑自己上传的照片", 403);
+                }
+                photo["Name"] = Api.Str(f, "name") ?? "";
+                photo["Star"] = Api.Int(f, "star");
+                photo["Tag"] = Api.Int(f, "tag");
+                string price = Api.Str(f, "price");
+                if (!string.IsNullOrEmpty(price))
+                {
+                    photo["Price"] = ParsePrice(price);
+                }
+                return Api.Ok(Api.Msg("修改成功", "照片信息已更新"));
             });
 
             // userid 0 means the user of the token; RelativeShop carries the shops, whose names the list shows.
-            app.MapPost("/getuserreviewlist", async (HttpRequest req) =>
-            {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
-                {
-                    var user = Members.UserOf(store, f);
-                    if (user == null)
-                    {
-                        return Members.NoUser(f);
-                    }
-                    var items = store.Get("reviews").Where(r => (int)r["UserID"] == (int)user["ID"])
-                        .OrderByDescending(r => (string)r["Time"]).Select(r => (JsonNode)ReviewJson(store, (JsonObject)r)).ToList();
-                    var page = Api.Page(items, Api.Int(f, "start"));
-                    page["OwnerReview"] = null;
-                    page["RelativeShop"] = RelativeShops(store, (JsonArray)page["List"]);
-                    return Api.Ok(page);
-                }
-            });
-
-            app.MapPost("/getuserphotolist", async (HttpRequest req) =>
-            {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
-                {
-                    var user = Members.UserOf(store, f);
-                    if (user == null)
-                    {
-                        return Members.NoUser(f);
-                    }
-                    var items = store.Get("photos").Where(p => (int)p["UserID"] == (int)user["ID"])
-                        .OrderByDescending(p => (string)p["Time"]).Select(p => (JsonNode)PhotoJson(store, (JsonObject)p)).ToList();
-                    var page = Api.Page(items, Api.Int(f, "start"));
-                    page["RelativeShop"] = RelativeShops(store, (JsonArray)page["List"]);
-                    return Api.Ok(page);
-                }
-            });
+            Members.Post(app, store, "/getuserreviewlist", (f, user) => UserList(store, f, user, "reviews"));
+            Members.Post(app, store, "/getuserphotolist", (f, user) => UserList(store, f, user, "photos"));
         }
 
         // The user's latest review of the shop.
@@ -280,35 +210,19 @@ namespace ApiServer
             return double.TryParse(price, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? (int)Math.Round(v) : 0;
         }
 
-        // Stored reviews and photos in the shape of the Review / ShopPhoto entities (User filled in).
-        public static JsonObject ReviewJson(Store store, JsonObject r)
+        // The user's reviews or photos, newest first, in the shape of the Review / ShopPhoto entities (User filled
+        // in); the review list also carries OwnerReview.
+        private static IResult UserList(Store store, IFormCollection f, JsonObject user, string collection)
         {
-            return Strip(store, r);
-        }
-
-        public static JsonObject PhotoJson(Store store, JsonObject p)
-        {
-            return Strip(store, p);
-        }
-
-        private static JsonObject Strip(Store store, JsonObject stored)
-        {
-            var o = new JsonObject();
-            foreach (var kv in stored)
+            var items = store.Get(collection).Where(n => (int)n["UserID"] == (int)user["ID"])
+                .OrderByDescending(n => (string)n["Time"]).Select(n => (JsonNode)Members.WithUser(store, (JsonObject)n, "CallID")).ToList();
+            var page = Api.Page(items, Api.Int(f, "start"));
+            if (collection == "reviews")
             {
-                if (kv.Key != "CallID")
-                {
-                    o[kv.Key] = kv.Value == null ? null : kv.Value.DeepClone();
-                }
+                page["OwnerReview"] = null;
             }
-            o["User"] = Members.UserJson(store, (int)stored["UserID"]);
-            return o;
-        }
-
-        private static JsonArray RelativeShops(Store store, JsonArray list)
-        {
             var shops = new JsonArray();
-            foreach (int id in list.Select(n => (int)n["ShopID"]).Distinct())
+            foreach (int id in ((JsonArray)page["List"]).Select(n => (int)n["ShopID"]).Distinct())
             {
                 var shop = store.Find("shops", id);
                 if (shop != null)
@@ -316,7 +230,8 @@ namespace ApiServer
                     shops.Add(shop.DeepClone());
                 }
             }
-            return shops;
+            page["RelativeShop"] = shops;
+            return Api.Ok(page);
         }
     }
 }

@@ -14,43 +14,28 @@ namespace ApiServer
     {
         private static readonly int[] Ranges = { 500, 1000, 2000, 5000 };
 
-        // index sent by the check-in page -> text shown in the lists
-        private static readonly string[] QueuingText = { "", "无人等位", "1-5人", "5-10人", "10-20人", "20人以上" };
-
         // nearby dishes are looked for within this distance (metres)
         private const int DishRange = 5000;
 
         public static void Map(WebApplication app, Store store)
         {
-            Post(app, store, "/getlocalcategory", f => GetLocalCategory(store));
-            Post(app, store, "/getcategory", f => Api.Ok(Categories(store)));
-            Post(app, store, "/getregion", f => Api.Ok(Regions(store, Api.Int(f, "cityid"))));
-            Post(app, store, "/getlocalshop", f => GetLocalShop(store, f));
-            Post(app, store, "/searchshop", f => SearchShop(store, f));
-            Post(app, store, "/getrankindex", f => GetRankIndex(store, Api.Int(f, "cityid")));
-            Post(app, store, "/searchrank", f => SearchRank(store, f));
-            Post(app, store, "/getlocaldish", f => GetLocalDish(store, f));
-            Post(app, store, "/getshoplist", f => GetShopList(store, f));
-            Post(app, store, "/getshop", f => GetShop(store, f));
-            Post(app, store, "/getreview", f => GetReview(store, f));
-            Post(app, store, "/getshopdish", f => GetShopDish(store, f));
-            Post(app, store, "/getshopphotolist", f => GetShopPhotoList(store, f));
-            Post(app, store, "/getdishphotolist", f => GetDishPhotoList(store, f));
-            Post(app, store, "/getshopcheckin", f => GetShopCheckIn(store, f));
-            Post(app, store, "/addfavoriteshop", f => ChangeFavorite(store, f, true));
-            Post(app, store, "/delfavoriteshop", f => ChangeFavorite(store, f, false));
-        }
-
-        private static void Post(WebApplication app, Store store, string path, Func<IFormCollection, IResult> handler)
-        {
-            app.MapPost(path, async (HttpRequest req) =>
-            {
-                var f = await req.ReadFormAsync();
-                lock (store.Lock)
-                {
-                    return handler(f);
-                }
-            });
+            Api.Post(app, store, "/getlocalcategory", (f, req) => GetLocalCategory(store));
+            Api.Post(app, store, "/getcategory", (f, req) => Api.Ok(Categories(store)));
+            Api.Post(app, store, "/getregion", (f, req) => Api.Ok(Regions(store, Api.Int(f, "cityid"))));
+            Api.Post(app, store, "/getlocalshop", (f, req) => GetLocalShop(store, f));
+            Api.Post(app, store, "/searchshop", (f, req) => SearchShop(store, f));
+            Api.Post(app, store, "/getrankindex", (f, req) => GetRankIndex(store, Api.Int(f, "cityid")));
+            Api.Post(app, store, "/searchrank", (f, req) => SearchRank(store, f));
+            Api.Post(app, store, "/getlocaldish", (f, req) => GetLocalDish(store, f));
+            Api.Post(app, store, "/getshoplist", (f, req) => GetShopList(store, f));
+            Api.Post(app, store, "/getshop", (f, req) => GetShop(store, f));
+            Api.Post(app, store, "/getreview", (f, req) => GetReview(store, f));
+            Api.Post(app, store, "/getshopdish", (f, req) => GetShopDish(store, f));
+            Api.Post(app, store, "/getshopphotolist", (f, req) => GetShopPhotoList(store, f));
+            Api.Post(app, store, "/getdishphotolist", (f, req) => GetDishPhotoList(store, f));
+            Api.Post(app, store, "/getshopcheckin", (f, req) => GetShopCheckIn(store, f));
+            Api.Post(app, store, "/addfavoriteshop", "提示", "请先登录", (f, user, req) => ChangeFavorite(store, f, user, true));
+            Api.Post(app, store, "/delfavoriteshop", "提示", "请先登录", (f, user, req) => ChangeFavorite(store, f, user, false));
         }
 
         #region Categories, regions, rankings
@@ -150,7 +135,7 @@ namespace ApiServer
             var rangeNavs = new JsonArray();
             foreach (int r in Ranges)
             {
-                rangeNavs.Add(Pair(r.ToString(CultureInfo.InvariantCulture), r + "米", 1));
+                rangeNavs.Add(Api.Pair(r.ToString(CultureInfo.InvariantCulture), r + "米", 1));
             }
             result["RangeNavs"] = rangeNavs;
             result["CategoryNavs"] = Categories(store);
@@ -243,20 +228,20 @@ namespace ApiServer
             var navs = new JsonArray();
             if (nearby)
             {
-                navs.Add(Pair("-1", "按距离", 1));
+                navs.Add(Api.Pair("-1", "按距离", 1));
             }
             else
             {
-                navs.Add(Pair("-1", "默认排序", 1));
+                navs.Add(Api.Pair("-1", "默认排序", 1));
                 // offered only when the request carried a position
-                navs.Add(Pair("1", "按距离", located ? 1 : 0));
+                navs.Add(Api.Pair("1", "按距离", located ? 1 : 0));
             }
-            navs.Add(Pair("2", "按星级", 1));
-            navs.Add(Pair("3", "按点评数", 1));
-            navs.Add(Pair("4", "按人均价格", 1));
-            navs.Add(Pair("5", "团购商户优先", 1));
-            navs.Add(Pair("6", "优惠券商户优先", 1));
-            navs.Add(Pair("7", "会员卡商户优先", 1));
+            navs.Add(Api.Pair("2", "按星级", 1));
+            navs.Add(Api.Pair("3", "按点评数", 1));
+            navs.Add(Api.Pair("4", "按人均价格", 1));
+            navs.Add(Api.Pair("5", "团购商户优先", 1));
+            navs.Add(Api.Pair("6", "优惠券商户优先", 1));
+            navs.Add(Api.Pair("7", "会员卡商户优先", 1));
             return navs;
         }
 
@@ -405,7 +390,7 @@ namespace ApiServer
                 return Api.Fail("提示", "该商户不存在", 404);
             }
             var photos = Photos(store, p => I(p["ShopID"]) == shopId);
-            return Api.Ok(Page(photos, Api.Int(f, "start"), Api.Int(f, "pagesize")));
+            return Api.Ok(Api.Page(photos, Api.Int(f, "start"), Api.Int(f, "pagesize")));
         }
 
         private static IResult GetDishPhotoList(Store store, IFormCollection f)
@@ -425,7 +410,7 @@ namespace ApiServer
             {
                 return Api.Fail("提示", "这道菜还没有图片", 404);
             }
-            return Api.Ok(Page(photos, Api.Int(f, "start"), Api.Int(f, "pagesize")));
+            return Api.Ok(Api.Page(photos, Api.Int(f, "start"), Api.Int(f, "pagesize")));
         }
 
         // One row per member who checked in here: the latest check-in with the member's count,
@@ -465,47 +450,45 @@ namespace ApiServer
         public static JsonObject Mayor(Store store, int shopId)
         {
             var shop = store.Find("shops", shopId);
-            if (shop != null && I(shop["MayorID"]) > 0 && store.Find("users", I(shop["MayorID"])) != null)
-            {
-                int id = I(shop["MayorID"]);
-                var u = UserOut(store, id);
-                return new JsonObject
-                {
-                    ["UserID"] = id,
-                    ["NickName"] = u["NickName"]?.DeepClone(),
-                    ["Avatar"] = u["Avatar"]?.DeepClone(),
-                    ["Time"] = S(shop["MayorTime"]) ?? "2012-01-01T00:00:00",
-                    ["Count"] = Objects(store, "checkins").Count(c => I(c["ShopID"]) == shopId && I(c["UserID"]) == id)
-                };
-            }
             var counts = new Dictionary<int, int>();
             int leader = 0;
-            DateTime since = DateTime.MinValue;
-            var checkins = Objects(store, "checkins").Where(c => I(c["ShopID"]) == shopId)
-                .OrderBy(c => T(c["Time"])).ThenBy(c => I(c["ID"]));
-            foreach (var c in checkins)
+            string time;
+            if (shop != null && I(shop["MayorID"]) > 0 && store.Find("users", I(shop["MayorID"])) != null)
             {
-                int uid = I(c["UserID"]);
-                int n;
-                counts.TryGetValue(uid, out n);
-                counts[uid] = n + 1;
-                if (leader == 0 || (uid != leader && counts[uid] > counts[leader]))
+                leader = I(shop["MayorID"]);
+                time = S(shop["MayorTime"]) ?? "2012-01-01T00:00:00";
+                counts[leader] = Objects(store, "checkins").Count(c => I(c["ShopID"]) == shopId && I(c["UserID"]) == leader);
+            }
+            else
+            {
+                DateTime since = DateTime.MinValue;
+                var checkins = Objects(store, "checkins").Where(c => I(c["ShopID"]) == shopId)
+                    .OrderBy(c => T(c["Time"])).ThenBy(c => I(c["ID"]));
+                foreach (var c in checkins)
                 {
-                    leader = uid;
-                    since = T(c["Time"]);
+                    int uid = I(c["UserID"]);
+                    int n;
+                    counts.TryGetValue(uid, out n);
+                    counts[uid] = n + 1;
+                    if (leader == 0 || (uid != leader && counts[uid] > counts[leader]))
+                    {
+                        leader = uid;
+                        since = T(c["Time"]);
+                    }
                 }
+                if (leader == 0)
+                {
+                    return null;
+                }
+                time = since.ToString("s", CultureInfo.InvariantCulture);
             }
-            if (leader == 0)
-            {
-                return null;
-            }
-            var user = UserOut(store, leader);
+            var user = Members.UserJson(store, leader);
             return new JsonObject
             {
                 ["UserID"] = leader,
                 ["NickName"] = user["NickName"]?.DeepClone(),
                 ["Avatar"] = user["Avatar"]?.DeepClone(),
-                ["Time"] = since.ToString("s", CultureInfo.InvariantCulture),
+                ["Time"] = time,
                 ["Count"] = counts[leader]
             };
         }
@@ -515,13 +498,8 @@ namespace ApiServer
         #region Favourites
 
         // stored per user as "FavShopIDs": [shop IDs], the newest last
-        private static IResult ChangeFavorite(Store store, IFormCollection f, bool add)
+        private static IResult ChangeFavorite(Store store, IFormCollection f, JsonObject user, bool add)
         {
-            var user = store.UserByToken(Api.Str(f, "token"));
-            if (user == null)
-            {
-                return Api.Fail("提示", "请先登录", 401);
-            }
             int shopId = Api.Int(f, "shopid");
             var shop = store.Find("shops", shopId);
             if (shop == null)
@@ -540,20 +518,20 @@ namespace ApiServer
             {
                 if (present.Count > 0)
                 {
-                    return Api.Ok(Msg("收藏商户", "您已经收藏过" + name + "了"));
+                    return Api.Ok(Api.Msg("收藏商户", "您已经收藏过" + name + "了"));
                 }
                 ids.Add(shopId);
-                return Api.Ok(Msg("收藏成功", "已将" + name + "加入收藏"));
+                return Api.Ok(Api.Msg("收藏成功", "已将" + name + "加入收藏"));
             }
             if (present.Count == 0)
             {
-                return Api.Ok(Msg("取消收藏", name + "不在您的收藏中"));
+                return Api.Ok(Api.Msg("取消收藏", name + "不在您的收藏中"));
             }
             foreach (var n in present)
             {
                 ids.Remove(n);
             }
-            return Api.Ok(Msg("取消收藏成功", "已将" + name + "从收藏中移除"));
+            return Api.Ok(Api.Msg("取消收藏成功", "已将" + name + "从收藏中移除"));
         }
 
         #endregion
@@ -585,19 +563,7 @@ namespace ApiServer
             var deals = Deals(store, shop);
             if (deals.Count > 0)
             {
-                var list = new JsonArray();
-                foreach (var d in deals)
-                {
-                    list.Add(d.DeepClone());
-                }
-                o["Deals"] = new JsonObject
-                {
-                    ["List"] = list,
-                    ["StartIndex"] = 0,
-                    ["NextStartIndex"] = list.Count,
-                    ["IsEnd"] = true,
-                    ["RecordCount"] = list.Count
-                };
+                o["Deals"] = Api.Page(deals, 0, int.MaxValue);
             }
             return o;
         }
@@ -630,21 +596,14 @@ namespace ApiServer
                     .Where(p => I(p["ShopID"]) == I(dish["ShopID"]) && S(p["Name"]) == S(dish["Name"]))
                     .OrderByDescending(p => T(p["Time"])).FirstOrDefault();
             }
-            return pic == null ? null : PhotoOut(store, pic);
+            return pic == null ? null : Members.WithUser(store, pic);
         }
 
         private static List<JsonNode> Photos(Store store, Func<JsonObject, bool> which)
         {
             return Objects(store, "photos").Where(which)
                 .OrderByDescending(p => T(p["Time"])).ThenByDescending(p => I(p["ID"]))
-                .Select(p => (JsonNode)PhotoOut(store, p)).ToList();
-        }
-
-        private static JsonObject PhotoOut(Store store, JsonObject photo)
-        {
-            var o = (JsonObject)photo.DeepClone();
-            o["User"] = UserOut(store, I(photo["UserID"]));
-            return o;
+                .Select(p => (JsonNode)Members.WithUser(store, p)).ToList();
         }
 
         private static JsonObject ReviewOut(Store store, JsonObject review)
@@ -657,7 +616,7 @@ namespace ApiServer
                 ["Time"] = review["Time"]?.DeepClone(),
                 ["PriceText"] = S(review["PriceText"]),
                 ["ReviewBody"] = S(review["ReviewBody"]),
-                ["User"] = UserOut(store, I(review["UserID"]))
+                ["User"] = Members.UserJson(store, I(review["UserID"]))
             };
         }
 
@@ -667,14 +626,14 @@ namespace ApiServer
             int index;
             if (queuing != null && int.TryParse(queuing, out index))
             {
-                queuing = index > 0 && index < QueuingText.Length ? QueuingText[index] : "";
+                queuing = index > 0 && index < CheckinEndpoints.Queuings.Length ? CheckinEndpoints.Queuings[index] : "";
             }
             return new JsonObject
             {
                 ["ID"] = I(checkin["ID"]),
                 ["ShopID"] = I(shop["ID"]),
                 ["ShopName"] = S(shop["Name"]),
-                ["User"] = UserOut(store, I(checkin["UserID"])),
+                ["User"] = Members.UserJson(store, I(checkin["UserID"])),
                 ["Star"] = I(checkin["Star"]),
                 ["Time"] = checkin["Time"]?.DeepClone(),
                 ["Tips"] = S(checkin["Tips"]),
@@ -685,61 +644,9 @@ namespace ApiServer
             };
         }
 
-        // the public part of a member (never the password or token)
-        private static JsonObject UserOut(Store store, int userId)
-        {
-            var u = store.Find("users", userId);
-            if (u == null)
-            {
-                return new JsonObject { ["UserID"] = userId, ["NickName"] = "匿名用户", ["Avatar"] = "", ["UserPower"] = 0, ["Level"] = 0 };
-            }
-            return new JsonObject
-            {
-                ["UserID"] = UserId(u),
-                ["NickName"] = S(u["NickName"]),
-                ["Avatar"] = S(u["Avatar"]) ?? "",
-                ["UserPower"] = I(u["UserPower"]),
-                ["Level"] = I(u["Level"])
-            };
-        }
-
         private static int UserId(JsonObject user)
         {
             return user["UserID"] != null ? I(user["UserID"]) : I(user["ID"]);
-        }
-
-        private static JsonObject Pair(string id, string name, int type)
-        {
-            return new JsonObject { ["ID"] = id, ["Name"] = name, ["Type"] = type };
-        }
-
-        private static JsonObject Msg(string title, string content)
-        {
-            return new JsonObject { ["Title"] = title, ["Content"] = content };
-        }
-
-        // paging with the size the app asks for (0 = the usual page size)
-        private static JsonObject Page(List<JsonNode> items, int start, int size)
-        {
-            if (size <= 0 || size == Api.PageSize)
-            {
-                return Api.Page(items, start);
-            }
-            start = Math.Max(0, start);
-            var list = new JsonArray();
-            foreach (var n in items.Skip(start).Take(size))
-            {
-                list.Add(n.DeepClone());
-            }
-            int next = start + list.Count;
-            return new JsonObject
-            {
-                ["List"] = list,
-                ["StartIndex"] = start,
-                ["NextStartIndex"] = next,
-                ["IsEnd"] = next >= items.Count,
-                ["RecordCount"] = items.Count
-            };
         }
 
         #endregion

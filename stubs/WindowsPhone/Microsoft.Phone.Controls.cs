@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Navigation;
 using Microsoft.Phone.Shell;
 
@@ -12,20 +13,12 @@ namespace Microsoft.Phone.Controls
 {
     public enum PageOrientation
     {
-        None = 0,
-        Portrait = 1,
-        Landscape = 2,
-        PortraitUp = 5,
-        PortraitDown = 9,
-        LandscapeLeft = 18,
-        LandscapeRight = 34
+        Portrait = 1
     }
 
     public enum SupportedPageOrientation
     {
-        Portrait = 1,
-        Landscape = 2,
-        PortraitOrLandscape = 3
+        Portrait = 1
     }
 
     public class PhoneApplicationPage : Page
@@ -36,107 +29,41 @@ namespace Microsoft.Phone.Controls
 
         public SupportedPageOrientation SupportedOrientations { get; set; }
 
-        protected virtual void OnBackKeyPress(CancelEventArgs e)
+        // protected internal: the frame calls them; the app overrides them as protected.
+        protected internal virtual void OnBackKeyPress(CancelEventArgs e)
         {
         }
 
-        protected virtual void OnRemovedFromJournal(JournalEntryRemovedEventArgs e)
+        protected internal virtual void OnRemovedFromJournal(JournalEntryRemovedEventArgs e)
         {
-        }
-
-        internal void CallBackKeyPress(CancelEventArgs e)
-        {
-            this.OnBackKeyPress(e);
-        }
-
-        internal void CallRemovedFromJournal(JournalEntryRemovedEventArgs e)
-        {
-            this.OnRemovedFromJournal(e);
         }
     }
 
     public class PhoneApplicationFrame : Frame
     {
-        public PageOrientation Orientation { get; set; }
     }
 
     public class TransitionFrame : PhoneApplicationFrame
     {
     }
 
-    public class TemplatedItemsControl<T> : ItemsControl where T : FrameworkElement, new()
+    // Pivot and Panorama.
+    public abstract class PhoneSelectorBase : SelectingItemsControl
     {
-    }
-
-    // Shared selection logic of Pivot and Panorama (EventHandler<SelectionChangedEventArgs>).
-    public abstract class PhoneSelectorBase<T> : TemplatedItemsControl<T> where T : FrameworkElement, new()
-    {
-        private object selectedItem;
-        private int selectedIndex = -1;
-
-        public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
+        private bool raised;
 
         public object Title { get; set; }
 
-        public object SelectedItem
+        internal override void RaiseSelectionChanged(object addedItem)
         {
-            get
-            {
-                return this.selectedItem;
-            }
-            set
-            {
-                int idx = value == null ? -1 : this.Items.IndexOf(value);
-                this.Select(idx < 0 ? null : value, idx);
-            }
-        }
-
-        public int SelectedIndex
-        {
-            get
-            {
-                return this.selectedIndex;
-            }
-            set
-            {
-                if (value < 0 || value >= this.Items.Count)
-                {
-                    this.Select(null, -1);
-                }
-                else
-                {
-                    this.Select(this.Items[value], value);
-                }
-            }
-        }
-
-        private bool raised;
-
-        private void Select(object item, int index)
-        {
-            object old = this.selectedItem;
-            this.selectedIndex = index;
-            this.selectedItem = item;
-            if (object.Equals(old, item))
-            {
-                return;
-            }
             this.raised = true;
-            if (this.SelectionChanged != null)
-            {
-                this.SelectionChanged(this, new SelectionChangedEventArgs(old != null ? new List<object> { old } : null, item != null ? new List<object> { item } : null) { OriginalSource = this });
-            }
+            base.RaiseSelectionChanged(addedItem);
         }
 
         // The first item is selected (silently) as soon as there is one; removing the selected
         // item selects the item now at its place (or the last).
-        internal override void ItemsChanged()
+        internal override void SelectionLost()
         {
-            if (this.selectedItem != null && this.Items.Contains(this.selectedItem))
-            {
-                this.selectedIndex = this.Items.IndexOf(this.selectedItem);
-                return;
-            }
             if (this.Items.Count == 0)
             {
                 this.selectedItem = null;
@@ -158,16 +85,12 @@ namespace Microsoft.Phone.Controls
         {
             if (!this.raised && this.selectedItem != null)
             {
-                this.raised = true;
-                if (this.SelectionChanged != null)
-                {
-                    this.SelectionChanged(this, new SelectionChangedEventArgs(null, new List<object> { this.selectedItem }) { OriginalSource = this });
-                }
+                this.RaiseSelectionChanged(this.selectedItem);
             }
         }
     }
 
-    public class Pivot : PhoneSelectorBase<PivotItem>
+    public class Pivot : PhoneSelectorBase
     {
     }
 
@@ -181,7 +104,7 @@ namespace Microsoft.Phone.Controls
         public bool IsLocked { get; set; }
     }
 
-    public class Panorama : PhoneSelectorBase<PanoramaItem>
+    public class Panorama : PhoneSelectorBase
     {
     }
 
@@ -191,70 +114,17 @@ namespace Microsoft.Phone.Controls
     }
 
     // Toolkit ListPicker: selects item 0 (raising SelectionChanged) when items arrive.
-    public class ListPicker : ItemsControl
+    public class ListPicker : SelectingItemsControl
     {
-        private object selectedItem;
-        private int selectedIndex = -1;
-
-        public event SelectionChangedEventHandler SelectionChanged;
-
         public object Header { get; set; }
 
-        public object SelectedItem
+        internal override bool RefusesInvalid
         {
-            get
-            {
-                return this.selectedItem;
-            }
-            set
-            {
-                int idx = value == null ? -1 : this.Items.IndexOf(value);
-                if (idx < 0 && value != null)
-                {
-                    throw new InvalidOperationException("SelectedItem must always be set to a valid value.");
-                }
-                this.Select(value, idx);
-            }
+            get { return true; }
         }
 
-        public int SelectedIndex
+        internal override void SelectionLost()
         {
-            get
-            {
-                return this.selectedIndex;
-            }
-            set
-            {
-                if (value < -1 || value >= this.Items.Count)
-                {
-                    throw new InvalidOperationException("SelectedIndex must always be set to a valid value.");
-                }
-                this.Select(value < 0 ? null : this.Items[value], value);
-            }
-        }
-
-        private void Select(object item, int index)
-        {
-            object old = this.selectedItem;
-            this.selectedIndex = index;
-            this.selectedItem = item;
-            if (object.Equals(old, item))
-            {
-                return;
-            }
-            if (this.SelectionChanged != null)
-            {
-                this.SelectionChanged(this, new SelectionChangedEventArgs(old != null ? new List<object> { old } : null, item != null ? new List<object> { item } : null) { OriginalSource = this });
-            }
-        }
-
-        internal override void ItemsChanged()
-        {
-            if (this.selectedItem != null && this.Items.Contains(this.selectedItem))
-            {
-                this.selectedIndex = this.Items.IndexOf(this.selectedItem);
-                return;
-            }
             if (this.Items.Count > 0)
             {
                 this.Select(this.Items[0], 0);
@@ -268,12 +138,6 @@ namespace Microsoft.Phone.Controls
 
     public class GroupViewClosingEventArgs : EventArgs
     {
-        public GroupViewClosingEventArgs(ItemsControl itemsControl, object selectedGroup)
-        {
-            this.ItemsControl = itemsControl;
-            this.SelectedGroup = selectedGroup;
-        }
-
         public bool Cancel { get; set; }
 
         public ItemsControl ItemsControl { get; private set; }
@@ -283,23 +147,16 @@ namespace Microsoft.Phone.Controls
 
     public class GroupViewOpenedEventArgs : EventArgs
     {
-        public GroupViewOpenedEventArgs(ItemsControl itemsControl)
-        {
-            this.ItemsControl = itemsControl;
-        }
-
         public ItemsControl ItemsControl { get; private set; }
     }
 
-    // Toolkit LongListSelector: grouped ItemsSource (each group an IEnumerable of items).
-    // Host API: OpenGroupView() shows the group picker (GroupViewOpened), PickGroup(group) picks
-    // one (GroupViewClosing; unless cancelled, the view closes and scrolls to the group).
+    // Toolkit LongListSelector: grouped ItemsSource (each group an IEnumerable of items). The
+    // group picker is never shown here.
     public class LongListSelector : Control
     {
         private object selectedItem;
-        private ItemsControl groupView;
 
-        public event SelectionChangedEventHandler SelectionChanged;
+        public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
 
         public event EventHandler<GroupViewOpenedEventArgs> GroupViewOpened;
 
@@ -307,18 +164,7 @@ namespace Microsoft.Phone.Controls
 
         public IEnumerable ItemsSource { get; set; }
 
-        public DataTemplate ItemTemplate { get; set; }
-
         public DataTemplate GroupItemTemplate { get; set; }
-
-        // True while the group picker is shown.
-        public bool IsGroupViewOpen
-        {
-            get { return this.groupView != null; }
-        }
-
-        // The group last scrolled to.
-        public object ScrolledToGroup { get; private set; }
 
         public object SelectedItem
         {
@@ -336,51 +182,17 @@ namespace Microsoft.Phone.Controls
                 }
                 if (this.SelectionChanged != null)
                 {
-                    this.SelectionChanged(this, new SelectionChangedEventArgs(old != null ? new List<object> { old } : null, value != null ? new List<object> { value } : null) { OriginalSource = this });
+                    this.SelectionChanged(this, new SelectionChangedEventArgs(value));
                 }
             }
         }
 
         public void ScrollToGroup(object group)
         {
-            this.ScrolledToGroup = group;
         }
 
         public void CloseGroupView()
         {
-            this.groupView = null;
-        }
-
-        public void OpenGroupView()
-        {
-            Application.Guard(delegate
-            {
-                ListBox lb = new ListBox();
-                lb.ItemsSource = this.ItemsSource;
-                this.groupView = lb;
-                if (this.GroupViewOpened != null)
-                {
-                    this.GroupViewOpened(this, new GroupViewOpenedEventArgs(lb));
-                }
-            });
-        }
-
-        public void PickGroup(object group)
-        {
-            Application.Guard(delegate
-            {
-                ItemsControl ic = this.groupView ?? new ListBox();
-                GroupViewClosingEventArgs e = new GroupViewClosingEventArgs(ic, group);
-                if (this.GroupViewClosing != null)
-                {
-                    this.GroupViewClosing(this, e);
-                }
-                if (!e.Cancel)
-                {
-                    this.groupView = null;
-                    this.ScrollToGroup(group);
-                }
-            });
         }
     }
 
@@ -396,8 +208,6 @@ namespace Microsoft.Phone.Controls
         public event EventHandler<RoutedEventArgs> Checked;
 
         public event EventHandler<RoutedEventArgs> Unchecked;
-
-        public event EventHandler<RoutedEventArgs> Click;
 
         public object Header { get; set; }
 
@@ -415,7 +225,7 @@ namespace Microsoft.Phone.Controls
                     return;
                 }
                 this.isChecked = value;
-                RoutedEventArgs e = new RoutedEventArgs { OriginalSource = this };
+                RoutedEventArgs e = new RoutedEventArgs();
                 if (value == true)
                 {
                     if (this.Checked != null)
@@ -433,20 +243,11 @@ namespace Microsoft.Phone.Controls
         internal void Toggle()
         {
             this.IsChecked = this.IsChecked != true;
-            if (this.Click != null)
-            {
-                this.Click(this, new RoutedEventArgs { OriginalSource = this });
-            }
         }
     }
 
     public class PerformanceProgressBar : ProgressBar
     {
-        public new bool IsIndeterminate
-        {
-            get { return base.IsIndeterminate; }
-            set { base.IsIndeterminate = value; }
-        }
     }
 
     public class TiltEffect : DependencyObject
@@ -461,7 +262,6 @@ namespace Microsoft.Phone.Controls
 
     public class WrapPanel : Panel
     {
-        public Orientation Orientation { get; set; }
     }
 
     public class NavigatingEventArgs : CancelEventArgs

@@ -7,25 +7,11 @@ namespace Microsoft.Phone.Net.NetworkInformation
 {
     public enum NetworkInterfaceType
     {
-        None = 0,
-        Unknown = 1,
-        Ethernet = 6,
-        Wireless80211 = 71,
-        MobileBroadbandGsm = 145,
-        MobileBroadbandCdma = 146
+        Wireless80211 = 71
     }
 
     public enum NetworkInterfaceSubType
     {
-        Unknown = 0,
-        Cellular_GPRS = 1,
-        Cellular_1XRTT = 2,
-        Cellular_EVDO = 3,
-        Cellular_EDGE = 4,
-        Cellular_3G = 5,
-        Cellular_HSPA = 6,
-        Cellular_EVDV = 7,
-        Desktop_PassThru = 8,
         WiFi = 9
     }
 
@@ -44,20 +30,15 @@ namespace Microsoft.Phone.Net.NetworkInformation
 
     public sealed class NameResolutionResult
     {
-        internal NameResolutionResult(DnsEndPoint hostName, IPEndPoint[] endPoints, object context)
+        internal NameResolutionResult(IPEndPoint[] endPoints)
         {
-            this.HostName = hostName;
             this.IPEndPoints = endPoints;
-                this.NetworkInterface = new NetworkInterfaceInfo(NetworkInterfaceType.Wireless80211, NetworkInterfaceSubType.WiFi);
+            this.NetworkInterface = new NetworkInterfaceInfo(NetworkInterfaceType.Wireless80211, NetworkInterfaceSubType.WiFi);
         }
-
-        public DnsEndPoint HostName { get; private set; }
 
         public IPEndPoint[] IPEndPoints { get; private set; }
 
         public NetworkInterfaceInfo NetworkInterface { get; private set; }
-
-        public System.Net.Sockets.SocketError NetworkErrorCode { get; internal set; }
     }
 
     public delegate void NameResolutionCallback(NameResolutionResult result);
@@ -70,7 +51,6 @@ namespace Microsoft.Phone.Net.NetworkInformation
             Task.Run(delegate
             {
                 IPEndPoint[] eps;
-                System.Net.Sockets.SocketError err = System.Net.Sockets.SocketError.Success;
                 try
                 {
                     IPAddress[] addrs = Dns.GetHostAddresses(endPoint.Host);
@@ -79,11 +59,8 @@ namespace Microsoft.Phone.Net.NetworkInformation
                 catch (Exception)
                 {
                     eps = new IPEndPoint[0];
-                    err = System.Net.Sockets.SocketError.HostNotFound;
                 }
-                NameResolutionResult r = new NameResolutionResult(endPoint, eps, context);
-                r.NetworkErrorCode = err;
-                callback(r);
+                callback(new NameResolutionResult(eps));
             });
         }
     }

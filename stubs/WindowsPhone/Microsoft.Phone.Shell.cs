@@ -1,7 +1,7 @@
 // Stand-in for the Windows Phone platform: Microsoft.Phone.Shell (application bar, lifetime service, tiles, tray).
 //
 // Host API: PhoneApplicationService.Current (the one App.xaml puts in ApplicationLifetimeObjects)
-// with RaiseLaunching(), RaiseActivated(bool preserved), RaiseDeactivated(), RaiseClosing();
+// with RaiseLaunching(), RaiseDeactivated(), RaiseClosing();
 // PhoneInput.Click(button) presses an application-bar button or menu item; ShellTile.ActiveTiles.
 using System;
 using System.Collections;
@@ -14,8 +14,6 @@ namespace Microsoft.Phone.Shell
     {
         bool IsVisible { get; set; }
 
-        bool IsMenuEnabled { get; set; }
-
         IList Buttons { get; }
 
         IList MenuItems { get; }
@@ -26,13 +24,10 @@ namespace Microsoft.Phone.Shell
         bool IsEnabled { get; set; }
 
         string Text { get; set; }
-
-        event EventHandler Click;
     }
 
     public interface IApplicationBarIconButton : IApplicationBarMenuItem
     {
-        Uri IconUri { get; set; }
     }
 
     public sealed class ApplicationBar : IApplicationBar
@@ -110,11 +105,6 @@ namespace Microsoft.Phone.Shell
 
     public sealed class ActivatedEventArgs : EventArgs
     {
-        public ActivatedEventArgs(bool isApplicationInstancePreserved)
-        {
-            this.IsApplicationInstancePreserved = isApplicationInstancePreserved;
-        }
-
         public bool IsApplicationInstancePreserved { get; private set; }
     }
 
@@ -129,7 +119,6 @@ namespace Microsoft.Phone.Shell
     public class PhoneApplicationService
     {
         private static PhoneApplicationService current;
-        private readonly Dictionary<string, object> state = new Dictionary<string, object>();
 
         public PhoneApplicationService()
         {
@@ -139,11 +128,6 @@ namespace Microsoft.Phone.Shell
         public static PhoneApplicationService Current
         {
             get { return current; }
-        }
-
-        public IDictionary<string, object> State
-        {
-            get { return this.state; }
         }
 
         public event EventHandler<LaunchingEventArgs> Launching;
@@ -156,48 +140,26 @@ namespace Microsoft.Phone.Shell
 
         public void RaiseLaunching()
         {
-            Application.Guard(delegate
-            {
-                if (this.Launching != null)
-                {
-                    this.Launching(this, new LaunchingEventArgs());
-                }
-            });
-        }
-
-        public void RaiseActivated(bool preserved)
-        {
-            Application.Guard(delegate
-            {
-                if (!preserved)
-                {
-                    this.state.Clear();
-                }
-                if (this.Activated != null)
-                {
-                    this.Activated(this, new ActivatedEventArgs(preserved));
-                }
-            });
+            this.Raise(this.Launching, new LaunchingEventArgs());
         }
 
         public void RaiseDeactivated()
         {
-            Application.Guard(delegate
-            {
-                if (this.Deactivated != null)
-                {
-                    this.Deactivated(this, new DeactivatedEventArgs());
-                }
-            });
+            this.Raise(this.Deactivated, new DeactivatedEventArgs());
         }
 
         public void RaiseClosing()
         {
+            this.Raise(this.Closing, new ClosingEventArgs());
+        }
+
+        private void Raise<T>(EventHandler<T> handler, T e)
+        {
             Application.Guard(delegate
             {
-                if (this.Closing != null)
+                if (handler != null)
                 {
-                    this.Closing(this, new ClosingEventArgs());
+                    handler(this, e);
                 }
             });
         }
@@ -205,7 +167,6 @@ namespace Microsoft.Phone.Shell
 
     public abstract class ShellTileData
     {
-        public string Title { get; set; }
     }
 
     public class StandardTileData : ShellTileData
@@ -258,16 +219,11 @@ namespace Microsoft.Phone.Shell
 
     public static class SystemTray
     {
-        public static readonly DependencyProperty IsVisibleProperty = DependencyProperty.RegisterAttached("IsVisible", typeof(bool), typeof(SystemTray), new PropertyMetadata(true));
+        public static readonly DependencyProperty IsVisibleProperty = DependencyProperty.Register("IsVisible", typeof(bool), typeof(SystemTray), new PropertyMetadata(true));
 
         public static void SetIsVisible(DependencyObject element, bool isVisible)
         {
             element.SetValue(IsVisibleProperty, isVisible);
-        }
-
-        public static bool GetIsVisible(DependencyObject element)
-        {
-            return (bool)element.GetValue(IsVisibleProperty);
         }
     }
 }

@@ -31,17 +31,12 @@ namespace Microsoft.Phone.Tasks
 
     public enum TaskResult
     {
-        None = 0,
         OK = 1,
         Cancel = 2
     }
 
     public class TaskEventArgs : EventArgs
     {
-        public TaskEventArgs()
-        {
-        }
-
         public TaskEventArgs(TaskResult taskResult)
         {
             this.TaskResult = taskResult;
@@ -72,18 +67,12 @@ namespace Microsoft.Phone.Tasks
 
     public class PhotoResult : TaskEventArgs
     {
-        public PhotoResult()
-        {
-        }
-
         public PhotoResult(TaskResult taskResult)
             : base(taskResult)
         {
         }
 
         public Stream ChosenPhoto { get; set; }
-
-        public string OriginalFileName { get; set; }
     }
 
     public sealed class PhotoChooserTask : ChooserBase<PhotoResult>
@@ -106,7 +95,6 @@ namespace Microsoft.Phone.Tasks
             {
                 r = new PhotoResult(TaskResult.OK);
                 r.ChosenPhoto = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
-                r.OriginalFileName = file;
             }
             this.RaiseCompleted(r);
         }

@@ -31,7 +31,6 @@ namespace System.Windows.Resources
 {
     public sealed class StreamResourceInfo
     {
-        public System.IO.Stream Stream { get; set; }
     }
 }
 

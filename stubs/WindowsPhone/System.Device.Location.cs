@@ -9,20 +9,11 @@ namespace System.Device.Location
 {
     public class GeoCoordinate
     {
-        public static readonly GeoCoordinate Unknown = new GeoCoordinate();
-
-        public GeoCoordinate()
-        {
-            this.Latitude = double.NaN;
-            this.Longitude = double.NaN;
-            this.HorizontalAccuracy = double.NaN;
-        }
-
         public GeoCoordinate(double latitude, double longitude)
-            : this()
         {
             this.Latitude = latitude;
             this.Longitude = longitude;
+            this.HorizontalAccuracy = double.NaN;
         }
 
         public double Latitude { get; set; }
@@ -35,42 +26,28 @@ namespace System.Device.Location
         {
             get { return double.IsNaN(this.Latitude) || double.IsNaN(this.Longitude); }
         }
-
-        public override string ToString()
-        {
-            return this.IsUnknown ? "Unknown" : this.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + this.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        }
     }
 
     public class GeoPosition<T>
     {
-        public GeoPosition()
+        public GeoPosition(T position)
         {
-        }
-
-        public GeoPosition(DateTimeOffset timestamp, T position)
-        {
-            this.Timestamp = timestamp;
             this.Location = position;
         }
 
         public T Location { get; set; }
-
-        public DateTimeOffset Timestamp { get; set; }
     }
 
     public enum GeoPositionStatus
     {
         Ready = 0,
-        Initializing = 1,
         NoData = 2,
         Disabled = 3
     }
 
     public enum GeoPositionAccuracy
     {
-        Default = 0,
-        High = 1
+        Default = 0
     }
 
     public class GeoPositionChangedEventArgs<T> : EventArgs
@@ -93,32 +70,17 @@ namespace System.Device.Location
         public GeoPositionStatus Status { get; private set; }
     }
 
-    public class GeoCoordinateWatcher : IDisposable
+    public class GeoCoordinateWatcher
     {
-        private GeoPosition<GeoCoordinate> position = new GeoPosition<GeoCoordinate>(DateTimeOffset.MinValue, GeoCoordinate.Unknown);
-
-        public GeoCoordinateWatcher()
-            : this(GeoPositionAccuracy.Default)
-        {
-        }
-
         public GeoCoordinateWatcher(GeoPositionAccuracy desiredAccuracy)
         {
-            this.DesiredAccuracy = desiredAccuracy;
             this.Status = GeoPositionStatus.NoData;
         }
 
         // The phone's position, set by the host (null = location service off / no fix).
         public static GeoCoordinate DevicePosition { get; set; }
 
-        public GeoPositionAccuracy DesiredAccuracy { get; private set; }
-
         public GeoPositionStatus Status { get; private set; }
-
-        public GeoPosition<GeoCoordinate> Position
-        {
-            get { return this.position; }
-        }
 
         public event EventHandler<GeoPositionChangedEventArgs<GeoCoordinate>> PositionChanged;
 
@@ -126,11 +88,6 @@ namespace System.Device.Location
 
         // Reads DevicePosition now; the events follow through the dispatcher.
         public void Start()
-        {
-            this.Start(false);
-        }
-
-        public void Start(bool suppressPermissionPrompt)
         {
             GeoCoordinate dev = DevicePosition;
             if (dev == null)
@@ -140,9 +97,8 @@ namespace System.Device.Location
             }
             GeoCoordinate c = new GeoCoordinate(dev.Latitude, dev.Longitude);
             c.HorizontalAccuracy = double.IsNaN(dev.HorizontalAccuracy) ? 30 : dev.HorizontalAccuracy;
-            this.position = new GeoPosition<GeoCoordinate>(DateTimeOffset.Now, c);
+            GeoPosition<GeoCoordinate> p = new GeoPosition<GeoCoordinate>(c);
             this.SetStatus(GeoPositionStatus.Ready);
-            GeoPosition<GeoCoordinate> p = this.position;
             Dispatcher.Current.BeginInvoke(delegate
             {
                 if (this.PositionChanged != null && this.Status == GeoPositionStatus.Ready)
@@ -155,11 +111,6 @@ namespace System.Device.Location
         public void Stop()
         {
             this.SetStatus(GeoPositionStatus.Disabled);
-        }
-
-        public void Dispose()
-        {
-            this.Stop();
         }
 
         private void SetStatus(GeoPositionStatus status)

@@ -4,17 +4,23 @@
 // null = kept in memory only). Values are stored with a type tag (bool, string, int, long, double,
 // DateTime); other values are stored as their string form.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace System.IO.IsolatedStorage
 {
-    public sealed class IsolatedStorageSettings : IEnumerable<KeyValuePair<string, object>>
+    public sealed class IsolatedStorageSettings
     {
+        // The tag each stored type gets in the file.
+        private static readonly Dictionary<string, Type> Types = new Dictionary<string, Type>
+        {
+            { "bool", typeof(bool) }, { "int", typeof(int) }, { "long", typeof(long) }, { "double", typeof(double) }, { "DateTime", typeof(DateTime) }, { "string", typeof(string) }
+        };
+
         private static IsolatedStorageSettings applicationSettings;
         private static readonly object sync = new object();
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
@@ -47,15 +53,6 @@ namespace System.IO.IsolatedStorage
             }
         }
 
-        // For the host: forget the loaded settings (the next ApplicationSettings reads the file again).
-        public static void Reset()
-        {
-            lock (sync)
-            {
-                applicationSettings = null;
-            }
-        }
-
         public object this[string key]
         {
             get
@@ -79,29 +76,6 @@ namespace System.IO.IsolatedStorage
             }
         }
 
-        public int Count
-        {
-            get { lock (sync) { return this.values.Count; } }
-        }
-
-        public ICollection Keys
-        {
-            get { lock (sync) { return new List<string>(this.values.Keys); } }
-        }
-
-        public ICollection Values
-        {
-            get { lock (sync) { return new List<object>(this.values.Values); } }
-        }
-
-        public void Add(string key, object value)
-        {
-            lock (sync)
-            {
-                this.values.Add(key, value);
-            }
-        }
-
         public bool Contains(string key)
         {
             lock (sync)
@@ -118,29 +92,6 @@ namespace System.IO.IsolatedStorage
             }
         }
 
-        public void Clear()
-        {
-            lock (sync)
-            {
-                this.values.Clear();
-            }
-        }
-
-        public bool TryGetValue<T>(string key, out T value)
-        {
-            lock (sync)
-            {
-                object v;
-                if (this.values.TryGetValue(key, out v) && v is T)
-                {
-                    value = (T)v;
-                    return true;
-                }
-                value = default(T);
-                return false;
-            }
-        }
-
         public void Save()
         {
             if (this.file == null)
@@ -152,41 +103,17 @@ namespace System.IO.IsolatedStorage
                 JsonObject root = new JsonObject();
                 foreach (KeyValuePair<string, object> kv in this.values)
                 {
-                    JsonObject e = new JsonObject();
                     object v = kv.Value;
-                    if (v == null)
+                    string type = v == null ? "null" : Types.FirstOrDefault(t => t.Value == v.GetType()).Key ?? "string";
+                    JsonObject e = new JsonObject();
+                    e["type"] = type;
+                    if (v is DateTime)
                     {
-                        e["type"] = "null";
-                    }
-                    else if (v is bool)
-                    {
-                        e["type"] = "bool";
-                        e["value"] = (bool)v;
-                    }
-                    else if (v is int)
-                    {
-                        e["type"] = "int";
-                        e["value"] = (int)v;
-                    }
-                    else if (v is long)
-                    {
-                        e["type"] = "long";
-                        e["value"] = (long)v;
-                    }
-                    else if (v is double)
-                    {
-                        e["type"] = "double";
-                        e["value"] = (double)v;
-                    }
-                    else if (v is DateTime)
-                    {
-                        e["type"] = "DateTime";
                         e["value"] = ((DateTime)v).ToString("o", CultureInfo.InvariantCulture);
                     }
-                    else
+                    else if (v != null)
                     {
-                        e["type"] = "string";
-                        e["value"] = v.ToString();
+                        e["value"] = JsonSerializer.SerializeToNode(type == "string" ? v.ToString() : v);
                     }
                     root[kv.Key] = e;
                 }
@@ -216,43 +143,18 @@ namespace System.IO.IsolatedStorage
                 }
                 string type = (string)e["type"];
                 JsonNode v = e["value"];
+                Type t;
                 object o = null;
-                switch (type)
+                if (type == "DateTime")
                 {
-                    case "bool":
-                        o = (bool)v;
-                        break;
-                    case "int":
-                        o = (int)v;
-                        break;
-                    case "long":
-                        o = (long)v;
-                        break;
-                    case "double":
-                        o = (double)v;
-                        break;
-                    case "DateTime":
-                        o = DateTime.Parse((string)v, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                        break;
-                    case "string":
-                        o = (string)v;
-                        break;
+                    o = DateTime.Parse((string)v, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                }
+                else if (Types.TryGetValue(type, out t))
+                {
+                    o = v.Deserialize(t);
                 }
                 this.values[kv.Key] = o;
             }
-        }
-
-        public IEnumerator<KeyValuePair<string, object>> GetEnumerator()
-        {
-            lock (sync)
-            {
-                return new List<KeyValuePair<string, object>>(this.values).GetEnumerator();
-            }
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return this.GetEnumerator();
         }
     }
 }

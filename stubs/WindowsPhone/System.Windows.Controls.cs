@@ -18,7 +18,7 @@ namespace System.Windows.Controls
         Horizontal = 1
     }
 
-    // A collection whose items get the owner as logical parent.
+    // A collection whose items get the owner as logical parent (a panel's Children, an ItemsControl's Items).
     public class ParentedCollection<T> : Collection<T>
     {
         private readonly FrameworkElement owner;
@@ -82,12 +82,6 @@ namespace System.Windows.Controls
 
         public bool IsEnabled { get; set; }
 
-        // The control that has focus (moved by Focus()).
-        public static Control FocusedControl
-        {
-            get { return focused; }
-        }
-
         public ControlTemplate Template
         {
             get
@@ -98,28 +92,22 @@ namespace System.Windows.Controls
             {
                 this.template = value;
                 this.TemplateRoot = value != null ? value.Build(this) : null;
-                if (this.TemplateRoot != null)
-                {
-                    this.TemplateRoot.Parent = this;
-                    this.TemplateRoot.OnDataContextChanged();
-                }
+                this.AdoptChild(this.TemplateRoot);
             }
         }
 
         // The element tree built once from an inline ControlTemplate (e.g. a ListBox's ScrollViewer).
         public FrameworkElement TemplateRoot { get; private set; }
 
-        // Finds a named element inside the built template.
-        public object FindTemplateChild(string name)
-        {
-            return this.Template != null ? this.Template.FindName(name) : null;
-        }
-
         internal override IEnumerable<FrameworkElement> LogicalChildren()
         {
             if (this.TemplateRoot != null)
             {
                 yield return this.TemplateRoot;
+            }
+            foreach (FrameworkElement fe in base.LogicalChildren())
+            {
+                yield return fe;
             }
         }
 
@@ -142,8 +130,6 @@ namespace System.Windows.Controls
 
     public sealed class ControlTemplate : FrameworkTemplate
     {
-        internal Dictionary<string, object> names;
-
         public Type TargetType { get; set; }
 
         internal FrameworkElement Build(Control owner)
@@ -154,67 +140,23 @@ namespace System.Windows.Controls
             }
             return System.Windows.Xaml.XamlLoader.BuildTemplate(this, owner);
         }
-
-        internal object FindName(string name)
-        {
-            object o;
-            return this.names != null && this.names.TryGetValue(name, out o) ? o : null;
-        }
     }
 
     public class ContentControl : Control
     {
-        private object content;
-
         public object Content
         {
-            get
-            {
-                return this.content;
-            }
-            set
-            {
-                this.content = value;
-                this.AdoptChild(value);
-            }
-        }
-
-        internal override IEnumerable<FrameworkElement> LogicalChildren()
-        {
-            foreach (FrameworkElement fe in base.LogicalChildren())
-            {
-                yield return fe;
-            }
-            if (this.content is FrameworkElement)
-            {
-                yield return (FrameworkElement)this.content;
-            }
+            get { return this.OneChild; }
+            set { this.OneChild = value; }
         }
     }
 
     public class UserControl : Control
     {
-        private UIElement content;
-
         public UIElement Content
         {
-            get
-            {
-                return this.content;
-            }
-            set
-            {
-                this.content = value;
-                this.AdoptChild(value);
-            }
-        }
-
-        internal override IEnumerable<FrameworkElement> LogicalChildren()
-        {
-            if (this.content is FrameworkElement)
-            {
-                yield return (FrameworkElement)this.content;
-            }
+            get { return (UIElement)this.OneChild; }
+            set { this.OneChild = value; }
         }
     }
 
@@ -224,33 +166,13 @@ namespace System.Windows.Controls
 
         public NavigationContext NavigationContext { get; internal set; }
 
-        public string Title { get; set; }
-
-        protected virtual void OnNavigatedTo(NavigationEventArgs e)
+        // protected internal: the frame calls them; the app overrides them as protected.
+        protected internal virtual void OnNavigatedTo(NavigationEventArgs e)
         {
         }
 
-        protected virtual void OnNavigatedFrom(NavigationEventArgs e)
+        protected internal virtual void OnNavigatedFrom(NavigationEventArgs e)
         {
-        }
-
-        protected virtual void OnNavigatingFrom(NavigatingCancelEventArgs e)
-        {
-        }
-
-        internal void CallNavigatedTo(NavigationEventArgs e)
-        {
-            this.OnNavigatedTo(e);
-        }
-
-        internal void CallNavigatedFrom(NavigationEventArgs e)
-        {
-            this.OnNavigatedFrom(e);
-        }
-
-        internal void CallNavigatingFrom(NavigatingCancelEventArgs e)
-        {
-            this.OnNavigatingFrom(e);
         }
     }
 
@@ -289,30 +211,23 @@ namespace System.Windows.Controls
 
     public class Grid : Panel
     {
-        public static readonly DependencyProperty RowProperty = DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), null);
+        public static readonly DependencyProperty RowProperty = DependencyProperty.Register("Row", typeof(int), typeof(Grid), null);
 
-        public static readonly DependencyProperty ColumnProperty = DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), null);
+        public static readonly DependencyProperty ColumnProperty = DependencyProperty.Register("Column", typeof(int), typeof(Grid), null);
 
-        public static readonly DependencyProperty RowSpanProperty = DependencyProperty.RegisterAttached("RowSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
+        public static readonly DependencyProperty ColumnSpanProperty = DependencyProperty.Register("ColumnSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
 
-        public static readonly DependencyProperty ColumnSpanProperty = DependencyProperty.RegisterAttached("ColumnSpan", typeof(int), typeof(Grid), new PropertyMetadata(1));
+        private readonly Collection<RowDefinition> rowDefinitions = new Collection<RowDefinition>();
+        private readonly Collection<ColumnDefinition> columnDefinitions = new Collection<ColumnDefinition>();
 
-        private readonly RowDefinitionCollection rowDefinitions = new RowDefinitionCollection();
-        private readonly ColumnDefinitionCollection columnDefinitions = new ColumnDefinitionCollection();
-
-        public RowDefinitionCollection RowDefinitions
+        public Collection<RowDefinition> RowDefinitions
         {
             get { return this.rowDefinitions; }
         }
 
-        public ColumnDefinitionCollection ColumnDefinitions
+        public Collection<ColumnDefinition> ColumnDefinitions
         {
             get { return this.columnDefinitions; }
-        }
-
-        public static int GetRow(FrameworkElement element)
-        {
-            return (int)element.GetValue(RowProperty);
         }
 
         public static void SetRow(FrameworkElement element, int value)
@@ -320,19 +235,9 @@ namespace System.Windows.Controls
             element.SetValue(RowProperty, value);
         }
 
-        public static int GetColumn(FrameworkElement element)
-        {
-            return (int)element.GetValue(ColumnProperty);
-        }
-
         public static void SetColumn(FrameworkElement element, int value)
         {
             element.SetValue(ColumnProperty, value);
-        }
-
-        public static void SetRowSpan(FrameworkElement element, int value)
-        {
-            element.SetValue(RowSpanProperty, value);
         }
 
         public static void SetColumnSpan(FrameworkElement element, int value)
@@ -361,47 +266,14 @@ namespace System.Windows.Controls
         public GridLength Width { get; set; }
     }
 
-    public sealed class RowDefinitionCollection : Collection<RowDefinition>
-    {
-    }
-
-    public sealed class ColumnDefinitionCollection : Collection<ColumnDefinition>
-    {
-    }
-
     public class Border : FrameworkElement
     {
-        private UIElement child;
-
         public Brush Background { get; set; }
-
-        public Brush BorderBrush { get; set; }
-
-        public Thickness BorderThickness { get; set; }
-
-        public CornerRadius CornerRadius { get; set; }
-
-        public Thickness Padding { get; set; }
 
         public UIElement Child
         {
-            get
-            {
-                return this.child;
-            }
-            set
-            {
-                this.child = value;
-                this.AdoptChild(value);
-            }
-        }
-
-        internal override IEnumerable<FrameworkElement> LogicalChildren()
-        {
-            if (this.child is FrameworkElement)
-            {
-                yield return (FrameworkElement)this.child;
-            }
+            get { return (UIElement)this.OneChild; }
+            set { this.OneChild = value; }
         }
     }
 
@@ -450,28 +322,20 @@ namespace System.Windows.Controls
 
         public double FontSize { get; set; }
 
-        public FontFamily FontFamily { get; set; }
-
         public Brush Foreground { get; set; }
 
         public TextWrapping TextWrapping { get; set; }
-
-        public Thickness Padding { get; set; }
-
-        public double LineHeight { get; set; }
     }
 
     public class TextChangedEventArgs : RoutedEventArgs
     {
     }
 
-    public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
-
     public class TextBox : Control
     {
         private string text = string.Empty;
 
-        public event TextChangedEventHandler TextChanged;
+        public event EventHandler<TextChangedEventArgs> TextChanged;
 
         // Setting Text (from code or from the host) raises TextChanged when it changes.
         public string Text
@@ -490,7 +354,7 @@ namespace System.Windows.Controls
                 this.text = v;
                 if (this.TextChanged != null)
                 {
-                    this.TextChanged(this, new TextChangedEventArgs { OriginalSource = this });
+                    this.TextChanged(this, new TextChangedEventArgs());
                 }
             }
         }
@@ -528,15 +392,6 @@ namespace System.Windows.Controls
         public ImageSource Source { get; set; }
 
         public Stretch Stretch { get; set; }
-
-        // For the host: raises ImageOpened (no image is ever decoded here).
-        public void RaiseImageOpened()
-        {
-            if (this.ImageOpened != null)
-            {
-                this.ImageOpened(this, new RoutedEventArgs { OriginalSource = this });
-            }
-        }
     }
 
     public class Button : ButtonBase
@@ -604,7 +459,7 @@ namespace System.Windows.Controls
         }
     }
 
-    public class ProgressBar : RangeBase
+    public class ProgressBar : Control
     {
         public bool IsIndeterminate { get; set; }
     }
@@ -618,24 +473,25 @@ namespace System.Windows.Controls
 
     public class SelectionChangedEventArgs : RoutedEventArgs
     {
-        public SelectionChangedEventArgs(IList removedItems, IList addedItems)
+        // A change to the given item (null: to no selection).
+        internal SelectionChangedEventArgs(object addedItem)
         {
-            this.RemovedItems = removedItems ?? new List<object>();
-            this.AddedItems = addedItems ?? new List<object>();
+            this.AddedItems = new List<object>();
+            if (addedItem != null)
+            {
+                this.AddedItems.Add(addedItem);
+            }
         }
 
         public IList AddedItems { get; private set; }
-
-        public IList RemovedItems { get; private set; }
     }
 
-    public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
-
-    public sealed class ItemCollection : Collection<object>
+    public sealed class ItemCollection : ParentedCollection<object>
     {
         private readonly ItemsControl owner;
 
         internal ItemCollection(ItemsControl owner)
+            : base(owner)
         {
             this.owner = owner;
         }
@@ -645,35 +501,29 @@ namespace System.Windows.Controls
         protected override void InsertItem(int index, object item)
         {
             base.InsertItem(index, item);
-            this.owner.AdoptChild(item);
-            if (!this.Refilling)
-            {
-                this.owner.ItemsChanged();
-            }
+            this.Changed();
         }
 
         protected override void RemoveItem(int index)
         {
             base.RemoveItem(index);
-            if (!this.Refilling)
-            {
-                this.owner.ItemsChanged();
-            }
+            this.Changed();
         }
 
         protected override void ClearItems()
         {
             base.ClearItems();
-            if (!this.Refilling)
-            {
-                this.owner.ItemsChanged();
-            }
+            this.Changed();
         }
 
         protected override void SetItem(int index, object item)
         {
             base.SetItem(index, item);
-            this.owner.AdoptChild(item);
+            this.Changed();
+        }
+
+        private void Changed()
+        {
             if (!this.Refilling)
             {
                 this.owner.ItemsChanged();
@@ -694,11 +544,6 @@ namespace System.Windows.Controls
         public DependencyObject ContainerFromItem(object item)
         {
             return this.owner.Items.Contains(item) ? item as UIElement : null;
-        }
-
-        public DependencyObject ContainerFromIndex(int index)
-        {
-            return index >= 0 && index < this.owner.Items.Count ? this.owner.Items[index] as UIElement : null;
         }
     }
 
@@ -801,12 +646,9 @@ namespace System.Windows.Controls
 
     public class ListBox : Selector
     {
-        // The last item passed to ScrollIntoView.
-        public object ScrolledIntoViewItem { get; private set; }
-
+        // No scrolling here.
         public void ScrollIntoView(object item)
         {
-            this.ScrolledIntoViewItem = item;
         }
     }
 }
@@ -827,7 +669,7 @@ namespace System.Windows.Controls.Primitives
         {
             if (this.Click != null)
             {
-                this.Click(this, new RoutedEventArgs { OriginalSource = this });
+                this.Click(this, new RoutedEventArgs());
             }
         }
 
@@ -841,13 +683,6 @@ namespace System.Windows.Controls.Primitives
     {
         private bool? isChecked = false;
 
-        public event RoutedEventHandler Checked;
-
-        public event RoutedEventHandler Unchecked;
-
-        public event RoutedEventHandler Indeterminate;
-
-        // Setting IsChecked raises Checked / Unchecked when the value changes.
         public bool? IsChecked
         {
             get
@@ -862,25 +697,6 @@ namespace System.Windows.Controls.Primitives
                 }
                 this.isChecked = value;
                 this.OnCheckedChanged();
-                RoutedEventArgs e = new RoutedEventArgs { OriginalSource = this };
-                if (value == true)
-                {
-                    if (this.Checked != null)
-                    {
-                        this.Checked(this, e);
-                    }
-                }
-                else if (value == false)
-                {
-                    if (this.Unchecked != null)
-                    {
-                        this.Unchecked(this, e);
-                    }
-                }
-                else if (this.Indeterminate != null)
-                {
-                    this.Indeterminate(this, e);
-                }
             }
         }
 
@@ -894,18 +710,16 @@ namespace System.Windows.Controls.Primitives
         }
     }
 
-    public abstract class RangeBase : Control
+    // The selection shared by Selector, the toolkit ListPicker and Pivot / Panorama: setting
+    // SelectedItem / SelectedIndex (from code or the host) raises SelectionChanged when the
+    // selected item changes; the index follows the item when Items change.
+    public abstract class SelectingItemsControl : ItemsControl
     {
-    }
+        internal object selectedItem;
+        internal int selectedIndex = -1;
 
-    public abstract class Selector : ItemsControl
-    {
-        private object selectedItem;
-        private int selectedIndex = -1;
+        public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
 
-        public event SelectionChangedEventHandler SelectionChanged;
-
-        // Setting SelectedItem / SelectedIndex (from code or the host) raises SelectionChanged.
         public object SelectedItem
         {
             get
@@ -915,6 +729,10 @@ namespace System.Windows.Controls.Primitives
             set
             {
                 int idx = value == null ? -1 : this.Items.IndexOf(value);
+                if (idx < 0 && value != null && this.RefusesInvalid)
+                {
+                    throw new InvalidOperationException("SelectedItem must always be set to a valid value.");
+                }
                 this.Select(idx < 0 ? null : value, idx);
             }
         }
@@ -927,57 +745,64 @@ namespace System.Windows.Controls.Primitives
             }
             set
             {
-                if (value < 0 || value >= this.Items.Count)
+                bool valid = value >= 0 && value < this.Items.Count;
+                if (!valid && value != -1 && this.RefusesInvalid)
                 {
-                    this.Select(null, -1);
+                    throw new InvalidOperationException("SelectedIndex must always be set to a valid value.");
                 }
-                else
-                {
-                    this.Select(this.Items[value], value);
-                }
+                this.Select(valid ? this.Items[value] : null, valid ? value : -1);
             }
         }
 
-        private void Select(object item, int index)
+        // True for a control that throws on a selection outside its items (the toolkit ListPicker).
+        internal virtual bool RefusesInvalid
+        {
+            get { return false; }
+        }
+
+        internal void Select(object item, int index)
         {
             object old = this.selectedItem;
             this.selectedIndex = index;
-            if (object.Equals(old, item))
-            {
-                this.selectedItem = item;
-                return;
-            }
             this.selectedItem = item;
-            List<object> removed = new List<object>();
-            List<object> added = new List<object>();
-            if (old != null)
+            if (!object.Equals(old, item))
             {
-                removed.Add(old);
+                this.RaiseSelectionChanged(item);
             }
-            if (item != null)
-            {
-                added.Add(item);
-            }
+        }
+
+        internal virtual void RaiseSelectionChanged(object addedItem)
+        {
             if (this.SelectionChanged != null)
             {
-                this.SelectionChanged(this, new SelectionChangedEventArgs(removed, added) { OriginalSource = this });
+                this.SelectionChanged(this, new SelectionChangedEventArgs(addedItem));
             }
         }
 
         internal override void ItemsChanged()
         {
-            if (this.selectedItem != null)
+            int idx = this.selectedItem != null ? this.Items.IndexOf(this.selectedItem) : -1;
+            if (idx >= 0)
             {
-                int idx = this.Items.IndexOf(this.selectedItem);
-                if (idx < 0)
-                {
-                    this.Select(null, -1);
-                }
-                else
-                {
-                    this.selectedIndex = idx;
-                }
+                this.selectedIndex = idx;
+            }
+            else
+            {
+                this.SelectionLost();
             }
         }
+
+        // The selected item is not (or no longer) among the items: a Selector selects nothing.
+        internal virtual void SelectionLost()
+        {
+            if (this.selectedItem != null)
+            {
+                this.Select(null, -1);
+            }
+        }
+    }
+
+    public abstract class Selector : SelectingItemsControl
+    {
     }
 }

@@ -4,11 +4,7 @@ using System.Collections.ObjectModel;
 
 namespace System.Windows.Documents
 {
-    public abstract class TextElement : DependencyObject
-    {
-    }
-
-    public abstract class Inline : TextElement
+    public abstract class Inline : DependencyObject
     {
     }
 

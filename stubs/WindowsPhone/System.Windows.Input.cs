@@ -9,13 +9,11 @@
 //                           not hit-test visible, or a disabled control.
 //   Click(el)               ButtonBase / ApplicationBarIconButton / ApplicationBarMenuItem Click
 //                           (toggle buttons and ToggleSwitch change IsChecked first)
-//   SetChecked(el, bool)    IsChecked on a ToggleButton / ToggleSwitch (raises Checked/Unchecked)
+//   SetChecked(el, bool)    IsChecked on a ToggleButton / ToggleSwitch (a ToggleSwitch raises Checked/Unchecked)
 //   Type(el, text)          focuses a TextBox / PasswordBox and sets its text (TextChanged)
 //   KeyDown(el, key)        KeyDown (e.g. Key.Enter on a search box)
-//   Focus(el)               moves focus (LostFocus on the old control, GotFocus on the new)
 //   Select(el, item)        SelectedItem on a Selector / ListPicker / Pivot / Panorama / LongListSelector
 //   ManipulationCompleted(el) on an element, e.g. a ListBox's template ScrollViewer (Control.TemplateRoot)
-//   Mouse(el, "Enter"|"Leave"|"Down"|"Up")
 using System;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -24,21 +22,11 @@ namespace System.Windows.Input
 {
     public sealed class GestureEventArgs : RoutedEventArgs
     {
-        public bool Handled { get; set; }
     }
 
     public enum Key
     {
-        None = 0,
-        Back = 1,
-        Tab = 2,
-        Enter = 3,
-        Shift = 4,
-        Ctrl = 5,
-        Alt = 6,
-        Escape = 8,
-        Space = 9,
-        Unknown = 255
+        Enter = 3
     }
 
     public sealed class KeyEventArgs : RoutedEventArgs
@@ -49,15 +37,10 @@ namespace System.Windows.Input
         }
 
         public Key Key { get; private set; }
-
-        public bool Handled { get; set; }
     }
-
-    public delegate void KeyEventHandler(object sender, KeyEventArgs e);
 
     public sealed class ManipulationCompletedEventArgs : RoutedEventArgs
     {
-        public bool Handled { get; set; }
     }
 
     public class MouseEventArgs : RoutedEventArgs
@@ -66,12 +49,7 @@ namespace System.Windows.Input
 
     public sealed class MouseButtonEventArgs : MouseEventArgs
     {
-        public bool Handled { get; set; }
     }
-
-    public delegate void MouseEventHandler(object sender, MouseEventArgs e);
-
-    public delegate void MouseButtonEventHandler(object sender, MouseButtonEventArgs e);
 
     public sealed class InputScope : DependencyObject
     {
@@ -99,16 +77,9 @@ namespace System.Windows.Input
 
     public enum InputScopeNameValue
     {
-        Default = 0,
-        Url = 1,
-        EmailSmtpAddress = 5,
         Number = 29,
         TelephoneNumber = 32,
-        Text = 49,
-        Search = 50,
-        Chat = 52,
-        NameOrPhoneNumber = 53,
-        EmailNameOrAddress = 54
+        Search = 50
     }
 
     // The host's way to act as the user; see the comment at the top of this file.
@@ -147,17 +118,7 @@ namespace System.Windows.Input
                     c.Focus();
                 }
                 element.RaiseTap();
-                ButtonBase b = element as ButtonBase;
-                if (b != null)
-                {
-                    b.OnToggle();
-                    b.RaiseClick();
-                }
-                Microsoft.Phone.Controls.ToggleSwitch ts = element as Microsoft.Phone.Controls.ToggleSwitch;
-                if (ts != null)
-                {
-                    ts.Toggle();
-                }
+                Press(element);
             });
             return true;
         }
@@ -171,34 +132,39 @@ namespace System.Windows.Input
             }
             Application.Guard(delegate
             {
-                ButtonBase b = element as ButtonBase;
-                if (b != null)
+                if (Press(element))
                 {
-                    b.OnToggle();
-                    b.RaiseClick();
                     return;
                 }
-                Microsoft.Phone.Controls.ToggleSwitch ts = element as Microsoft.Phone.Controls.ToggleSwitch;
-                if (ts != null)
-                {
-                    ts.Toggle();
-                    return;
-                }
-                Microsoft.Phone.Shell.ApplicationBarIconButton ib = element as Microsoft.Phone.Shell.ApplicationBarIconButton;
-                if (ib != null)
-                {
-                    ib.RaiseClick();
-                    return;
-                }
+                // an application-bar icon button is a menu item too
                 Microsoft.Phone.Shell.ApplicationBarMenuItem mi = element as Microsoft.Phone.Shell.ApplicationBarMenuItem;
-                if (mi != null)
+                if (mi == null)
                 {
-                    mi.RaiseClick();
-                    return;
+                    throw new ArgumentException("not clickable: " + element);
                 }
-                throw new ArgumentException("not clickable: " + element);
+                mi.RaiseClick();
             });
             return true;
+        }
+
+        // A button's Click (a toggle button changes IsChecked first) or a ToggleSwitch's toggle;
+        // false when the element is neither.
+        private static bool Press(object element)
+        {
+            ButtonBase b = element as ButtonBase;
+            if (b != null)
+            {
+                b.OnToggle();
+                b.RaiseClick();
+                return true;
+            }
+            Microsoft.Phone.Controls.ToggleSwitch ts = element as Microsoft.Phone.Controls.ToggleSwitch;
+            if (ts != null)
+            {
+                ts.Toggle();
+                return true;
+            }
+            return false;
         }
 
         public static void SetChecked(UIElement element, bool value)
@@ -255,46 +221,21 @@ namespace System.Windows.Input
             });
         }
 
-        public static void Focus(Control element)
-        {
-            Application.Guard(delegate
-            {
-                element.Focus();
-            });
-        }
-
         public static void Select(UIElement element, object item)
         {
             Application.Guard(delegate
             {
-                Selector s = element as Selector;
+                // Selector, ListPicker, Pivot and Panorama
+                SelectingItemsControl s = element as SelectingItemsControl;
                 if (s != null)
                 {
                     s.SelectedItem = item;
-                    return;
-                }
-                Microsoft.Phone.Controls.ListPicker lp = element as Microsoft.Phone.Controls.ListPicker;
-                if (lp != null)
-                {
-                    lp.SelectedItem = item;
                     return;
                 }
                 Microsoft.Phone.Controls.LongListSelector lls = element as Microsoft.Phone.Controls.LongListSelector;
                 if (lls != null)
                 {
                     lls.SelectedItem = item;
-                    return;
-                }
-                Microsoft.Phone.Controls.Pivot pv = element as Microsoft.Phone.Controls.Pivot;
-                if (pv != null)
-                {
-                    pv.SelectedItem = item;
-                    return;
-                }
-                Microsoft.Phone.Controls.Panorama pn = element as Microsoft.Phone.Controls.Panorama;
-                if (pn != null)
-                {
-                    pn.SelectedItem = item;
                     return;
                 }
                 throw new ArgumentException("not selectable: " + element);
@@ -306,14 +247,6 @@ namespace System.Windows.Input
             Application.Guard(delegate
             {
                 element.RaiseManipulationCompleted();
-            });
-        }
-
-        public static void Mouse(UIElement element, string which)
-        {
-            Application.Guard(delegate
-            {
-                element.RaiseMouse(which);
             });
         }
     }

@@ -35,9 +35,5 @@ namespace System.Windows.Interop
     public sealed class Settings
     {
         public bool EnableFrameRateCounter { get; set; }
-
-        public bool EnableRedrawRegions { get; set; }
-
-        public bool EnableCacheVisualization { get; set; }
     }
 }

@@ -61,11 +61,6 @@ namespace System.Windows.Media
             }
             return null;
         }
-
-        public override string ToString()
-        {
-            return "#" + this.A.ToString("X2") + this.R.ToString("X2") + this.G.ToString("X2") + this.B.ToString("X2");
-        }
     }
 
     public sealed class Colors
@@ -78,32 +73,11 @@ namespace System.Windows.Media
 
         public static Color Red { get { return Color.FromArgb(255, 255, 0, 0); } }
 
-        public static Color Green { get { return Color.FromArgb(255, 0, 128, 0); } }
-
-        public static Color Blue { get { return Color.FromArgb(255, 0, 0, 255); } }
-
         public static Color Orange { get { return Color.FromArgb(255, 255, 165, 0); } }
-
-        public static Color Gray { get { return Color.FromArgb(255, 128, 128, 128); } }
-
-        public static Color LightGray { get { return Color.FromArgb(255, 211, 211, 211); } }
-
-        public static Color DarkGray { get { return Color.FromArgb(255, 169, 169, 169); } }
-
-        public static Color Yellow { get { return Color.FromArgb(255, 255, 255, 0); } }
-
-        public static Color Brown { get { return Color.FromArgb(255, 165, 42, 42); } }
-
-        public static Color Purple { get { return Color.FromArgb(255, 128, 0, 128); } }
-
-        public static Color Magenta { get { return Color.FromArgb(255, 255, 0, 255); } }
-
-        public static Color Cyan { get { return Color.FromArgb(255, 0, 255, 255); } }
     }
 
     public abstract class Brush : DependencyObject
     {
-        public double Opacity { get; set; }
     }
 
     public sealed class SolidColorBrush : Brush
@@ -128,11 +102,6 @@ namespace System.Windows.Media
         }
 
         public string Source { get; private set; }
-
-        public override string ToString()
-        {
-            return this.Source;
-        }
     }
 
     public abstract class ImageSource : DependencyObject
@@ -146,26 +115,11 @@ namespace System.Windows.Media
     public sealed class PlaneProjection : Projection
     {
         public static readonly DependencyProperty RotationXProperty = DependencyProperty.Register("RotationX", typeof(double), typeof(PlaneProjection), null);
-
-        public static readonly DependencyProperty RotationYProperty = DependencyProperty.Register("RotationY", typeof(double), typeof(PlaneProjection), null);
-
-        public double RotationX
-        {
-            get { return (double)this.GetValue(RotationXProperty); }
-            set { this.SetValue(RotationXProperty, value); }
-        }
-
-        public double RotationY
-        {
-            get { return (double)this.GetValue(RotationYProperty); }
-            set { this.SetValue(RotationYProperty, value); }
-        }
     }
 
     public enum Stretch
     {
         None = 0,
-        Fill = 1,
         Uniform = 2,
         UniformToFill = 3
     }
@@ -229,8 +183,6 @@ namespace System.Windows.Media.Animation
     {
         public event EventHandler Completed;
 
-        public Duration Duration { get; set; }
-
         internal DependencyObject Target { get; set; }
 
         internal PropertyPath TargetProperty { get; set; }
@@ -241,21 +193,6 @@ namespace System.Windows.Media.Animation
             {
                 this.Completed(this, EventArgs.Empty);
             }
-        }
-    }
-
-    public struct Duration
-    {
-        public Duration(TimeSpan timeSpan)
-        {
-            this.TimeSpan = timeSpan;
-        }
-
-        public TimeSpan TimeSpan { get; private set; }
-
-        public static implicit operator Duration(TimeSpan timeSpan)
-        {
-            return new Duration(timeSpan);
         }
     }
 
@@ -306,10 +243,6 @@ namespace System.Windows.Media.Animation
                 this.RaiseCompleted();
             });
         }
-
-        public void Stop()
-        {
-        }
     }
 
     public sealed class DoubleAnimationUsingKeyFrames : Timeline
@@ -340,24 +273,17 @@ namespace System.Windows.Media.Animation
 
     public interface IEasingFunction
     {
-        double Ease(double normalizedTime);
     }
 
     public enum EasingMode
     {
         EaseOut = 0,
-        EaseIn = 1,
-        EaseInOut = 2
+        EaseIn = 1
     }
 
     public abstract class EasingFunctionBase : DependencyObject, IEasingFunction
     {
         public EasingMode EasingMode { get; set; }
-
-        public double Ease(double normalizedTime)
-        {
-            return normalizedTime;
-        }
     }
 
     public sealed class QuadraticEase : EasingFunctionBase

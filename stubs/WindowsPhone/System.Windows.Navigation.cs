@@ -9,7 +9,7 @@
 // returns. Page instances stay on the back stack; GoBack re-shows the same instance
 // (NavigationMode.Back) and calls OnRemovedFromJournal on the page that leaves.
 // Host API: PressBack() (hardware Back: OnBackKeyPress first, then GoBack; returns false when
-// nothing is left, meaning the app exits), CurrentPage, Source, CanGoBack, BackStack.
+// nothing is left, meaning the app exits), Source, CanGoBack.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -36,12 +36,6 @@ namespace System.Windows.Navigation
 
     public sealed class JournalEntryRemovedEventArgs : EventArgs
     {
-        internal JournalEntryRemovedEventArgs(JournalEntry entry)
-        {
-            this.Entry = entry;
-        }
-
-        public JournalEntry Entry { get; private set; }
     }
 
     public sealed class NavigationContext
@@ -57,27 +51,16 @@ namespace System.Windows.Navigation
     public enum NavigationMode
     {
         New = 0,
-        Back = 1,
-        Forward = 2,
-        Refresh = 3,
-        Reset = 4
+        Back = 1
     }
 
     public class NavigationEventArgs : EventArgs
     {
-        public NavigationEventArgs(object content, Uri uri)
-            : this(content, uri, NavigationMode.New)
+        internal NavigationEventArgs(Uri uri, NavigationMode mode)
         {
-        }
-
-        public NavigationEventArgs(object content, Uri uri, NavigationMode mode)
-        {
-            this.Content = content;
             this.Uri = uri;
             this.NavigationMode = mode;
         }
-
-        public object Content { get; private set; }
 
         public Uri Uri { get; private set; }
 
@@ -88,13 +71,10 @@ namespace System.Windows.Navigation
 
     public sealed class NavigationFailedEventArgs : EventArgs
     {
-        public NavigationFailedEventArgs(Uri uri, Exception exception)
+        internal NavigationFailedEventArgs(Exception exception)
         {
-            this.Uri = uri;
             this.Exception = exception;
         }
-
-        public Uri Uri { get; private set; }
 
         public Exception Exception { get; private set; }
 
@@ -102,21 +82,6 @@ namespace System.Windows.Navigation
     }
 
     public delegate void NavigationFailedEventHandler(object sender, NavigationFailedEventArgs e);
-
-    public sealed class NavigatingCancelEventArgs : CancelEventArgs
-    {
-        public NavigatingCancelEventArgs(Uri uri, NavigationMode mode)
-        {
-            this.Uri = uri;
-            this.NavigationMode = mode;
-        }
-
-        public Uri Uri { get; private set; }
-
-        public NavigationMode NavigationMode { get; private set; }
-    }
-
-    public delegate void NavigatingCancelEventHandler(object sender, NavigatingCancelEventArgs e);
 
     public sealed class NavigationService
     {
@@ -157,18 +122,6 @@ namespace System.Windows.Navigation
             get { return this.frame.Source; }
             set { this.frame.Navigate(value); }
         }
-
-        public event NavigatedEventHandler Navigated
-        {
-            add { this.frame.Navigated += value; }
-            remove { this.frame.Navigated -= value; }
-        }
-
-        public event NavigationFailedEventHandler NavigationFailed
-        {
-            add { this.frame.NavigationFailed += value; }
-            remove { this.frame.NavigationFailed -= value; }
-        }
     }
 }
 
@@ -190,13 +143,6 @@ namespace System.Windows.Controls
         public event NavigatedEventHandler Navigated;
 
         public event NavigationFailedEventHandler NavigationFailed;
-
-        public event NavigatingCancelEventHandler Navigating;
-
-        public NavigationService NavigationService
-        {
-            get { return this.service; }
-        }
 
         public Uri Source
         {
@@ -269,7 +215,7 @@ namespace System.Windows.Controls
                 CancelEventArgs e = new CancelEventArgs();
                 if (page != null)
                 {
-                    page.CallBackKeyPress(e);
+                    page.OnBackKeyPress(e);
                 }
                 if (e.Cancel)
                 {
@@ -309,19 +255,6 @@ namespace System.Windows.Controls
 
         private bool DoNavigate(Uri uri)
         {
-            NavigatingCancelEventArgs ne = new NavigatingCancelEventArgs(uri, NavigationMode.New);
-            if (this.current != null)
-            {
-                this.current.Page.CallNavigatingFrom(ne);
-            }
-            if (this.Navigating != null)
-            {
-                this.Navigating(this, ne);
-            }
-            if (ne.Cancel)
-            {
-                return false;
-            }
             Page page;
             try
             {
@@ -333,7 +266,7 @@ namespace System.Windows.Controls
                 {
                     ex = ex.InnerException;
                 }
-                if (!this.RaiseFailed(uri, ex))
+                if (!this.RaiseFailed(ex))
                 {
                     System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
                 }
@@ -341,7 +274,7 @@ namespace System.Windows.Controls
             }
             if (page == null)
             {
-                this.RaiseFailed(uri, new ArgumentException("No page for " + uri.OriginalString));
+                this.RaiseFailed(new ArgumentException("No page for " + uri.OriginalString));
                 return false;
             }
             page.NavigationService = this.service;
@@ -353,7 +286,7 @@ namespace System.Windows.Controls
                 // As on the phone, the page that leaves is already on the back stack when its
                 // OnNavigatedFrom runs (so it can remove itself with RemoveBackEntry).
                 this.back.Add(old);
-                old.Page.CallNavigatedFrom(new NavigationEventArgs(page, uri, NavigationMode.New));
+                old.Page.OnNavigatedFrom(new NavigationEventArgs(uri, NavigationMode.New));
             }
             this.Show(entry, NavigationMode.New);
             return true;
@@ -366,24 +299,11 @@ namespace System.Windows.Controls
                 throw new InvalidOperationException("Cannot go back: the back stack is empty.");
             }
             JournalEntry target = this.back[this.back.Count - 1];
-            NavigatingCancelEventArgs ne = new NavigatingCancelEventArgs(target.Source, NavigationMode.Back);
             JournalEntry old = this.current;
-            if (old != null)
-            {
-                old.Page.CallNavigatingFrom(ne);
-            }
-            if (this.Navigating != null)
-            {
-                this.Navigating(this, ne);
-            }
-            if (ne.Cancel)
-            {
-                return;
-            }
             this.back.RemoveAt(this.back.Count - 1);
             if (old != null)
             {
-                old.Page.CallNavigatedFrom(new NavigationEventArgs(target.Page, target.Source, NavigationMode.Back));
+                old.Page.OnNavigatedFrom(new NavigationEventArgs(target.Source, NavigationMode.Back));
                 this.RemovedFromJournal(old);
             }
             this.Show(target, NavigationMode.Back);
@@ -393,8 +313,8 @@ namespace System.Windows.Controls
         {
             this.current = entry;
             this.Content = entry.Page;
-            NavigationEventArgs e = new NavigationEventArgs(entry.Page, entry.Source, mode);
-            entry.Page.CallNavigatedTo(e);
+            NavigationEventArgs e = new NavigationEventArgs(entry.Source, mode);
+            entry.Page.OnNavigatedTo(e);
             if (mode == NavigationMode.New)
             {
                 RaiseLoadedTree(entry.Page);
@@ -407,17 +327,16 @@ namespace System.Windows.Controls
 
         private void RemovedFromJournal(JournalEntry e)
         {
-            JournalEntryRemovedEventArgs args = new JournalEntryRemovedEventArgs(e);
             PhoneApplicationPage p = e.Page as PhoneApplicationPage;
             if (p != null)
             {
-                p.CallRemovedFromJournal(args);
+                p.OnRemovedFromJournal(new JournalEntryRemovedEventArgs());
             }
         }
 
-        private bool RaiseFailed(Uri uri, Exception ex)
+        private bool RaiseFailed(Exception ex)
         {
-            NavigationFailedEventArgs e = new NavigationFailedEventArgs(uri, ex);
+            NavigationFailedEventArgs e = new NavigationFailedEventArgs(ex);
             if (this.NavigationFailed != null)
             {
                 this.NavigationFailed(this, e);

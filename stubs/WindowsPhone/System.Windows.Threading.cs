@@ -2,11 +2,9 @@
 //
 // Host API: Dispatcher.Current (also Deployment.Current.Dispatcher and every element's Dispatcher)
 // is the one UI queue. BeginInvoke posts from any thread and never runs inline. The host runs the
-// queue on its UI thread with RunOne() / Pump(); PendingCount tells what is queued and
-// WaitForWork(ms) blocks until something is posted. DispatcherTimers fire from Pump()/RunDueTimers()
-// when due; AdvanceTime(span) moves the dispatcher clock forward so a driver can make timers due.
-// An exception thrown by a queued action goes to Application.UnhandledException; when not handled
-// it is rethrown to the caller of RunOne/Pump.
+// queue on its UI thread with Pump(); WaitForWork(ms) blocks until something is posted.
+// DispatcherTimers fire from Pump() when due. An exception thrown by a queued action goes to
+// Application.UnhandledException; when not handled it is rethrown to the caller of Pump.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -15,23 +13,12 @@ namespace System.Windows.Threading
 {
     public sealed class DispatcherOperation
     {
-        internal DispatcherOperation(Delegate method, object[] args)
+        internal DispatcherOperation(Action method)
         {
             this.Method = method;
-            this.Args = args;
         }
 
-        internal Delegate Method { get; private set; }
-
-        internal object[] Args { get; private set; }
-
-        public DispatcherOperationStatus Status { get; internal set; }
-    }
-
-    public enum DispatcherOperationStatus
-    {
-        Pending,
-        Completed
+        internal Action Method { get; private set; }
     }
 
     public sealed class Dispatcher
@@ -40,7 +27,6 @@ namespace System.Windows.Threading
         private readonly Queue<DispatcherOperation> queue = new Queue<DispatcherOperation>();
         private readonly List<DispatcherTimer> timers = new List<DispatcherTimer>();
         private readonly object sync = new object();
-        private TimeSpan offset = TimeSpan.Zero;
 
         private Dispatcher()
         {
@@ -51,41 +37,9 @@ namespace System.Windows.Threading
             get { return current; }
         }
 
-        public int PendingCount
-        {
-            get
-            {
-                lock (this.sync)
-                {
-                    return this.queue.Count;
-                }
-            }
-        }
-
-        // The dispatcher clock used by timers: real time plus what AdvanceTime added.
-        public DateTime Now
-        {
-            get
-            {
-                lock (this.sync)
-                {
-                    return DateTime.UtcNow + this.offset;
-                }
-            }
-        }
-
         public DispatcherOperation BeginInvoke(Action a)
         {
-            return this.Post(new DispatcherOperation(a, null));
-        }
-
-        public DispatcherOperation BeginInvoke(Delegate d, params object[] args)
-        {
-            return this.Post(new DispatcherOperation(d, args));
-        }
-
-        private DispatcherOperation Post(DispatcherOperation op)
-        {
+            DispatcherOperation op = new DispatcherOperation(a);
             lock (this.sync)
             {
                 this.queue.Enqueue(op);
@@ -106,19 +60,7 @@ namespace System.Windows.Threading
                 }
                 op = this.queue.Dequeue();
             }
-            Application.Guard(delegate
-            {
-                op.Status = DispatcherOperationStatus.Completed;
-                Action a = op.Method as Action;
-                if (a != null)
-                {
-                    a();
-                }
-                else
-                {
-                    op.Method.DynamicInvoke(op.Args);
-                }
-            });
+            Application.Guard(op.Method);
             return true;
         }
 
@@ -155,20 +97,11 @@ namespace System.Windows.Threading
             }
         }
 
-        // Moves the dispatcher clock forward (timers become due sooner).
-        public void AdvanceTime(TimeSpan span)
-        {
-            lock (this.sync)
-            {
-                this.offset += span;
-            }
-        }
-
         // Fires the Tick of every running timer that is due; returns how many fired.
         public int RunDueTimers()
         {
             List<DispatcherTimer> due = new List<DispatcherTimer>();
-            DateTime now = this.Now;
+            DateTime now = DateTime.UtcNow;
             lock (this.sync)
             {
                 foreach (DispatcherTimer t in this.timers)
@@ -189,18 +122,6 @@ namespace System.Windows.Threading
                 Application.Guard(t.RaiseTick);
             }
             return due.Count;
-        }
-
-        // The timers that are running (for a driver that wants to fire one directly).
-        public IList<DispatcherTimer> RunningTimers
-        {
-            get
-            {
-                lock (this.sync)
-                {
-                    return this.timers.FindAll(t => t.IsEnabled);
-                }
-            }
         }
 
         internal void AddTimer(DispatcherTimer t)
@@ -239,7 +160,7 @@ namespace System.Windows.Threading
 
         public void Start()
         {
-            this.Due = Dispatcher.Current.Now + this.Interval;
+            this.Due = DateTime.UtcNow + this.Interval;
             this.IsEnabled = true;
             Dispatcher.Current.AddTimer(this);
         }

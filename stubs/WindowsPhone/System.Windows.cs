@@ -47,11 +47,6 @@ namespace System.Windows
             return new DependencyProperty(name, propertyType, ownerType, def, false);
         }
 
-        public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata)
-        {
-            return Register(name, propertyType, ownerType, defaultMetadata);
-        }
-
         internal static DependencyProperty Clr(string name, Type propertyType, Type ownerType)
         {
             return new DependencyProperty(name, propertyType, ownerType, null, true);
@@ -77,11 +72,6 @@ namespace System.Windows
                 return dp;
             }
         }
-
-        public override string ToString()
-        {
-            return this.Name;
-        }
     }
 
     public class PropertyMetadata
@@ -99,12 +89,9 @@ namespace System.Windows
         public PropertyPath(object parameter)
         {
             this.Parameter = parameter;
-            this.Path = parameter as string ?? (parameter != null ? parameter.ToString() : null);
         }
 
         public object Parameter { get; private set; }
-
-        public string Path { get; private set; }
     }
 
     public class DependencyObject
@@ -163,7 +150,6 @@ namespace System.Windows
 
     public class RoutedEventArgs : EventArgs
     {
-        public object OriginalSource { get; set; }
     }
 
     public enum Visibility
@@ -176,22 +162,19 @@ namespace System.Windows
     {
         Left = 0,
         Center = 1,
-        Right = 2,
-        Stretch = 3
+        Right = 2
     }
 
     public enum VerticalAlignment
     {
         Top = 0,
         Center = 1,
-        Bottom = 2,
-        Stretch = 3
+        Bottom = 2
     }
 
     public enum TextWrapping
     {
-        Wrap = 2,
-        NoWrap = 1
+        Wrap = 2
     }
 
     public struct Thickness
@@ -216,35 +199,6 @@ namespace System.Windows
         public double Right { get; set; }
 
         public double Bottom { get; set; }
-
-        public override string ToString()
-        {
-            return this.Left + "," + this.Top + "," + this.Right + "," + this.Bottom;
-        }
-    }
-
-    public struct CornerRadius
-    {
-        public CornerRadius(double uniformRadius)
-            : this(uniformRadius, uniformRadius, uniformRadius, uniformRadius)
-        {
-        }
-
-        public CornerRadius(double topLeft, double topRight, double bottomRight, double bottomLeft)
-        {
-            this.TopLeft = topLeft;
-            this.TopRight = topRight;
-            this.BottomRight = bottomRight;
-            this.BottomLeft = bottomLeft;
-        }
-
-        public double TopLeft { get; set; }
-
-        public double TopRight { get; set; }
-
-        public double BottomRight { get; set; }
-
-        public double BottomLeft { get; set; }
     }
 
     public enum GridUnitType
@@ -307,7 +261,7 @@ namespace System.Windows
 
         public event EventHandler<System.Windows.Input.GestureEventArgs> Tap;
 
-        public event System.Windows.Input.KeyEventHandler KeyDown;
+        public event EventHandler<System.Windows.Input.KeyEventArgs> KeyDown;
 
         public event RoutedEventHandler GotFocus;
 
@@ -315,13 +269,13 @@ namespace System.Windows
 
         public event EventHandler<System.Windows.Input.ManipulationCompletedEventArgs> ManipulationCompleted;
 
-        public event System.Windows.Input.MouseEventHandler MouseEnter;
+        public event EventHandler<System.Windows.Input.MouseEventArgs> MouseEnter;
 
-        public event System.Windows.Input.MouseEventHandler MouseLeave;
+        public event EventHandler<System.Windows.Input.MouseEventArgs> MouseLeave;
 
-        public event System.Windows.Input.MouseButtonEventHandler MouseLeftButtonDown;
+        public event EventHandler<System.Windows.Input.MouseButtonEventArgs> MouseLeftButtonDown;
 
-        public event System.Windows.Input.MouseButtonEventHandler MouseLeftButtonUp;
+        public event EventHandler<System.Windows.Input.MouseButtonEventArgs> MouseLeftButtonUp;
 
         #region raise helpers (used by System.Windows.Input.PhoneInput)
 
@@ -329,7 +283,7 @@ namespace System.Windows
         {
             if (this.Tap != null)
             {
-                this.Tap(this, new System.Windows.Input.GestureEventArgs { OriginalSource = this });
+                this.Tap(this, new System.Windows.Input.GestureEventArgs());
             }
         }
 
@@ -337,7 +291,7 @@ namespace System.Windows
         {
             if (this.KeyDown != null)
             {
-                this.KeyDown(this, new System.Windows.Input.KeyEventArgs(key) { OriginalSource = this });
+                this.KeyDown(this, new System.Windows.Input.KeyEventArgs(key));
             }
         }
 
@@ -345,7 +299,7 @@ namespace System.Windows
         {
             if (this.GotFocus != null)
             {
-                this.GotFocus(this, new RoutedEventArgs { OriginalSource = this });
+                this.GotFocus(this, new RoutedEventArgs());
             }
         }
 
@@ -353,7 +307,7 @@ namespace System.Windows
         {
             if (this.LostFocus != null)
             {
-                this.LostFocus(this, new RoutedEventArgs { OriginalSource = this });
+                this.LostFocus(this, new RoutedEventArgs());
             }
         }
 
@@ -361,39 +315,7 @@ namespace System.Windows
         {
             if (this.ManipulationCompleted != null)
             {
-                this.ManipulationCompleted(this, new System.Windows.Input.ManipulationCompletedEventArgs { OriginalSource = this });
-            }
-        }
-
-        internal void RaiseMouse(string which)
-        {
-            System.Windows.Input.MouseButtonEventArgs e = new System.Windows.Input.MouseButtonEventArgs { OriginalSource = this };
-            switch (which)
-            {
-                case "Enter":
-                    if (this.MouseEnter != null)
-                    {
-                        this.MouseEnter(this, e);
-                    }
-                    break;
-                case "Leave":
-                    if (this.MouseLeave != null)
-                    {
-                        this.MouseLeave(this, e);
-                    }
-                    break;
-                case "Down":
-                    if (this.MouseLeftButtonDown != null)
-                    {
-                        this.MouseLeftButtonDown(this, e);
-                    }
-                    break;
-                case "Up":
-                    if (this.MouseLeftButtonUp != null)
-                    {
-                        this.MouseLeftButtonUp(this, e);
-                    }
-                    break;
+                this.ManipulationCompleted(this, new System.Windows.Input.ManipulationCompletedEventArgs());
             }
         }
 
@@ -404,6 +326,7 @@ namespace System.Windows
     {
         private object dataContext;
         private bool dataContextSet;
+        private object content;
         private Style style;
         internal Dictionary<string, object> nameScope;
         internal List<XamlBinding> bindings;
@@ -426,17 +349,6 @@ namespace System.Windows
 
         public double MinHeight { get; set; }
 
-        // No layout: the actual size is the set size, or 0.
-        public double ActualWidth
-        {
-            get { return double.IsNaN(this.Width) ? 0 : this.Width; }
-        }
-
-        public double ActualHeight
-        {
-            get { return double.IsNaN(this.Height) ? 0 : this.Height; }
-        }
-
         public Thickness Margin { get; set; }
 
         public HorizontalAlignment HorizontalAlignment { get; set; }
@@ -457,10 +369,6 @@ namespace System.Windows
                     this.resources = new ResourceDictionary();
                 }
                 return this.resources;
-            }
-            set
-            {
-                this.resources = value;
             }
         }
 
@@ -523,9 +431,26 @@ namespace System.Windows
             }
         }
 
+        // The one child of an element that holds one (a UserControl's or ContentControl's Content, a Border's Child).
+        internal object OneChild
+        {
+            get
+            {
+                return this.content;
+            }
+            set
+            {
+                this.content = value;
+                this.AdoptChild(value);
+            }
+        }
+
         internal virtual IEnumerable<FrameworkElement> LogicalChildren()
         {
-            yield break;
+            if (this.content is FrameworkElement)
+            {
+                yield return (FrameworkElement)this.content;
+            }
         }
 
         internal void AdoptChild(object child)
@@ -567,7 +492,7 @@ namespace System.Windows
             this.OnLoadedCore();
             if (this.Loaded != null)
             {
-                this.Loaded(this, new RoutedEventArgs { OriginalSource = this });
+                this.Loaded(this, new RoutedEventArgs());
             }
         }
     }
@@ -589,41 +514,6 @@ namespace System.Windows
             }
         }
 
-        public int Count
-        {
-            get { return this.items.Count; }
-        }
-
-        public ICollection Keys
-        {
-            get { return this.items.Keys; }
-        }
-
-        public ICollection Values
-        {
-            get { return this.items.Values; }
-        }
-
-        public void Add(object key, object value)
-        {
-            this.items[key] = value;
-        }
-
-        public bool Contains(object key)
-        {
-            return this.items.ContainsKey(key);
-        }
-
-        public void Remove(object key)
-        {
-            this.items.Remove(key);
-        }
-
-        public void Clear()
-        {
-            this.items.Clear();
-        }
-
         internal bool TryGet(object key, out object value)
         {
             return this.items.TryGetValue(key, out value);
@@ -635,17 +525,8 @@ namespace System.Windows
         }
     }
 
-    public abstract class SetterBase : DependencyObject
+    public sealed class Setter : DependencyObject
     {
-        public bool IsSealed { get; internal set; }
-    }
-
-    public sealed class Setter : SetterBase
-    {
-        public Setter()
-        {
-        }
-
         public Setter(DependencyProperty property, object value)
         {
             this.Property = property;
@@ -657,13 +538,9 @@ namespace System.Windows
         public object Value { get; set; }
     }
 
-    public sealed class SetterBaseCollection : System.Collections.ObjectModel.Collection<SetterBase>
-    {
-    }
-
     public sealed class Style : DependencyObject
     {
-        private readonly SetterBaseCollection setters = new SetterBaseCollection();
+        private readonly List<Setter> setters = new List<Setter>();
 
         public Style()
         {
@@ -676,26 +553,15 @@ namespace System.Windows
 
         public Type TargetType { get; set; }
 
-        public Style BasedOn { get; set; }
-
-        public SetterBaseCollection Setters
+        internal List<Setter> Setters
         {
             get { return this.setters; }
         }
 
         internal void ApplyTo(FrameworkElement element)
         {
-            if (this.BasedOn != null)
+            foreach (Setter s in this.setters)
             {
-                this.BasedOn.ApplyTo(element);
-            }
-            foreach (SetterBase sb in this.setters)
-            {
-                Setter s = sb as Setter;
-                if (s == null || s.Property == null)
-                {
-                    continue;
-                }
                 PropertyInfo pi = XamlLoader.FindProperty(element.GetType(), s.Property.Name);
                 if (pi == null || !pi.CanWrite)
                 {
@@ -726,10 +592,6 @@ namespace System.Windows
 
     public class DataTemplate : FrameworkTemplate
     {
-        public DependencyObject LoadContent()
-        {
-            return null;
-        }
     }
 
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
@@ -765,17 +627,6 @@ namespace System.Windows
         public ResourceDictionary Resources
         {
             get { return this.resources; }
-            set
-            {
-                this.resources.Clear();
-                if (value != null)
-                {
-                    foreach (DictionaryEntry de in value)
-                    {
-                        this.resources[de.Key] = de.Value;
-                    }
-                }
-            }
         }
 
         public IList ApplicationLifetimeObjects
@@ -792,16 +643,9 @@ namespace System.Windows
 
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
 
-        public event EventHandler Exit;
-
         public static void LoadComponent(object component, Uri resourceLocator)
         {
             XamlLoader.LoadComponent(component, resourceLocator);
-        }
-
-        public static System.Windows.Resources.StreamResourceInfo GetResourceStream(Uri uriResource)
-        {
-            return null;
         }
 
         // Runs an action the way the phone runs app code: an exception goes to
@@ -815,39 +659,23 @@ namespace System.Windows
             }
             catch (Exception ex)
             {
-                if (!ReportUnhandledException(ex))
+                Application app = current;
+                ApplicationUnhandledExceptionEventArgs e = new ApplicationUnhandledExceptionEventArgs(ex, false);
+                if (app != null && app.UnhandledException != null)
+                {
+                    try
+                    {
+                        app.UnhandledException(app, e);
+                    }
+                    catch (Exception inner)
+                    {
+                        Console.Error.WriteLine("UnhandledException handler threw: " + inner.Message);
+                    }
+                }
+                if (!e.Handled)
                 {
                     ExceptionDispatchInfo.Capture(ex).Throw();
                 }
-            }
-        }
-
-        // Raises UnhandledException; returns whether a handler set Handled.
-        public static bool ReportUnhandledException(Exception ex)
-        {
-            Application app = current;
-            if (app == null || app.UnhandledException == null)
-            {
-                return false;
-            }
-            ApplicationUnhandledExceptionEventArgs e = new ApplicationUnhandledExceptionEventArgs(ex, false);
-            try
-            {
-                app.UnhandledException(app, e);
-            }
-            catch (Exception inner)
-            {
-                Console.Error.WriteLine("UnhandledException handler threw: " + inner.Message);
-            }
-            return e.Handled;
-        }
-
-        // For the host: raises Application.Exit (the app is ending).
-        public void RaiseExit()
-        {
-            if (this.Exit != null)
-            {
-                this.Exit(this, EventArgs.Empty);
             }
         }
     }
@@ -870,11 +698,8 @@ namespace System.Windows
 
     public enum MessageBoxResult
     {
-        None = 0,
         OK = 1,
-        Cancel = 2,
-        Yes = 6,
-        No = 7
+        Cancel = 2
     }
 
     // MessageBox: prints "MessageBox: <caption>: <text>" and answers from the queue the host fills

@@ -172,12 +172,6 @@ namespace System.Windows.Xaml
             Load(component, doc.Root, path);
         }
 
-        // Applies a XAML text onto an existing instance (as LoadComponent does with a resource).
-        public static void LoadFromString(object component, string xaml)
-        {
-            Load(component, XDocument.Parse(xaml).Root, "(string)");
-        }
-
         // The x:Class of the XAML embedded as "<path>" (app assembly first, then any loaded one); null when absent.
         public static string ReadClassName(Assembly appAssembly, string path)
         {
@@ -848,9 +842,7 @@ namespace System.Windows.Xaml
             XamlContext ctx = new XamlContext();
             ctx.Component = template.Context != null ? template.Context.Component : owner;
             ctx.Stack.Add(owner);
-            object root = CreateObject(template.Xaml, ctx);
-            template.names = ctx.Names;
-            return root as FrameworkElement;
+            return CreateObject(template.Xaml, ctx) as FrameworkElement;
         }
 
         #endregion
@@ -1085,11 +1077,6 @@ namespace System.Windows.Xaml
                     double[] n = ParseNumbers(s);
                     return n.Length == 1 ? new Thickness(n[0]) : n.Length == 2 ? new Thickness(n[0], n[1], n[0], n[1]) : n.Length == 4 ? new Thickness(n[0], n[1], n[2], n[3]) : Fail;
                 }
-                if (type == typeof(CornerRadius))
-                {
-                    double[] n = ParseNumbers(s);
-                    return n.Length == 1 ? new CornerRadius(n[0]) : n.Length == 4 ? new CornerRadius(n[0], n[1], n[2], n[3]) : Fail;
-                }
                 if (type == typeof(GridLength))
                 {
                     string t = s.Trim();
@@ -1133,10 +1120,6 @@ namespace System.Windows.Xaml
                 if (type == typeof(TimeSpan))
                 {
                     return TimeSpan.Parse(s.Trim(), CultureInfo.InvariantCulture);
-                }
-                if (type == typeof(Duration))
-                {
-                    return new Duration(TimeSpan.Parse(s.Trim(), CultureInfo.InvariantCulture));
                 }
                 if (type == typeof(KeyTime))
                 {
