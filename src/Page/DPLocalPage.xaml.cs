@@ -637,8 +637,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 }
                 startindex2 = dishList.NextStartIndex;
                 IsEnd2 = dishList.IsEnd;
-                // LoadData appends, so only the page just received is added (loading the whole
-                // accumulated list repeated the earlier pages).
+                // LoadData appends, so only the page just received is added.
                 App.LocalDishListView.LoadData(dishList.List);
                 // Setting null raises SelectionChanged with no item, which
                 // LB_LocalDish_SelectionChanged ignores.

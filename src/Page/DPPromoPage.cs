@@ -95,7 +95,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 MessageBoxResult result = MessageBox.Show(string.Format("您当前选择的城市 {0} 还没有优惠券哦！", App.CurCity.Name));
                 if (result == MessageBoxResult.OK)
                 {
-                    string uriString = "/DPMainPage.xaml"; // was /DPHomePage.xaml, a page that does not exist: the home page is DPMainPage
+                    string uriString = "/DPMainPage.xaml";
                     NavigationService.Navigate(new Uri(uriString, UriKind.Relative));
                 }
             }
