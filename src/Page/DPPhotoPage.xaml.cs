@@ -1,7 +1,4 @@
-using System;
-using System.Windows;
 using System.Windows.Navigation;
-using Microsoft.Phone.Controls;
 
 namespace Lantero.Mobile.WindowsPhone.Page
 {

@@ -1,6 +1,6 @@
 namespace Lantero.Mobile.WindowsPhone.WPLib
 {
-    public class DPEntity
+    public static class DPEntity
     {
         /// <summary>
         /// Bits of UserProfile.FeedFlag and Config.DisableFeed. They are ints because both fields
@@ -12,7 +12,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib
 
             public const int TencentWeibo = 4;
 
-            public const int All = 5;
+            public const int All = Sina | TencentWeibo;
         }
     }
 }

@@ -15,8 +15,6 @@ namespace Lantero.Mobile.WindowsPhone.WPLib
     {
         private const string DataKey = "TrackData";
 
-        private const string LastIDKey = "TrackLastID";
-
         private static object dataLock = new object();
 
         // ID and record, oldest first. Loaded from the settings on first use.
@@ -161,10 +159,6 @@ namespace Lantero.Mobile.WindowsPhone.WPLib
 
             records = new List<KeyValuePair<int, string>>();
             IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
-            if (settings.Contains(LastIDKey))
-            {
-                lastID = Convert.ToInt32(settings[LastIDKey], CultureInfo.InvariantCulture);
-            }
             if (settings.Contains(DataKey))
             {
                 string data = settings[DataKey] as string;
@@ -175,7 +169,8 @@ namespace Lantero.Mobile.WindowsPhone.WPLib
                         int index = line.IndexOf('|');
                         if (index > 0)
                         {
-                            records.Add(new KeyValuePair<int, string>(int.Parse(line.Substring(0, index), CultureInfo.InvariantCulture), line.Substring(index + 1)));
+                            lastID = int.Parse(line.Substring(0, index), CultureInfo.InvariantCulture);
+                            records.Add(new KeyValuePair<int, string>(lastID, line.Substring(index + 1)));
                         }
                     }
                 }
@@ -196,7 +191,6 @@ namespace Lantero.Mobile.WindowsPhone.WPLib
 
             IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
             settings[DataKey] = sb.ToString();
-            settings[LastIDKey] = lastID;
             settings.Save();
         }
 

@@ -73,11 +73,6 @@ namespace Lantero.Mobile.WindowsPhone.WPLib
         // escaped again for the page URI, so it reaches the page escaped exactly once.
         private string ProcessQuery(string query)
         {
-            if (string.IsNullOrEmpty(query) || query == "?")
-            {
-                return string.Empty;
-            }
-
             StringBuilder sb = new StringBuilder();
             foreach (string pair in query.TrimStart('?').Split('&'))
             {

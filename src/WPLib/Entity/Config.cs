@@ -7,10 +7,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Entity
     {
         public Config()
         {
-            this.DisableFeed = 0;
             this.CheckInDistance = 1000;
-            this.CheckInServerVerify = false;
-            this.DisableQueuingInfo = false;
         }
 
         /// <summary>

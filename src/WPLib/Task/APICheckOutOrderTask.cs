@@ -9,14 +9,14 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
         /// </summary>
         public void CheckOutOrder(ShoppingCart cart, string token, int cityId, int discountId, string payment, decimal totalPrice, string callId)
         {
-            Delivery d = cart.delivery;
+            // Without a delivery the address fields are null and so left out.
+            Delivery d = cart.delivery ?? new Delivery();
             Post("checkoutorder", typeof(SimpleMsg), "token", token, "cityid", cityId, "discountid", discountId, "payment", payment,
                 "totalprice", totalPrice, "callid", callId,
                 "dealid", cart.deal.ID, "dealselectid", cart.dealSelect.ID, "count", cart.count, "extrainfo", cart.extraInfo,
                 "timetype", cart.timeType == null ? null : cart.timeType.ID,
-                "receiver", d == null ? null : d.Receiver, "phoneno", d == null ? null : d.PhoneNo,
-                "province", d == null ? null : d.Province, "city", d == null ? null : d.City, "county", d == null ? null : d.County,
-                "address", d == null ? null : d.Address, "postcode", d == null ? null : d.PostCode);
+                "receiver", d.Receiver, "phoneno", d.PhoneNo, "province", d.Province, "city", d.City, "county", d.County,
+                "address", d.Address, "postcode", d.PostCode);
         }
 
         /// <summary>

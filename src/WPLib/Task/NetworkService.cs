@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -68,7 +67,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
         /// <summary>
         /// Milliseconds one attempt may take before it counts as a time-out.
         /// </summary>
-        public int TimeOutTime = 20000;
+        private const int TimeOutTime = 20000;
 
         private bool _isCancled;
 
@@ -174,20 +173,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
             {
                 return null;
             }
-            if (value is bool)
-            {
-                return (bool)value ? "1" : "0";
-            }
-            if (value is Enum)
-            {
-                return Convert.ToInt32(value).ToString(CultureInfo.InvariantCulture);
-            }
-            IFormattable f = value as IFormattable;
-            if (f != null)
-            {
-                return f.ToString(null, CultureInfo.InvariantCulture);
-            }
-            return value.ToString();
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         private void Send(string method, Type resultType, byte[] body, string contentType)
@@ -211,7 +197,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
             }
             if (NetworkDAC.isFakeError)
             {
-                RaiseFailed(new SimpleMsg { Title = NetErrorTitle, Content = NetErrorWord });
+                RaiseFailed(NetError(NetErrorWord));
                 return;
             }
             HttpWebRequest req;
@@ -257,7 +243,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
             }
             catch (Exception)
             {
-                RaiseFailed(new SimpleMsg { Title = NetErrorTitle, Content = NetErrorWord });
+                RaiseFailed(NetError(NetErrorWord));
             }
         }
 
@@ -300,7 +286,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
                 catch (Exception)
                 {
                 }
-                RaiseFailed(msg ?? new SimpleMsg { Title = NetErrorTitle, Content = DataErrorWord });
+                RaiseFailed(msg ?? NetError(DataErrorWord));
                 return;
             }
             object result;
@@ -310,7 +296,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
             }
             catch (Exception)
             {
-                RaiseFailed(new SimpleMsg { Title = NetErrorTitle, Content = DataErrorWord });
+                RaiseFailed(NetError(DataErrorWord));
                 return;
             }
             if (Completed != null)
@@ -347,7 +333,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
                 BeginSend();
                 return;
             }
-            RaiseFailed(new SimpleMsg { Title = NetErrorTitle, Content = "网络连接超时，请稍后再试" });
+            RaiseFailed(NetError("网络连接超时，请稍后再试"));
         }
 
         private void OnNoResponse(HttpWebRequest req)
@@ -357,7 +343,7 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
                 return;
             }
             request = null;
-            RaiseFailed(new SimpleMsg { Title = NetErrorTitle, Content = NetErrorWord });
+            RaiseFailed(NetError(NetErrorWord));
         }
 
         /// <summary>
@@ -402,6 +388,11 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
             {
                 new Coding4Fun.Phone.Controls.ToastPrompt { Title = "", Message = text }.Show();
             });
+        }
+
+        private static SimpleMsg NetError(string content)
+        {
+            return new SimpleMsg { Title = NetErrorTitle, Content = content };
         }
 
         private void RaiseFailed(SimpleMsg msg)

@@ -15,32 +15,33 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
 
         private GeoCoordinateWatcher watcher;
 
-        private bool isCancled;
-
         public void getLocation()
         {
-            isCancled = false;
             watcher = new GeoCoordinateWatcher(GeoPositionAccuracy.Default);
             watcher.StatusChanged += new EventHandler<GeoPositionStatusChangedEventArgs>(watcher_StatusChanged);
             watcher.PositionChanged += new EventHandler<GeoPositionChangedEventArgs<GeoCoordinate>>(watcher_PositionChanged);
             watcher.Start();
         }
 
+        /// <summary>
+        /// Stops the watcher and drops its handlers, so nothing is raised afterwards.
+        /// </summary>
         public void Cancle()
         {
-            isCancled = true;
-            StopWatcher();
+            if (watcher != null)
+            {
+                watcher.StatusChanged -= watcher_StatusChanged;
+                watcher.PositionChanged -= watcher_PositionChanged;
+                watcher.Stop();
+                watcher = null;
+            }
         }
 
         private void watcher_StatusChanged(object sender, GeoPositionStatusChangedEventArgs e)
         {
-            if (isCancled)
-            {
-                return;
-            }
             if (e.Status == GeoPositionStatus.Disabled || e.Status == GeoPositionStatus.NoData)
             {
-                StopWatcher();
+                Cancle();
                 if (Failed != null)
                 {
                     Failed(this, new objEventArgs(null));
@@ -50,26 +51,15 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
 
         private void watcher_PositionChanged(object sender, GeoPositionChangedEventArgs<GeoCoordinate> e)
         {
-            if (isCancled || e.Position.Location.IsUnknown)
+            if (e.Position.Location.IsUnknown)
             {
                 return;
             }
             // One fix is enough: the watcher stops before Completed is raised.
-            StopWatcher();
+            Cancle();
             if (Completed != null)
             {
                 Completed(this, new objEventArgs(e.Position));
-            }
-        }
-
-        private void StopWatcher()
-        {
-            if (watcher != null)
-            {
-                watcher.StatusChanged -= watcher_StatusChanged;
-                watcher.PositionChanged -= watcher_PositionChanged;
-                watcher.Stop();
-                watcher = null;
             }
         }
     }
