@@ -44,9 +44,18 @@ namespace Lantero.Tests
         }
 
         [Fact]
+        public void BackFromTheBackgroundShowsThePageAgainOrHomeOnceTombstoned()
+        {
+            string output = PhoneProcess.Run(fx.Url, PhoneFixture.NewFolder(), null, "select lls_CityList 0", "go /DPShopInfoPage.xaml?id=1",
+                "leave", "return", "leave", "return tombstoned", "quit");
+            Assert.StartsWith("== /DPShopInfoPage.xaml?id=1", output.Substring(output.IndexOf("> return")).Split('\n')[1]);
+            Assert.StartsWith("== /DPMainPage.xaml", output.Substring(output.IndexOf("> return tombstoned")).Split('\n')[2]);
+        }
+
+        [Fact]
         public void WithoutConsentNoCityIsLocated()
         {
-            string output = PhoneProcess.Run(fx.Url, PhoneFixture.NewFolder(), "cancel", "quit");
+            string output = PhoneProcess.Run(fx.Url, PhoneFixture.NewFolder(), new[] { "--answer", "cancel" }, "quit");
             Assert.Contains(Consent, output);
             Assert.DoesNotContain("GPS定位", output);
             Assert.Contains("[热门城市]", output);
@@ -99,6 +108,7 @@ namespace Lantero.Tests
             string page = fx.Run("tap ht_announce");
             Assert.Contains("== /DPWebPage.xaml", page);
             Assert.Equal(fx.Url + "announce.html", fx.Get<WebBrowser>("wb_content").Source.ToString());
+            Assert.Contains("活动期间签到即送饮料一杯。", page);
 
             fx.SetConfig("announceEndTime", 1325462400000);
             try

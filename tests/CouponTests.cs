@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
@@ -194,18 +195,17 @@ namespace Lantero.Tests
             Assert.Contains("== /DPMainPage.xaml", fx.Run("back"));
             Assert.Equal(shown, MessageBox.Log.Count);
 
-            // Opened from the tile the page is the only one in the journal: Back asks, Cancel stays.
-            fx.Run("go /DPPromoPage.xaml");
-            fx.Phone.Do(delegate
+            // Started from the tile (on the same phone) the page is the only one in the journal:
+            // Back asks, Cancel stays.
+            string storage = PhoneFixture.NewFolder();
+            foreach (string file in Directory.GetFiles(IsolatedStorageSettings.StorageFolder))
             {
-                while (fx.Phone.Frame.CanGoBack)
-                {
-                    fx.Phone.Frame.RemoveBackEntry();
-                }
-            });
-            string page = fx.Run("answer cancel", "back");
-            Assert.Equal("确定要退出优享城市网吗？", MessageBox.Log.Last());
-            Assert.Contains("== /DPPromoPage.xaml", page);
+                File.Copy(file, Path.Combine(storage, Path.GetFileName(file)));
+            }
+            string output = PhoneProcess.Run(fx.Url, storage, new[] { "--tile", "/DPPromoPage.xaml" }, "answer cancel", "back", "quit");
+            Assert.StartsWith("== /DPPromoPage.xaml", output.TrimStart());
+            Assert.Contains("MessageBox: : 确定要退出优享城市网吗？", output);
+            Assert.Contains("== /DPPromoPage.xaml", output.Substring(output.LastIndexOf("> back")));
         }
 
         private string[] Titles(string list)

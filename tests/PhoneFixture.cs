@@ -220,7 +220,7 @@ namespace Lantero.Tests
     /// </summary>
     public static class PhoneProcess
     {
-        public static string Run(string api, string storage, string answer, params string[] commands)
+        public static string Run(string api, string storage, string[] options, params string[] commands)
         {
             ProcessStartInfo psi = new ProcessStartInfo("dotnet")
             {
@@ -236,10 +236,9 @@ namespace Lantero.Tests
             psi.ArgumentList.Add(storage);
             psi.ArgumentList.Add("--position");
             psi.ArgumentList.Add(PhoneFixture.Position);
-            if (answer != null)
+            foreach (string option in options ?? new string[0])
             {
-                psi.ArgumentList.Add("--answer");
-                psi.ArgumentList.Add(answer);
+                psi.ArgumentList.Add(option);
             }
             using (Process p = Process.Start(psi))
             {

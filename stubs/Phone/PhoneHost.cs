@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -42,7 +43,13 @@ namespace Phone
             "go URI                     open a page URI (/DPShopInfoPage.xaml?id=1) or a lantero:// link\n" +
             "answer ok|cancel           the answer to the next message box\n" +
             "wait SECONDS               let time pass (timers, tracking)\n" +
+            "leave                      the Start key: the app goes to the background (Deactivated)\n" +
+            "return [tombstoned]        back to the app (Activated): kept in memory, its page shows again;\n" +
+            "                           tombstoned, it was ended meanwhile and its last page is created anew\n" +
             "quit                       leave the app (Deactivated, Closing)\n";
+
+        // What a command can do while the app is in the background.
+        private static readonly string[] BackgroundCommands = { "print", "return", "answer", "wait", "quit" };
 
         private static int inFlight;
 
@@ -56,6 +63,14 @@ namespace Phone
         public App App { get; private set; }
 
         public bool Exited { get; private set; }
+
+        public bool InBackground { get; private set; }
+
+        /// <summary>
+        /// The pages of a tombstoned app, oldest first (null while it runs): the phone brings it
+        /// back from them in a new process.
+        /// </summary>
+        public IList<string> Journal { get; private set; }
 
         public PhoneApplicationFrame Frame
         {
@@ -72,10 +87,24 @@ namespace Phone
         /// </summary>
         public static PhoneHost Start(string api, string storage, string position)
         {
+            return Start(api, storage, position, null, null);
+        }
+
+        /// <summary>
+        /// Starts the app from a pinned tile (tile: its navigation URI; null: the app's own tile,
+        /// the manifest's start page), or brings a tombstoned app back from its journal (oldest
+        /// page first): Activated instead of Launching, and its last page created anew.
+        /// </summary>
+        public static PhoneHost Start(string api, string storage, string position, string tile, IList<string> journal)
+        {
             ListenToHttp();
             baseBusy = BusyWorkers();
             Directory.CreateDirectory(storage);
             System.IO.IsolatedStorage.IsolatedStorageSettings.StorageFolder = storage;
+            if (tile != null && !ShellTile.ActiveTiles.Any(t => t.NavigationUri.OriginalString == tile))
+            {
+                throw new ArgumentException("no tile pinned for " + tile);
+            }
             SetPosition(position);
             PhoneHost phone = new PhoneHost();
             phone.Do(delegate
@@ -83,8 +112,14 @@ namespace Phone
                 // The app's own server setting, as its debug page sets it.
                 NetworkService.APIurl = api.EndsWith("/") ? api : api + "/";
                 phone.App = new App();
+                if (journal != null)
+                {
+                    PhoneApplicationService.Current.RaiseActivated(false);
+                    phone.Frame.Restore(journal.Select(u => new Uri(u, UriKind.Relative)).ToList());
+                    return;
+                }
                 PhoneApplicationService.Current.RaiseLaunching();
-                phone.Frame.Navigate(new Uri("/" + StartPage(), UriKind.Relative));
+                phone.Frame.Navigate(new Uri(tile ?? "/" + StartPage(), UriKind.Relative));
             });
             return phone;
         }
@@ -243,7 +278,9 @@ namespace Phone
         #region Commands
 
         /// <summary>
-        /// Runs one typed command and returns what the phone prints for it.
+        /// Runs one typed command and returns what the phone prints for it. A command the phone
+        /// can't carry out (no such element or item, a word it doesn't know) is the phone's own
+        /// mistake: it says so and the app goes on.
         /// </summary>
         public string Run(string line)
         {
@@ -254,67 +291,94 @@ namespace Phone
             }
             string name = words.Length > 1 ? words[1] : null;
             string rest = words.Length > 2 ? words[2] : null;
-            switch (words[0])
+            if (this.InBackground && Array.IndexOf(BackgroundCommands, words[0]) < 0)
             {
-                case "print":
-                    return this.Print();
-                case "tap":
-                    this.Tap(name, rest);
-                    break;
-                case "type":
-                    this.Do(delegate { PhoneInput.Type(this.Element(name), rest ?? string.Empty); });
-                    break;
-                case "enter":
-                    this.Do(delegate { PhoneInput.KeyDown(this.Element(name), Key.Enter); });
-                    break;
-                case "select":
-                    this.Do(delegate
-                    {
-                        UIElement list = this.Element(name);
-                        PhoneInput.Select(list, Items(list)[int.Parse(rest)]);
-                    });
-                    break;
-                case "check":
-                    this.Do(delegate { PhoneInput.SetChecked(this.Element(name), rest == "on"); });
-                    break;
-                case "appbar":
-                    this.Do(delegate { PhoneInput.Click(this.AppBarItem(line.Trim().Substring(7).Trim())); });
-                    break;
-                case "scroll":
-                    this.Scroll(name);
-                    break;
-                case "back":
-                    this.Back();
-                    break;
-                case "go":
-                    this.Go(name);
-                    break;
-                case "answer":
-                    MessageBox.Answers.Enqueue(name == "cancel" ? MessageBoxResult.Cancel : MessageBoxResult.OK);
-                    break;
-                case "wait":
-                    this.Wait(double.Parse(name, CultureInfo.InvariantCulture));
-                    break;
-                case "quit":
-                    this.Quit();
-                    break;
-                default:
-                    return "unknown command; commands:\n" + Help;
+                return "the phone can't do that: the app is in the background (return to it first)\n";
+            }
+            try
+            {
+                switch (words[0])
+                {
+                    case "print":
+                        return this.Print();
+                    case "tap":
+                        this.Tap(name, rest);
+                        break;
+                    case "type":
+                        UIElement box = this.Element(name, typeof(TextBox), typeof(PasswordBox));
+                        this.Do(delegate { PhoneInput.Type(box, rest ?? string.Empty); });
+                        break;
+                    case "enter":
+                        UIElement field = this.Element(name);
+                        this.Do(delegate { PhoneInput.KeyDown(field, Key.Enter); });
+                        break;
+                    case "select":
+                        UIElement list = this.Element(name, typeof(SelectingItemsControl), typeof(LongListSelector));
+                        object item = ItemAt(list, name, rest);
+                        this.Do(delegate { PhoneInput.Select(list, item); });
+                        break;
+                    case "check":
+                        UIElement toggle = this.Element(name, typeof(ToggleButton), typeof(ToggleSwitch));
+                        this.Do(delegate { PhoneInput.SetChecked(toggle, rest == "on"); });
+                        break;
+                    case "appbar":
+                        object button = this.AppBarItem(line.Trim().Substring(6).Trim());
+                        this.Do(delegate { PhoneInput.Click(button); });
+                        break;
+                    case "scroll":
+                        this.Scroll(name);
+                        break;
+                    case "back":
+                        this.Back();
+                        break;
+                    case "go":
+                        this.Go(name);
+                        break;
+                    case "answer":
+                        MessageBox.Answers.Enqueue(name == "cancel" ? MessageBoxResult.Cancel : MessageBoxResult.OK);
+                        break;
+                    case "wait":
+                        this.Wait(double.Parse(name, CultureInfo.InvariantCulture));
+                        break;
+                    case "leave":
+                        this.Leave();
+                        break;
+                    case "return":
+                        this.Return(name == "tombstoned");
+                        break;
+                    case "quit":
+                        this.Quit();
+                        break;
+                    default:
+                        return "unknown command; commands:\n" + Help;
+                }
+            }
+            catch (Exception ex)
+            {
+                if (!(ex is ArgumentException || ex is FormatException || ex is InvalidOperationException))
+                {
+                    throw;
+                }
+                return "the phone can't do that: " + ex.Message + "\n";
+            }
+            if (this.Journal != null)
+            {
+                return "(the app was tombstoned in the background; the phone brings it back as a new process)\n";
             }
             return this.Exited ? "(the app has exited)\n" : string.Empty;
         }
 
         public void Tap(string name, string index)
         {
+            UIElement element = this.Element(name);
+            if (index == null)
+            {
+                this.Do(delegate { PhoneInput.Tap(element); });
+                return;
+            }
+            object item = ItemAt(element, name, index);
             this.Do(delegate
             {
-                UIElement element = this.Element(name);
-                if (index == null)
-                {
-                    PhoneInput.Tap(element);
-                    return;
-                }
-                object item = Items(element)[int.Parse(index)];
                 if (item is UIElement)
                 {
                     // A control put straight into a ListBox is also selected by the tap, when it can be touched.
@@ -330,17 +394,32 @@ namespace Phone
             });
         }
 
+        private static object ItemAt(UIElement list, string name, string index)
+        {
+            IList items = Items(list);
+            int i;
+            if (!int.TryParse(index, out i) || i < 0 || i >= items.Count)
+            {
+                throw new ArgumentException("no item " + index + " in " + name + " (" + items.Count + " items)");
+            }
+            return items[i];
+        }
+
         public void Scroll(string name)
         {
+            UIElement list = this.Element(name);
+            ScrollViewer sv = list as ScrollViewer ?? Descendants(list).OfType<ScrollViewer>().FirstOrDefault();
+            // A panel inside a page's ScrollViewer (DPPhotoListPage's wp_pic) scrolls with it.
+            for (DependencyObject d = list; sv == null && d is FrameworkElement; d = ((FrameworkElement)d).Parent)
+            {
+                sv = d as ScrollViewer;
+            }
+            if (sv == null)
+            {
+                throw new ArgumentException(name + " does not scroll");
+            }
             this.Do(delegate
             {
-                UIElement list = this.Element(name);
-                ScrollViewer sv = list as ScrollViewer ?? Descendants(list).OfType<ScrollViewer>().FirstOrDefault();
-                // A panel inside a page's ScrollViewer (DPPhotoListPage's wp_pic) scrolls with it.
-                for (DependencyObject d = list; sv == null && d is FrameworkElement; d = ((FrameworkElement)d).Parent)
-                {
-                    sv = d as ScrollViewer;
-                }
                 sv.ScrollableHeight = 1000;
                 sv.VerticalOffset = 1000;
                 PhoneInput.ManipulationCompleted(sv);
@@ -359,16 +438,52 @@ namespace Phone
 
         public void Go(string uri)
         {
+            if (uri != null && uri.StartsWith("lantero:"))
+            {
+                Uri link = new Uri(uri);
+                this.Do(delegate { URLHelper.Instance.HandleURL(link, this.Page as Lantero.Mobile.WindowsPhone.Page.DPPageBase); });
+                return;
+            }
+            Uri page = new Uri(uri, UriKind.Relative);
+            this.Do(delegate { this.Frame.Navigate(page); });
+        }
+
+        /// <summary>
+        /// The Start key: the page is left for the outside (app://external/) and the app deactivated.
+        /// </summary>
+        public void Leave()
+        {
             this.Do(delegate
             {
-                if (uri.StartsWith("lantero:"))
-                {
-                    URLHelper.Instance.HandleURL(new Uri(uri), this.Page as Lantero.Mobile.WindowsPhone.Page.DPPageBase);
-                }
-                else
-                {
-                    this.Frame.Navigate(new Uri(uri, UriKind.Relative));
-                }
+                this.Frame.LeaveApp();
+                PhoneApplicationService.Current.RaiseDeactivated();
+            });
+            this.InBackground = true;
+        }
+
+        /// <summary>
+        /// Back to the app from the background. Kept in memory, it is activated and its page shown
+        /// again; tombstoned, its process has ended and the phone keeps only its journal.
+        /// </summary>
+        public void Return(bool tombstoned)
+        {
+            if (!this.InBackground)
+            {
+                throw new ArgumentException("the app is not in the background");
+            }
+            if (tombstoned)
+            {
+                List<string> journal = this.Frame.BackStack.Reverse().Select(e => e.Source.OriginalString).ToList();
+                journal.Add(this.Frame.Source.OriginalString);
+                this.Journal = journal;
+                this.Exited = true;
+                return;
+            }
+            this.InBackground = false;
+            this.Do(delegate
+            {
+                PhoneApplicationService.Current.RaiseActivated(true);
+                this.Frame.ReturnToApp();
             });
         }
 
@@ -376,6 +491,12 @@ namespace Phone
         {
             if (this.Exited)
             {
+                return;
+            }
+            if (this.InBackground)
+            {
+                // An app in the background is ended without Closing.
+                this.Exited = true;
                 return;
             }
             this.Do(delegate
@@ -417,6 +538,19 @@ namespace Phone
             return (UIElement)found;
         }
 
+        /// <summary>
+        /// A named element that is one of the given kinds.
+        /// </summary>
+        private UIElement Element(string name, params Type[] kinds)
+        {
+            UIElement found = this.Element(name);
+            if (!kinds.Any(k => k.IsInstanceOfType(found)))
+            {
+                throw new ArgumentException(name + " is a " + found.GetType().Name + ", not a " + string.Join(" or ", kinds.Select(k => k.Name)));
+            }
+            return found;
+        }
+
         public T Get<T>(string name) where T : class
         {
             return this.Element(name) as T;
@@ -425,6 +559,10 @@ namespace Phone
         private object AppBarItem(string text)
         {
             IApplicationBar bar = this.Page.ApplicationBar;
+            if (bar == null)
+            {
+                throw new ArgumentException("the page has no application bar");
+            }
             foreach (object b in bar.Buttons)
             {
                 if (((IApplicationBarIconButton)b).Text == text)
@@ -556,6 +694,10 @@ namespace Phone
             if (this.Exited)
             {
                 return "(the app has exited)\n";
+            }
+            if (this.InBackground)
+            {
+                return "(the app is in the background)\n";
             }
             sb.AppendLine("== " + this.Frame.Source + "  (" + this.Page.GetType().Name + ")");
             foreach (FieldInfo f in this.Page.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -693,7 +835,13 @@ namespace Phone
             if (e is UserControl)
             {
                 string inner = string.Join(" | ", Descendants(e).Select(d => d is ItemsControl ? null : Describe(d)).Where(t => t != null && t != "\"\""));
-                return inner.Length > 0 ? inner : null;
+                // A control that draws its value (DPProgressBar's fill) shows it by its own properties.
+                return inner.Length > 0 ? inner : NullIfEmpty(ValuesOf(e, BindingFlags.DeclaredOnly));
+            }
+            WebBrowser wb = e as WebBrowser;
+            if (wb != null)
+            {
+                return wb.Source == null ? null : "page " + wb.Source + "\n    " + PageText(wb.SaveToString());
             }
             Nokia.Maps.Map map = e as Nokia.Maps.Map;
             if (map != null)
@@ -776,10 +924,18 @@ namespace Phone
                 PropertyInfo title = item.GetType().GetProperty("GroupTitle");
                 return "[" + (title != null ? title.GetValue(item) : item.GetType().Name) + "]";
             }
+            return ValuesOf(item, BindingFlags.Default);
+        }
+
+        /// <summary>
+        /// An object's filled-in public text and number properties ("Name=..., Price=...").
+        /// </summary>
+        private static string ValuesOf(object item, BindingFlags only)
+        {
             List<string> parts = new List<string>();
-            foreach (PropertyInfo p in item.GetType().GetProperties())
+            foreach (PropertyInfo p in item.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | only))
             {
-                if (p.GetIndexParameters().Length > 0 || (p.PropertyType != typeof(string) && !p.PropertyType.IsPrimitive && p.PropertyType != typeof(decimal)))
+                if (p.GetIndexParameters().Length > 0 || !p.CanRead || (p.PropertyType != typeof(string) && !p.PropertyType.IsPrimitive && p.PropertyType != typeof(decimal)))
                 {
                     continue;
                 }
@@ -792,6 +948,20 @@ namespace Phone
                 parts.Add(p.Name + "=" + (s.Length > 40 ? s.Substring(0, 40) + "…" : s));
             }
             return string.Join(", ", parts);
+        }
+
+        private static string NullIfEmpty(string s)
+        {
+            return string.IsNullOrEmpty(s) ? null : s;
+        }
+
+        /// <summary>
+        /// The words of a web page as the browser shows them: scripts, styles and markup left out.
+        /// </summary>
+        private static string PageText(string html)
+        {
+            string text = System.Text.RegularExpressions.Regex.Replace(html ?? string.Empty, @"<(script|style)\b.*?</\1\s*>|<[^>]*>", " ", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return System.Text.RegularExpressions.Regex.Replace(WebUtility.HtmlDecode(text), @"\s+", " ").Trim();
         }
 
         /// <summary>

@@ -2,7 +2,8 @@
 //
 // Navigate(uri) raises Navigating (cancellable) before each request and before following each
 // redirect, then Navigated with the final Uri, or NavigationFailed. All events come through the
-// dispatcher. A non-http target that is not cancelled fails the navigation.
+// dispatcher. A non-http target that is not cancelled fails the navigation. SaveToString() gives
+// the page shown (its markup, as received).
 using System;
 using System.Net;
 using System.Net.Http;
@@ -20,6 +21,7 @@ namespace Microsoft.Phone.Controls
         private static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = true });
         private int generation;
         private Uri source;
+        private string page;
 
         public event EventHandler<NavigatingEventArgs> Navigating;
 
@@ -31,6 +33,11 @@ namespace Microsoft.Phone.Controls
         {
             get { return this.source; }
             set { this.Navigate(value); }
+        }
+
+        public string SaveToString()
+        {
+            return this.page;
         }
 
         public void Navigate(Uri uri)
@@ -73,7 +80,8 @@ namespace Microsoft.Phone.Controls
                             Dispatcher.Current.BeginInvoke(delegate { this.Step(next, gen, hops + 1); });
                             return;
                         }
-                        Dispatcher.Current.BeginInvoke(delegate { this.Done(uri, gen); });
+                        string body = await resp.Content.ReadAsStringAsync();
+                        Dispatcher.Current.BeginInvoke(delegate { this.Done(uri, gen, body); });
                     }
                 }
                 catch (Exception ex)
@@ -83,13 +91,14 @@ namespace Microsoft.Phone.Controls
             });
         }
 
-        private void Done(Uri uri, int gen)
+        private void Done(Uri uri, int gen, string body)
         {
             if (gen != this.generation)
             {
                 return;
             }
             this.source = uri;
+            this.page = body;
             NavigationEventArgs e = new NavigationEventArgs(uri, NavigationMode.New);
             if (this.Navigated != null)
             {

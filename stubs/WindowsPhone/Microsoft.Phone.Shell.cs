@@ -1,11 +1,14 @@
 // Stand-in for the Windows Phone platform: Microsoft.Phone.Shell (application bar, lifetime service, tiles, tray).
 //
 // Host API: PhoneApplicationService.Current (the one App.xaml puts in ApplicationLifetimeObjects)
-// with RaiseLaunching(), RaiseDeactivated(), RaiseClosing();
-// PhoneInput.Click(button) presses an application-bar button or menu item; ShellTile.ActiveTiles.
+// with RaiseLaunching(), RaiseActivated(preserved), RaiseDeactivated(), RaiseClosing();
+// PhoneInput.Click(button) presses an application-bar button or menu item; ShellTile.ActiveTiles
+// (secondary tiles are kept in ShellTiles.txt in IsolatedStorageSettings.StorageFolder, as the
+// Start screen keeps them from one run to the next).
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows;
 
 namespace Microsoft.Phone.Shell
@@ -105,6 +108,11 @@ namespace Microsoft.Phone.Shell
 
     public sealed class ActivatedEventArgs : EventArgs
     {
+        internal ActivatedEventArgs(bool preserved)
+        {
+            this.IsApplicationInstancePreserved = preserved;
+        }
+
         public bool IsApplicationInstancePreserved { get; private set; }
     }
 
@@ -143,6 +151,13 @@ namespace Microsoft.Phone.Shell
             this.Raise(this.Launching, new LaunchingEventArgs());
         }
 
+        // preserved: the app was kept in memory while in the background (false: tombstoned, this
+        // is a new process).
+        public void RaiseActivated(bool preserved)
+        {
+            this.Raise(this.Activated, new ActivatedEventArgs(preserved));
+        }
+
         public void RaiseDeactivated()
         {
             this.Raise(this.Deactivated, new DeactivatedEventArgs());
@@ -179,7 +194,7 @@ namespace Microsoft.Phone.Shell
     // Tiles: the primary tile (NavigationUri "/") is always there; Create keeps a secondary tile.
     public sealed class ShellTile
     {
-        private static readonly List<ShellTile> tiles = new List<ShellTile> { new ShellTile(new Uri("/", UriKind.Relative), null) };
+        private static List<ShellTile> tiles;
 
         private ShellTile(Uri navigationUri, ShellTileData data)
         {
@@ -189,17 +204,41 @@ namespace Microsoft.Phone.Shell
 
         public static IEnumerable<ShellTile> ActiveTiles
         {
-            get { return tiles.ToArray(); }
+            get { return Tiles.ToArray(); }
         }
 
         public Uri NavigationUri { get; private set; }
 
-        // The data the tile shows (last Create / Update).
+        // The data the tile shows (last Create / Update in this run).
         public ShellTileData Data { get; private set; }
+
+        private static string StoreFile
+        {
+            get { return System.IO.IsolatedStorage.IsolatedStorageSettings.StorageFolder == null ? null : Path.Combine(System.IO.IsolatedStorage.IsolatedStorageSettings.StorageFolder, "ShellTiles.txt"); }
+        }
+
+        private static List<ShellTile> Tiles
+        {
+            get
+            {
+                if (tiles == null)
+                {
+                    tiles = new List<ShellTile> { new ShellTile(new Uri("/", UriKind.Relative), null) };
+                    if (StoreFile != null && File.Exists(StoreFile))
+                    {
+                        foreach (string line in File.ReadAllLines(StoreFile))
+                        {
+                            tiles.Add(new ShellTile(new Uri(line, UriKind.Relative), null));
+                        }
+                    }
+                }
+                return tiles;
+            }
+        }
 
         public static void Create(Uri navigationUri, ShellTileData initialData)
         {
-            foreach (ShellTile t in tiles)
+            foreach (ShellTile t in Tiles)
             {
                 if (t.NavigationUri.OriginalString == navigationUri.OriginalString)
                 {
@@ -207,6 +246,10 @@ namespace Microsoft.Phone.Shell
                 }
             }
             tiles.Add(new ShellTile(navigationUri, initialData));
+            if (StoreFile != null)
+            {
+                File.AppendAllLines(StoreFile, new string[] { navigationUri.OriginalString });
+            }
             Microsoft.Phone.Tasks.Launchers.Record("ShellTile.Create " + navigationUri.OriginalString);
         }
 

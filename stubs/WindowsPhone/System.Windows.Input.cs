@@ -12,7 +12,8 @@
 //   SetChecked(el, bool)    IsChecked on a ToggleButton / ToggleSwitch (a ToggleSwitch raises Checked/Unchecked)
 //   Type(el, text)          focuses a TextBox / PasswordBox and sets its text (TextChanged)
 //   KeyDown(el, key)        KeyDown (e.g. Key.Enter on a search box)
-//   Select(el, item)        SelectedItem on a Selector / ListPicker / Pivot / Panorama / LongListSelector
+//   Select(el, item)        SelectedItem on a Selector / ListPicker / Pivot / Panorama / LongListSelector;
+//                           returns false and does nothing when the element can't be touched (as Tap)
 //   ManipulationCompleted(el) on an element, e.g. a ListBox's template ScrollViewer (Control.TemplateRoot)
 using System;
 using System.Windows.Controls;
@@ -221,8 +222,12 @@ namespace System.Windows.Input
             });
         }
 
-        public static void Select(UIElement element, object item)
+        public static bool Select(UIElement element, object item)
         {
+            if (!CanTouch(element))
+            {
+                return false;
+            }
             Application.Guard(delegate
             {
                 // Selector, ListPicker, Pivot and Panorama
@@ -240,6 +245,7 @@ namespace System.Windows.Input
                 }
                 throw new ArgumentException("not selectable: " + element);
             });
+            return true;
         }
 
         public static void ManipulationCompleted(UIElement element)

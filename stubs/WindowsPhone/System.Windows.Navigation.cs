@@ -9,7 +9,10 @@
 // returns. Page instances stay on the back stack; GoBack re-shows the same instance
 // (NavigationMode.Back) and calls OnRemovedFromJournal on the page that leaves.
 // Host API: PressBack() (hardware Back: OnBackKeyPress first, then GoBack; returns false when
-// nothing is left, meaning the app exits), Source, CanGoBack.
+// nothing is left, meaning the app exits), Source, CanGoBack; LeaveApp() / ReturnToApp() (the
+// shown page's OnNavigatedFrom with app://external/ when the app goes to the background, its
+// OnNavigatedTo (Back) when it comes back); Restore(journal) (a tombstoned app's journal, oldest
+// first: the last page is created anew and shown (Back), the others are created when gone back to).
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -30,8 +33,8 @@ namespace System.Windows.Navigation
 
         public Uri Source { get; set; }
 
-        // The page instance kept for this entry.
-        public System.Windows.Controls.Page Page { get; private set; }
+        // The page instance kept for this entry (null for a restored entry not yet shown).
+        public System.Windows.Controls.Page Page { get; internal set; }
     }
 
     public sealed class JournalEntryRemovedEventArgs : EventArgs
@@ -255,6 +258,28 @@ namespace System.Windows.Controls
 
         private bool DoNavigate(Uri uri)
         {
+            Page page = this.NewPage(uri);
+            if (page == null)
+            {
+                return false;
+            }
+            JournalEntry old = this.current;
+            JournalEntry entry = new JournalEntry(uri, page);
+            if (old != null)
+            {
+                // As on the phone, the page that leaves is already on the back stack when its
+                // OnNavigatedFrom runs (so it can remove itself with RemoveBackEntry).
+                this.back.Add(old);
+                old.Page.OnNavigatedFrom(new NavigationEventArgs(uri, NavigationMode.New));
+            }
+            this.Show(entry, NavigationMode.New, true);
+            return true;
+        }
+
+        // The page for a uri with its navigation service and query string; null when there is
+        // none (NavigationFailed raised).
+        private Page NewPage(Uri uri)
+        {
             Page page;
             try
             {
@@ -270,26 +295,44 @@ namespace System.Windows.Controls
                 {
                     System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex).Throw();
                 }
-                return false;
+                return null;
             }
             if (page == null)
             {
                 this.RaiseFailed(new ArgumentException("No page for " + uri.OriginalString));
-                return false;
+                return null;
             }
             page.NavigationService = this.service;
             page.NavigationContext = new NavigationContext(ParseQuery(uri));
-            JournalEntry old = this.current;
-            JournalEntry entry = new JournalEntry(uri, page);
-            if (old != null)
+            return page;
+        }
+
+        public void LeaveApp()
+        {
+            this.current.Page.OnNavigatedFrom(new NavigationEventArgs(new Uri("app://external/"), NavigationMode.New));
+        }
+
+        public void ReturnToApp()
+        {
+            this.Run(delegate { this.Show(this.current, NavigationMode.Back, false); return true; });
+        }
+
+        public void Restore(IList<Uri> journal)
+        {
+            for (int i = 0; i < journal.Count - 1; i++)
             {
-                // As on the phone, the page that leaves is already on the back stack when its
-                // OnNavigatedFrom runs (so it can remove itself with RemoveBackEntry).
-                this.back.Add(old);
-                old.Page.OnNavigatedFrom(new NavigationEventArgs(uri, NavigationMode.New));
+                this.back.Add(new JournalEntry(journal[i], null));
             }
-            this.Show(entry, NavigationMode.New);
-            return true;
+            Uri last = journal[journal.Count - 1];
+            this.Run(delegate
+            {
+                Page page = this.NewPage(last);
+                if (page != null)
+                {
+                    this.Show(new JournalEntry(last, page), NavigationMode.Back, true);
+                }
+                return page != null;
+            });
         }
 
         private void DoGoBack()
@@ -301,21 +344,27 @@ namespace System.Windows.Controls
             JournalEntry target = this.back[this.back.Count - 1];
             JournalEntry old = this.current;
             this.back.RemoveAt(this.back.Count - 1);
+            bool created = target.Page == null;
+            if (created)
+            {
+                target.Page = this.NewPage(target.Source);
+            }
             if (old != null)
             {
                 old.Page.OnNavigatedFrom(new NavigationEventArgs(target.Source, NavigationMode.Back));
                 this.RemovedFromJournal(old);
             }
-            this.Show(target, NavigationMode.Back);
+            this.Show(target, NavigationMode.Back, created);
         }
 
-        private void Show(JournalEntry entry, NavigationMode mode)
+        // created: a new page instance (its Loaded is raised).
+        private void Show(JournalEntry entry, NavigationMode mode, bool created)
         {
             this.current = entry;
             this.Content = entry.Page;
             NavigationEventArgs e = new NavigationEventArgs(entry.Source, mode);
             entry.Page.OnNavigatedTo(e);
-            if (mode == NavigationMode.New)
+            if (created)
             {
                 RaiseLoadedTree(entry.Page);
             }
