@@ -54,6 +54,8 @@ namespace Lantero.Tests
             page = fx.Run("type tb_user dawei@example.com", "type pb_login qwerty", "tap btn_login");
             Assert.Contains("== /DPAddReviewPage.xaml?tag=添加点评", page);
             Assert.Equal(3, App.CurUser.UserID);
+            // the user's token of data.json: a restarted server still knows the login
+            Assert.Equal("seed-token-dawei", App.CurUser.Token);
             Assert.Contains("== /DPShopInfoPage.xaml?id=1", fx.Run("back"));
         }
 

@@ -92,13 +92,17 @@ namespace Lantero.Tests
         }
 
         [Fact]
-        public void AnnouncementOpensInTheWebPageAndHidesOnceExpired()
+        public void AnnouncementAndTermsOpenInTheWebPageAndAnExpiredAnnouncementHides()
         {
             fx.Home();
             Assert.Equal("新春美食节开幕啦", fx.Get<Button>("ht_announce").Content);
             string page = fx.Run("tap ht_announce");
             Assert.Contains("== /DPWebPage.xaml", page);
             Assert.Equal(fx.Url + "announce.html", fx.Get<WebBrowser>("wb_content").Source.ToString());
+            fx.Home();
+            fx.Run("tap ht_more", "tap LB_Setting 4");
+            Assert.Equal("服务条款", fx.Get<TextBlock>("ApplicationTitle").Text);
+            Assert.NotEmpty(fx.Fetch(fx.Get<WebBrowser>("wb_content").Source.ToString()));
 
             fx.SetConfig("announceEndTime", 1325462400000);
             try

@@ -88,7 +88,7 @@ namespace Lantero.Tests
             Assert.Equal("13900001111", fx.Get<PhoneTextBox>("ptb_PhoneNumber").Text);
             string photo = fx.Run("appbar 图片");
             Assert.Contains("== /DPPhotoPage.xaml", photo);
-            Assert.Equal(new[] { "http://127.0.0.1/promo/6_d.jpg" }, fx.Get<ListBox>("lb_Photo").ItemsSource.Cast<string>());
+            Assert.Equal(new[] { fx.Url + "promo/6_d.jpg" }, fx.Get<ListBox>("lb_Photo").ItemsSource.Cast<string>());
             fx.Run("back");
             Assert.Equal("满100减20", fx.Get<TextBlock>("tb_title").Text);
         }

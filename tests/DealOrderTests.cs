@@ -27,45 +27,19 @@ namespace Lantero.Tests
         [Fact]
         public void BrowsesDealsByFilterSortAndPageThenViewsOneWithItsShops()
         {
-            // Seven more deals in 上海 make eleven: one full page and one more.
-            JsonObject[] extra;
-            lock (fx.Store.Lock)
-            {
-                extra = Enumerable.Range(0, 7).Select(i => (JsonObject)fx.Store.Find("deals", 1).DeepClone()).ToArray();
-                foreach (JsonObject d in extra)
-                {
-                    d["ID"] = fx.Store.NextId("deals");
-                    d["ShortTitle"] = "翻页团购" + d["ID"];
-                    fx.Store.Get("deals").Add(d);
-                }
-            }
-            try
-            {
-                fx.Home();
-                fx.Run("tap ht_tuan");
-                Assert.Equal(10, fx.Items<object>("LB_DealList").Count);
-                fx.Run("scroll LB_DealList");
-                Assert.Equal(11, fx.Items<object>("LB_DealList").Count);
-            }
-            finally
-            {
-                lock (fx.Store.Lock)
-                {
-                    foreach (JsonObject d in extra)
-                    {
-                        fx.Store.Get("deals").Remove(d);
-                    }
-                }
-            }
-            // 电影院 holds only the lottery; 价格最低 puts the cheapest first.
+            // 上海 has eleven deals: one full page and one more.
             fx.Home();
             string page = fx.Run("tap ht_tuan");
+            Assert.Equal(10, fx.Items<object>("LB_DealList").Count);
+            fx.Run("scroll LB_DealList");
+            Assert.Equal(11, fx.Items<object>("LB_DealList").Count);
+            // 电影院 holds only the lottery; 价格最低 puts the cheapest first.
             Assert.Contains("5: ID=22, Name=电影院", page);
             page = fx.Run("select LP_Category 5");
             Assert.Single(fx.Items<object>("LB_DealList"));
             Assert.Contains("ShortTitle=电影票抽奖", page);
             page = fx.Run("select LP_Category 0", "select LP_Sort 2");
-            Assert.Matches(@"LB_DealList \[ListBox\] 4 items\s+0: ShortTitle=电影票抽奖.*\s+1: ShortTitle=双人下午茶", page);
+            Assert.Matches(@"LB_DealList \[ListBox\] 10 items\s+0: ShortTitle=电影票抽奖.*\s+1: ShortTitle=双人下午茶", page);
             // 人民广场 lies under 黄浦区: the parent region shows its deal too.
             page = fx.Run("select LP_Region 1");
             Assert.Matches(@"LB_DealList \[ListBox\] 1 items\s+0: ShortTitle=老弄堂4人套餐", page);
@@ -185,7 +159,7 @@ namespace Lantero.Tests
             int id = BuyDealOne(user);
             fx.Home(user);
             string page = fx.Run("tap ht_tuan", "select pvt_root 2");
-            Assert.Contains("0: Title=老弄堂4人套餐, Photo=http://127.0.0.1/deal/1.jpg, Price=￥198, ID=" + id, page);
+            Assert.Contains("0: Title=老弄堂4人套餐, Photo=" + fx.Url + "deal/1.jpg, Price=￥198, ID=" + id, page);
             fx.Run("tap LB_OrderList 0");
             Assert.Equal("老弄堂4人套餐", fx.Get<TextBlock>("tb_title").Text);
             Assert.False(fx.Get<Button>("bt_coupon").IsEnabled);

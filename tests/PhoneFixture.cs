@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Windows;
@@ -66,7 +67,7 @@ namespace Lantero.Tests
             string json;
             lock (this.Store.Lock)
             {
-                json = userId == 0 ? null : this.Store.Find("users", userId).ToJsonString();
+                json = userId == 0 ? null : Api.Addresses(this.Store.Find("users", userId).ToJsonString(), this.Url.TrimEnd('/'));
             }
             Lantero.Mobile.WindowsPhone.App.CurUser = json == null ? null : Lantero.Mobile.WindowsPhone.WPLib.Entity.UserProfile.FromJson(json);
             return this.Run("go /DPMainPage.xaml");
@@ -160,8 +161,7 @@ namespace Lantero.Tests
                 {
                     ["ID"] = id, ["UserID"] = id, ["Email"] = prefix + "-" + id + "@example.com", ["Password"] = "123456",
                     ["NickName"] = prefix + "用户" + id, ["Avatar"] = "", ["Level"] = CheckinEndpoints.LevelOf(score), ["Score"] = score,
-                    ["UserPower"] = 0, ["FeedFlag"] = 0, ["Phone"] = phone, ["CityID"] = 1, ["Token"] = prefix + "-token-" + Guid.NewGuid().ToString("N"),
-                    ["FavShopIDs"] = new JsonArray()
+                    ["UserPower"] = 0, ["FeedFlag"] = 0, ["Phone"] = phone, ["CityID"] = 1, ["Token"] = prefix + "-token-" + Guid.NewGuid().ToString("N")
                 });
                 return id;
             }
@@ -171,7 +171,7 @@ namespace Lantero.Tests
         /// A restaurant of the calling test alone, named name + id, in no city the app lists (so no
         /// shop list shows it), without reviews, photos or check-ins, with the given mayor (0 none).
         /// </summary>
-        public int NewShop(string name, double lat = 31.23, double lng = 121.47, int mayor = 0, string phone = "")
+        public int NewShop(string name, double lat = 31.23, double lng = 121.47, int mayor = 0)
         {
             lock (this.Store.Lock)
             {
@@ -179,11 +179,24 @@ namespace Lantero.Tests
                 this.Store.Get("shops").Add(new JsonObject
                 {
                     ["ID"] = id, ["Name"] = name + id, ["BranchName"] = "", ["CityID"] = 99, ["ShopType"] = 10, ["Status"] = 0,
-                    ["ShopPower"] = 35, ["PhoneNo"] = phone, ["Address"] = "测试路1号", ["Latitude"] = lat, ["Longitude"] = lng,
-                    ["DefaultPic"] = "http://127.0.0.1/photo/t.jpg", ["Extra"] = new JsonArray(), ["DishTags"] = "", ["PromoID"] = 0,
+                    ["ShopPower"] = 35, ["PhoneNo"] = "", ["Address"] = "测试路1号", ["Latitude"] = lat, ["Longitude"] = lng,
+                    ["DefaultPic"] = "/photo/t.jpg", ["Extra"] = new JsonArray(), ["DishTags"] = "", ["PromoID"] = 0,
                     ["MayorID"] = mayor, ["MayorTime"] = new DateTime(2012, 5, 1).AddMinutes(id).ToString("s")
                 });
                 return id;
+            }
+        }
+
+        /// <summary>
+        /// What the server answers for an address or a path on it (the answer must be 200 OK).
+        /// </summary>
+        public byte[] Fetch(string url)
+        {
+            using (HttpClient http = new HttpClient())
+            {
+                HttpResponseMessage answer = http.GetAsync(new Uri(new Uri(this.Url), url)).Result;
+                Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+                return answer.Content.ReadAsByteArrayAsync().Result;
             }
         }
 

@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
@@ -102,12 +100,7 @@ namespace Lantero.Tests
             Assert.StartsWith("照片已上传", fx.Shown("type ptb_Name 黄鱼面", "type ptb_price 28", "tap sl_StarLevel 3", "appbar 上传"));
             JsonObject p = fx.Rows("photos", user).Single();
             Assert.Equal(new object[] { shop, "黄鱼面", 28, 40, 1 }, new object[] { (int)p["ShopID"], (string)p["Name"], (int)p["Price"], (int)p["Star"], (int)p["Tag"] });
-            using (HttpClient http = new HttpClient())
-            {
-                MemoryStream got = new MemoryStream();
-                http.Send(new HttpRequestMessage(HttpMethod.Get, (string)p["Url"])).Content.ReadAsStream().CopyTo(got);
-                Assert.Equal(jpeg, got.ToArray());
-            }
+            Assert.Equal(jpeg, fx.Fetch((string)p["Url"]));
             fx.Run("select pvt_root 3");
             Assert.Equal((int)p["ID"], ((DPShopImage)fx.Get<Panel>("wp_pic").Children[0]).Photo.ID);
             fx.Run("go /DPPhotoListPage.xaml");
@@ -118,8 +111,16 @@ namespace Lantero.Tests
         [Fact]
         public void MyPhotoIsEditedFromMyPhotosWithNameTagAndPrice()
         {
-            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆");
-            int id = AddPhotos(user, shop, 1, 2);
+            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆"), id;
+            lock (fx.Store.Lock)
+            {
+                id = fx.Store.NextId("photos");
+                fx.Store.Get("photos").Add(new JsonObject
+                {
+                    ["ID"] = id, ["ShopID"] = shop, ["UserID"] = user, ["Url"] = "/photo/i5-" + id + ".jpg", ["ThumbUrl"] = "/photo/i5-" + id + "_t.jpg",
+                    ["Name"] = "图0", ["Price"] = 10, ["Star"] = 40, ["Time"] = "2012-05-01T12:00:00", ["Tag"] = 2
+                });
+            }
             fx.Home(user);
             fx.Run("go /DPPhotoListPage.xaml", "tap wp_pic 0", "appbar 编辑");
             Assert.Equal("编辑图片@面馆" + shop, fx.Get<TextBlock>("ApplicationTitle").Text);
@@ -161,21 +162,21 @@ namespace Lantero.Tests
         [Fact]
         public void MyPhotosAndSomeonesArePaged()
         {
-            int user = fx.NewUser("i5"), other = fx.NewUser("i5"), shop = fx.NewShop("面馆");
-            AddPhotos(user, shop, 12, 1);
-            fx.Home(user);
+            // 大卫 (3) has more than 24 photos
+            int count = fx.Rows("photos", 3).Count, other = fx.NewUser("i5");
+            fx.Home(3);
             fx.Run("go /DPPhotoListPage.xaml");
-            Assert.Equal("共12张图片", fx.Get<TextBlock>("tb_PhotoCount").Text);
-            Assert.Equal(10, fx.Get<Panel>("wp_pic").Children.Count);
+            Assert.Equal("共" + count + "张图片", fx.Get<TextBlock>("tb_PhotoCount").Text);
+            Assert.Equal(24, fx.Get<Panel>("wp_pic").Children.Count);
             fx.Run("scroll wp_pic");
-            Assert.Equal(12, fx.Get<Panel>("wp_pic").Children.Count);
+            Assert.Equal(count, fx.Get<Panel>("wp_pic").Children.Count);
             fx.Run("go /DPPhotoListPage.xaml?userid=" + other);
             Assert.Equal("TA还没有图片", fx.Get<TextBlock>("tb_PhotoCount").Text);
             Assert.Equal(Visibility.Visible, fx.Get<TextBlock>("tb_NoPhotoResultHint").Visibility);
             // logged out, someone's photos still show; my photos lead home
             fx.Home();
-            fx.Run("go /DPPhotoListPage.xaml?userid=" + user);
-            Assert.Equal(10, fx.Get<Panel>("wp_pic").Children.Count);
+            fx.Run("go /DPPhotoListPage.xaml?userid=3");
+            Assert.Equal(24, fx.Get<Panel>("wp_pic").Children.Count);
             fx.Run("go /DPPhotoListPage.xaml");
             Assert.IsType<DPMainPage>(fx.Phone.Page);
         }
@@ -201,25 +202,6 @@ namespace Lantero.Tests
             Assert.Empty(fx.Rows("reviews", user));
             Assert.Empty(fx.Rows("photos", user));
             Assert.Equal("没有找到这个用户", fx.Shown("go /DPReviewListPage.xaml?userid=987654"));
-        }
-
-        // Photos of the user at the shop, newest first by name 图0, 图1, ...; returns the first id.
-        private int AddPhotos(int user, int shop, int count, int tag)
-        {
-            lock (fx.Store.Lock)
-            {
-                int first = fx.Store.NextId("photos");
-                for (int i = 0; i < count; i++)
-                {
-                    fx.Store.Get("photos").Add(new JsonObject
-                    {
-                        ["ID"] = first + i, ["ShopID"] = shop, ["UserID"] = user, ["Url"] = "http://127.0.0.1/photo/i5-" + (first + i) + ".jpg",
-                        ["ThumbUrl"] = "http://127.0.0.1/photo/i5-" + (first + i) + "_t.jpg", ["Name"] = "图" + i, ["Price"] = 10, ["Star"] = 40,
-                        ["Time"] = "2012-05-01T12:" + (59 - i) + ":00", ["Tag"] = tag
-                    });
-                }
-                return first;
-            }
         }
     }
 }

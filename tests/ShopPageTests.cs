@@ -83,7 +83,7 @@ namespace Lantero.Tests
             var dish = (DPDishImage)fx.Get<Panel>("wp_dish").Children[0];
             string page = fx.Run("tap wp_dish 0");
             Assert.Equal(dish.ImgTitle, fx.Get<TextBlock>("ApplicationTitle").Text);
-            Assert.Contains("dishinfo0 [DPDishInfo] image http://127.0.0.1/photo/", page);
+            Assert.Contains("dishinfo0 [DPDishInfo] image " + fx.Url + "photo/", page);
             int photos = fx.Rows("photos").Count(p => (int)p["ShopID"] == 1);
             fx.Run("back", "select pvt_root " + Photos);
             Panel pics = fx.Get<Panel>("wp_pic");
@@ -92,6 +92,7 @@ namespace Lantero.Tests
             page = fx.Run("tap wp_pic 1");
             Assert.Contains("/DPDishInfoPage.xaml?index=1", page);
             Assert.Contains("image " + photo.Url, page);
+            Assert.NotEmpty(fx.Fetch(photo.Url));
         }
 
         [Fact]
@@ -109,7 +110,7 @@ namespace Lantero.Tests
             fx.Run("select pnrm_root 1");
             Assert.Equal(mayorships.ToString(), fx.Get<Button>("btn_mayor").Content);
             string page = fx.Run("go lantero://shopinfo?id=3", "select pvt_root " + Checkins);
-            Assert.Contains("dp_Mayor [DPMayor] image " + (string)mayor["Avatar"] + " | \"酋长\" | \"" + (string)mayor["NickName"] + "\"", page);
+            Assert.Contains("dp_Mayor [DPMayor] image " + fx.Url.TrimEnd('/') + (string)mayor["Avatar"] + " | \"酋长\" | \"" + (string)mayor["NickName"] + "\"", page);
             Assert.Equal(Visibility.Visible, fx.Get<DPMayor>("dp_Mayor").Visibility);
             Assert.True(fx.Items<object>("lb_CheckinList").Count >= 1);
             Assert.Contains("/DPUserPage.xaml?userid=" + (int)mayor["UserID"], fx.Run("tap dp_Mayor"));
@@ -126,7 +127,8 @@ namespace Lantero.Tests
             Assert.Equal("收藏成功: 已将沪上人家加入收藏", Coding4Fun.Phone.Controls.ToastPrompt.Log.Last());
             Assert.Equal("取消收藏", FavButton().Text);
             Assert.Contains(9, FavIds(3));
-            Assert.Contains(App.FavShopList.List, f => f.ID == 9);
+            // with the time it was added
+            Assert.InRange(App.FavShopList.List.Single(f => f.ID == 9).Time, System.DateTime.Now.AddMinutes(-1), System.DateTime.Now);
             fx.Run("appbar 取消收藏");
             Assert.Equal("收藏", FavButton().Text);
             Assert.DoesNotContain(9, FavIds(3));
@@ -136,19 +138,20 @@ namespace Lantero.Tests
         [Fact]
         public void DishPhotoAndCheckinListsPageUntilTheEnd()
         {
-            int id = ShopWith("13800138000", 12, 26, 12, 0);
+            // 东来顺涮肉 (13) has 25 photos
             fx.Home();
+            fx.Run("go lantero://shopinfo?id=13", "select pvt_root " + Photos);
+            Panel pics = fx.Get<Panel>("wp_pic");
+            Assert.Equal(24, pics.Children.Count);
+            fx.Run("scroll wp_pic");
+            Assert.Equal(25, pics.Children.Count);
+            Assert.Equal(24, ((FrameworkElement)pics.Children[24]).Tag);
+            int id = ShopWith(12, 12);
             fx.Run("go lantero://shopinfo?id=" + id, "select pvt_root " + Dishes);
             Panel dishes = fx.Get<Panel>("wp_dish");
             Assert.Equal(10, dishes.Children.Count);
             fx.Run("scroll wp_dish");
             Assert.Equal(12, dishes.Children.Count);
-            fx.Run("select pvt_root " + Photos);
-            Panel pics = fx.Get<Panel>("wp_pic");
-            Assert.Equal(24, pics.Children.Count);
-            fx.Run("scroll wp_pic");
-            Assert.Equal(26, pics.Children.Count);
-            Assert.Equal(25, ((FrameworkElement)pics.Children[25]).Tag);
             fx.Run("select pvt_root " + Checkins);
             Assert.Equal(10, fx.Items<object>("lb_CheckinList").Count);
             fx.Run("scroll lb_CheckinList", "scroll lb_CheckinList");
@@ -158,11 +161,11 @@ namespace Lantero.Tests
         [Fact]
         public void EmptyShopShowsHintsAndNoMayorAndItsPictureLessDishAsksForLogin()
         {
-            int id = ShopWith("4008123123", 0, 0, 0, 1);
+            // 弄口小面 (26): new, with a 400 number and a dish without a picture
             fx.Home();
-            fx.Run("go lantero://shopinfo?id=" + id, "tap btn_Tel");
+            fx.Run("go lantero://shopinfo?id=26", "tap btn_Tel");
             // service and mobile numbers are dialled as they are
-            Assert.Equal("PhoneCallTask 4008123123 测试小馆" + id, Launchers.Log.Last());
+            Assert.Equal("PhoneCallTask 4008123123 弄口小面", Launchers.Log.Last());
             Assert.Equal(Visibility.Collapsed, fx.Get<Button>("btn_info").Visibility);
             fx.Run("select pvt_root " + Reviews);
             Assert.Equal(Visibility.Visible, fx.Get<TextBlock>("tb_NoReviewResultHint").Visibility);
@@ -198,35 +201,21 @@ namespace Lantero.Tests
 
         private int[] FavIds(int userId)
         {
-            return ((JsonArray)fx.Find("users", userId)["FavShopIDs"]).Select(n => (int)n).ToArray();
+            return ((JsonArray)fx.Find("users", userId)["FavShops"]).Select(n => (int)n["ID"]).ToArray();
         }
 
         /// <summary>
-        /// A restaurant of this test alone (fx.NewShop) with the given numbers of dishes (each with
-        /// one of the photos as its own), photos and members' check-ins, plus dishes without a picture.
+        /// A restaurant of this test alone (fx.NewShop) with the given numbers of dishes (without a
+        /// picture) and members' check-ins.
         /// </summary>
-        private int ShopWith(string phone, int dishes, int photos, int checkins, int bareDishes)
+        private int ShopWith(int dishes, int checkins)
         {
-            int id = fx.NewShop("测试小馆", phone: phone);
+            int id = fx.NewShop("测试小馆");
             lock (fx.Store.Lock)
             {
-                for (int i = 0; i < photos; i++)
+                for (int i = 0; i < dishes; i++)
                 {
-                    int pid = fx.Store.NextId("photos");
-                    fx.Store.Get("photos").Add(new JsonObject
-                    {
-                        ["ID"] = pid, ["ShopID"] = id, ["UserID"] = 5000, ["Url"] = "http://127.0.0.1/photo/t" + pid + ".jpg",
-                        ["ThumbUrl"] = "http://127.0.0.1/photo/t" + pid + "_t.jpg", ["Name"] = "图" + i, ["Price"] = 10, ["Star"] = 40,
-                        ["Time"] = "2012-05-01T12:00:00", ["Tag"] = 1
-                    });
-                    if (i < dishes)
-                    {
-                        fx.Store.Get("dishes").Add(new JsonObject { ["ID"] = fx.Store.NextId("dishes"), ["ShopID"] = id, ["Name"] = "图" + i, ["Count"] = 1, ["DefaultPicID"] = pid });
-                    }
-                }
-                for (int i = 0; i < bareDishes; i++)
-                {
-                    fx.Store.Get("dishes").Add(new JsonObject { ["ID"] = fx.Store.NextId("dishes"), ["ShopID"] = id, ["Name"] = "无图菜" + i, ["Count"] = 1, ["DefaultPicID"] = 0 });
+                    fx.Store.Get("dishes").Add(new JsonObject { ["ID"] = fx.Store.NextId("dishes"), ["ShopID"] = id, ["Name"] = "菜" + i, ["Count"] = 1, ["DefaultPicID"] = 0 });
                 }
                 for (int i = 0; i < checkins; i++)
                 {

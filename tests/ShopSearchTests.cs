@@ -198,7 +198,7 @@ namespace Lantero.Tests
         {
             fx.Home(1);
             fx.Run("tap sp_ListButton 1", "appbar 刷新");
-            List<int> expected = ((JsonArray)fx.Find("users", 1)["FavShopIDs"]).Select(n => (int)n).Reverse().ToList();
+            List<int> expected = ((JsonArray)fx.Find("users", 1)["FavShops"]).OrderByDescending(f => (string)f["Time"]).Select(f => (int)f["ID"]).ToList();
             Assert.NotEmpty(expected);
             Assert.Equal(expected, Shops());
             string page = fx.Run("tap LB_ShopList 0");

@@ -84,8 +84,7 @@ namespace ApiServer
                     ["UserPower"] = 0,
                     ["FeedFlag"] = 0,
                     ["Phone"] = "",
-                    ["CityID"] = Api.Int(f, "cityid"),
-                    ["FavShopIDs"] = new JsonArray()
+                    ["CityID"] = Api.Int(f, "cityid")
                 };
                 users.Add(user);
                 Members.Notify(store, id, "系统消息", "欢迎加入，" + nick + "！", "", "lantero://home");

@@ -6,6 +6,8 @@ using System.Linq;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
@@ -17,9 +19,43 @@ namespace ApiServer
 
         private static readonly JsonSerializerOptions Options = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
+        // Pictures and pages of this server are stored as paths ("/photo/p1.jpg"): a JSON string that is such a path.
+        private static readonly Regex Paths = new Regex(@"(?<=[:,\[])""(/[^""\\]*\.(?:jpg|png|html))""");
+
         public static IResult Ok(JsonNode body)
         {
-            return Results.Content(body == null ? "null" : body.ToJsonString(Options), "application/json; charset=utf-8");
+            return new Answer(body == null ? "null" : body.ToJsonString(Options));
+        }
+
+        // Answers the paths in the JSON as addresses on the server the request came to.
+        public static string Addresses(string json, string root)
+        {
+            return Paths.Replace(json, "\"" + root + "$1\"");
+        }
+
+        private class Answer : IResult
+        {
+            private readonly string json;
+
+            public Answer(string json)
+            {
+                this.json = json;
+            }
+
+            public Task ExecuteAsync(HttpContext http)
+            {
+                string root = http.Request.Scheme + "://" + http.Request.Host;
+                return Results.Content(Addresses(this.json, root), "application/json; charset=utf-8").ExecuteAsync(http);
+            }
+        }
+
+        // A plain page of this server.
+        public static void Html(WebApplication app, string path, string title, string body)
+        {
+            app.MapGet(path, () =>
+            {
+                return Results.Content("<html><head><title>" + title + "</title></head><body>" + body + "</body></html>", "text/html; charset=utf-8");
+            });
         }
 
         public static IResult Fail(string title, string content, int status = 400)

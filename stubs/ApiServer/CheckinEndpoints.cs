@@ -172,7 +172,7 @@ namespace ApiServer
                     ["Star"] = Math.Max(0, Math.Min(50, Api.Int(f, "star"))),
                     ["Tips"] = Api.Str(f, "tips") ?? "",
                     ["Queuing"] = queuing > 0 && queuing < Queuings.Length ? Queuings[queuing] : "",
-                    ["ThumbImage"] = photo == null ? "" : Members.SavePhoto(req, "c" + id, photo),
+                    ["ThumbImage"] = photo == null ? "" : Members.SavePhoto("c" + id, photo),
                     ["CommentCount"] = 0,
                     ["Time"] = Members.Now(),
                     ["Feed"] = Api.Int(f, "feed") & (int)user["FeedFlag"],
@@ -365,22 +365,32 @@ namespace ApiServer
     // Helpers shared by the review, check-in and account endpoints (and the shop pages' authors).
     public static class Members
     {
-        // Uploaded pictures by file name, served at GET /upload/{name}.
+        // Uploaded pictures by path (/upload/{name}).
         private static readonly ConcurrentDictionary<string, byte[]> Uploads = new ConcurrentDictionary<string, byte[]>();
 
-        public static void MapUploads(WebApplication app)
+        // A blank 1x1 picture.
+        private static readonly byte[] Blank = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAQAAAC1HAwCAAAAC0lEQVR42mNkYAAAAAYAAjCB0C8AAAAASUVORK5CYII=");
+
+        // Pictures by path: an uploaded one with its bytes, the seed's (stored without bytes) as a blank picture.
+        public static void MapPictures(WebApplication app)
         {
-            app.MapGet("/upload/{name}", (string name) =>
+            app.MapGet("/{folder}/{name}", (string folder, string name) =>
             {
                 byte[] bytes;
-                return Uploads.TryGetValue(name, out bytes) ? Results.Bytes(bytes, "image/jpeg") : Results.NotFound();
+                if (Uploads.TryGetValue("/" + folder + "/" + name, out bytes))
+                {
+                    return Results.Bytes(bytes, "image/jpeg");
+                }
+                return name.EndsWith(".jpg") || name.EndsWith(".png") ? Results.Bytes(Blank, "image/png") : Results.NotFound();
             });
         }
 
-        public static string SavePhoto(HttpRequest req, string name, byte[] bytes)
+        // The path of the stored picture.
+        public static string SavePhoto(string name, byte[] bytes)
         {
-            Uploads[name + ".jpg"] = bytes;
-            return req.Scheme + "://" + req.Host + "/upload/" + name + ".jpg";
+            string path = "/upload/" + name + ".jpg";
+            Uploads[path] = bytes;
+            return path;
         }
 
         public static byte[] ReadAll(IFormFile file)

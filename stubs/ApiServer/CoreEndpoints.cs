@@ -1,6 +1,5 @@
 // Part of the small working replacement of the app's web API server: cities, config, users, location, tracking, favourites.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -20,24 +19,22 @@ namespace ApiServer
                 }
             });
 
-            // The app reads the answer as a raw JSON string; a relative announcement link points at this server.
+            // The app reads the answer as a raw JSON string; Api.Ok gives the relative announcement link as an address on this server.
             Api.Post(app, store, "/getconfig", (f, req) =>
             {
                 var config = store.Find("config", Api.Int(f, "cityid")) ?? store.Find("config", 0);
                 var body = (JsonObject)config.DeepClone();
                 body.Remove("ID");
-                string content = (string)body["announceContent"];
-                if (content != null && content.StartsWith("/"))
-                {
-                    body["announceContent"] = req.Scheme + "://" + req.Host + content;
-                }
                 return Api.Ok(body);
             });
 
-            app.MapGet("/announce.html", () =>
-            {
-                return Results.Content("<html><head><title>公告栏</title></head><body><h1>新春美食节开幕啦</h1><p>活动期间签到即送饮料一杯。</p></body></html>", "text/html; charset=utf-8");
-            });
+            Api.Html(app, "/announce.html", "公告栏", "<h1>新春美食节开幕啦</h1><p>活动期间签到即送饮料一杯。</p>");
+
+            // The terms the more page links to (DPWebPage, url=tos.html).
+            Api.Html(app, "/tos.html", "服务条款", "<h1>服务条款</h1><p>使用本应用即表示您同意以下条款：</p>"
+                + "<p>1. 您发布的点评、照片和签到须真实，不得侵犯他人权利；我们可以删除违反条款的内容。</p>"
+                + "<p>2. 商户、优惠和团购信息由商户提供，以商户实际为准。</p>"
+                + "<p>3. 我们仅为提供服务使用您的帐号信息和位置，不会出售给他人。</p>");
 
             // userid 0 means the user of the token; the own profile carries the token back.
             Api.Post(app, store, "/getuser", (f, req) =>
@@ -102,20 +99,22 @@ namespace ApiServer
                 return Api.Ok(Api.Msg("OK", lines.Length.ToString()));
             });
 
-            // Favourites are the user's "FavShopIDs" array, oldest first (ShopEndpoints appends and removes).
+            // Favourites are the user's "FavShops" array of {ID, Time} (ShopEndpoints appends and removes).
             Api.Post(app, store, "/getfavoriteshop", "请先登录", "登录后才能查看收藏的商户", (f, user, req) =>
             {
-                var ids = FavShopIDs(user);
-                DateTime first = new DateTime(2012, 1, 1);
-                var list = ids.Select((id, i) => (JsonNode)new JsonObject { ["ID"] = id, ["Time"] = first.AddMinutes(i).ToString("s") });
-                return Api.Ok(Api.Page(list, 0, int.MaxValue));
+                return Api.Ok(Api.Page(FavShops(user), 0, int.MaxValue));
             });
         }
 
-        public static List<int> FavShopIDs(JsonObject user)
+        public static JsonArray FavShops(JsonObject user)
         {
-            var arr = user["FavShopIDs"] as JsonArray;
-            return arr == null ? new List<int>() : arr.Select(n => (int)n).ToList();
+            var arr = user["FavShops"] as JsonArray;
+            if (arr == null)
+            {
+                arr = new JsonArray();
+                user["FavShops"] = arr;
+            }
+            return arr;
         }
 
         // The UserProfile of a user, with counts from the store; token only on the own profile.
@@ -137,7 +136,7 @@ namespace ApiServer
                 ["ReviewCount"] = count("reviews"),
                 ["CheckInCount"] = count("checkins"),
                 ["PhotoCount"] = count("photos"),
-                ["FavShopCount"] = FavShopIDs(user).Count
+                ["FavShopCount"] = FavShops(user).Count
             };
             if (token != null)
             {

@@ -57,10 +57,7 @@ namespace ApiServer
             });
 
             // The disclaimer the coupon page links to (DPWebPage, url=disclaimers.html).
-            app.MapGet("/disclaimers.html", () =>
-            {
-                return Results.Content("<html><head><title>免责声明</title></head><body><p>优惠券由商户提供，使用规则以商户说明为准。</p></body></html>", "text/html; charset=utf-8");
-            });
+            Api.Html(app, "/disclaimers.html", "免责声明", "<p>优惠券由商户提供，使用规则以商户说明为准。</p>");
         }
 
         public static bool IsCellNo(string phone)

@@ -13,7 +13,7 @@ namespace ApiServer
     {
         public static void Map(WebApplication app, Store store)
         {
-            Members.MapUploads(app);
+            Members.MapPictures(app);
 
             // The form template ("reviewform"), filled with the user's own review of the shop when there is one.
             Api.Post(app, store, "/getreviewform", "请先登录", "请先登录", (f, user, req) =>
@@ -124,7 +124,7 @@ namespace ApiServer
                     return Api.Ok(Api.Msg("上传成功", "照片已上传"));
                 }
                 int id = store.NextId("photos");
-                string url = Members.SavePhoto(req, "p" + id, Members.ReadAll(file));
+                string url = Members.SavePhoto("p" + id, Members.ReadAll(file));
                 photos.Add(new JsonObject
                 {
                     ["ID"] = id,
@@ -216,7 +216,7 @@ namespace ApiServer
         {
             var items = store.Get(collection).Where(n => (int)n["UserID"] == (int)user["ID"])
                 .OrderByDescending(n => (string)n["Time"]).Select(n => (JsonNode)Members.WithUser(store, (JsonObject)n, "CallID")).ToList();
-            var page = Api.Page(items, Api.Int(f, "start"));
+            var page = Api.Page(items, Api.Int(f, "start"), Api.Int(f, "pagesize"));
             if (collection == "reviews")
             {
                 page["OwnerReview"] = null;

@@ -48,7 +48,7 @@ namespace ApiServer
                 list.Add(c.DeepClone());
             }
             // ID 0 opens the list of all nearby shops
-            list.Add(new JsonObject { ["ID"] = 0, ["Name"] = "全部分类", ["ParentID"] = 0, ["FavIcon"] = "http://127.0.0.1/icon/all.png" });
+            list.Add(new JsonObject { ["ID"] = 0, ["Name"] = "全部分类", ["ParentID"] = 0, ["FavIcon"] = "/icon/all.png" });
             return Api.Ok(list);
         }
 
@@ -497,7 +497,7 @@ namespace ApiServer
 
         #region Favourites
 
-        // stored per user as "FavShopIDs": [shop IDs], the newest last
+        // stored per user as "FavShops": [{ID, Time}], the newest last, with the time it was added
         private static IResult ChangeFavorite(Store store, IFormCollection f, JsonObject user, bool add)
         {
             int shopId = Api.Int(f, "shopid");
@@ -506,13 +506,8 @@ namespace ApiServer
             {
                 return Api.Fail("提示", "该商户不存在", 404);
             }
-            var ids = user["FavShopIDs"] as JsonArray;
-            if (ids == null)
-            {
-                ids = new JsonArray();
-                user["FavShopIDs"] = ids;
-            }
-            var present = ids.Where(n => I(n) == shopId).ToList();
+            var ids = CoreEndpoints.FavShops(user);
+            var present = ids.Where(n => I(n["ID"]) == shopId).ToList();
             string name = S(shop["Name"]);
             if (add)
             {
@@ -520,7 +515,7 @@ namespace ApiServer
                 {
                     return Api.Ok(Api.Msg("收藏商户", "您已经收藏过" + name + "了"));
                 }
-                ids.Add(shopId);
+                ids.Add(new JsonObject { ["ID"] = shopId, ["Time"] = Members.Now() });
                 return Api.Ok(Api.Msg("收藏成功", "已将" + name + "加入收藏"));
             }
             if (present.Count == 0)

@@ -1,6 +1,5 @@
 // Part of the small working replacement of the app's web API server: the in-memory data, seeded from data.json.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text.Json.Nodes;
 
@@ -10,7 +9,6 @@ namespace ApiServer
     {
         public readonly object Lock = new object();
         private readonly JsonObject root;
-        private readonly Dictionary<string, int> tokens = new Dictionary<string, int>();
 
         private Store(JsonObject root)
         {
@@ -61,6 +59,7 @@ namespace ApiServer
             return max + 1;
         }
 
+        // A user's token is kept on the user (the seed's users have theirs in data.json), so a login outlasts a restart.
         public JsonObject UserByToken(string token)
         {
             if (string.IsNullOrEmpty(token))
@@ -69,12 +68,6 @@ namespace ApiServer
             }
             lock (this.Lock)
             {
-                int id;
-                if (this.tokens.TryGetValue(token, out id))
-                {
-                    return Find("users", id);
-                }
-                // seeded users may carry a fixed token in data.json
                 foreach (var n in Get("users"))
                 {
                     if (n is JsonObject o && (string)o["Token"] == token)
@@ -86,14 +79,17 @@ namespace ApiServer
             }
         }
 
+        // The user's token, issued and stored the first time.
         public string IssueToken(JsonObject user)
         {
-            string token = Guid.NewGuid().ToString("N");
             lock (this.Lock)
             {
-                this.tokens[token] = (int)user["ID"];
+                if (string.IsNullOrEmpty((string)user["Token"]))
+                {
+                    user["Token"] = Guid.NewGuid().ToString("N");
+                }
+                return (string)user["Token"];
             }
-            return token;
         }
     }
 }
