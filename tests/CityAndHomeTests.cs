@@ -101,7 +101,7 @@ namespace Lantero.Tests
         }
 
         [Fact]
-        public void AnnouncementOpensInTheWebPageAndHidesOnceExpired()
+        public void AnnouncementAndTermsOpenInTheWebPageAndAnExpiredAnnouncementHides()
         {
             fx.Home();
             Assert.Equal("新春美食节开幕啦", fx.Get<Button>("ht_announce").Content);
@@ -109,6 +109,10 @@ namespace Lantero.Tests
             Assert.Contains("== /DPWebPage.xaml", page);
             Assert.Equal(fx.Url + "announce.html", fx.Get<WebBrowser>("wb_content").Source.ToString());
             Assert.Contains("活动期间签到即送饮料一杯。", page);
+            fx.Home();
+            page = fx.Run("tap ht_more", "tap LB_Setting 4");
+            Assert.Equal("服务条款", fx.Get<TextBlock>("ApplicationTitle").Text);
+            Assert.Contains("使用本应用即表示您同意以下条款", page);
 
             fx.SetConfig("announceEndTime", 1325462400000);
             try
