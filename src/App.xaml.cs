@@ -1966,6 +1966,10 @@ namespace Lantero.Mobile.WindowsPhone
             }
             App.curPage.Dispatcher.BeginInvoke(() =>
             {
+                if (!IsUserLogin)
+                {
+                    return;
+                }
                 APIFavoriteShopTask task = new APIFavoriteShopTask
                 {
                     Completed = UpdateFavShopList,

@@ -82,6 +82,9 @@ namespace Lantero.Tests
             App.FavShopList = new FavoriteShopList { List = new System.Collections.Generic.List<FavoriteShop> { new FavoriteShop { ID = 1 } } };
             fx.Run("tap sp_ListButton 5");
             Assert.Equal("小明", fx.Get<TextBlock>("tb_nick").Text);
+            // a favourites request that the server refuses is being sent again
+            App.CurUser.Token = "expired";
+            App.InitFavShopList();
             string page = fx.Run("tap btn_logout");
             Assert.Contains("== /DPMainPage.xaml", page);
             Assert.Null(App.CurUser);

@@ -65,6 +65,7 @@ namespace Lantero.Tests
             Assert.Single(fx.Items<object>("LB_DealList"));
             Assert.Contains("ShortTitle=电影票抽奖", page);
             page = fx.Run("select LP_Category 0", "select LP_Sort 2");
+            Assert.Contains("LP_Sort [ListPicker] 4 items, selected 2", page);
             Assert.Matches(@"LB_DealList \[ListBox\] 4 items\s+0: ShortTitle=电影票抽奖.*\s+1: ShortTitle=双人下午茶", page);
             // 人民广场 lies under 黄浦区: the parent region shows its deal too.
             page = fx.Run("select LP_Region 1");
@@ -74,6 +75,7 @@ namespace Lantero.Tests
             Assert.Contains("== /Page/Tuan/DPTuanInfoPage.xaml?id=1&type=deal", page);
             Assert.Equal("￥198", fx.Get<TextBlock>("tb_price").Text);
             Assert.Equal("每桌限用一张", fx.Get<TextBlock>("tb_specialTips").Text);
+            Assert.Equal("周一至周日可用\n无需预约\n", fx.Get<TextBlock>("tb_dealInfo").Text + fx.Get<TextBlock>("tb_dealInfo_Copy").Text);
             page = fx.Run("select pvt_root 1");
             Assert.Contains("ShopName=老弄堂本帮馆 (人民广场店)", page);
             Assert.Contains("== /DPShopInfoPage.xaml?id=1&pid=0", fx.Run("tap lb_shoplist 0"));
@@ -200,6 +202,7 @@ namespace Lantero.Tests
             fx.Run("select LP_OrderStatus 1");
             Assert.Single(fx.Items<object>("LB_OrderList"));
             fx.Run("tap LB_OrderList 0");
+            Assert.Equal("老弄堂4人套餐", fx.Get<TextBlock>("tb_title").Text);
             Assert.Equal(id.ToString(), fx.Get<TextBlock>("tb_couponId").Text);
             Assert.Equal("已付款", fx.Get<TextBlock>("tb_StatusMemo").Text);
             Assert.Equal("198", fx.Get<TextBlock>("tb_price").Text);

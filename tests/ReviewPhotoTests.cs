@@ -118,12 +118,22 @@ namespace Lantero.Tests
         [Fact]
         public void MyPhotoIsEditedFromMyPhotosWithNameTagAndPrice()
         {
-            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆");
-            int id = AddPhotos(user, shop, 1, 2);
+            // 30 photos, the last six at a shop that only a later page names
+            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆"), later = fx.NewShop("面馆");
+            int id = AddPhotos(user, shop, 30, 2) + 25;
+            lock (fx.Store.Lock)
+            {
+                for (int i = id - 1; i < id + 5; i++)
+                {
+                    fx.Store.Find("photos", i)["ShopID"] = later;
+                }
+            }
             fx.Home(user);
-            fx.Run("go /DPPhotoListPage.xaml", "tap wp_pic 0", "appbar 编辑");
-            Assert.Equal("编辑图片@面馆" + shop, fx.Get<TextBlock>("ApplicationTitle").Text);
-            Assert.Equal("图0", fx.Get<TextBox>("ptb_title").Text);
+            fx.Run("go /DPPhotoListPage.xaml", "scroll wp_pic", "scroll wp_pic");
+            Assert.Equal(30, fx.Get<Panel>("wp_pic").Children.Count);
+            fx.Run("tap wp_pic 25", "appbar 编辑");
+            Assert.Equal("编辑图片@面馆" + later, fx.Get<TextBlock>("ApplicationTitle").Text);
+            Assert.Equal("图25", fx.Get<TextBox>("ptb_title").Text);
             Assert.Equal("照片信息已更新", fx.Shown("select lp_pictype 0", "type ptb_Name 大排面", "type ptb_price 32", "tap sl_StarLevel 1", "appbar 上传"));
             Assert.IsType<DPDishInfoPage>(fx.Phone.Page);
             Assert.Equal("大排面", fx.Get<TextBlock>("ApplicationTitle").Text);

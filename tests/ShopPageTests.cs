@@ -92,6 +92,10 @@ namespace Lantero.Tests
             page = fx.Run("tap wp_pic 1");
             Assert.Contains("/DPDishInfoPage.xaml?index=1", page);
             Assert.Contains("image " + photo.Url, page);
+            // a dish opened after a photo shows its own name and its author 大卫, who has no avatar
+            page = fx.Run("back", "select pvt_root " + Dishes, "tap wp_dish 1");
+            Assert.Equal("油爆虾", fx.Get<TextBlock>("ApplicationTitle").Text);
+            Assert.Matches(@"dishinfo0 \[DPDishInfo\] image http://127\.0\.0\.1/photo/p2\.jpg [^\n]*image /Images/avatar_120\.png \| ""上传者："" \| ""大卫""", page);
         }
 
         [Fact]

@@ -162,6 +162,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 dishName = NavigationContext.QueryString["name"];
 
                 ApplicationTitle.Text = dishName;
+                App.DishInfoList = null;
                 ShowLoading("载入中");
                 dishTask = new APIDishPhotoListTask()
                 {

@@ -30,6 +30,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         /// </summary>
         private void ShowOrder()
         {
+            tb_title.Text = App.curOrder.Title;
             tb_count.Text = App.curOrder.Count.ToString();
             tb_unitPrice.Text = App.curOrder.UnitPrice.ToString();
             tb_price.Text = App.curOrder.TotalPrice.ToString();

@@ -111,6 +111,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     {
                         App.UserPhotoList.List.Add( item );
                     }
+                    App.UserPhotoList.RelativeShop.AddRange( userPhotoList.RelativeShop );
                 }
 
                 // This is updated only after the branch above, which reads the old value.

@@ -330,6 +330,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 this.pi_deal.DataContext = item;
 
                 #region 团购详情
+                tb_dealInfo.Inlines.Clear();
+                tb_dealInfo_Copy.Inlines.Clear();
                 for (int i = 0; i < deal.Extra.Count; i++)
                 {
 

@@ -335,6 +335,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
                         #region NAV:排序选择
                         LP_Sort.ItemsSource = dealList.FilterNavs;
+                        selectedPair = dealList.FilterNavs.FirstOrDefault((Pair c) => { return c.ID == sortFilter.ToString(); });
+                        if (selectedPair != null)
+                            LP_Sort.SelectedItem = selectedPair;
 
                         LP_Sort.IsEnabled = true;
                         #endregion
