@@ -111,20 +111,18 @@ namespace Lantero.Tests
         [Fact]
         public void MyPhotoIsEditedFromMyPhotosWithNameTagAndPrice()
         {
-            int user = fx.NewUser("i5"), shop = fx.NewShop("面馆"), id;
+            // 大卫 (3) has more than 24 photos; the 25th, on the second page, is his only one at its shop.
+            JsonObject photo = fx.Rows("photos", 3).OrderByDescending(r => (string)r["Time"]).ElementAt(24);
+            int id = (int)photo["ID"];
             lock (fx.Store.Lock)
             {
-                id = fx.Store.NextId("photos");
-                fx.Store.Get("photos").Add(new JsonObject
-                {
-                    ["ID"] = id, ["ShopID"] = shop, ["UserID"] = user, ["Url"] = "/photo/i5-" + id + ".jpg", ["ThumbUrl"] = "/photo/i5-" + id + "_t.jpg",
-                    ["Name"] = "图0", ["Price"] = 10, ["Star"] = 40, ["Time"] = "2012-05-01T12:00:00", ["Tag"] = 2
-                });
+                // a photo of the place (tag 2), made a dish below
+                fx.Store.Find("photos", id)["Tag"] = 2;
             }
-            fx.Home(user);
-            fx.Run("go /DPPhotoListPage.xaml", "tap wp_pic 0", "appbar 编辑");
-            Assert.Equal("编辑图片@面馆" + shop, fx.Get<TextBlock>("ApplicationTitle").Text);
-            Assert.Equal("图0", fx.Get<TextBox>("ptb_title").Text);
+            fx.Home(3);
+            fx.Run("go /DPPhotoListPage.xaml", "scroll wp_pic", "tap wp_pic 24", "appbar 编辑");
+            Assert.Equal("编辑图片@" + (string)fx.Find("shops", (int)photo["ShopID"])["Name"], fx.Get<TextBlock>("ApplicationTitle").Text);
+            Assert.Equal((string)photo["Name"], fx.Get<TextBox>("ptb_title").Text);
             Assert.Equal("照片信息已更新", fx.Shown("select lp_pictype 0", "type ptb_Name 大排面", "type ptb_price 32", "tap sl_StarLevel 1", "appbar 上传"));
             Assert.IsType<DPDishInfoPage>(fx.Phone.Page);
             Assert.Equal("大排面", fx.Get<TextBlock>("ApplicationTitle").Text);

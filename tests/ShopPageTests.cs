@@ -93,6 +93,14 @@ namespace Lantero.Tests
             Assert.Contains("/DPDishInfoPage.xaml?index=1", page);
             Assert.Contains("image " + photo.Url, page);
             Assert.NotEmpty(fx.Fetch(photo.Url));
+            // a dish opened after a photo shows its own name and its author 大卫, who has no avatar
+            page = fx.Run("back", "select pvt_root " + Dishes, "tap wp_dish 1");
+            Assert.Equal("油爆虾", fx.Get<TextBlock>("ApplicationTitle").Text);
+            Assert.Matches(@"dishinfo0 \[DPDishInfo\] image " + fx.Url + @"photo/p2\.jpg [^\n]*image /Images/avatar_120\.png \| ""上传者："" \| ""大卫""", page);
+            // swiping on through the photos, 大卫's photo never keeps the avatar of the one before it
+            page = fx.Run("back", "select pvt_root " + Photos, "tap wp_pic 0", "select pvt_root 1", "select pvt_root 2", "select pvt_root 0", "select pvt_root 1", "select pvt_root 2");
+            Assert.Contains("\"上传者：\" | \"大卫\"", page);
+            Assert.DoesNotMatch(@"image http\S+ \| ""上传者："" \| ""大卫""", page);
         }
 
         [Fact]

@@ -49,10 +49,14 @@ namespace Lantero.Mobile.WindowsPhone.Control
         {
             set
             {
-                // A null or empty avatar leaves whatever image is already in img_User.
+                // A null or empty avatar shows the default one.
                 if (!string.IsNullOrEmpty(value))
                 {
                     img_User.Source = new BitmapImage(new Uri(value, UriKind.Absolute));
+                }
+                else
+                {
+                    img_User.Source = new BitmapImage(new Uri("/Images/avatar_120.png", UriKind.Relative));
                 }
             }
         }
