@@ -319,20 +319,11 @@ namespace System.Windows.Controls
 
         public void Restore(IList<Uri> journal)
         {
-            for (int i = 0; i < journal.Count - 1; i++)
+            foreach (Uri uri in journal)
             {
-                this.back.Add(new JournalEntry(journal[i], null));
+                this.back.Add(new JournalEntry(uri, null));
             }
-            Uri last = journal[journal.Count - 1];
-            this.Run(delegate
-            {
-                Page page = this.NewPage(last);
-                if (page != null)
-                {
-                    this.Show(new JournalEntry(last, page), NavigationMode.Back, true);
-                }
-                return page != null;
-            });
+            this.GoBack();
         }
 
         private void DoGoBack()
