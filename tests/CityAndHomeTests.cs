@@ -46,10 +46,14 @@ namespace Lantero.Tests
         [Fact]
         public void BackFromTheBackgroundShowsThePageAgainOrHomeOnceTombstoned()
         {
-            string output = PhoneProcess.Run(fx.Url, PhoneFixture.NewFolder(), null, "select lls_CityList 0", "go /DPShopInfoPage.xaml?id=1",
-                "leave", "return", "leave", "return tombstoned", "quit");
+            // The restored shop page starts its requests and is sent home at once, cancelling them while
+            // they go out; that is a race, so it is tried in many rounds, each of which must end on home.
+            const int Rounds = 20;
+            var commands = new[] { "select lls_CityList 0", "go /DPShopInfoPage.xaml?id=1", "leave", "return", "leave", "return tombstoned" }
+                .Concat(Enumerable.Repeat(new[] { "go /DPShopInfoPage.xaml?id=1", "leave", "return tombstoned" }, Rounds - 1).SelectMany(round => round));
+            string output = PhoneProcess.Run(fx.Url, PhoneFixture.NewFolder(), null, commands.Concat(new[] { "quit" }).ToArray());
             Assert.StartsWith("== /DPShopInfoPage.xaml?id=1", output.Substring(output.IndexOf("> return")).Split('\n')[1]);
-            Assert.StartsWith("== /DPMainPage.xaml", output.Substring(output.IndexOf("> return tombstoned")).Split('\n')[2]);
+            Assert.Equal(Rounds, output.Split("> return tombstoned").Skip(1).Count(round => round.Split('\n')[2].StartsWith("== /DPMainPage.xaml")));
         }
 
         [Fact]

@@ -109,7 +109,15 @@ namespace Lantero.Mobile.WindowsPhone.WPLib.Task
             HttpWebRequest req = request;
             if (req != null)
             {
-                req.Abort();
+                try
+                {
+                    req.Abort();
+                }
+                catch (Exception)
+                {
+                    // .NET's Abort throws on a request whose sending is half set up; the phone's does not.
+                    // Such a request goes on, and _isCancled keeps its answer from being raised.
+                }
             }
         }
 
