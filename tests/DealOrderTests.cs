@@ -2,8 +2,10 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Lantero.Mobile.WindowsPhone;
 using Lantero.Mobile.WindowsPhone.Control;
+using Microsoft.Phone.Shell;
 using Xunit;
 
 namespace Lantero.Tests
@@ -44,6 +46,19 @@ namespace Lantero.Tests
             // 人民广场 lies under 黄浦区: the parent region shows its deal too.
             page = fx.Run("select LP_Region 1");
             Assert.Matches(@"LB_DealList \[ListBox\] 1 items\s+0: ShortTitle=老弄堂4人套餐", page);
+            // Picked again while the region before still loads (the server holds its answers until
+            // both are asked): only the last pick's deals show.
+            UIElement region = fx.Get<UIElement>("LP_Region");
+            var regions = fx.Items<object>("LP_Region");
+            fx.Phone.Do(delegate
+            {
+                lock (fx.Store.Lock)
+                {
+                    PhoneInput.Select(region, regions[0]);
+                    PhoneInput.Select(region, regions[1]);
+                }
+            });
+            Assert.Matches(@"LB_DealList \[ListBox\] 1 items\s+0: ShortTitle=老弄堂4人套餐", fx.Run("print"));
 
             page = fx.Run("tap LB_DealList 0");
             Assert.Contains("== /Page/Tuan/DPTuanInfoPage.xaml?id=1&type=deal", page);
@@ -53,6 +68,8 @@ namespace Lantero.Tests
             page = fx.Run("select pvt_root 1");
             Assert.Contains("ShopName=老弄堂本帮馆 (人民广场店)", page);
             Assert.Contains("== /DPShopInfoPage.xaml?id=1&pid=0", fx.Run("tap lb_shoplist 0"));
+            fx.Run("back", "select pvt_root 0");
+            Assert.Equal("周一至周日可用\n无需预约\n", fx.Get<TextBlock>("tb_dealInfo").Text + fx.Get<TextBlock>("tb_dealInfo_Copy").Text);
         }
 
         [Fact]
@@ -96,6 +113,8 @@ namespace Lantero.Tests
             fx.Run("go /Page/Tuan/DPTuanInfoPage.xaml?id=1&type=deal", "tap btn_buy", "tap btn_phone",
                 "type ptb_Phone 13700000003", "tap btn_Send");
             Assert.Equal("已发送（60s)", fx.Get<Button>("btn_Send").Content);
+            fx.Run("leave", "return", "wait 1.5");
+            Assert.NotEqual("已发送（60s)", fx.Get<Button>("btn_Send").Content);
             string page = fx.Run("type ptb_Code " + SentCode(user), "appbar 确定");
             Assert.Contains("== /Page/Tuan/DPSubmitOrderPage.xaml", page);
             Assert.Equal("13700000003", fx.Get<Button>("btn_phone").Content);
@@ -180,6 +199,12 @@ namespace Lantero.Tests
             Assert.Equal(id.ToString(), fx.Get<TextBlock>("tb_couponId").Text);
             Assert.Equal("已付款", fx.Get<TextBlock>("tb_StatusMemo").Text);
             Assert.Equal("198", fx.Get<TextBlock>("tb_price").Text);
+
+            // Brought back tombstoned, the order page sends the app home.
+            string output = PhoneProcess.Run(fx.Url, PhoneFixture.NewFolder(), null, "select lls_CityList 0", "go /DPLoginSignupPage.xaml?page=login",
+                "type tb_user " + (string)fx.Find("users", user)["Email"], "type pb_login 123456", "tap btn_login", "tap ht_tuan", "select pvt_root 2",
+                "select LP_OrderStatus 1", "tap LB_OrderList 0", "leave", "return tombstoned", "quit");
+            Assert.StartsWith("== /DPMainPage.xaml", output.Substring(output.IndexOf("> return tombstoned")).Split('\n')[2]);
         }
 
         [Fact]
@@ -210,7 +235,8 @@ namespace Lantero.Tests
             }
             fx.Home(user);
             Assert.Equal("优惠码无效或已过期", fx.Shown("go /Page/Tuan/DPTuanInfoPage.xaml?id=1&type=deal", "tap btn_buy", "tap btn_Submit", "tap bt_coupon",
-                "tap PhoneTextBox", "type PhoneTextBox NOPE", "tap Button"));
+                "tap PhoneTextBox", "tap Button"));
+            Assert.Equal("优惠码无效或已过期", fx.Shown("type PhoneTextBox NOPE", "tap Button"));
             Assert.Single(fx.Get<StackPanel>("sp_discount").Children);
             fx.Run("tap sp_discount 0");
             Assert.False(fx.Get<DPRadioButton>("rb_coupon").IsChecked);
@@ -228,8 +254,45 @@ namespace Lantero.Tests
             string page = fx.Run("go /Page/Tuan/DPTuanInfoPage.xaml?id=2&type=deal", "tap btn_buy");
             Assert.Contains("1: \"单人下午茶\" | \"¥32\" | \"卖光了\"", page);
             Assert.Contains("== /Page/Tuan/DPDealSelectPage.xaml", fx.Run("tap lb_DealSelect 1"));
-            Assert.Contains("== /Page/Tuan/DPSubmitOrderPage.xaml", fx.Run("tap lb_DealSelect 0"));
+            // Left for the background before the sale terms arrive (the server holds its answer
+            // meanwhile): they come on the way back.
+            UIElement options = fx.Get<UIElement>("lb_DealSelect");
+            object first = fx.Items<object>("lb_DealSelect")[0];
+            fx.Phone.Do(delegate
+            {
+                lock (fx.Store.Lock)
+                {
+                    PhoneInput.Select(options, first);
+                    fx.Phone.Frame.LeaveApp();
+                    PhoneApplicationService.Current.RaiseDeactivated();
+                    PhoneApplicationService.Current.RaiseActivated(true);
+                    fx.Phone.Frame.ReturnToApp();
+                }
+            });
+            Assert.Contains("== /Page/Tuan/DPSubmitOrderPage.xaml", fx.Run("print"));
             Assert.Equal("¥59", fx.Get<TextBlock>("tb_UtilPrice").Text);
+        }
+
+        [Fact]
+        public void AnOptionOfAnotherTypeIsBoughtAsItsDeal()
+        {
+            // Deal 1 copied (in no city's list) with its one option typed 2: the page goes by the deal's type 1.
+            int user = fx.NewUser("deal", phone: "13700000011");
+            int deal;
+            lock (fx.Store.Lock)
+            {
+                JsonObject row = (JsonObject)fx.Store.Find("deals", 1).DeepClone();
+                deal = fx.Store.NextId("deals");
+                row["ID"] = deal;
+                row["CityID"] = 0;
+                row["DealSelectList"][0]["DealType"] = 2;
+                fx.Store.Get("deals").Add(row);
+            }
+            fx.Home(user);
+            fx.Run("go /Page/Tuan/DPTuanInfoPage.xaml?id=" + deal + "&type=deal", "tap btn_buy");
+            Assert.Equal(Visibility.Collapsed, fx.Get<StackPanel>("sp_Address").Visibility);
+            Assert.Contains("== /Page/Tuan/DPConfirmOrderPage.xaml", fx.Run("tap btn_Submit"));
+            Assert.Equal(Visibility.Collapsed, fx.Get<StackPanel>("sp_delivery").Visibility);
         }
 
         // Buys deal 1 once through the app (the pay page answers unpaid); the new order's id.

@@ -46,6 +46,7 @@ namespace Lantero.Mobile.WindowsPhone.Control
                 if (value != null)
                 {
                     this.tb_Status.Text = value;
+                    this.tb_Status.Visibility = Visibility.Visible;
                     this.tb_Price.Visibility = Visibility.Collapsed;
                     this.IsEnabled = false;
                     LayoutRoot.SetValue(IsHitTestVisibleProperty, false);

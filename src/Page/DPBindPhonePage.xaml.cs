@@ -51,13 +51,24 @@ namespace Lantero.Mobile.WindowsPhone.Page
         }
 
         /// <summary>
+        /// A countdown stopped by leaving the page goes on when the page is shown again.
+        /// </summary>
+        protected override void OnNavigatedTo(NavigationEventArgs e)
+        {
+            base.OnNavigatedTo(e);
+            if (!btn_Send.IsEnabled)
+                timer.Start();
+        }
+
+        /// <summary>
         /// Stops the countdown and cancels both requests so that late callbacks see isCancled and
-        /// do nothing on a page that is gone.
+        /// do nothing on a page that is gone; their loading state ends here.
         /// </summary>
         protected override void OnNavigatedFrom(NavigationEventArgs e)
         {
             base.OnNavigatedFrom(e);
             timer.Stop();
+            HideLoading();
             if (svcTask != null)
                 svcTask.Cancel();
             if (bpTask != null)

@@ -84,7 +84,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     tb_couponPrice.Text = String.Format("￥{0}", App.curDiscount.Price);
 
                     tb_title.Text = App.ShoppingCart.deal.Title;
-                    if (App.ShoppingCart.dealSelect.DealType == 2)
+                    if (App.ShoppingCart.deal.DealType == 2)
                     {
                         sp_delivery.Visibility = Visibility.Visible;
                         tb_delivery.Text = App.ShoppingCart.delivery.DeliveryInfo();
@@ -210,6 +210,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 totalPrice = pPrice - App.curPaymentInfo.Balance;
                 tb_balance.Text = String.Format("￥{0}", App.curPaymentInfo.Balance);
                 tb_payPrice.Text = String.Format("￥{0}", totalPrice);
+                sp_payment.Visibility = Visibility.Visible;
             }
             else
             {
@@ -224,7 +225,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowVerifyPayment(object sender, objEventArgs e)
         {
-            if (verifyTask.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
 
             // Controls are touched only inside BeginInvoke, on the UI thread.
             App.curPaymentInfo = (PaymentInfo)e.msg;
@@ -256,7 +257,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowPayment(object sender, objEventArgs e)
         {
-            if (orderTask.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
             App.curPaymentInfo = (PaymentInfo)e.msg;
             this.Dispatcher.BeginInvoke(() =>
             {
@@ -345,8 +346,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                         Retring = new EventHandler<objEventArgs>(TaskRetring),
                         Page = this
                     };
-                    // Stored in the field so OnNavigatedFrom can cancel it and ShowPayWebPage can
-                    // check it.
+                    // Stored in the field so OnNavigatedFrom can cancel it.
                     this.checkTask = checkTask;
                     checkTask.CheckOutOrder(App.ShoppingCart, App.CurUser.Token, App.CurCity.ID, App.curDiscount.ID, payment, totalPrice, callID);
                     break;
@@ -367,7 +367,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowPayWebPage(object sender, objEventArgs e)
         {
-            if (checkTask.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
 
             SimpleMsg payUrl = (SimpleMsg)e.msg;
 

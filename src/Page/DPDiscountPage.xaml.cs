@@ -30,12 +30,14 @@ namespace Lantero.Mobile.WindowsPhone.Page
         }
 
         /// <summary>
-        /// Builds one radio button per saved discount, tagged with its ID, then starts with the
-        /// no-discount option checked.
+        /// On a fresh navigation, builds one radio button per saved discount, tagged with its ID,
+        /// then starts with the no-discount option checked. A return keeps them and the choice.
         /// </summary>
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
+            if (e.NavigationMode != NavigationMode.New)
+                return;
 
             App.curPaymentInfo.DiscountList.ForEach(d =>
                 {
@@ -117,7 +119,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 task.Failed += TaskFailed;
                 task.Retring += TaskRetring;
                 task.Page = this;
-                task.VerifyCouponCode(App.CurUser.Token, App.ShoppingCart.deal.ID, App.ShoppingCart.dealSelect.ID, App.CurCity.ID, App.ShoppingCart.count, rb_coupon.Tag.ToString());             
+                task.VerifyCouponCode(App.CurUser.Token, App.ShoppingCart.deal.ID, App.ShoppingCart.dealSelect.ID, App.CurCity.ID, App.ShoppingCart.count, Convert.ToString(rb_coupon.Tag));             
             }
             else
             {
@@ -143,7 +145,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             // Results of a cancelled check are dropped so they cannot overwrite the choice after
             // the page is left.
-            if (task.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             App.curDiscount = (Discount)e.msg;
             // Task callbacks may run off the UI thread, so page and navigation work goes through

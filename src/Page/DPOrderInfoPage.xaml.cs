@@ -20,6 +20,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
+            // With App.IsPreserved the base has sent the app home and no order is set.
+            if (App.IsPreserved)
+                return;
             ShowOrder();
         }
 
@@ -85,6 +88,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 sp_delivery.Visibility = Visibility.Collapsed;
                 sp_extra.Visibility = Visibility.Visible;
                 tb_extraTitle.Text = App.curOrder.ExtraTitle;
+                tb_extra.Text = string.Empty;
                 if (App.curOrder.Extra != null)
                 {
                     for (int i = 0; i < App.curOrder.Extra.Count; i++)

@@ -30,9 +30,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            // Only a fresh visit fetches sale terms. Back returns from the phone or address page
-            // and reuses App state.
-            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.New)
+            // A fresh visit, or a return before sale terms arrived, fetches sale terms. Otherwise
+            // Back returns from the phone or address page and reuses App state.
+            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.New || saleInfo == null)
             {
                 int dealId = App.curDealSelect.ID;
                 int shopId = App.curDeal.ID;
@@ -102,7 +102,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         /// </summary>
         private void Success(object sender, objEventArgs e)
         {
-            if (bgTask.isCancled)
+            if (((NetworkService)sender).isCancled)
             {
                 return;
             }
@@ -142,7 +142,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 EnableAddButton();
             }
             sp_phone.Visibility = System.Windows.Visibility.Visible;
-            switch (App.curDealSelect.DealType)
+            switch (App.curDeal.DealType)
             {
                 case 1:
                     sp_Address.Visibility = System.Windows.Visibility.Collapsed;
@@ -342,14 +342,14 @@ namespace Lantero.Mobile.WindowsPhone.Page
             switch (App.curDeal.DealType)
             {
                 // Reads DeliveryType at the picker's index even for type 1, where the picker is
-                // hidden. The list must hold an entry there.
+                // hidden; with no entry selected there is no time type.
                 case 1: case 2:
                     App.ShoppingCart = new ShoppingCart()
                     {
                         deal = App.curDeal,
                         dealSelect = App.curDealSelect,
                         delivery = App.curDelivery,
-                        timeType = App.SaleInfo.DeliveryType[lp_TimeType.SelectedIndex],
+                        timeType = lp_TimeType.SelectedIndex < 0 ? null : App.SaleInfo.DeliveryType[lp_TimeType.SelectedIndex],
                         count = (tb_Count.Text.Trim()).ToInteger(),
                         extraInfo = ptb_extraInfo.Text.Trim()
                     };

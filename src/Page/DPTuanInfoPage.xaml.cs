@@ -221,7 +221,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private void ShowDeal(object sender, objEventArgs e)
         {
             // Drops a response for a request cancelled in OnNavigatedFrom.
-            if (dealTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
 
             Deal deal = e.msg as Deal;
@@ -554,7 +554,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private void ShowShopList(object sender, objEventArgs e)
         {
             // Drops a response for a request cancelled in OnNavigatedFrom.
-            if (this.shopListTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             ShopList list = e.msg as ShopList;
             Dispatcher.BeginInvoke(delegate()

@@ -261,7 +261,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowDealList(object sender, objEventArgs e)
         {
-            if (dlTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             DealList dealList = e.msg as DealList;
 
@@ -472,6 +472,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
         void dealTask()
         {
             ShowLoading("载入中");
+            if (this.dlTask != null)
+                this.dlTask.Cancel();
             this.dlTask = new APIDealListTask();
             this.dlTask.Completed = new EventHandler<objEventArgs>(ShowDealList);
             this.dlTask.Retring = new EventHandler<objEventArgs>(TaskRetring);
@@ -484,7 +486,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowCouponList(object sender, objEventArgs e)
         {
-            if (clTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             CouponList cl = e.msg as CouponList;
             Dispatcher.BeginInvoke(() =>
@@ -573,6 +575,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
         void couponTask()
         {
             ShowLoading("载入中");
+            if (this.clTask != null)
+                this.clTask.Cancel();
             this.clTask = new APICouponListTask();
             this.clTask.Completed = new EventHandler<objEventArgs>(ShowCouponList);
             this.clTask.Retring = new EventHandler<objEventArgs>(TaskRetring);
@@ -583,7 +587,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowOrderList(object sender, objEventArgs e)
         {
-            if (olTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             OrderList orderlist = e.msg as OrderList;
             Dispatcher.BeginInvoke(() =>
@@ -675,6 +679,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
         void orderTask()
         {
             ShowLoading("载入中");
+            if (this.olTask != null)
+                this.olTask.Cancel();
             this.olTask = new APIOrderListTask();
             this.olTask.Completed = new EventHandler<objEventArgs>(ShowOrderList);
             this.olTask.Retring = new EventHandler<objEventArgs>(TaskRetring);
