@@ -3,11 +3,14 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
 using Lantero.Mobile.WindowsPhone;
 using Lantero.Mobile.WindowsPhone.WPLib;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Microsoft.Phone.Controls;
+using Phone;
 using Xunit;
 
 namespace Lantero.Tests
@@ -75,6 +78,12 @@ namespace Lantero.Tests
             Assert.Equal("该邮箱已被注册", fx.Shown("type tb_nick 另一个莉莉", "type pb_signup abcdef", "tap btn_signup"));
             Assert.True(fx.Get<Button>("btn_signup").IsEnabled);
             Assert.Null(App.CurUser);
+
+            // Left while logging in, then back: the form is ready for another try.
+            Button login = fx.Get<Button>("btn_login");
+            fx.Phone.Do(delegate { PhoneInput.Click(login); fx.Phone.Frame.LeaveApp(); fx.Phone.Frame.ReturnToApp(); });
+            Assert.True(login.IsEnabled);
+            Assert.Equal(Visibility.Collapsed, fx.Get<TextBlock>("tb_loadHint").Visibility);
         }
 
         [Fact]
@@ -119,6 +128,17 @@ namespace Lantero.Tests
             Assert.Equal(5, (int)fx.Find("users", id)["FeedFlag"]);
             Assert.Contains("== /DPAccountPage.xaml", fx.Run("check ts_tengxun on"));
             Assert.True(App.TengXunWeiboFlag);
+
+            // A sign-in page with another parameter ending in v gives no verifier; the real one binds.
+            int second = fx.NewUser("i7");
+            fx.Home(second);
+            fx.Phone.Do(delegate
+            {
+                fx.Phone.Frame.Navigate(new Uri("/DPThirdAuthPage.xaml?feed=4", UriKind.Relative));
+                fx.Get<WebBrowser>("wb_OAuth").Navigate(new Uri(fx.Url + "oauth/callback?dev=1"));
+            });
+            Assert.False(fx.Phone.Exited);
+            Assert.Equal(4, (int)fx.Find("users", second)["FeedFlag"]);
         }
 
         [Fact]
@@ -171,6 +191,19 @@ namespace Lantero.Tests
             }
             fx.Home(id);
             fx.Run("tap btn_msg");
+            Assert.Equal(10, App.NotificationListView.Items.Count);
+            Assert.Equal("消息12", App.NotificationListView.Items[0].Name);
+            // Refreshed while the next page loads: that page is neither shown nor appended.
+            ScrollViewer sv = PhoneHost.Descendants(fx.Get<UIElement>("LB_NotificationList")).OfType<ScrollViewer>().First();
+            object refresh = fx.Phone.Page.ApplicationBar.Buttons[0];
+            fx.Phone.Do(delegate
+            {
+                sv.ScrollableHeight = 1000;
+                sv.VerticalOffset = 1000;
+                PhoneInput.ManipulationCompleted(sv);
+                Dispatcher.Current.Pump();
+                PhoneInput.Click(refresh);
+            });
             Assert.Equal(10, App.NotificationListView.Items.Count);
             Assert.Equal("消息12", App.NotificationListView.Items[0].Name);
             fx.Run("scroll LB_NotificationList");

@@ -1,11 +1,17 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
 using Lantero.Mobile.WindowsPhone;
 using Lantero.Mobile.WindowsPhone.Control;
 using Lantero.Mobile.WindowsPhone.ViewModel;
+using Lantero.Mobile.WindowsPhone.WPLib.Entity;
 using Microsoft.Phone.Controls;
+using Phone;
 using Xunit;
 
 namespace Lantero.Tests
@@ -111,6 +117,10 @@ namespace Lantero.Tests
             fx.Home();
             fx.Run("go /DPCheckinListPage.xaml");
             Assert.IsType<Lantero.Mobile.WindowsPhone.Page.DPMainPage>(fx.Phone.Page);
+            // A list of its own keeps its rows.
+            VMCheckinList own = new VMCheckinList();
+            own.LoadData(new List<CheckIn> { new CheckIn { User = new UserProfile(), ShopID = shop, ShopName = "签到店" } }, false);
+            Assert.Equal(shop, own.Items.Single().CID);
         }
 
         [Fact]
@@ -129,6 +139,10 @@ namespace Lantero.Tests
             fx.Run("back", "tap btn_badge");
             Assert.Equal("TA的徽章", fx.Get<Pivot>("pvt_root").Title);
             Assert.Equal("1枚个性徽章", fx.Get<TextBlock>("tb_perBadgeCount").Text);
+            // Left before the profile came, then back: it is requested again.
+            fx.Phone.Do(delegate { Go("/DPUserPage.xaml?userid=" + other); Go("/DPAboutPage.xaml"); });
+            fx.Run("back");
+            Assert.Equal("i6用户" + other, fx.Get<TextBlock>("tb_Nick").Text);
             Assert.Equal("没有找到这个用户", fx.Shown("go /DPUserPage.xaml?userid=987654"));
         }
 
@@ -154,6 +168,52 @@ namespace Lantero.Tests
             fx.Run("go lantero://badgeinfo?userid=" + user + "&id=3");
             Assert.Equal("美食节", fx.Get<TextBlock>("tb_title").Text);
             Assert.Equal(Visibility.Collapsed, fx.Get<Button>("btn_useBadge").Visibility);
+        }
+
+        // A tab pages on after its page request was left, also while the other tab's panel is empty.
+        [Fact]
+        public void BadgeTabsPageOnAfterALeftRequest()
+        {
+            int user = fx.NewUser("i6");
+            List<JsonObject> added = new List<JsonObject>();
+            lock (fx.Store.Lock)
+            {
+                for (int i = 0; i < 9; i++)
+                {
+                    JsonObject b = (JsonObject)fx.Store.Find("badges", 3).DeepClone();
+                    b["ID"] = fx.Store.NextId("badges");
+                    fx.Store.Get("badges").Add(b);
+                    added.Add(b);
+                }
+            }
+            try
+            {
+                fx.Home(user);
+                fx.Phone.Do(delegate { Go("/DPBadgeListPage.xaml"); Go("/DPAboutPage.xaml"); });
+                fx.Run("back", "select pvt_root 1");
+                Assert.Empty(fx.Get<WrapPanel>("wp_perBadge").Children);
+                Assert.Equal(10, fx.Get<WrapPanel>("wp_evtBadge").Children.Count);
+                ScrollViewer sv = PhoneHost.Descendants(fx.Get<UIElement>("pi_evtBadge")).OfType<ScrollViewer>().First();
+                fx.Phone.Do(delegate
+                {
+                    sv.ScrollableHeight = 1000;
+                    sv.VerticalOffset = 1000;
+                    PhoneInput.ManipulationCompleted(sv);
+                    Dispatcher.Current.Pump();
+                    Go("/DPAboutPage.xaml");
+                });
+                fx.Run("back");
+                Assert.Equal(Visibility.Collapsed, fx.Get<TextBlock>("tb_loadHint").Visibility);
+                fx.Run("scroll wp_evtBadge");
+                Assert.Equal(11, fx.Get<WrapPanel>("wp_evtBadge").Children.Count);
+            }
+            finally
+            {
+                lock (fx.Store.Lock)
+                {
+                    added.ForEach(b => fx.Store.Get("badges").Remove(b));
+                }
+            }
         }
 
         // Cancel keeps the credit; OK uses it on the server; a credit used meanwhile is refused there.
@@ -221,6 +281,12 @@ namespace Lantero.Tests
         }
 
         #region helpers
+
+        // Navigates as a page does, inside a phone action.
+        private void Go(string uri)
+        {
+            fx.Phone.Frame.Navigate(new Uri(uri, UriKind.Relative));
+        }
 
         // Check-ins 第0次 .. 第n-1次 of the user at the shop, oldest first.
         private void AddCheckins(int user, int shop, int n)

@@ -66,8 +66,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 }
             }
 
-            // Any nonzero id means someone else's badges, so the title changes from "my badges".
-            if (userID != 0)
+            // Any nonzero id other than the signed-in user's own means someone else's badges, so the
+            // title changes from "my badges".
+            if (userID != 0 && !(App.IsUserLogin && userID == App.CurUser.UserID))
             {
                 pvt_root.Title = "TA的徽章";
             }
@@ -79,7 +80,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
             base.OnNavigatedFrom(e);
 
             // Cancelling lets late completions see isCancled and return before touching this
-            // page's controls.
+            // page's controls. A cancelled task raises nothing, so its busy flag and the loading
+            // hint are cleared here.
             if (pbTask != null)
             {            
                 pbTask.Cancel();
@@ -89,6 +91,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 ebTask.Cancel();
             }
+            pbIsBusy = false;
+            ebIsBusy = false;
+            HideLoading();
         }
         #endregion
 
@@ -154,9 +159,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 HideLoading();
                 pbIsBusy = false;
-                // The personal count counts only Active badges in this response, while the event
-                // tab shows the server's RecordCount.
-                tb_perBadgeCount.Text = string.Format("{0}枚个性徽章", badgeList.List.Where(b => b.Active).ToList().Count);
+                // The personal count counts the Active badges shown so far and in this response,
+                // while the event tab shows the server's RecordCount.
+                tb_perBadgeCount.Text = string.Format("{0}枚个性徽章", badgeList.List.Where(b => b.Active).ToList().Count + wp_perBadge.Children.OfType<DPBadgeListItem>().Count(b => b.BadgeInfo.Active));
 
                 pbIsEnd = badgeList.IsEnd;
                 // IsEnd and NextStartIndex from this response gate and position the next scroll
@@ -246,6 +251,15 @@ namespace Lantero.Mobile.WindowsPhone.Page
             Dispatcher.BeginInvoke(() =>
             {
                 MessageBox.Show(msg.Content, msg.Title, MessageBoxButton.OK);
+                // The failed tab may load its next page again.
+                if (curTask == pbTask)
+                {
+                    pbIsBusy = false;
+                }
+                if (curTask == ebTask)
+                {
+                    ebIsBusy = false;
+                }
                 HideLoading();
             });
         }
@@ -277,7 +291,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // Triggers within 105 px of the bottom. With ScrollableHeight 800, offset 700 gives
             // 805 and loads more, while offset 690 gives 795 and does not.
             bool pass = (sv.VerticalOffset + 5 + 100) >= sv.ScrollableHeight;
-            if (pass && wp_perBadge.Children.Count > 0)
+            if (pass && (sv.Tag.ToString() == "0" ? wp_perBadge : wp_evtBadge).Children.Count > 0)
             {
                 //超过最大ScroolViewer高度，增加徽章页数
                 ScrollViewAtEnd((sender as ScrollViewer).Tag.ToString().ToInteger());
@@ -298,7 +312,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     ShowLoading();
 
                     // The busy flag is set before dispatching, so another flick before the task
-                    // exists returns early. ShowPerBadge clears it.
+                    // exists returns early. ShowPerBadge, TaskFailed or leaving the page clears it.
                     pbIsBusy = true;
 
                     Dispatcher.BeginInvoke(() =>

@@ -74,6 +74,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 signupTask.Cancel();
             }
 
+            // A cancelled request raises nothing, so the form is made ready for another try here.
+            btn_login.IsEnabled = true;
+            btn_signup.IsEnabled = true;
+            HideLoading();
+
             // Only for forward navigation, one back-stack entry is removed; a back navigation
             // leaves the stack unchanged.
             if ( e.NavigationMode == NavigationMode.New )
@@ -98,7 +103,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
             ShowLoading();
 
-            // This stays disabled until TaskFailed re-enables it; on success the page is left.
+            // This stays disabled until TaskFailed or leaving the page re-enables it; on success the
+            // page is left.
             btn_login.IsEnabled = false;
             loginTask = new APILoginTask();
             loginTask.Completed += new EventHandler<objEventArgs>( TaskFinished );

@@ -89,7 +89,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             base.OnRemovedFromJournal(e);
             //移除的时候重置
-            App.MayorListView.ClearData();
+            App.NotificationListView.ClearData();
         }
         #endregion
 
@@ -101,6 +101,12 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // is read here, when the lambda runs.
             Dispatcher.BeginInvoke(() =>
             {
+                // A request cancelled by a refresh (or by leaving) is dropped, even when its
+                // answer came before the cancel.
+                if (((NetworkService)sender).isCancled)
+                {
+                    return;
+                }
                 list = e.msg as NotificationList;
 
                 // First page: reset the view and the shared list, and show the hint when nothing
@@ -115,6 +121,10 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     if (list.List.Count == 0)
                     {
                         this.tb_NoResultHint.Visibility = System.Windows.Visibility.Visible;
+                    }
+                    else
+                    {
+                        this.tb_NoResultHint.Visibility = System.Windows.Visibility.Collapsed;
                     }
 
                 }
@@ -208,7 +218,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         protected void  TaskFailed(object sender, objEventArgs e)
         {
              //取消则不处理
-            if (task.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
 
             SimpleMsg msg = e.msg as SimpleMsg;
@@ -234,6 +244,12 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private void ApplicationBarIconButton_Click(object sender, EventArgs e)
         {
             ShowLoading("载入中");
+            // A page request still running is cancelled, so its answer is neither shown as the first
+            // page nor appended.
+            if (task != null)
+            {
+                task.Cancel();
+            }
             // Reset to 0 so the response replaces the list instead of appending to it.
             startindex = 0;
             App.NotificationListView.ClearData();

@@ -163,10 +163,15 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
             ((object)e).ToString();
             string url = e.Uri.ToString();
-            int index = url.IndexOf("v=");
+            // Feed 4 takes the value of the "v" parameter up to the next '&'.
+            int index = url.IndexOf("&v=");
+            if (index < 0)
+            {
+                index = url.IndexOf("?v=");
+            }
             if (index > 0 && feed == 4)
             {
-                string strtemp = url.Substring(index + 2, 6);
+                string strtemp = url.Substring(index + 3).Split('&')[0];
                 OauthVerify = strtemp;
                 Dispatcher.BeginInvoke(() =>
                     {
@@ -179,9 +184,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
             index = url.IndexOf("oauth_verifier=");
             if (index > 0 && feed == 1)
             {
-                // "oauth_verifier=" is 15 characters long; the six characters after it are taken
-                // as the verifier.
-                string strtemp = url.Substring(index + 15, 6);
+                // "oauth_verifier=" is 15 characters long; the characters after it up to the next
+                // '&' are taken as the verifier.
+                string strtemp = url.Substring(index + 15).Split('&')[0];
                 OauthVerify = strtemp;
                 Dispatcher.BeginInvoke(() =>
                 {
@@ -204,12 +209,17 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         /// <summary>
         /// The access-token reply goes through the same parser and is sent on as "key|secret" with
-        /// the user token to bind the account.
+        /// the user token to bind the account. A reply that does not parse binds nothing, since
+        /// tokenKey and tokenSecret may still hold the request token.
         /// </summary>
         private void AsyncAccessCallback(object sender, objEventArgs e)
         {
             string response = e.msg as string;
-            ParseToken(response);
+            if (!ParseToken(response))
+            {
+                TaskFailed(sender, new objEventArgs(new SimpleMsg { Title = "授权失败", Content = "授权已失效，请重新授权" }));
+                return;
+            }
 
             accessKey = tokenKey;
             accessSecret = tokenSecret;

@@ -137,8 +137,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
         /// <param name="e"></param>
         protected void TaskFailed(object sender, objEventArgs e)
         {
-            // Requests cancelled in OnNavigatedFrom end here without a message box.
-            if (task.isCancled)
+            // Requests cancelled in OnNavigatedFrom end here without a message box. The task that
+            // failed is checked, as the field may already hold a newer one.
+            if (((NetworkService)sender).isCancled)
                 return;
             SimpleMsg msg = e.msg as SimpleMsg;
             this.Dispatcher.BeginInvoke(() =>

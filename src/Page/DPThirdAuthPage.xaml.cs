@@ -90,13 +90,17 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 return;
             }
             int start;
-            // Feed 4 takes the 6 characters after "v=", and feed 1 the 6 after "oauth_verifier=".
-            // For example, "...oauth_verifier=123456&x" yields "123456". A marker at index 0 is
-            // not accepted.
-            start = s.IndexOf("v=");
+            // Feed 4 takes the value of the "v" parameter, and feed 1 that of "oauth_verifier", up
+            // to the next '&'. For example, "...oauth_verifier=123456&x" yields "123456". A marker
+            // at index 0 is not accepted.
+            start = s.IndexOf("&v=");
+            if (start < 0)
+            {
+                start = s.IndexOf("?v=");
+            }
             if (start > 0 && feed==4)
             {
-                string result = s.Substring(start + 2, 6);
+                string result = s.Substring(start + 3).Split('&')[0];
                 this.Verifier = result;
                 this.Dispatcher.BeginInvoke(() =>
                 {
@@ -106,7 +110,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             start = s.IndexOf("oauth_verifier=");
             if (start > 0 && feed==1)
             {
-                string result = s.Substring(start + 15, 6);
+                string result = s.Substring(start + 15).Split('&')[0];
                 this.Verifier = result;
                 this.Dispatcher.BeginInvoke(() =>
                 {
@@ -131,7 +135,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void BindSuccess(object sender, objEventArgs e)
         {
-            if (btTask.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
             var ss = e.msg as string;
             this.Dispatcher.BeginInvoke(() =>
             {

@@ -39,9 +39,10 @@ namespace Lantero.Mobile.WindowsPhone.Page
                   URLHelper.Instance.HandleURL(new Uri("lantero://home"), this);
                   return;
             }
-            // Only a fresh navigation starts a request. Coming back keeps the profile and controls
-            // already filled in.
-            if (e.NavigationMode == NavigationMode.New)
+            // A fresh navigation starts a request, and so does coming back before a profile was
+            // shown (its request was cancelled on leaving). Otherwise coming back keeps the profile
+            // and controls already filled in.
+            if (e.NavigationMode == NavigationMode.New || userProfile == null)
             {
                 ShowLoading("载入中");
                 task = new APIUserTask
@@ -64,7 +65,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private void ShowUserInfo(object sender, objEventArgs e)
         {
             // A result that arrives after the page was left and the task cancelled is dropped.
-            if (task.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
             userProfile = e.msg as UserProfile;
             Dispatcher.BeginInvoke(() =>
             {

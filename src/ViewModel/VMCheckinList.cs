@@ -54,7 +54,7 @@ namespace Lantero.Mobile.WindowsPhone.ViewModel
                     string userPhoto = string.Format("Images/star{0}.png", s.Star);
                     string userName = isShowCount ? s.User.NickName : s.ShopName;
                     int CID = isShowCount ? s.User.UserID : s.ShopID;
-                    App.CheckinListView.Items.Add(new VMCheckinItem()
+                    Items.Add(new VMCheckinItem()
                     {
                         UserID = s.User.UserID,
                         AddTime = s.Time.ToString("yy-MM-dd HH:mm"),
