@@ -144,6 +144,7 @@ namespace Lantero.Tests
             fx.Run("back");
             Assert.Equal("i6用户" + other, fx.Get<TextBlock>("tb_Nick").Text);
             Assert.Equal("没有找到这个用户", fx.Shown("go /DPUserPage.xaml?userid=987654"));
+            Assert.Contains("== /DPUserPage.xaml?userid=987654", fx.Run("tap btn_badge"));
         }
 
         [Fact]

@@ -200,11 +200,13 @@ namespace Lantero.Tests
             Assert.Equal("已付款", fx.Get<TextBlock>("tb_StatusMemo").Text);
             Assert.Equal("198", fx.Get<TextBlock>("tb_price").Text);
 
-            // Brought back tombstoned, the order page sends the app home.
+            // Brought back tombstoned, the order page and the order form send the app home.
             string output = PhoneProcess.Run(fx.Url, PhoneFixture.NewFolder(), null, "select lls_CityList 0", "go /DPLoginSignupPage.xaml?page=login",
                 "type tb_user " + (string)fx.Find("users", user)["Email"], "type pb_login 123456", "tap btn_login", "tap ht_tuan", "select pvt_root 2",
-                "select LP_OrderStatus 1", "tap LB_OrderList 0", "leave", "return tombstoned", "quit");
+                "select LP_OrderStatus 1", "tap LB_OrderList 0", "leave", "return tombstoned",
+                "go /Page/Tuan/DPTuanInfoPage.xaml?id=1&type=deal", "tap btn_buy", "leave", "return tombstoned", "quit");
             Assert.StartsWith("== /DPMainPage.xaml", output.Substring(output.IndexOf("> return tombstoned")).Split('\n')[2]);
+            Assert.StartsWith("== /DPMainPage.xaml", output.Substring(output.LastIndexOf("> return tombstoned")).Split('\n')[2]);
         }
 
         [Fact]

@@ -217,7 +217,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             string response = e.msg as string;
             if (!ParseToken(response))
             {
-                TaskFailed(sender, new objEventArgs(new SimpleMsg { Title = "授权失败", Content = "授权已失效，请重新授权" }));
                 return;
             }
 

@@ -30,6 +30,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
+            // With App.IsPreserved the base has sent the app home and no deal is set.
+            if (App.IsPreserved)
+                return;
             // A fresh visit, or a return before sale terms arrived, fetches sale terms. Otherwise
             // Back returns from the phone or address page and reuses App state.
             if (e.NavigationMode == System.Windows.Navigation.NavigationMode.New || saleInfo == null)

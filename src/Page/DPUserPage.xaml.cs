@@ -85,6 +85,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
         }
         private void Tile_Click(object sender, RoutedEventArgs e)
         {
+             // Without a loaded profile (an unknown user) there is no list to open.
+             if (userProfile == null) return;
              Button b = sender as Button;
              string url = null;
              // Tags 0, 1 and 2 from the XAML buttons open the badge, mayor and score lists, each
