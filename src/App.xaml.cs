@@ -214,7 +214,7 @@ namespace Lantero.Mobile.WindowsPhone
                 string netType;
                 if (string.IsNullOrEmpty(_netType) || string.IsNullOrEmpty(_subNetType))
                 {
-                    netType = "unknown";
+                    return "unknown";
                 }
 
                 // "MobileBroadbandGsm" with subtype S gives "mobile(S)". "Wireless80211" gives the
@@ -461,7 +461,7 @@ namespace Lantero.Mobile.WindowsPhone
             get
             {
                 if (_shopTypeListView == null)
-                    _shopTypeListView = new VMIconList("shopT ype", App.CurCity.ID);
+                    _shopTypeListView = new VMIconList("shopType", App.CurCity.ID);
                 return _shopTypeListView;
             }
         }
@@ -1771,8 +1771,9 @@ namespace Lantero.Mobile.WindowsPhone
             {
                 int trackID;
                 // Reads all stored records again, so the retry also carries any records tracked
-                // since the failed attempt.
+                // since the failed attempt; TrackTaskFinished then deletes up to the newest of them.
                 List<string> trackdata = TrackHelper.GetAllData(out trackID);
+                lastTrackID = trackID;
                 string rawTxt = string.Join("\r\n", trackdata.ToArray());
                 APITrackTask cTask = new APITrackTask
                 {
@@ -1789,7 +1790,7 @@ namespace Lantero.Mobile.WindowsPhone
 
         /// <summary>
         /// Clearing tTask lets the next send start. The delete uses the ID stored when the batch
-        /// was read in TrySendTrackData.
+        /// was read in TrySendTrackData or RetryTrack.
         /// </summary>
         protected static void TrackTaskFinished(object sender, objEventArgs e)
         {
@@ -1963,6 +1964,13 @@ namespace Lantero.Mobile.WindowsPhone
             if (favShopTask.isCancled)
             {
                 return;
+            }
+
+            // Same blocking wait for a page as RetryTrack: a failure at launch can come before
+            // any page exists.
+            while (App.curPage == null)
+            {
+                Thread.Sleep(500);//休眠
             }
             App.curPage.Dispatcher.BeginInvoke(() =>
             {

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Lantero.Mobile.WindowsPhone;
 using Lantero.Mobile.WindowsPhone.WPLib;
+using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Microsoft.Phone.Controls;
 using Xunit;
 
@@ -87,6 +88,21 @@ namespace Lantero.Tests
             fx.Run("tap bt_City", "select lls_CityList 0");
             Assert.Equal("上海站", fx.Get<Button>("bt_City").Content);
             Assert.Equal(Visibility.Visible, fx.Get<Button>("ht_tuan").Visibility);
+
+            // A city with coupons but no deals: more takes the coupons' cell and coupons the deals'
+            // cell, also after coming back from a tile's page.
+            int flag = App.CurCity.Flag;
+            App.CurCity.Flag = 1;
+            try
+            {
+                fx.Home();
+                fx.Run("tap ht_search", "back");
+                Assert.Equal(new object[] { 1, 1, 1, 0 }, new[] { "ht_more", "ht_promo" }.SelectMany(n => new[] { fx.Get<Button>(n).GetValue(Grid.RowProperty), fx.Get<Button>(n).GetValue(Grid.ColumnProperty) }));
+            }
+            finally
+            {
+                App.CurCity.Flag = flag;
+            }
         }
 
         [Fact]
@@ -97,6 +113,35 @@ namespace Lantero.Tests
             Assert.Equal("小明", fx.Get<TextBlock>("tb_Nick").Text);
             Assert.Equal("3级", fx.Get<TextBlock>("tb_level").Text);
             Assert.Equal(Visibility.Visible, fx.Get<FrameworkElement>("grid_userinfo").Visibility);
+            Assert.Equal(unread > 0 ? unread + "条新消息" : "消息", fx.Get<Button>("btn_msg").Content);
+
+            // Left while the unread count is asked (on a slow network), then back: it is asked again.
+            NetworkDAC.Delay = 1;
+            try
+            {
+                fx.Phone.Do(delegate
+                {
+                    fx.Phone.Frame.Navigate(new Uri("/DPMainPage.xaml", UriKind.Relative));
+                    fx.Phone.Frame.Navigate(new Uri("/DPAboutPage.xaml", UriKind.Relative));
+                });
+            }
+            finally
+            {
+                NetworkDAC.Delay = 0;
+            }
+            fx.Run("back");
+            Assert.Equal(unread > 0 ? unread + "条新消息" : "消息", fx.Get<Button>("btn_msg").Content);
+            // After asking failed, opening the account tab asks again.
+            NetworkDAC.isFakeError = true;
+            try
+            {
+                fx.Home(1);
+            }
+            finally
+            {
+                NetworkDAC.isFakeError = false;
+            }
+            fx.Run("select pnrm_root 1");
             Assert.Equal(unread > 0 ? unread + "条新消息" : "消息", fx.Get<Button>("btn_msg").Content);
 
             fx.Home();
@@ -117,6 +162,9 @@ namespace Lantero.Tests
             page = fx.Run("tap ht_more", "tap LB_Setting 4");
             Assert.Equal("服务条款", fx.Get<TextBlock>("ApplicationTitle").Text);
             Assert.Contains("使用本应用即表示您同意以下条款", page);
+            // A secure address is opened as it is (this server speaks no TLS), not under the API's.
+            page = fx.Run("go /DPWebPage.xaml?title=x&url=" + Uri.EscapeDataString(fx.Url.Replace("http:", "https:") + "tos.html"));
+            Assert.DoesNotContain(fx.Url + "https", page);
 
             fx.SetConfig("announceEndTime", 1325462400000);
             try

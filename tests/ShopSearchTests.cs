@@ -4,10 +4,13 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Lantero.Mobile.WindowsPhone;
 using Lantero.Mobile.WindowsPhone.ViewModel;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
+using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Microsoft.Phone.Controls;
+using Phone;
 using Xunit;
 
 namespace Lantero.Tests
@@ -88,6 +91,22 @@ namespace Lantero.Tests
             {
                 App.CurLocation = located;
             }
+
+            // Located in 北京 with 上海 chosen: the coupon tab alerts once; a later fix whose city is
+            // not resolved yet does not end the app.
+            App.CurLocation = new Location { Lat = located.Lat, Lng = located.Lng, Address = located.Address, City = App.CityList.First(c => c.ID == 2) };
+            try
+            {
+                int shown = MessageBox.Log.Count;
+                fx.Run("go /DPMainPage.xaml", "tap ht_nearby", "select pvt_root 1");
+                Assert.Contains("您当前选择的城市是上海，如需要使用附近功能，请切换城市到北京。", MessageBox.Log.Skip(shown));
+                App.CurLocation.City = null;
+                fx.Run("select pvt_root 0", "select pvt_root 1");
+            }
+            finally
+            {
+                App.CurLocation = located;
+            }
         }
 
         [Fact]
@@ -111,7 +130,23 @@ namespace Lantero.Tests
         public void CategoryAndDistrictListsNarrowWithThePickers()
         {
             fx.Home();
-            fx.Run("tap ht_search");
+            // Left while the categories load (on a slow network), then back: they load again.
+            App.ShopTypeListView.ClearData();
+            NetworkDAC.Delay = 1;
+            try
+            {
+                fx.Phone.Do(delegate
+                {
+                    fx.Phone.Frame.Navigate(new Uri("/DPSearchPage.xaml", UriKind.Relative));
+                    fx.Phone.Frame.Navigate(new Uri("/DPAboutPage.xaml", UriKind.Relative));
+                });
+            }
+            finally
+            {
+                NetworkDAC.Delay = 0;
+            }
+            fx.Run("back");
+            Assert.Equal(Visibility.Collapsed, fx.Get<TextBlock>("tb_loadHint").Visibility);
             int fun = fx.Items<VMIconItem>("LB_ShopType").FindIndex(i => i.Text == "休闲娱乐");
             fx.Run("tap LB_ShopType " + fun);
             Assert.Equal("休闲娱乐", ((Pair)fx.Get<ListPicker>("LP_Category").SelectedItem).Name);
@@ -132,6 +167,12 @@ namespace Lantero.Tests
             List<double> prices = Shops().Select(id => (double)fx.Find("shops", id)["AvgPrice"]).ToList();
             Assert.True(prices.Count >= 2);
             Assert.Equal(prices.OrderBy(p => p), prices);
+
+            // A filter that matches nothing can be changed back.
+            fx.Run("select LP_Category " + fx.Items<Pair>("LP_Category").FindIndex(p => p.Name == "电影院"));
+            Assert.Empty(Shops());
+            fx.Run("select LP_Category 0");
+            Assert.Equal(prices.Count, Shops().Count);
         }
 
         [Fact]
@@ -163,6 +204,9 @@ namespace Lantero.Tests
                 Pivot pivot = fx.Get<Pivot>("pvt_root");
                 Assert.Single(pivot.Items);
                 Assert.Equal("设置", ((PivotItem)pivot.Items[0]).Header);
+                // Back from a page opened here: still no rankings asked for.
+                fx.Run("tap LB_Setting 3", "back");
+                Assert.NotEqual(3, App.RankCategoryCity);
             }
             finally
             {
@@ -181,10 +225,19 @@ namespace Lantero.Tests
             List<VMIconItem> dishes = fx.Items<VMIconItem>("LB_LocalDish");
             Assert.Equal(10, dishes.Count);
             Assert.Contains("@老弄堂本帮馆", dishes[0].Text);
-            fx.Run("scroll LB_LocalDish");
+            // Scrolled to the end twice before the next page arrives.
+            ScrollViewer sv = PhoneHost.Descendants(fx.Get<UIElement>("LB_LocalDish")).OfType<ScrollViewer>().First();
+            fx.Phone.Do(delegate
+            {
+                sv.ScrollableHeight = 1000;
+                sv.VerticalOffset = 1000;
+                PhoneInput.ManipulationCompleted(sv);
+                PhoneInput.ManipulationCompleted(sv);
+            });
             // The second page is added once (13 dishes within 5 km), not after a repeat of the first.
             dishes = fx.Items<VMIconItem>("LB_LocalDish");
             Assert.InRange(dishes.Count, 11, 20);
+            Assert.Equal(dishes.Count, dishes.Select(d => d.Text).Distinct().Count());
             List<int> distances = dishes.Select(d => Distance(int.Parse(d.CID))).ToList();
             Assert.Equal(distances.OrderBy(d => d), distances);
             Assert.True(distances.Last() <= 5000);
@@ -227,6 +280,17 @@ namespace Lantero.Tests
             Assert.Equal(total, Shops().Distinct().Count());
             fx.Run("scroll LB_ShopList");
             Assert.Equal(total, Shops().Count);
+        }
+
+        [Fact]
+        public void AShopListOfItsOwnKeepsItsRows()
+        {
+            int shared = App.ShopListView.Items.Count;
+            VMShopList own = new VMShopList();
+            own.LoadData(new List<Shop> { new Shop { ID = 1, Name = "甲" } });
+            own.LoadData(new ShopList { List = new List<Shop> { new Shop { ID = 2, Name = "乙" } } });
+            Assert.Equal(new[] { 1, 2 }, own.Items.Select(i => i.CID));
+            Assert.Equal(shared, App.ShopListView.Items.Count);
         }
 
         [Fact]

@@ -91,14 +91,15 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
 
         /// <summary>
-        /// Runs both directly with the cached list and as the task's Completed callback. All UI
-        /// work goes through the Dispatcher.
+        /// Runs both directly with the cached list (the page as sender) and as the task's Completed
+        /// callback (the task as sender, whose cancel is checked: OnNavigatedFrom clears cityTask).
+        /// All UI work goes through the Dispatcher.
         /// </summary>
         protected void ShowCityList(object sender, objEventArgs e)
         {
-            if (null != cityTask)
+            if (sender is NetworkService)
             {
-                if (cityTask.isCancled)
+                if (((NetworkService)sender).isCancled)
                 {
                     return;
                 }
@@ -136,7 +137,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 }
                 else
                 {
-                    PB_Initial.IsIndeterminate = false;
+                    HideLoading();
 
                     // Groups are keyed by FirstChar, ordered by that key, and cast to char for the
                     // header text.

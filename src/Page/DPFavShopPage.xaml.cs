@@ -88,6 +88,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     sb.Append(fs.ID).Append(",");
                 });
                 shopIDs = sb.ToString();
+                tb_NoResultHint.Visibility = Visibility.Collapsed;
                 this.ShowLoading("载入中");
                 // A start index of zero tells ShowShopList to replace the list instead of
                 // appending to it.

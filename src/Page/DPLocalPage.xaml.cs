@@ -40,7 +40,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         /// <summary>
         /// Index 0 is the dish tab and index 1 is the coupon tab, which differs from isPageLoaded.
         /// Once an alert is shown, the flag stays false for this page instance, so later updates
-        /// only show the hint.
+        /// whose city is resolved only show the hint.
         /// </summary>
         private bool[] shouldShowCityAlert = new bool[] { true, true };
 
@@ -120,6 +120,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             if (lcTask != null)
             {
                 lcTask.Cancel();
+                HideLoading();
             }
 
             if (lpTask != null)
@@ -131,6 +132,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
             if (ldTask != null)
             {
                 ldTask.Cancel();
+                IsBusy2 = false;
+                HideLoading();
             }
         }
 
@@ -321,7 +324,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                         LP_Range.IsEnabled = false;
                         return;
                     }
-                    else if (!shouldShowCityAlert[1])
+                    else if (!shouldShowCityAlert[1] && curlocation.City != null)
                     {
                         tb_NoResultHint.Visibility = Visibility.Visible;
                         tb_NoResultHint.Text = "请切换城市到" + curlocation.City.Name;
@@ -522,6 +525,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 {
                     return;
                 }
+                IsBusy2 = true;
                 ShowLoading("载入中");
                 Dispatcher.BeginInvoke(() =>
                 {
@@ -566,7 +570,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                         tb_NoResultHint.Text = "请切换城市到" + curlocation.City.Name;
                         return;
                     }
-                    else if (!shouldShowCityAlert[0])
+                    else if (!shouldShowCityAlert[0] && curlocation.City != null)
                     {
                         tb_NoResultHint.Visibility = Visibility.Visible;
                         tb_NoResultHint.Text = "请切换城市到" + curlocation.City.Name;
@@ -642,6 +646,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 // Setting null raises SelectionChanged with no item, which
                 // LB_LocalDish_SelectionChanged ignores.
                 LB_LocalDish.SelectedItem = null;
+                IsBusy2 = false;
                 HideLoading();
                 if (LastItem2 != null)
                 {
@@ -813,6 +818,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             Dispatcher.BeginInvoke(() =>
             {
                 MessageBox.Show(msg.Content, msg.Title, MessageBoxButton.OK);
+                IsBusy2 = false;
                 HideLoading();
             });
         }

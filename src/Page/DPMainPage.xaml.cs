@@ -68,16 +68,20 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
             // Bit value 2 clear means the city has no deals. "More" must copy the coupon cell
             // before coupons move, so this order matters. For example, more goes from (2,0) to
-            // (1,1) and coupons from (1,1) to (1,0).
+            // (1,1) and coupons from (1,1) to (1,0). The tiles move once per page instance: on a
+            // return the deals tile is already hidden and the others already sit in their cells.
             if ((App.CurCity.Flag & 2) == 0)
             {
-                ht_tuan.Visibility = System.Windows.Visibility.Collapsed;
+                if (ht_tuan.Visibility == System.Windows.Visibility.Visible)
+                {
+                    ht_tuan.Visibility = System.Windows.Visibility.Collapsed;
 
-                ht_more.SetValue(Grid.RowProperty, ht_promo.GetValue(Grid.RowProperty));
-                ht_more.SetValue(Grid.ColumnProperty, ht_promo.GetValue(Grid.ColumnProperty));
+                    ht_more.SetValue(Grid.RowProperty, ht_promo.GetValue(Grid.RowProperty));
+                    ht_more.SetValue(Grid.ColumnProperty, ht_promo.GetValue(Grid.ColumnProperty));
 
-                ht_promo.SetValue(Grid.RowProperty, ht_tuan.GetValue(Grid.RowProperty));
-                ht_promo.SetValue(Grid.ColumnProperty, ht_tuan.GetValue(Grid.ColumnProperty));
+                    ht_promo.SetValue(Grid.RowProperty, ht_tuan.GetValue(Grid.RowProperty));
+                    ht_promo.SetValue(Grid.ColumnProperty, ht_tuan.GetValue(Grid.ColumnProperty));
+                }
             }
             else
             {
@@ -133,6 +137,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
             if (ntfcTask != null)
             {
                 ntfcTask.Cancel();
+                // The cancelled request never answers, so the next arrival asks again.
+                IsNofcTaskRunning = false;
             }
             if (userTask != null)
             {
@@ -319,6 +325,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
             NetworkService ns = sender as NetworkService;
             if (ns.isCancled)
                 return;
+            // A failed unread-count request lets the next arrival or tab switch ask again.
+            if (ns == ntfcTask)
+                IsNofcTaskRunning = false;
 
             SimpleMsg msg = e.msg as SimpleMsg;
             this.Dispatcher.BeginInvoke(() =>

@@ -34,13 +34,14 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
             // Bit 5 of the city flag decides whether the ranking pivot is shown. The shift binds
             // tighter than &, so this is (Flag >> 5) & 1. For example, Flag 0x20 gives 1 and keeps
-            // the pivot, while 0x1F gives 0 and removes it.
+            // the pivot, while 0x1F gives 0 and removes it. On a return the pivot may already be
+            // gone, and nothing is loaded for it.
             if ((App.CurCity.Flag >> 5 & 0x1) == 0
                 && pvt_root.Items.Contains(PI_Rank))
             {
                 pvt_root.Items.Remove(PI_Rank);
             }
-            else
+            else if ((App.CurCity.Flag >> 5 & 0x1) == 1)
             {
                 // Ranking categories are cached in App together with the city they belong to. A
                 // request is made only when the cached city differs from the current one.
@@ -221,7 +222,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
 
             string uri = "/DPShopListPage.xaml?type=rank&pid={0}&title={1}";
-            uri = string.Format(uri, rc.ID, rc.Name);
+            uri = string.Format(uri, rc.ID, Uri.EscapeDataString(rc.Name));
             NavigationService.Navigate(new Uri(uri, UriKind.Relative));
         }
 

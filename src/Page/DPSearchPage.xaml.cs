@@ -41,11 +41,19 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // items, which the handlers ignore.
             this.LB_Region.SelectedItem = null;
             this.LB_ShopType.SelectedItem = null;
+
+            // A list whose load OnNavigatedFrom cancelled is loaded again, since the pivot
+            // selection does not change on return.
+            if ((cTask != null && !App.ShopTypeListView.IsDataLoaded) || (rTask != null && !App.HotRegionListView.IsDataLoaded))
+            {
+                Pivot_SelectionChanged(pvt_root, null);
+            }
         }
 
         protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
         {
             base.OnNavigatedFrom(e);
+            HideLoading();
             // A tab that was never opened has no task, hence the null checks.
             if (cTask != null)
             {

@@ -241,9 +241,10 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
                 HideLoading();
 
-                // HideLoading has just enabled the pickers. With no shops at all they are disabled
-                // again, because there is nothing to filter.
-                if (App.ShopList.Count == 0)
+                // HideLoading has just enabled the pickers. With no shops at all on the page's first
+                // load they are disabled again, because there is nothing to filter. After a filter
+                // change (isPageLoaded already true) they stay enabled so it can be changed back.
+                if (App.ShopList.Count == 0 && !isPageLoaded)
                 {
                     this.LP_Category.IsEnabled = false;
                     this.LP_Region.IsEnabled = false;

@@ -36,7 +36,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 TitlePanel.Visibility = Visibility.Collapsed;
             }
             url = NavigationContext.QueryString["url"];
-            if (url.StartsWith("http://"))
+            if (url.StartsWith("http://") || url.StartsWith("https://"))
             {
                 wb_content.Source = new Uri(Uri.UnescapeDataString(url));
 
@@ -64,8 +64,10 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private void wb_content_NavigationFailed(object sender, NavigationFailedEventArgs e)
         {
             System.Exception ex = e.Exception;
-            // Marked handled so the failure is not raised further.
+            // Marked handled so the failure is not raised further; the user is told instead.
             e.Handled = true;
+            PB_Initial.IsIndeterminate = false;
+            MessageBox.Show("页面加载失败，请稍后再试。");
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Lantero.Mobile.WindowsPhone.ViewModel
                         distance = LocationHelper.ProcessDistance(calculatedDistance);
                     }
                 }
-                App.ShopListView.Items.Add(new VMShopItem() { 
+                this.Items.Add(new VMShopItem() { 
                     CID = s.ID, 
                     Category = s.CategoryName, 
                     Region = s.RegionName, 
@@ -103,7 +103,7 @@ namespace Lantero.Mobile.WindowsPhone.ViewModel
                 // unset.
                 string distance = "";
 
-                App.ShopListView.Items.Add(new VMShopItem()
+                this.Items.Add(new VMShopItem()
                 {
                     CID = s.ID,
                     Category = s.CategoryName,
