@@ -242,7 +242,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void Success(object sender, objEventArgs e)
         {
-            if (faTask.isCancled)
+            if (((NetworkService)sender).isCancled)
             {
                 return;
             }

@@ -67,7 +67,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // Marked handled so the failure is not raised further; the user is told instead.
             e.Handled = true;
             PB_Initial.IsIndeterminate = false;
-            MessageBox.Show("页面加载失败，请稍后再试。");
+            MessageBox.Show("网络连接失败，请稍后再试");
         }
     }
 }
