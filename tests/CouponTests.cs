@@ -6,9 +6,11 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Lantero.Mobile.WindowsPhone;
 using Lantero.Mobile.WindowsPhone.ViewModel;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
+using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Microsoft.Phone.Tasks;
@@ -33,7 +35,13 @@ namespace Lantero.Tests
         public void NearbyCouponsFilterByCategoryAndHottestPageByUse()
         {
             fx.Home();
-            fx.Run("tap ht_promo");
+            // Position updates arriving while the first nearby page loads start no second load.
+            fx.Phone.Do(delegate
+            {
+                PhoneInput.Tap(fx.Phone.Element("ht_promo"));
+                App.onLocationChanged(null, new objEventArgs(App.CurLocation));
+                App.onLocationChanged(null, new objEventArgs(App.CurLocation));
+            });
             // 附近1000米 by default, nearest first.
             Assert.Equal(new[] { "老弄堂本帮馆", "沪上人家", "欢唱KTV" }, Titles("LB_LocalPromoList"));
             Assert.Equal("310m", fx.Items<VMPromoItem>("LB_LocalPromoList")[0].Distance);
@@ -92,6 +100,24 @@ namespace Lantero.Tests
             Assert.Equal(new[] { fx.Url + "promo/6_d.jpg" }, fx.Get<ListBox>("lb_Photo").ItemsSource.Cast<string>());
             fx.Run("back");
             Assert.Equal("满100减20", fx.Get<TextBlock>("tb_title").Text);
+
+            // The picture opened while a send is on its way (a slow network) cancels it; back
+            // here it can be sent.
+            var bar = fx.Phone.Page.ApplicationBar.Buttons.Cast<ApplicationBarIconButton>();
+            NetworkDAC.Delay = 1;
+            try
+            {
+                fx.Phone.Do(delegate { PhoneInput.Click(bar.Single(b => b.Text == "发送")); PhoneInput.Click(bar.Single(b => b.Text == "图片")); });
+            }
+            finally
+            {
+                NetworkDAC.Delay = 0;
+            }
+            fx.Run("back");
+            Assert.Equal(Visibility.Collapsed, fx.Get<TextBlock>("tb_loadHint").Visibility);
+            before = Count(6);
+            fx.Run("appbar 发送");
+            Assert.Equal(before + 1, Count(6));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using Lantero.Mobile.WindowsPhone;
 using Lantero.Mobile.WindowsPhone.Control;
 using Lantero.Mobile.WindowsPhone.Page;
 using Xunit;
@@ -149,6 +150,10 @@ namespace Lantero.Tests
             Assert.Contains("10 items", fx.Run("go /DPReviewListPage.xaml"));
             Assert.Equal("共12次点评", fx.Get<TextBlock>("tb_ReviewCount").Text);
             Assert.Contains("12 items", fx.Run("scroll lb_ReviewList"));
+            // back from editing the review swiped to, swiping goes on from it
+            fx.Run("tap lb_ReviewList 0", "select pvt_root 1", "select pvt_root 2", "appbar 编辑", "back", "select pvt_root 0");
+            Assert.Same(App.ReviewListView.Items[3], fx.Get<DPReview>("review0").DataContext);
+            fx.Run("back");
             fx.Run("go /DPReviewListPage.xaml?userid=" + other);
             Assert.Equal("TA的点评", fx.Get<TextBlock>("ApplicationTitle").Text);
             Assert.Equal("TA还没有点评", fx.Get<TextBlock>("tb_ReviewCount").Text);

@@ -54,6 +54,9 @@ namespace Lantero.Tests
             Assert.Equal(13, map.ZoomLevel);
             var icons = map.Layers.SelectMany(l => l.Children).Select(i => i.Source.OriginalString).ToList();
             Assert.Equal(new[] { "Images/Location.png", "Images/MyLocation.png" }, icons);
+            // the page left stops listening to the phone's position
+            fx.Run("back");
+            Assert.DoesNotContain(App.onLocationChanged?.GetInvocationList() ?? new System.Delegate[0], d => d.Target is Lantero.Mobile.WindowsPhone.Page.DPMapPage);
         }
 
         [Fact]

@@ -198,7 +198,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private void ShowDishInfo(object sender, objEventArgs e)
         {
             // A result that arrives after the page was left is discarded.
-            if (dishTask.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
 
             //把数据保存起来
             ShopPhotoList shopPhotoList = (ShopPhotoList)e.msg;

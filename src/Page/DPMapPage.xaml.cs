@@ -30,9 +30,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
             MapControl.Layers.Add(_customLayer);
             MapControl.MapAuthenticationFailed += MapControl_MapAuthenticationFailed;
-
-            // Fires on every location change; ShowUserLocation marshals to the UI thread itself.
-            App.onLocationChanged += this.ShowUserLocation;
             
         }
 
@@ -46,11 +43,19 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // is offset by its full 32x32 size.
             myPosIcon.PositionOrigin = new Point(-(myPosIcon.Width / 2), -myPosIcon.Height);
             myPosIcon.Source = new Uri("Images/Location.png", UriKind.RelativeOrAbsolute);
-            this._customLayer.Children.Add(myPosIcon);
+            // On a return to this page the layer already holds the shop icon.
+            if (this._customLayer.Children.Count == 0)
+            {
+                this._customLayer.Children.Add(myPosIcon);
+            }
             //设置中心位置
             MapControl.Center = myPosIcon.Coordinate;
             // The map centres on App.curShop at zoom 13.
             MapControl.ZoomLevel = 13;
+
+            // Fires on every location change; ShowUserLocation marshals to the UI thread itself.
+            // OnNavigatedFrom unsubscribes, so the static event does not keep this page alive.
+            App.onLocationChanged += this.ShowUserLocation;
 
             // OffsetLat > 0 is treated as having a corrected position. Without one, the marker
             // waits for onLocationChanged.
@@ -58,6 +63,12 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 ShowUserLocation(this, new objEventArgs(App.CurLocation));
             }
+        }
+
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
+        {
+            base.OnNavigatedFrom(e);
+            App.onLocationChanged -= this.ShowUserLocation;
         }
 
         /// <summary>

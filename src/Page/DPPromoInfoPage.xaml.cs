@@ -71,10 +71,12 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             base.OnNavigatedFrom(e);
             // Success and TaskFailed check isCancled and return, so no dialog or GoBack fires
-            // after the user has left the page.
+            // after the user has left the page. The loading state is cleared here instead, so the
+            // send button works again on return.
             if (spTask != null)
             {
                 spTask.Cancel();
+                HideLoading();
             }
        
         }

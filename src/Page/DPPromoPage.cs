@@ -174,6 +174,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     }
                     else if (!isPageLoaded[0])
                     {
+                        // A later update while the first request is on its way starts no other.
+                        if (IsBusy) return;
                         ShowLoading(0, "载入中");
                         App.PromoListView.ClearData();
                         startindex = 0;
@@ -336,7 +338,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         }
         private void ShowHotPromo(object sender, objEventArgs e)
         {
-            if (spTask.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
             PromoList promoList = (PromoList)e.msg;
             Dispatcher.BeginInvoke(() =>
             {
@@ -458,7 +460,12 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // paging from 0.
             if (isPageLoaded[0] && e.AddedItems.Count > 0)
             {
-                category = (LP_Category.SelectedItem as Pair).ID.ToInteger();
+                // The category picker has no selection when the last answer lacked the current
+                // category; the category then stays as it is.
+                if (LP_Category.SelectedItem != null)
+                {
+                    category = (LP_Category.SelectedItem as Pair).ID.ToInteger();
+                }
                 range = (LP_Range.SelectedItem as Pair).ID.ToInteger();
                 ShowLoading(0, "载入中");
                 App.PromoListView.ClearData();
@@ -479,7 +486,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         /// </summary>
         protected void spTaskFailed(object sender, objEventArgs e)
         {
-            if (spTask.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
             SimpleMsg msg = e.msg as SimpleMsg;
             Dispatcher.BeginInvoke(() =>
             {
@@ -494,7 +501,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         /// </summary>
         protected void lpTaskFailed(object sender, objEventArgs e)
         {
-            if (lpTask.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
             SimpleMsg msg = e.msg as SimpleMsg;
             Dispatcher.BeginInvoke(() =>
             {

@@ -51,11 +51,16 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             base.OnNavigatedTo(e);
 
-            // The query must carry "tag", or the indexer throws KeyNotFoundException.
-            int tag = NavigationContext.QueryString["tag"].ToInteger();
-            // One ahead because the first selection change steps back by one. Example: tag 4 gives
-            // 5, which becomes 4 on the first change.
-            curIndex = tag + 1;
+            // Only a page that has shown no review yet starts from the query; on a return the
+            // review swiped to stays current.
+            if (lastIndex == -1)
+            {
+                // The query must carry "tag", or the indexer throws KeyNotFoundException.
+                int tag = NavigationContext.QueryString["tag"].ToInteger();
+                // One ahead because the first selection change steps back by one. Example: tag 4
+                // gives 5, which becomes 4 on the first change.
+                curIndex = tag + 1;
+            }
         }
 
         protected override void OnNavigatedFrom(NavigationEventArgs e)
@@ -122,9 +127,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
             reviewList[newPiIndex].DataContext = App.ReviewListView.Items[curIndex];
 
-            // The side pane is bound to the same item as the selected pane; only its Tag carries
-            // the neighbour position.
-            sideReview.DataContext = App.ReviewListView.Items[curIndex];
+            // The side pane shows the neighbour, wrapping around the ends of the list.
+            int count = App.ReviewListView.Items.Count;
+            sideReview.DataContext = App.ReviewListView.Items[((int)sidePi.Tag + count) % count];
             lastIndex = newPiIndex;
             // The edit bar is shown only for reviews linked to a shop.
             if (App.ReviewListView.Items[curIndex].Shop != null)

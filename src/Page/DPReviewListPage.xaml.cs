@@ -79,7 +79,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             // A result from a cancelled request is ignored; otherwise it is applied on the UI
             // thread.
-            if (userReviewTask.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
             ReviewList List = (ReviewList)e.msg;
             Dispatcher.BeginInvoke(() =>
             {
@@ -89,7 +89,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         }
         void ProcessUserReviewList(object sender, objEventArgs e)
         {
-            if (userReviewTask.isCancled) return;
+            if (((NetworkService)sender).isCancled) return;
             ReviewList List = (ReviewList)e.msg;
 
             Dispatcher.BeginInvoke(() =>
@@ -213,6 +213,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void RefreshButton_Click(object sender, EventArgs e)
         {
+            // A load-more on its way is cancelled, so its page is not applied after the reset.
+            if (userReviewTask != null)
+            {
+                userReviewTask.Cancel();
+            }
             // Resets paging to the first page and empties the list at once, before any response.
             App.ReviewListView.ClearData();
             ShowLoading("载入中");

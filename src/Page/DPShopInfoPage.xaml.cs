@@ -635,9 +635,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowShopExInfo(object sender, objEventArgs e)
         {
-            // The null check covers the direct call with a cached shop, when no shop task may
-            // exist.
-            if (shopTask != null && shopTask.isCancled)
+            // The direct call with a cached shop passes the page, not a task, as sender.
+            if (sender is NetworkService && ((NetworkService)sender).isCancled)
                 return;
             curShop = e.msg as Shop;
             Dispatcher.BeginInvoke(() =>
@@ -749,7 +748,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             App.TrackEvent("shopinfo", "shopinfo_card");
 
-            string str = string.Format("/DPCardInfoPage.xaml?title={0}&content={1}", curShop.Name, curShop.Card);
+            string str = string.Format("/DPCardInfoPage.xaml?title={0}&content={1}", Uri.EscapeDataString(curShop.Name), Uri.EscapeDataString(curShop.Card));
             this.NavigationService.Navigate(new Uri(str, UriKind.Relative));
         }
 
@@ -757,8 +756,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             App.TrackEvent("shopinfo", "shopinfo_activity");
 
-            // The URL is escaped so its own '&' and '=' stay inside one parameter value.
-            string str = string.Format("/DPWebPage.xaml?url={0}&title={1}", Uri.EscapeDataString(curShop.Campaign.Url), curShop.Campaign.Title);
+            // The URL and title are escaped so their '&' and '=' stay inside their own values.
+            string str = string.Format("/DPWebPage.xaml?url={0}&title={1}", Uri.EscapeDataString(curShop.Campaign.Url), Uri.EscapeDataString(curShop.Campaign.Title));
             this.NavigationService.Navigate(new Uri(str, UriKind.Relative));
         }
 
@@ -781,7 +780,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         protected void ShowAddFavResult(object sender, objEventArgs e)
         {
-            if (addFavTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             Dispatcher.BeginInvoke(() =>
             {
@@ -811,7 +810,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         protected void ShowDelFavResult(object sender, objEventArgs e)
         {
-            if (delFavTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             Dispatcher.BeginInvoke(() =>
             {
@@ -920,7 +919,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowDishList(object sender, objEventArgs e)
         {
-            if (dishTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             var dishList = e.msg as DishList;
             Dispatcher.BeginInvoke(() =>
@@ -1061,7 +1060,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowReviewList(object sender, objEventArgs e)
         {
-            if (reviewTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             var reviewList = e.msg as ReviewList;
             Dispatcher.BeginInvoke(() =>
@@ -1153,7 +1152,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowShopPhotoList(object sender, objEventArgs e)
         {
-            if (photoTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             var shopPhotoList = e.msg as ShopPhotoList;
             Dispatcher.BeginInvoke(() =>
@@ -1247,7 +1246,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowCheckinList(object sender, objEventArgs e)
         {
-            if (checkinTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
             var checkinList = e.msg as ShopCheckIn;
 
@@ -1507,7 +1506,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         protected void VerifySuccess(object sender, objEventArgs e)
         {
-            if (verifyTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
 
             Dispatcher.BeginInvoke(() =>
@@ -1621,7 +1620,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             // A cancelled task is ignored. Otherwise the server message is shown and HideLoading
             // clears the busy flags, so paging works again.
-            if (shopTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
 
             SimpleMsg result = e.msg as SimpleMsg;
@@ -1635,7 +1634,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         protected void dishTaskFailed(object sender, objEventArgs e)
         {
-            if (dishTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
 
             SimpleMsg result = e.msg as SimpleMsg;
@@ -1649,7 +1648,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         protected void reviewTaskFailed(object sender, objEventArgs e)
         {
-            if (reviewTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
 
             SimpleMsg result = e.msg as SimpleMsg;
@@ -1663,7 +1662,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         protected void photoTaskFailed(object sender, objEventArgs e)
         {
-            if (photoTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
 
             SimpleMsg result = e.msg as SimpleMsg;
@@ -1677,7 +1676,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         protected void checkinTaskFailed(object sender, objEventArgs e)
         {
-            if (checkinTask.isCancled)
+            if (((NetworkService)sender).isCancled)
                 return;
 
             SimpleMsg result = e.msg as SimpleMsg;

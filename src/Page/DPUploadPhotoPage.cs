@@ -99,7 +99,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 shopid = NavigationContext.QueryString["shopid"].ToInteger();
             }
 
-            if (NavigationContext.QueryString.Keys.Contains("tag"))
+            // The photo is taken on the first arrival only; a return from the sign-in page keeps
+            // the type and star the user chose.
+            if (photo == null && NavigationContext.QueryString.Keys.Contains("tag"))
             {
                 tag = NavigationContext.QueryString["tag"].ToInteger();
             }
@@ -131,7 +133,10 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 grid_sync.Visibility = System.Windows.Visibility.Collapsed;
                 shared = 0;
             }
-            sl_StarLevel.StarLevel = 50;    
+            if (photo == null)
+            {
+                sl_StarLevel.StarLevel = 50;
+            }
             System.Windows.Media.Imaging.BitmapImage bitmapImage = new System.Windows.Media.Imaging.BitmapImage();
 
             // The same chosen stream is displayed and kept for the upload, so App.photoResult must
@@ -357,6 +362,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
 
             Name = null;
+            price = null;
             if (tag == 1 || tag == 3)
             {
                 Name = this.ptb_Name.Text.Trim();
