@@ -3,9 +3,12 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
 using Lantero.Mobile.WindowsPhone;
 using Lantero.Mobile.WindowsPhone.Control;
 using Lantero.Mobile.WindowsPhone.Page;
+using Phone;
 using Xunit;
 
 namespace Lantero.Tests
@@ -149,7 +152,21 @@ namespace Lantero.Tests
             fx.Home(user);
             Assert.Contains("10 items", fx.Run("go /DPReviewListPage.xaml"));
             Assert.Equal("共12次点评", fx.Get<TextBlock>("tb_ReviewCount").Text);
-            Assert.Contains("12 items", fx.Run("scroll lb_ReviewList"));
+            // A review opened while the next page is on its way (the server holds its answer): back, scrolling loads it.
+            UIElement list = fx.Get<UIElement>("lb_ReviewList");
+            ScrollViewer sv = PhoneHost.Descendants(list).OfType<ScrollViewer>().First();
+            fx.Phone.Do(delegate
+            {
+                lock (fx.Store.Lock)
+                {
+                    sv.ScrollableHeight = 1000;
+                    sv.VerticalOffset = 1000;
+                    PhoneInput.ManipulationCompleted(sv);
+                    Dispatcher.Current.Pump();
+                    PhoneInput.Select(list, App.ReviewListView.Items[0]);
+                }
+            });
+            Assert.Contains("12 items", fx.Run("back", "scroll lb_ReviewList"));
             // back from editing the review swiped to, swiping goes on from it
             fx.Run("tap lb_ReviewList 0", "select pvt_root 1", "select pvt_root 2", "appbar 编辑", "back", "select pvt_root 0");
             Assert.Same(App.ReviewListView.Items[3], fx.Get<DPReview>("review0").DataContext);

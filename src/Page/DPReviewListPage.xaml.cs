@@ -67,10 +67,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             base.OnNavigatedFrom(e);
             // After Cancel, late results and failures of this request are dropped by the isCancled
-            // checks.
+            // checks, so its loading state ends here.
             if (userReviewTask != null)
             {
                 userReviewTask.Cancel();
+                HideLoading();
             }
         }
 
