@@ -116,19 +116,11 @@ namespace Lantero.Tests
             Assert.Equal(unread > 0 ? unread + "条新消息" : "消息", fx.Get<Button>("btn_msg").Content);
 
             // Left while the unread count is asked (on a slow network), then back: it is asked again.
-            NetworkDAC.Delay = 1;
-            try
+            fx.DoOnASlowNetwork(delegate
             {
-                fx.Phone.Do(delegate
-                {
-                    fx.Phone.Frame.Navigate(new Uri("/DPMainPage.xaml", UriKind.Relative));
-                    fx.Phone.Frame.Navigate(new Uri("/DPAboutPage.xaml", UriKind.Relative));
-                });
-            }
-            finally
-            {
-                NetworkDAC.Delay = 0;
-            }
+                fx.Phone.Frame.Navigate(new Uri("/DPMainPage.xaml", UriKind.Relative));
+                fx.Phone.Frame.Navigate(new Uri("/DPAboutPage.xaml", UriKind.Relative));
+            });
             fx.Run("back");
             Assert.Equal(unread > 0 ? unread + "条新消息" : "消息", fx.Get<Button>("btn_msg").Content);
             // After asking failed, opening the account tab asks again.

@@ -104,15 +104,7 @@ namespace Lantero.Tests
             // The picture opened while a send is on its way (a slow network) cancels it; back
             // here it can be sent.
             var bar = fx.Phone.Page.ApplicationBar.Buttons.Cast<ApplicationBarIconButton>();
-            NetworkDAC.Delay = 1;
-            try
-            {
-                fx.Phone.Do(delegate { PhoneInput.Click(bar.Single(b => b.Text == "发送")); PhoneInput.Click(bar.Single(b => b.Text == "图片")); });
-            }
-            finally
-            {
-                NetworkDAC.Delay = 0;
-            }
+            fx.DoOnASlowNetwork(delegate { PhoneInput.Click(bar.Single(b => b.Text == "发送")); PhoneInput.Click(bar.Single(b => b.Text == "图片")); });
             fx.Run("back");
             Assert.Equal(Visibility.Collapsed, fx.Get<TextBlock>("tb_loadHint").Visibility);
             before = Count(6);

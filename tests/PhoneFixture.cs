@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Windows;
 using ApiServer;
+using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Phone.Tasks;
 using Phone;
@@ -71,6 +72,23 @@ namespace Lantero.Tests
             }
             Lantero.Mobile.WindowsPhone.App.CurUser = json == null ? null : Lantero.Mobile.WindowsPhone.WPLib.Entity.UserProfile.FromJson(json);
             return this.Run("go /DPMainPage.xaml");
+        }
+
+        /// <summary>
+        /// Runs the user's steps in one go on the app's own slow network (NetworkDAC.Delay), so the
+        /// requests that they start are still on their way when the last step runs.
+        /// </summary>
+        public void DoOnASlowNetwork(Action steps)
+        {
+            NetworkDAC.Delay = 1;
+            try
+            {
+                this.Phone.Do(steps);
+            }
+            finally
+            {
+                NetworkDAC.Delay = 0;
+            }
         }
 
         public T Get<T>(string name) where T : class

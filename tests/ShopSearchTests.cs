@@ -8,7 +8,6 @@ using System.Windows.Input;
 using Lantero.Mobile.WindowsPhone;
 using Lantero.Mobile.WindowsPhone.ViewModel;
 using Lantero.Mobile.WindowsPhone.WPLib.Entity;
-using Lantero.Mobile.WindowsPhone.WPLib.Task;
 using Microsoft.Phone.Controls;
 using Phone;
 using Xunit;
@@ -132,19 +131,11 @@ namespace Lantero.Tests
             fx.Home();
             // Left while the categories load (on a slow network), then back: they load again.
             App.ShopTypeListView.ClearData();
-            NetworkDAC.Delay = 1;
-            try
+            fx.DoOnASlowNetwork(delegate
             {
-                fx.Phone.Do(delegate
-                {
-                    fx.Phone.Frame.Navigate(new Uri("/DPSearchPage.xaml", UriKind.Relative));
-                    fx.Phone.Frame.Navigate(new Uri("/DPAboutPage.xaml", UriKind.Relative));
-                });
-            }
-            finally
-            {
-                NetworkDAC.Delay = 0;
-            }
+                fx.Phone.Frame.Navigate(new Uri("/DPSearchPage.xaml", UriKind.Relative));
+                fx.Phone.Frame.Navigate(new Uri("/DPAboutPage.xaml", UriKind.Relative));
+            });
             fx.Run("back");
             Assert.Equal(Visibility.Collapsed, fx.Get<TextBlock>("tb_loadHint").Visibility);
             int fun = fx.Items<VMIconItem>("LB_ShopType").FindIndex(i => i.Text == "休闲娱乐");
