@@ -718,8 +718,7 @@ namespace Lantero.Mobile.WindowsPhone
                 // instance.
                 if (!MemoryCache.ContainsKey("Config"))
                 {
-                    Mobile.WindowsPhone.WPLib.Entity.Config tmpcfg = new Mobile.WindowsPhone.WPLib.Entity.Config();
-                    MemoryCache.Add("Config",tmpcfg);
+                    MemoryCache.Add("Config", new Mobile.WindowsPhone.WPLib.Entity.Config());
                 }
                 return (Mobile.WindowsPhone.WPLib.Entity.Config)MemoryCache["Config"];
             }
@@ -1734,15 +1733,14 @@ namespace Lantero.Mobile.WindowsPhone
                     // Records are joined with CRLF into one request body, so three records "a",
                     // "b", "c" give "a\r\nb\r\nc".
                     string rawTxt = string.Join("\r\n", trackdata.ToArray());
-                    APITrackTask cTask = new APITrackTask
+                    // tTask stays set until TrackTaskFinished clears it. Until then every further
+                    // TrySendTrackData call returns false.
+                    tTask = new APITrackTask
                     {
                         Failed = RetryTrack,
                         retryType = RetryType.SILENCE,
                         Completed = TrackTaskFinished
                     };
-                    // tTask stays set until TrackTaskFinished clears it. Until then every further
-                    // TrySendTrackData call returns false.
-                    tTask = cTask;
                     tTask.sendTrackData(rawTxt);
                     return true;
                 }
@@ -1775,14 +1773,13 @@ namespace Lantero.Mobile.WindowsPhone
                 List<string> trackdata = TrackHelper.GetAllData(out trackID);
                 lastTrackID = trackID;
                 string rawTxt = string.Join("\r\n", trackdata.ToArray());
-                APITrackTask cTask = new APITrackTask
+                tTask = new APITrackTask
                 {
                     retryType = RetryType.HINT,
                     Page = App.curPage,
                     Failed = RetryTrack,
                     Completed = TrackTaskFinished
                 };
-                tTask = cTask;
                 tTask.sendTrackData(rawTxt);
             });
 
@@ -1807,13 +1804,12 @@ namespace Lantero.Mobile.WindowsPhone
         {
             if (pTask == null)
             {
-                PositionTask cTask = new PositionTask
+                pTask = new PositionTask
                 {
                     Completed = UpdateLocation,
                     Failed = GPSUnavailable
                 };
-                pTask = cTask;
-                cTask.getLocation();
+                pTask.getLocation();
             }
         }
 
@@ -1844,7 +1840,7 @@ namespace Lantero.Mobile.WindowsPhone
             // The raw fix is stored at once, so CurLocation has coordinates while the server
             // lookup runs, and RetryLocationTask reuses them. Accuracy is truncated to an int:
             // 35.7 m becomes 35.
-            CurLocation = new Mobile.WindowsPhone.WPLib.Entity.Location
+            CurLocation = new Location
             {
                 Lat = position.Location.Latitude,
                 Lng = position.Location.Longitude,
@@ -1869,7 +1865,7 @@ namespace Lantero.Mobile.WindowsPhone
 
             // The server's Location replaces the raw fix. Its City is what the Track methods read.
             // Listeners are told only after this server result arrives.
-            CurLocation = (Mobile.WindowsPhone.WPLib.Entity.Location)e.msg;
+            CurLocation = (Location)e.msg;
             if (onLocationChanged != null)
             {
                 onLocationChanged(this, e);
@@ -1947,16 +1943,15 @@ namespace Lantero.Mobile.WindowsPhone
 
         public static void InitFavShopList()
         {
-            APIFavoriteShopTask task = new APIFavoriteShopTask
+            favShopTask = new APIFavoriteShopTask
             {
                 Completed = UpdateFavShopList,
                 Page = App.curPage,
                 retryType = RetryType.HINT,
                 Failed = RetryFavShop
             };
-            favShopTask = task;
             // Requires CurUser to be non-null. Page is whatever curPage is at call time.
-            task.getFavoriteShop(App.CurUser.Token);
+            favShopTask.getFavoriteShop(App.CurUser.Token);
         }
 
         protected static void RetryFavShop(object sender, objEventArgs e)
@@ -1978,15 +1973,14 @@ namespace Lantero.Mobile.WindowsPhone
                 {
                     return;
                 }
-                APIFavoriteShopTask task = new APIFavoriteShopTask
+                favShopTask = new APIFavoriteShopTask
                 {
                     Completed = UpdateFavShopList,
                     Page = App.curPage,
                     retryType = RetryType.HINT,
                     Failed = RetryFavShop
                 };
-                favShopTask = task;
-                task.getFavoriteShop(App.CurUser.Token);
+                favShopTask.getFavoriteShop(App.CurUser.Token);
             });
         }
 
@@ -1999,8 +1993,7 @@ namespace Lantero.Mobile.WindowsPhone
             }
             // A message that is not a FavoriteShopList gives null, which FavShopList reads as
             // empty.
-            FavoriteShopList result = e.msg as FavoriteShopList;
-            App.FavShopList = result;
+            App.FavShopList = e.msg as FavoriteShopList;
         }
 
         public static bool NavigateAfterLogin(Uri url, DPPageBase page)
