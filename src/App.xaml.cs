@@ -1922,14 +1922,14 @@ namespace Lantero.Mobile.WindowsPhone
         public static bool IsValidPostCode(string txt)
         {
             // Exactly six digits.
-            Regex telRegex = new Regex(@"^\d{6}$");
-            return telRegex.IsMatch(txt);
+            Regex postCodeRegex = new Regex(@"^\d{6}$");
+            return postCodeRegex.IsMatch(txt);
         }
 
         public static bool IsValidEmail(string txt)
         {
-            Regex telRegex = new Regex(@"^\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$");
-            return telRegex.IsMatch(txt);
+            Regex emailRegex = new Regex(@"^\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$");
+            return emailRegex.IsMatch(txt);
         }
 
         public static void UnLogin(DPPageBase page)
