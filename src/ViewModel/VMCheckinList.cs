@@ -51,7 +51,7 @@ namespace Lantero.Mobile.WindowsPhone.ViewModel
                 {
                     // Picks the star image by the Star value, e.g. Star 3 gives
                     // "Images/star3.png". HasStar hides it when Star is 0.
-                    string userPhoto = string.Format("Images/star{0}.png", s.Star);
+                    string powerImg = string.Format("Images/star{0}.png", s.Star);
                     string userName = isShowCount ? s.User.NickName : s.ShopName;
                     int CID = isShowCount ? s.User.UserID : s.ShopID;
                     Items.Add(new VMCheckinItem()
@@ -62,7 +62,7 @@ namespace Lantero.Mobile.WindowsPhone.ViewModel
                         Queuing = s.Queuing,
                         Tips = s.Tips,
                         UserName = userName,
-                        PowerImg = userPhoto,
+                        PowerImg = powerImg,
                         ThumbImage = s.ThumbImage,
                         UserAvatar = s.User.Avatar,
                         CommentCount = s.CommentCount,

@@ -67,7 +67,7 @@ namespace Lantero.Mobile.WindowsPhone.ViewModel
                 });
             }
 
-            (dataList as ResultList<Review>).List.ForEach(s =>
+            dataList.List.ForEach(s =>
                 {
                     Shop theShop = null;
                     if (dataList.RelativeShop != null && dataList.RelativeShop.Count > 0)
