@@ -24,8 +24,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
         /// <summary>
         /// The last coupon item before a page load, scrolled back into view once the page arrives.
         /// </summary>
-        private VMPromoItem LastItem;
-        private VMIconItem LastItem2;
+        private VMPromoItem lastPromoItem;
+        private VMIconItem lastDishItem;
         /// <summary>
         /// Distance in meters. It must equal one of the range IDs built in ShowPromoList (500,
         /// 1000, 2000 or 5000), because the picker selection is matched by comparing strings.
@@ -266,9 +266,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             ScrollViewer scrollViewer = (ScrollViewer)sender;
             //判断是否滑动到底部,允许1像素误差
-            bool flag = scrollViewer.VerticalOffset + 1.0 >= scrollViewer.ScrollableHeight;
             // Requires an initial page, which also keeps the Items[Count - 1] read below in range.
-            if (flag && App.PromoListView.Items.Count > 0)
+            if (scrollViewer.VerticalOffset + 1.0 >= scrollViewer.ScrollableHeight && App.PromoListView.Items.Count > 0)
             {
                 // ShowLoading sets IsBusy, so this check must come before it. Together with IsEnd
                 // it prevents a second page request while one is pending or after the last page.
@@ -281,7 +280,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 {
                     // Captured before new items arrive, so ShowPromoList can scroll back to where
                     // the user stopped.
-                    LastItem = App.PromoListView.Items[App.PromoListView.Items.Count - 1];
+                    lastPromoItem = App.PromoListView.Items[App.PromoListView.Items.Count - 1];
                     lpTask = new APILocalPromoTask
                     {
                         Completed = ShowPromoList,
@@ -467,9 +466,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 // HideLoading re-enables both pickers, so the empty-list check below must come
                 // after it to leave them disabled.
                 HideLoading();
-                if (LastItem != null)
+                if (lastPromoItem != null)
                 {
-                    LB_PromoList.ScrollIntoView(LastItem);
+                    LB_PromoList.ScrollIntoView(lastPromoItem);
                 }
                 isPageLoaded[1] = true;
                 if (App.PromoList.Count == 0)
@@ -518,8 +517,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             ScrollViewer scrollViewer = (ScrollViewer)sender;
             // The dish list allows 5 pixels. For example, offset 796 with ScrollableHeight 800
             // already triggers a load.
-            bool flag = scrollViewer.VerticalOffset + 5 >= scrollViewer.ScrollableHeight;
-            if (flag && App.LocalDishListView.Items.Count > 0)
+            if (scrollViewer.VerticalOffset + 5 >= scrollViewer.ScrollableHeight && App.LocalDishListView.Items.Count > 0)
             {
                 if (IsEnd2 || IsBusy2)
                 {
@@ -529,7 +527,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 ShowLoading("载入中");
                 Dispatcher.BeginInvoke(() =>
                 {
-                    LastItem2 = App.LocalDishListView.Items[App.LocalDishListView.Items.Count - 1];
+                    lastDishItem = App.LocalDishListView.Items[App.LocalDishListView.Items.Count - 1];
                     ldTask = new APILocalDishTask
                         {
                             Completed = ShowDishList,
@@ -648,9 +646,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 LB_LocalDish.SelectedItem = null;
                 IsBusy2 = false;
                 HideLoading();
-                if (LastItem2 != null)
+                if (lastDishItem != null)
                 {
-                    LB_LocalDish.ScrollIntoView(LastItem2);
+                    LB_LocalDish.ScrollIntoView(lastDishItem);
                 }
                 isPageLoaded[2] = true;
             });
@@ -831,7 +829,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             Dispatcher.BeginInvoke(() =>
             {
-                int second = (e.msg as string).ToInteger();
                 ShowLoading("超时重试");
             });
         }
