@@ -40,8 +40,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
             App.curPage = this;
         }
 
-        private VMPromoItem LastItem = null;
-        private VMPromoItem LastItem2 = null;
+        private VMPromoItem lastLocalItem = null;
+        private VMPromoItem lastHotItem = null;
         
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
@@ -207,9 +207,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             if (e.AddedItems.Count > 0)
             {
-                VMPromoItem point = (VMPromoItem)((ListBox)sender).SelectedItem;
+                VMPromoItem item = (VMPromoItem)((ListBox)sender).SelectedItem;
                 string uriString = "/DPShopInfoPage.xaml?id={0}&pid={1}";
-                uriString = string.Format(uriString, point.ShopID, point.CID);
+                uriString = string.Format(uriString, item.ShopID, item.CID);
                 NavigationService.Navigate(new Uri(uriString, UriKind.Relative));
                 App.TrackEvent("coupon", "coupon_item");
             }
@@ -236,7 +236,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                                     ShowLoading(0, "载入中");
                                     // The last row before loading is kept so the list can be
                                     // scrolled back to it once the new rows arrive.
-                                    LastItem = App.PromoListView.Items[App.PromoListView.Items.Count - 1];
+                                    lastLocalItem = App.PromoListView.Items[App.PromoListView.Items.Count - 1];
                                     lpTask = new APILocalPromoTask();
                                     lpTask.Completed += ShowLocalPromoList;
                                     lpTask.Retring += TaskRetring;
@@ -255,7 +255,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                                 Dispatcher.BeginInvoke(() =>
                                 {
                                     ShowLoading(1, "载入中");
-                                    LastItem2 = App.HotPromoListView.Items[App.HotPromoListView.Items.Count - 1];
+                                    lastHotItem = App.HotPromoListView.Items[App.HotPromoListView.Items.Count - 1];
                                     spTask = new APISearchPromoTask();
                                     spTask.Completed += ShowHotPromo;
                                     spTask.Retring += TaskRetring;
@@ -332,7 +332,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     // range starts at 1000, which matches one of these fixed entries.
                     LP_Range.SelectedItem = RangeList.SingleOrDefault(r => r.ID == range.ToString());
                 }
-                if (LastItem != null) LB_LocalPromoList.ScrollIntoView(LastItem);
+                if (lastLocalItem != null) LB_LocalPromoList.ScrollIntoView(lastLocalItem);
                 isPageLoaded[0] = true;
             });
         }
@@ -366,8 +366,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     App.HotPromoListView.LoadData(promoList, null);
                 }
                 HideLoading(1);
-                if (LastItem2 != null)
-                    LB_HotPromoList.ScrollIntoView(LastItem2);
+                if (lastHotItem != null)
+                    LB_HotPromoList.ScrollIntoView(lastHotItem);
                 HideLoading(1);
                 isPageLoaded[1] = true;
                
@@ -514,7 +514,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             Dispatcher.BeginInvoke(() =>
             {
-                int retrytime = (e.msg as string).ToInteger();
                 ShowLoading("超时重试");
             });
         }
