@@ -316,10 +316,10 @@ namespace Lantero.Mobile.WindowsPhone.Page
                         shopResult.CategoryNavs.ForEach(r => CategoryList.Add(new Pair { ID = r.ID.ToString(), Name = r.Name }));
                     }
                     LP_Category.ItemsSource = CategoryList;
-                    var item2 = CategoryList.SingleOrDefault(c => c.ID == category.ToString());
-                    if (item2 != null)
+                    var categoryItem = CategoryList.SingleOrDefault(c => c.ID == category.ToString());
+                    if (categoryItem != null)
                     {
-                        LP_Category.SelectedItem = item2;
+                        LP_Category.SelectedItem = categoryItem;
                     }
                     else
                     {
@@ -351,10 +351,10 @@ namespace Lantero.Mobile.WindowsPhone.Page
                         LP_Sort.ItemsSource = navList;
                         // sort starts as "-1". If no entry has that ID, index 0 is shown, but sort
                         // is not updated because isPageLoaded is still false.
-                        var item3 = navList.SingleOrDefault(c => c.ID == sort);
-                        if (item3 != null)
+                        var sortItem = navList.SingleOrDefault(c => c.ID == sort);
+                        if (sortItem != null)
                         {
-                            LP_Sort.SelectedItem = item3;
+                            LP_Sort.SelectedItem = sortItem;
                         }
                         else
                         {
@@ -545,7 +545,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             this.Dispatcher.BeginInvoke(() =>
             {
-                int restingTime = (e.msg as string).ToInteger();
                 // Keeps IsBusy set and the pickers disabled while the task retries, and shows a
                 // retry hint instead of the loading text.
                 ShowLoading("超时重试");
