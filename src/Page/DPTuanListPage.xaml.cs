@@ -254,9 +254,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private object MergeDealList(object o)
         {
-            DealList nd = o as DealList;
-
-            return nd;
+            return o as DealList;
         }
 
         private void ShowDealList(object sender, objEventArgs e)
@@ -693,7 +691,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             Dispatcher.BeginInvoke(() =>
                 {
-                    int retryTime = (e.msg as string).ToInteger();
                     ShowLoading("超时重试");
                 });
         }
