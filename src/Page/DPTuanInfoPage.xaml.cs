@@ -174,7 +174,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // dispatcher.
             Dispatcher.BeginInvoke(delegate()
             {
-                int retryCount = (e.msg as string).ToInteger();
                 ShowLoading("超时重试");
             });
         }
