@@ -37,14 +37,14 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // Back returns from the phone or address page and reuses App state.
             if (e.NavigationMode == System.Windows.Navigation.NavigationMode.New || saleInfo == null)
             {
-                int dealId = App.curDealSelect.ID;
-                int shopId = App.curDeal.ID;
+                int dealSelectId = App.curDealSelect.ID;
+                int dealId = App.curDeal.ID;
                     ShowLoading("载入中");
                     bgTask = new APIBuyGrouponTask();
                     bgTask.Completed = Success;
                     bgTask.Failed = TaskFailed;
                     bgTask.retryType = RetryType.None;
-                    bgTask.BuyGroupon(shopId, dealId, App.CurUser.Token);
+                    bgTask.BuyGroupon(dealId, dealSelectId, App.CurUser.Token);
                 // Every deal type starts with both quantity buttons disabled. SetValue re-enables
                 // them once sale terms arrive, so clicks never see a null saleInfo.
                 switch (App.curDeal.DealType)
@@ -215,7 +215,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             Dispatcher.BeginInvoke(() =>
             {
-                int retryCount = (e.msg as string).ToInteger();
                 ShowLoading("超时重试");
             });
         }
@@ -381,10 +380,10 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 return;
             }
-            SimpleMsg payUrl = (SimpleMsg)e.msg;
+            SimpleMsg result = (SimpleMsg)e.msg;
             Dispatcher.BeginInvoke(() =>
                 {
-                    string uriString = string.Format("lantero://paymsg?title={0}&msg={1}{2}&type=succ", "参与成功！", "恭喜您成功参与本次抽奖活动！\n您的抽奖号是：", payUrl.Content);
+                    string uriString = string.Format("lantero://paymsg?title={0}&msg={1}{2}&type=succ", "参与成功！", "恭喜您成功参与本次抽奖活动！\n您的抽奖号是：", result.Content);
                     URLHelper.Instance.HandleURL(new Uri(uriString), this);
                 });
         }
