@@ -127,8 +127,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
             if (NavigationContext.QueryString.Keys.Contains("index"))
             {
-                int index = 0;
-                index = NavigationContext.QueryString["index"].ToInteger();
+                int index = NavigationContext.QueryString["index"].ToInteger();
 
                 dishinfo0.Photo = App.DishInfoList.List[index];
                 dishinfo0.Page = this;
@@ -228,8 +227,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             Dispatcher.BeginInvoke(() =>
             {
-                int cnt = 0;
-                cnt = (e.msg as string).ToInteger();
                 ShowLoading("超时重试");
             });
         }
@@ -277,7 +274,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             int shopid = pi.Tag.ToString().ToInteger();
 
             int newIndex = (sender as Pivot).SelectedIndex;
-            PivotItem i;
+            PivotItem neighbourItem;
             DPDishInfo di;
             // Pivot slots wrap 0→1→2→0, so a forward swipe is one of these three pairs. Any other
             // change, including a backward wrap from 0 to 2, counts as a backward swipe.
@@ -292,8 +289,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     curIndex = 0;
                 }
                 pi.Tag = curIndex;
-                i = piList[NextIndex(newIndex)];
-                i.Tag = curIndex + 1;
+                neighbourItem = piList[NextIndex(newIndex)];
+                neighbourItem.Tag = curIndex + 1;
                 di = diList[NextIndex(newIndex)];
             }
             else
@@ -304,12 +301,12 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     curIndex = App.DishInfoList.List.Count - 1;
                 }
                 pi.Tag = curIndex;
-                i = piList[LastIndex(newIndex)];
-                i.Tag = curIndex - 1;
+                neighbourItem = piList[LastIndex(newIndex)];
+                neighbourItem.Tag = curIndex - 1;
                 di = diList[LastIndex(newIndex)];
             }
             // The data control mirrors the tag of the pivot item it sits in.
-            di.Tag = i.Tag;
+            di.Tag = neighbourItem.Tag;
 
             //更新数据
             diList[newIndex].Tag = curIndex;
