@@ -1143,7 +1143,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 // The selected position is passed as tag.
                 int index = ((ListBox)sender).SelectedIndex;
-                VMReviewItem item = (VMReviewItem)((ListBox)sender).SelectedItem;
                 string uri = "/DPReviewInfoPage.xaml?tag={0}";
                 uri = string.Format(uri, index);
                 this.NavigationService.Navigate(new Uri(uri, UriKind.Relative));
@@ -1347,7 +1346,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             if (e.AddedItems.Count > 0)
             {
-                int index = ((ListBox)sender).SelectedIndex;
                 VMCheckinItem item = (VMCheckinItem)((ListBox)sender).SelectedItem;
                 string uri = "/DPUserPage.xaml?userid={0}";
                 uri = string.Format(uri, item.UserID);
@@ -1400,7 +1398,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             Dispatcher.BeginInvoke(() =>
             {
-                int process = (e.msg as string).ToInteger();
                 this.ShowLoading("超时重试");
             });
         }
