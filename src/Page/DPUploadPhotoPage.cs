@@ -23,7 +23,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private int type;//类型:0证明添加,1证明编辑
         private int photoid;//证明的id号
         private string price;
-        System.IO.Stream photo;//上传的图片   
+        Stream photo;//上传的图片   
 
         /// <summary>
         /// Name, star and price keep the last submitted values, so Success can copy them into
@@ -128,7 +128,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
             // Only the exact value 5 hides the whole sharing row and turns sharing off; with one
             // feed disabled, the other checkbox stays.
-            if (App.Config.DisableFeed==5)
+            if (App.Config.DisableFeed==DPEntity.DPFeedType.All)
             {
                 grid_sync.Visibility = System.Windows.Visibility.Collapsed;
                 shared = 0;
@@ -377,7 +377,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             if (type == 0)
             {
                 // A fresh GUID is made for every add attempt.
-                callid = System.Guid.NewGuid().ToString();
+                callid = Guid.NewGuid().ToString();
                 task = new APIAddShopPhotoTask();
                 task.Completed = Success;
                 task.Failed = TaskFailed;
