@@ -517,7 +517,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             ScrollViewer scrollViewer = (ScrollViewer)sender;
             // The dish list allows 5 pixels. For example, offset 796 with ScrollableHeight 800
             // already triggers a load.
-            if (scrollViewer.VerticalOffset + 5 >= scrollViewer.ScrollableHeight && App.LocalDishListView.Items.Count > 0)
+            if (scrollViewer.VerticalOffset + App.ScrollOffset >= scrollViewer.ScrollableHeight && App.LocalDishListView.Items.Count > 0)
             {
                 if (IsEnd2 || IsBusy2)
                 {

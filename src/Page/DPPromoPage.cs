@@ -220,7 +220,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             ScrollViewer scrollviewer = (ScrollViewer)sender;
             // Fires within 5 pixels of the bottom. An offset of 1196 with a scrollable height of
             // 1200 gives 1201 >= 1200.
-            if ((scrollviewer.VerticalOffset + 5) >= scrollviewer.ScrollableHeight)
+            if ((scrollviewer.VerticalOffset + App.ScrollOffset) >= scrollviewer.ScrollableHeight)
             {
                 // The case labels must match the pivot item headers exactly. Any other header
                 // loads nothing.

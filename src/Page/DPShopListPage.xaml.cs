@@ -393,7 +393,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             var scrollViewer = (ScrollViewer)sender;
             // A 5-pixel tolerance counts a scroll that stops just short of the bottom as reaching
             // the end.
-            var isScrollToEnd = scrollViewer.VerticalOffset + 5 >= scrollViewer.ScrollableHeight;
+            var isScrollToEnd = scrollViewer.VerticalOffset + App.ScrollOffset >= scrollViewer.ScrollableHeight;
 
             if (isScrollToEnd && App.ShopListView.Items.Count > 0)
             {
