@@ -21,7 +21,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // back.
             if (!this.IsPageLoaded)
             {
-                tb_about.Text = string.Format("\n软件版本：{0}\n{1}", ((object)App.ClientVersion).ToString(), tb_about.Text);
+                tb_about.Text = string.Format("\n软件版本：{0}\n{1}", App.ClientVersion.ToString(), tb_about.Text);
                 // The debug entry is shown only in debug builds or sessions where App.IsDebug is
                 // true.
                 btn_debug.Visibility = App.IsDebug ? Visibility.Visible : Visibility.Collapsed;

@@ -78,7 +78,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
             else
             {
-                string uri = string.Format("/DPThirdAuthPage.xaml?feed={0}", (int)DPEntity.DPFeedType.Sina);
+                string uri = string.Format("/DPThirdAuthPage.xaml?feed={0}", DPEntity.DPFeedType.Sina);
                 this.NavigationService.Navigate(new Uri(uri, UriKind.Relative));
             }
         }
@@ -98,7 +98,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
             else
             {
-                string uri = string.Format("/DPThirdAuthPage.xaml?feed={0}", (int)DPEntity.DPFeedType.TencentWeibo);
+                string uri = string.Format("/DPThirdAuthPage.xaml?feed={0}", DPEntity.DPFeedType.TencentWeibo);
                 this.NavigationService.Navigate(new Uri(uri, UriKind.Relative));
             }
         }

@@ -294,7 +294,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             if (pass && (sv.Tag.ToString() == "0" ? wp_perBadge : wp_evtBadge).Children.Count > 0)
             {
                 //超过最大ScroolViewer高度，增加徽章页数
-                ScrollViewAtEnd((sender as ScrollViewer).Tag.ToString().ToInteger());
+                ScrollViewAtEnd(sv.Tag.ToString().ToInteger());
             }
         }
 

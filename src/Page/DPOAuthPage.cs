@@ -161,7 +161,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 return;
             }
-            ((object)e).ToString();
             string url = e.Uri.ToString();
             // Feed 4 takes the value of the "v" parameter up to the next '&'.
             int index = url.IndexOf("&v=");
