@@ -195,11 +195,10 @@ namespace Lantero.Mobile.WindowsPhone.Page
             callid = Guid.NewGuid().ToString();
             ShowLoading("载入中");
             bpTask = new APIBindPhoneTask();
-            APIBindPhoneTask task = bpTask;
-            task.Completed = new EventHandler<objEventArgs>(OKSuccess);
-            task.Failed = new EventHandler<objEventArgs>(TaskFailed);
-            task.retryType = RetryType.AskForRetry;
-            task.BindPhone(App.CurUser.Token, phone, code, callid);
+            bpTask.Completed = new EventHandler<objEventArgs>(OKSuccess);
+            bpTask.Failed = new EventHandler<objEventArgs>(TaskFailed);
+            bpTask.retryType = RetryType.AskForRetry;
+            bpTask.BindPhone(App.CurUser.Token, phone, code, callid);
         }
 
         protected void TaskFailed(object sender, objEventArgs e)

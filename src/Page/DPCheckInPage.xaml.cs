@@ -173,7 +173,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             App.TrackEvent("shopinfo", "shopinfo_checkin_done", null, 0);
             this.task = new APIAddCheckInTask();
-            APIAddCheckInTask task = this.task;
             task.Completed = new EventHandler<objEventArgs>(Success);
             task.Failed = new EventHandler<objEventArgs>(TaskFailed);
             task.retryType = RetryType.AskForRetry;

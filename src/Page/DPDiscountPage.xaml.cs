@@ -133,8 +133,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
                 // Reached only with a saved discount checked; First throws if no discount has
                 // curDiscountID.
-                var d = App.curPaymentInfo.DiscountList;
-                App.curDiscount = d.First(d1 => d1.ID == curDiscountID);
+                App.curDiscount = App.curPaymentInfo.DiscountList.First(d => d.ID == curDiscountID);
                 NavigationService.GoBack();  
             }
         }

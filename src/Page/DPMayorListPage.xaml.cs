@@ -113,7 +113,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private void ShowMayorList(object sender, objEventArgs e)
         {
             MayorList mayorlist = null;
-            bool isFirstPage = false;
             this.Dispatcher.BeginInvoke(() =>
             {
                 mayorlist = e.msg as MayorList;
@@ -124,7 +123,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 {
                     App.MayorListView.ClearData();
                     App.MayorList = mayorlist.List;
-                    isFirstPage= true;
                     if(mayorlist.List.Count==0)
                     {
                         this.tb_NoResultHint.Visibility = Visibility.Visible;

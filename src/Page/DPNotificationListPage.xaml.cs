@@ -96,7 +96,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private void ShowNotificationList(object sender, objEventArgs e)
         {
             NotificationList list = null;
-            bool isFirstPage = false;
             // Runs on the dispatcher because it touches controls and the shared list. startindex
             // is read here, when the lambda runs.
             Dispatcher.BeginInvoke(() =>
@@ -116,7 +115,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     App.NotificationListView.ClearData();
 
                     App.NotificationList = list.List;
-                    isFirstPage = true;
 
                     if (list.List.Count == 0)
                     {

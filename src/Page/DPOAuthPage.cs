@@ -170,8 +170,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
             if (index > 0 && feed == 4)
             {
-                string strtemp = url.Substring(index + 3).Split('&')[0];
-                OauthVerify = strtemp;
+                OauthVerify = url.Substring(index + 3).Split('&')[0];
                 Dispatcher.BeginInvoke(() =>
                     {
                         string _url = "https://open.t.qq.com/cgi-bin/access_token";
@@ -185,8 +184,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 // "oauth_verifier=" is 15 characters long; the characters after it up to the next
                 // '&' are taken as the verifier.
-                string strtemp = url.Substring(index + 15).Split('&')[0];
-                OauthVerify = strtemp;
+                OauthVerify = url.Substring(index + 15).Split('&')[0];
                 Dispatcher.BeginInvoke(() =>
                 {
                     string _url = "https://api.t.sina.com.cn/oauth/access_token";
@@ -245,7 +243,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 return;
             }
-            string msg = e.msg as string;
             Dispatcher.BeginInvoke(() =>
             {
                 // The feed bit is added only when missing, so += never doubles it. The matching

@@ -278,7 +278,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             if (e.AddedItems.Count > 0)
             {
                 int Index = ((ListBox)sender).SelectedIndex;
-                VMReviewItem vm = ((ListBox)sender).SelectedItem as VMReviewItem;
                 string param = "/DPReviewInfoPage.xaml?tag={0}";
                 // The detail page gets the row index as "tag", which only has meaning against the
                 // current order of App.ReviewListView items.

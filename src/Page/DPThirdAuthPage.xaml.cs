@@ -82,7 +82,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // once on this instance.
             if (!string.IsNullOrEmpty(Verifier))
                 return;
-            var ss = e.ToString();
             string s = e.Uri.ToString();
             if (s.ToLower() == "javascript:closewindow();")
             {
@@ -100,8 +99,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
             if (start > 0 && feed==4)
             {
-                string result = s.Substring(start + 3).Split('&')[0];
-                this.Verifier = result;
+                this.Verifier = s.Substring(start + 3).Split('&')[0];
                 this.Dispatcher.BeginInvoke(() =>
                 {
                     BindThird();
@@ -110,8 +108,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             start = s.IndexOf("oauth_verifier=");
             if (start > 0 && feed==1)
             {
-                string result = s.Substring(start + 15).Split('&')[0];
-                this.Verifier = result;
+                this.Verifier = s.Substring(start + 15).Split('&')[0];
                 this.Dispatcher.BeginInvoke(() =>
                 {
                     BindThird();
@@ -136,7 +133,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private void BindSuccess(object sender, objEventArgs e)
         {
             if (((NetworkService)sender).isCancled) return;
-            var ss = e.msg as string;
             this.Dispatcher.BeginInvoke(() =>
             {
                 // The bit is added only when absent, so adding cannot carry into other bits. For

@@ -63,7 +63,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void wb_content_NavigationFailed(object sender, NavigationFailedEventArgs e)
         {
-            System.Exception ex = e.Exception;
             // Marked handled so the failure is not raised further; the user is told instead.
             e.Handled = true;
             PB_Initial.IsIndeterminate = false;
