@@ -60,7 +60,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
             ts_share.IsChecked = true;
             //显示开启分享的feed开关
-            if ((App.Config.DisableFeed & 1) == 1)
+            if ((App.Config.DisableFeed & DPEntity.DPFeedType.Sina) == DPEntity.DPFeedType.Sina)
             {
                 sinaweibo.Visibility = Visibility.Collapsed;
             }
@@ -69,7 +69,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 sinaweibo.Visibility = Visibility.Visible;
                 sinaweibo.IsCheck = App.SinaWeiboFlag;
             }
-            if ((App.Config.DisableFeed & 4) == 4)
+            if ((App.Config.DisableFeed & DPEntity.DPFeedType.TencentWeibo) == DPEntity.DPFeedType.TencentWeibo)
             {
                 tengxunweibo.Visibility = Visibility.Collapsed;
             }
@@ -80,7 +80,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
 
             //没有任何开关，同步隐藏
-            if (App.Config.DisableFeed == 5)
+            if (App.Config.DisableFeed == DPEntity.DPFeedType.All)
             {
                 grid_sync.Visibility = Visibility.Collapsed;
             }
@@ -183,10 +183,10 @@ namespace Lantero.Mobile.WindowsPhone.Page
             feed = 0;
             if (shared == 1)
             {
-                if (App.SinaWeiboFlag && ((App.Config.DisableFeed & 1) != 1))
-                    feed += 1;
-                if (App.TengXunWeiboFlag && ((App.Config.DisableFeed & 4) != 4))
-                    feed += 4;
+                if (App.SinaWeiboFlag && ((App.Config.DisableFeed & DPEntity.DPFeedType.Sina) != DPEntity.DPFeedType.Sina))
+                    feed += DPEntity.DPFeedType.Sina;
+                if (App.TengXunWeiboFlag && ((App.Config.DisableFeed & DPEntity.DPFeedType.TencentWeibo) != DPEntity.DPFeedType.TencentWeibo))
+                    feed += DPEntity.DPFeedType.TencentWeibo;
             }
             //填写手机号为弹出窗口才需要的字段，payfrom等，详见支付流程文档
             phone = null;
@@ -236,7 +236,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             shared = 1;
             //没有任何分享组件
-            if (App.Config.DisableFeed == 5)
+            if (App.Config.DisableFeed == DPEntity.DPFeedType.All)
             {
                 grid_sync.Visibility = Visibility.Collapsed;
                 return;
@@ -256,13 +256,13 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {//新浪开关默认自动选中
                 // FeedFlag bit 1 means Sina is authorised; otherwise the auth page is opened with
                 // feed=1 and the flag is left unchanged.
-                if ((App.CurUser.FeedFlag & 1) == 1)
+                if ((App.CurUser.FeedFlag & DPEntity.DPFeedType.Sina) == DPEntity.DPFeedType.Sina)
                 {//新浪已授权
                     App.SinaWeiboFlag = sinaweibo.IsCheck;
                 }
                 else
                 {//新浪未授权
-                    String url = string.Format("/DPThirdAuthPage.xaml?feed={0}", 1);
+                    String url = string.Format("/DPThirdAuthPage.xaml?feed={0}", DPEntity.DPFeedType.Sina);
                     this.NavigationService.Navigate(new Uri(url, UriKind.Relative));
                 }
             }
@@ -278,13 +278,13 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {//腾讯开关默认自动选中
                 // FeedFlag bit 4 means Tencent is authorised; otherwise the auth page is opened
                 // with feed=4.
-                if ((App.CurUser.FeedFlag & 4) == 4)
+                if ((App.CurUser.FeedFlag & DPEntity.DPFeedType.TencentWeibo) == DPEntity.DPFeedType.TencentWeibo)
                 {//腾讯已授权
                     App.TengXunWeiboFlag = true;
                 }
                 else
                 {//腾讯未授权
-                    String url = string.Format("/DPThirdAuthPage.xaml?feed={0}", 4);
+                    String url = string.Format("/DPThirdAuthPage.xaml?feed={0}", DPEntity.DPFeedType.TencentWeibo);
                     this.NavigationService.Navigate(new Uri(url, UriKind.Relative));
                 }
             }

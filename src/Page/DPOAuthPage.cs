@@ -44,11 +44,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             base.OnNavigatedTo(e);
             feed = NavigationContext.QueryString["feed"].ToInteger();//feed 1;sinaweibo 4;tengxunweibo
-            if (feed == 1)
+            if (feed == DPEntity.DPFeedType.Sina)
             {
                 sina_Click();
             }
-            else if (feed == 4)
+            else if (feed == DPEntity.DPFeedType.TencentWeibo)
             {
                 tencen_Click();
             }
@@ -103,13 +103,13 @@ namespace Lantero.Mobile.WindowsPhone.Page
             ParseToken(response);
             Dispatcher.BeginInvoke(() =>
             {
-                if (feed == 1)
+                if (feed == DPEntity.DPFeedType.Sina)
                 {
                     string _url = "https://api.t.sina.com.cn/oauth/authorize?oauth_token=" + tokenKey;
                     _url += "&display=mobile&oauth_callback=" + HttpUtility.UrlEncode("null");
                     wb_OAuth.Navigate(new Uri(_url));
                 }
-                else if (feed == 4)
+                else if (feed == DPEntity.DPFeedType.TencentWeibo)
                 {
                     wb_OAuth.Navigate(new Uri("https://open.t.qq.com/oauth_html/mobile.php?oauth_token=" + tokenKey));
                 }
@@ -168,7 +168,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 index = url.IndexOf("?v=");
             }
-            if (index > 0 && feed == 4)
+            if (index > 0 && feed == DPEntity.DPFeedType.TencentWeibo)
             {
                 OauthVerify = url.Substring(index + 3).Split('&')[0];
                 Dispatcher.BeginInvoke(() =>
@@ -180,7 +180,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
 
             index = url.IndexOf("oauth_verifier=");
-            if (index > 0 && feed == 1)
+            if (index > 0 && feed == DPEntity.DPFeedType.Sina)
             {
                 // "oauth_verifier=" is 15 characters long; the characters after it up to the next
                 // '&' are taken as the verifier.
@@ -252,11 +252,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 {
                     App.CurUser.FeedFlag += feed;
                     App.CurUser = App.CurUser;
-                    if (feed == 1)
+                    if (feed == DPEntity.DPFeedType.Sina)
                     {
                         App.SinaWeiboFlag = true;                        
                     }
-                    else if (feed == 4)
+                    else if (feed == DPEntity.DPFeedType.TencentWeibo)
                     {
                         App.TengXunWeiboFlag = true;       
                     }

@@ -97,7 +97,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 start = s.IndexOf("?v=");
             }
-            if (start > 0 && feed==4)
+            if (start > 0 && feed == DPEntity.DPFeedType.TencentWeibo)
             {
                 this.Verifier = s.Substring(start + 3).Split('&')[0];
                 this.Dispatcher.BeginInvoke(() =>
@@ -106,7 +106,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 });
             }
             start = s.IndexOf("oauth_verifier=");
-            if (start > 0 && feed==1)
+            if (start > 0 && feed == DPEntity.DPFeedType.Sina)
             {
                 this.Verifier = s.Substring(start + 15).Split('&')[0];
                 this.Dispatcher.BeginInvoke(() =>
@@ -142,9 +142,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     App.CurUser.FeedFlag += this.feed;
                     // The self-assignment runs App.CurUser's setter again after the change.
                     App.CurUser = App.CurUser;
-                    if (feed == 1)
+                    if (feed == DPEntity.DPFeedType.Sina)
                         App.SinaWeiboFlag = true;
-                    else if (feed == 4)
+                    else if (feed == DPEntity.DPFeedType.TencentWeibo)
                         App.TengXunWeiboFlag = true;
                 }
                 NavigationService.GoBack();
