@@ -48,13 +48,13 @@ namespace Lantero.Mobile.WindowsPhone.Page
             base.OnNavigatedTo(e);
             // Needs App.curShop and App.CurUser to be set before this page is opened.
             this.shopid = App.curShop.ID;
-            string str = "添加点评";
+            string titlePrefix = "添加点评";
             // An optional "tag" query value replaces the default title prefix.
             if (NavigationContext.QueryString.Keys.Contains("tag"))
             {
-                str = NavigationContext.QueryString["tag"];
+                titlePrefix = NavigationContext.QueryString["tag"];
             }
-            ApplicationTitle.Text = str + "@" + App.curShop.Name;
+            ApplicationTitle.Text = titlePrefix + "@" + App.curShop.Name;
             ShowLoading();
             rfTask = new APIReviewFormTask();
             rfTask.Completed += ShowReviewForm;

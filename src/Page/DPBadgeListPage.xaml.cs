@@ -169,13 +169,13 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 pbStartIndex = badgeList.NextStartIndex;
                 badgeList.List.ForEach(b =>
                 {
-                    DPBadgeListItem badItem = new DPBadgeListItem(b);
-                    badItem.Width = 120;
-                    badItem.Tap += ((se, even) =>
+                    DPBadgeListItem badgeItem = new DPBadgeListItem(b);
+                    badgeItem.Width = 120;
+                    badgeItem.Tap += ((se, even) =>
                     {
                         ShowBadgeInfo(se, even);
                     });
-                    wp_perBadge.Children.Add(badItem);
+                    wp_perBadge.Children.Add(badgeItem);
                     // The flag is set only when at least one badge arrives. An empty first page
                     // leaves it false, so selecting the tab again requests index 0 again.
                     Is_pbPage_Loaded = true;
@@ -202,13 +202,13 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 ebStartIndex = badgeList.NextStartIndex;
                 badgeList.List.ForEach(b =>
                 {
-                    DPBadgeListItem badItem = new DPBadgeListItem(b);
-                    badItem.Width = 120;
-                    badItem.Tap += ((se, even) =>
+                    DPBadgeListItem badgeItem = new DPBadgeListItem(b);
+                    badgeItem.Width = 120;
+                    badgeItem.Tap += ((se, even) =>
                     {
                         ShowBadgeInfo(se, even);
                     });
-                    wp_evtBadge.Children.Add(badItem);
+                    wp_evtBadge.Children.Add(badgeItem);
                     Is_ebPage_Loaded = true;
                 });
             });

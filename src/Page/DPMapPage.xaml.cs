@@ -37,19 +37,19 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             base.OnNavigatedTo(e);
             //往地图上添加一个自定义icon
-            MapIcon myPosIcon = new MapIcon();
-            myPosIcon.Coordinate = new GeoCoordinate(App.curShop.Latitude, App.curShop.Longitude);
+            MapIcon shopIcon = new MapIcon();
+            shopIcon.Coordinate = new GeoCoordinate(App.curShop.Latitude, App.curShop.Longitude);
             // The shop icon is offset by half its width and its full height. The user icon below
             // is offset by its full 32x32 size.
-            myPosIcon.PositionOrigin = new Point(-(myPosIcon.Width / 2), -myPosIcon.Height);
-            myPosIcon.Source = new Uri("Images/Location.png", UriKind.RelativeOrAbsolute);
+            shopIcon.PositionOrigin = new Point(-(shopIcon.Width / 2), -shopIcon.Height);
+            shopIcon.Source = new Uri("Images/Location.png", UriKind.RelativeOrAbsolute);
             // On a return to this page the layer already holds the shop icon.
             if (this._customLayer.Children.Count == 0)
             {
-                this._customLayer.Children.Add(myPosIcon);
+                this._customLayer.Children.Add(shopIcon);
             }
             //设置中心位置
-            MapControl.Center = myPosIcon.Coordinate;
+            MapControl.Center = shopIcon.Coordinate;
             // The map centres on App.curShop at zoom 13.
             MapControl.ZoomLevel = 13;
 

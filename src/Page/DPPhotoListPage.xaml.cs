@@ -123,11 +123,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 int offset = wp_pic.Children.Count;
                 for ( int i = 0; i < userPhotoList.List.Count; i++ )
                 {
-                    DPShopImage img1 = new DPShopImage() { Photo = userPhotoList.List[i], Tag = i + offset };
-                    img1.Height = 136;
-                    img1.Width = 136;
-                    img1.Tap += new EventHandler<System.Windows.Input.GestureEventArgs>(ShowPhotoInfo);
-                    wp_pic.Children.Add( img1 );
+                    DPShopImage image = new DPShopImage() { Photo = userPhotoList.List[i], Tag = i + offset };
+                    image.Height = 136;
+                    image.Width = 136;
+                    image.Tap += new EventHandler<System.Windows.Input.GestureEventArgs>(ShowPhotoInfo);
+                    wp_pic.Children.Add( image );
                 }
 
                 HideLoading();
