@@ -27,7 +27,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             InitializeComponent();
         }
 
-        protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
+        protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
             // userID 0 stands for the signed-in user's own badge. It is used when "userid" matches
@@ -74,7 +74,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
         }
 
-        protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
         {
             base.OnNavigatedFrom(e);
             // A fetch still pending is cancelled on leaving. Its handlers check isCancled and drop

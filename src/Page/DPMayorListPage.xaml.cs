@@ -49,7 +49,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         ///  当进入页面时触发事件
         /// </summary>
         /// <param name="e"></param>
-        protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
+        protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
             // When nobody is logged in, the token is null and the request is still made with the
@@ -74,7 +74,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             this.LB_MayorList.SelectedItem = null;
             // Only a fresh navigation reloads. Going back keeps the list already held in
             // App.MayorListView.
-            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.New)
+            if (e.NavigationMode == NavigationMode.New)
             {
                 startindex = 0;
                 App.MayorListView.ClearData();
@@ -89,7 +89,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
         }
 
-        protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
         {
             base.OnNavigatedFrom(e);
             HideLoading();
@@ -99,7 +99,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         }
 
-        protected override void OnRemovedFromJournal(System.Windows.Navigation.JournalEntryRemovedEventArgs e)
+        protected override void OnRemovedFromJournal(JournalEntryRemovedEventArgs e)
         {
             base.OnRemovedFromJournal(e);
         }

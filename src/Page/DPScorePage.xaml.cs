@@ -30,7 +30,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         ///  当进入页面时触发事件
         /// </summary>
         /// <param name="e"></param>
-        protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
+        protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
             // When nobody is logged in, the token is null and the score is still requested for the
@@ -61,7 +61,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             task.getUserScore(userid, token);
         }
 
-        protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
         {
             base.OnNavigatedFrom(e);
             // HideLoading clears IsBusy. TaskFailed checks isCancled, so a request cancelled here
