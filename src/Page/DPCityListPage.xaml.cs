@@ -280,7 +280,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
 
             // The animation starts on a later dispatcher pass, after the scroll request.
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 IEasingFunction easingFunc = new QuadraticEase() { EasingMode = EasingMode.EaseOut };
                 Storyboard swivelHide = new Storyboard();
@@ -315,7 +315,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 }
                 swivelHide.Completed += _swivelHide_Completed;
                 swivelHide.Begin();
-            }));
+            });
         }
 
         void _swivelHide_Completed(object sender, EventArgs e)

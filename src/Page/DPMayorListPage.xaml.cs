@@ -112,10 +112,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
         /// </summary>
         private void ShowMayorList(object sender, objEventArgs e)
         {
-            MayorList mayorlist = null;
             this.Dispatcher.BeginInvoke(() =>
             {
-                mayorlist = e.msg as MayorList;
+                MayorList mayorlist = e.msg as MayorList;
                 this.PageTitle.Text = mayorlist.RecordCount.ToString() + "个商户的酋长";
                 // The first page replaces App.MayorList and the view. Later pages are appended. An
                 // empty first page shows the no-result hint.

@@ -95,7 +95,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowNotificationList(object sender, objEventArgs e)
         {
-            NotificationList list = null;
             // Runs on the dispatcher because it touches controls and the shared list. startindex
             // is read here, when the lambda runs.
             Dispatcher.BeginInvoke(() =>
@@ -106,7 +105,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 {
                     return;
                 }
-                list = e.msg as NotificationList;
+                NotificationList list = e.msg as NotificationList;
 
                 // First page: reset the view and the shared list, and show the hint when nothing
                 // came back.

@@ -77,10 +77,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
         #region 显示分数
         private void ShowScore(object sender, objEventArgs e)
         {
-            UserScore userScore = null;
             this.Dispatcher.BeginInvoke(() =>
             {
-                userScore= e.msg as UserScore;
+                UserScore userScore = e.msg as UserScore;
                 // The progress bar runs from the current level on the left to the next level on
                 // the right.
                 tb_LowLevel.Text = userScore.Level.ToString() + "级";
