@@ -218,11 +218,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
         #region 显示徽章详情
         private void ShowBadgeInfo(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            DPBadgeListItem obj_badgeItem = sender as DPBadgeListItem;
-            if (obj_badgeItem != null)
+            DPBadgeListItem badgeItem = sender as DPBadgeListItem;
+            if (badgeItem != null)
             {
                 // userID is 0 for the signed-in user's own badges.
-                string url = string.Format("lantero://badgeinfo?userid={0}&id={1}", userID, obj_badgeItem.BadgeInfo.ID);
+                string url = string.Format("lantero://badgeinfo?userid={0}&id={1}", userID, badgeItem.BadgeInfo.ID);
                 URLHelper.Instance.HandleURL(new Uri(url), this);
             }
         }
