@@ -169,13 +169,13 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 pbStartIndex = badgeList.NextStartIndex;
                 badgeList.List.ForEach(b =>
                 {
-                    DPBadgeListItem badItem = new DPBadgeListItem(b);
-                    badItem.Width = 120;
-                    badItem.Tap += ((se, even) =>
+                    DPBadgeListItem badgeItem = new DPBadgeListItem(b);
+                    badgeItem.Width = 120;
+                    badgeItem.Tap += ((se, even) =>
                     {
                         ShowBadgeInfo(se, even);
                     });
-                    wp_perBadge.Children.Add(badItem);
+                    wp_perBadge.Children.Add(badgeItem);
                     // The flag is set only when at least one badge arrives. An empty first page
                     // leaves it false, so selecting the tab again requests index 0 again.
                     Is_pbPage_Loaded = true;
@@ -202,13 +202,13 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 ebStartIndex = badgeList.NextStartIndex;
                 badgeList.List.ForEach(b =>
                 {
-                    DPBadgeListItem badItem = new DPBadgeListItem(b);
-                    badItem.Width = 120;
-                    badItem.Tap += ((se, even) =>
+                    DPBadgeListItem badgeItem = new DPBadgeListItem(b);
+                    badgeItem.Width = 120;
+                    badgeItem.Tap += ((se, even) =>
                     {
                         ShowBadgeInfo(se, even);
                     });
-                    wp_evtBadge.Children.Add(badItem);
+                    wp_evtBadge.Children.Add(badgeItem);
                     Is_ebPage_Loaded = true;
                 });
             });
@@ -218,11 +218,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
         #region 显示徽章详情
         private void ShowBadgeInfo(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            DPBadgeListItem obj_badgeItem = sender as DPBadgeListItem;
-            if (obj_badgeItem != null)
+            DPBadgeListItem badgeItem = sender as DPBadgeListItem;
+            if (badgeItem != null)
             {
                 // userID is 0 for the signed-in user's own badges.
-                string url = string.Format("lantero://badgeinfo?userid={0}&id={1}", userID, obj_badgeItem.BadgeInfo.ID);
+                string url = string.Format("lantero://badgeinfo?userid={0}&id={1}", userID, badgeItem.BadgeInfo.ID);
                 URLHelper.Instance.HandleURL(new Uri(url), this);
             }
         }
@@ -294,7 +294,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             if (pass && (sv.Tag.ToString() == "0" ? wp_perBadge : wp_evtBadge).Children.Count > 0)
             {
                 //超过最大ScroolViewer高度，增加徽章页数
-                ScrollViewAtEnd((sender as ScrollViewer).Tag.ToString().ToInteger());
+                ScrollViewAtEnd(sv.Tag.ToString().ToInteger());
             }
         }
 

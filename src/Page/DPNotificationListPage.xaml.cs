@@ -95,8 +95,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void ShowNotificationList(object sender, objEventArgs e)
         {
-            NotificationList list = null;
-            bool isFirstPage = false;
             // Runs on the dispatcher because it touches controls and the shared list. startindex
             // is read here, when the lambda runs.
             Dispatcher.BeginInvoke(() =>
@@ -107,7 +105,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 {
                     return;
                 }
-                list = e.msg as NotificationList;
+                NotificationList list = e.msg as NotificationList;
 
                 // First page: reset the view and the shared list, and show the hint when nothing
                 // came back.
@@ -116,7 +114,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     App.NotificationListView.ClearData();
 
                     App.NotificationList = list.List;
-                    isFirstPage = true;
 
                     if (list.List.Count == 0)
                     {

@@ -44,11 +44,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             base.OnNavigatedTo(e);
             feed = NavigationContext.QueryString["feed"].ToInteger();//feed 1;sinaweibo 4;tengxunweibo
-            if (feed == 1)
+            if (feed == DPEntity.DPFeedType.Sina)
             {
                 sina_Click();
             }
-            else if (feed == 4)
+            else if (feed == DPEntity.DPFeedType.TencentWeibo)
             {
                 tencen_Click();
             }
@@ -103,13 +103,13 @@ namespace Lantero.Mobile.WindowsPhone.Page
             ParseToken(response);
             Dispatcher.BeginInvoke(() =>
             {
-                if (feed == 1)
+                if (feed == DPEntity.DPFeedType.Sina)
                 {
                     string _url = "https://api.t.sina.com.cn/oauth/authorize?oauth_token=" + tokenKey;
                     _url += "&display=mobile&oauth_callback=" + HttpUtility.UrlEncode("null");
                     wb_OAuth.Navigate(new Uri(_url));
                 }
-                else if (feed == 4)
+                else if (feed == DPEntity.DPFeedType.TencentWeibo)
                 {
                     wb_OAuth.Navigate(new Uri("https://open.t.qq.com/oauth_html/mobile.php?oauth_token=" + tokenKey));
                 }
@@ -161,7 +161,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 return;
             }
-            ((object)e).ToString();
             string url = e.Uri.ToString();
             // Feed 4 takes the value of the "v" parameter up to the next '&'.
             int index = url.IndexOf("&v=");
@@ -169,10 +168,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 index = url.IndexOf("?v=");
             }
-            if (index > 0 && feed == 4)
+            if (index > 0 && feed == DPEntity.DPFeedType.TencentWeibo)
             {
-                string strtemp = url.Substring(index + 3).Split('&')[0];
-                OauthVerify = strtemp;
+                OauthVerify = url.Substring(index + 3).Split('&')[0];
                 Dispatcher.BeginInvoke(() =>
                     {
                         string _url = "https://open.t.qq.com/cgi-bin/access_token";
@@ -182,12 +180,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
             }
 
             index = url.IndexOf("oauth_verifier=");
-            if (index > 0 && feed == 1)
+            if (index > 0 && feed == DPEntity.DPFeedType.Sina)
             {
                 // "oauth_verifier=" is 15 characters long; the characters after it up to the next
                 // '&' are taken as the verifier.
-                string strtemp = url.Substring(index + 15).Split('&')[0];
-                OauthVerify = strtemp;
+                OauthVerify = url.Substring(index + 15).Split('&')[0];
                 Dispatcher.BeginInvoke(() =>
                 {
                     string _url = "https://api.t.sina.com.cn/oauth/access_token";
@@ -246,7 +243,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 return;
             }
-            string msg = e.msg as string;
             Dispatcher.BeginInvoke(() =>
             {
                 // The feed bit is added only when missing, so += never doubles it. The matching
@@ -256,11 +252,11 @@ namespace Lantero.Mobile.WindowsPhone.Page
                 {
                     App.CurUser.FeedFlag += feed;
                     App.CurUser = App.CurUser;
-                    if (feed == 1)
+                    if (feed == DPEntity.DPFeedType.Sina)
                     {
                         App.SinaWeiboFlag = true;                        
                     }
-                    else if (feed == 4)
+                    else if (feed == DPEntity.DPFeedType.TencentWeibo)
                     {
                         App.TengXunWeiboFlag = true;       
                     }

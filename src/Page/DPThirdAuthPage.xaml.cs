@@ -82,7 +82,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // once on this instance.
             if (!string.IsNullOrEmpty(Verifier))
                 return;
-            var ss = e.ToString();
             string s = e.Uri.ToString();
             if (s.ToLower() == "javascript:closewindow();")
             {
@@ -98,20 +97,18 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 start = s.IndexOf("?v=");
             }
-            if (start > 0 && feed==4)
+            if (start > 0 && feed == DPEntity.DPFeedType.TencentWeibo)
             {
-                string result = s.Substring(start + 3).Split('&')[0];
-                this.Verifier = result;
+                this.Verifier = s.Substring(start + 3).Split('&')[0];
                 this.Dispatcher.BeginInvoke(() =>
                 {
                     BindThird();
                 });
             }
             start = s.IndexOf("oauth_verifier=");
-            if (start > 0 && feed==1)
+            if (start > 0 && feed == DPEntity.DPFeedType.Sina)
             {
-                string result = s.Substring(start + 15).Split('&')[0];
-                this.Verifier = result;
+                this.Verifier = s.Substring(start + 15).Split('&')[0];
                 this.Dispatcher.BeginInvoke(() =>
                 {
                     BindThird();
@@ -136,7 +133,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         private void BindSuccess(object sender, objEventArgs e)
         {
             if (((NetworkService)sender).isCancled) return;
-            var ss = e.msg as string;
             this.Dispatcher.BeginInvoke(() =>
             {
                 // The bit is added only when absent, so adding cannot carry into other bits. For
@@ -146,9 +142,9 @@ namespace Lantero.Mobile.WindowsPhone.Page
                     App.CurUser.FeedFlag += this.feed;
                     // The self-assignment runs App.CurUser's setter again after the change.
                     App.CurUser = App.CurUser;
-                    if (feed == 1)
+                    if (feed == DPEntity.DPFeedType.Sina)
                         App.SinaWeiboFlag = true;
-                    else if (feed == 4)
+                    else if (feed == DPEntity.DPFeedType.TencentWeibo)
                         App.TengXunWeiboFlag = true;
                 }
                 NavigationService.GoBack();

@@ -23,7 +23,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             base.OnNavigatedTo(e);
             // Coming back via Back skips setting Source, so the page is not reloaded.
-            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.Back)
+            if (e.NavigationMode == NavigationMode.Back)
             {
                 return;
             }
@@ -63,7 +63,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         private void wb_content_NavigationFailed(object sender, NavigationFailedEventArgs e)
         {
-            System.Exception ex = e.Exception;
             // Marked handled so the failure is not raised further; the user is told instead.
             e.Handled = true;
             PB_Initial.IsIndeterminate = false;
