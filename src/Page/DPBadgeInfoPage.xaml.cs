@@ -188,7 +188,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             {
                 try
                 {
-                    int p = Extension.ToInteger(e.msg as string);
                     ShowLoading("超时重试");
                 }
                 catch (Exception ex)

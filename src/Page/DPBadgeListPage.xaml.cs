@@ -233,7 +233,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             Dispatcher.BeginInvoke(() =>
             {
-                int resType = (e.msg as string).ToInteger();
                 ShowLoading("超时重试");
             });
         }
@@ -290,7 +289,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             ScrollViewer sv = (ScrollViewer)sender;
             // Triggers within 105 px of the bottom. With ScrollableHeight 800, offset 700 gives
             // 805 and loads more, while offset 690 gives 795 and does not.
-            bool pass = (sv.VerticalOffset + 5 + 100) >= sv.ScrollableHeight;
+            bool pass = (sv.VerticalOffset + App.ScrollOffset + 100) >= sv.ScrollableHeight;
             if (pass && (sv.Tag.ToString() == "0" ? wp_perBadge : wp_evtBadge).Children.Count > 0)
             {
                 //超过最大ScroolViewer高度，增加徽章页数

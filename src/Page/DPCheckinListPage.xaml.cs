@@ -239,7 +239,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             this.Dispatcher.BeginInvoke(
                 () =>
                 {
-                    int retryCount = (e.msg as string).ToInteger();
                     this.ShowLoading("超时重试");
 
                 });

@@ -160,7 +160,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             Dispatcher.BeginInvoke(() =>
             {
-                int timeout = (e.msg as string).ToInteger();
                 ShowLoading("超时重试");                
             });
         }

@@ -147,7 +147,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             ScrollViewer scrollViewer = (ScrollViewer)sender;
             // Counts as the bottom when within 5 pixels of the end. For example, ScrollableHeight
             // 800 and offset 795 qualifies.
-            bool offsetCheck = (scrollViewer.VerticalOffset + 5 >= scrollViewer.ScrollableHeight);
+            bool offsetCheck = (scrollViewer.VerticalOffset + App.ScrollOffset >= scrollViewer.ScrollableHeight);
             if (offsetCheck && App.ShopListView.Items.Count > 0)
             {
                 // IsBusy stays true from ShowLoading until HideLoading, so only one page request
@@ -175,7 +175,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             this.Dispatcher.BeginInvoke(() =>
             {
-                (e.msg as string).ToInteger();
                 ShowLoading("超时重试");
             });
         }

@@ -179,7 +179,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             ScrollViewer viewer = sender as ScrollViewer;
             // Within 5 pixels of the bottom counts as the bottom. Example: ScrollableHeight 800
             // and VerticalOffset 796 give 801 >= 800, so the next page loads.
-            bool isDown = (viewer.VerticalOffset + 5 >= viewer.ScrollableHeight);
+            bool isDown = (viewer.VerticalOffset + App.ScrollOffset >= viewer.ScrollableHeight);
             if (isDown && App.MayorListView.Items.Count > 0)
             {
                 // IsBusy is set by ShowLoading and cleared by HideLoading, so only one page
@@ -255,7 +255,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // A retry keeps the loading state and only changes the hint to the timeout text.
             this.Dispatcher.BeginInvoke(() =>
             {
-                int id = Extension.ToInteger(e.msg as string);
                 ShowLoading("超时重试");
                 return;
             });

@@ -357,7 +357,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             Dispatcher.BeginInvoke(() =>
             {
-                int retryCount = (e.msg as string).ToInteger();
                 // On a retry only the hint text changes. The indicator is already showing.
                 ShowLoading("超时重试");
             });

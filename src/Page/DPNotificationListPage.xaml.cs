@@ -165,7 +165,7 @@ namespace Lantero.Mobile.WindowsPhone.Page
             ScrollViewer scrollViewer = (ScrollViewer)sender;
             // Being within 5 pixels of the end counts as the bottom. For example, offset 995 with
             // ScrollableHeight 1000 triggers a load.
-            bool isBottomReachend = (scrollViewer.VerticalOffset + 5) >= scrollViewer.ScrollableHeight;
+            bool isBottomReachend = (scrollViewer.VerticalOffset + App.ScrollOffset) >= scrollViewer.ScrollableHeight;
 
             // An empty list never pages. The first load comes from navigation or refresh.
             if (isBottomReachend && App.NotificationListView.Items.Count > 0)
@@ -228,11 +228,8 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
         protected void TaskRetring(object sender, objEventArgs e)
         {
-            string content = e.msg as string;
-
             Dispatcher.BeginInvoke(() =>
             {
-                int num = content.ToInteger();
                 ShowLoading("超时重试");
             });
         }

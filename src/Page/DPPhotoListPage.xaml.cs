@@ -230,7 +230,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // IsBusy stays true while retrying.
             Dispatcher.BeginInvoke(() =>
             {
-                ( e.msg as string ).ToInteger();
                 ShowLoading("超时重试");
             });
         }

@@ -189,7 +189,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
 
             Dispatcher.BeginInvoke(() =>
             {
-                int seconds = (e.msg as string).ToInteger();
                 ShowLoading("超时重试");
             });
 

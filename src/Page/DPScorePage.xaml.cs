@@ -159,7 +159,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // A retry keeps the loading state and only changes the hint to the timeout text.
             this.Dispatcher.BeginInvoke(() =>
             {
-                int id = Extension.ToInteger(e.msg as string);
                 ShowLoading("超时重试");
                 return;
             });

@@ -238,7 +238,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
             // Keeps the progress bar running and switches the hint text while the task retries.
             this.Dispatcher.BeginInvoke(() =>
             {
-                (e.msg as string).ToInteger();
                 ShowLoading("超时重试");
             });
         }

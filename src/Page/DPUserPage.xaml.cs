@@ -106,7 +106,6 @@ namespace Lantero.Mobile.WindowsPhone.Page
         {
             Dispatcher.BeginInvoke(() =>
             {
-                int current = (e.msg as string).ToInteger();
                 // The hint switches to the retry notice while the progress bar keeps spinning.
                 ShowLoading("超时重试");
             }
