@@ -195,6 +195,12 @@ namespace Lantero.Tests
             Assert.Equal(0, TrackHelper.GetAllDataCount());
             int before = fx.Rows("tracks").Count;
             fx.Run("go /DPAboutPage.xaml");
+            // The app's own 15 s send may fall on that step; a second view comes well before the next.
+            if (fx.Rows("tracks").Count != before)
+            {
+                before = fx.Rows("tracks").Count;
+                fx.Run("go /DPAboutPage.xaml");
+            }
             Assert.Equal(before, fx.Rows("tracks").Count);
             fx.Phone.Wait(16);
             Assert.True(fx.Rows("tracks").Count > before);
