@@ -194,13 +194,11 @@ namespace Lantero.Tests
             Assert.Equal(10, App.NotificationListView.Items.Count);
             Assert.Equal("消息12", App.NotificationListView.Items[0].Name);
             // Refreshed while the next page loads: that page is neither shown nor appended.
-            ScrollViewer sv = PhoneHost.Descendants(fx.Get<UIElement>("LB_NotificationList")).OfType<ScrollViewer>().First();
+            ScrollViewer sv = fx.Phone.ScrollerOf("LB_NotificationList");
             object refresh = fx.Phone.Page.ApplicationBar.Buttons[0];
             fx.Phone.Do(delegate
             {
-                sv.ScrollableHeight = 1000;
-                sv.VerticalOffset = 1000;
-                PhoneInput.ManipulationCompleted(sv);
+                PhoneHost.ScrollToEnd(sv);
                 Dispatcher.Current.Pump();
                 PhoneInput.Click(refresh);
             });

@@ -194,12 +194,10 @@ namespace Lantero.Tests
                 fx.Run("back", "select pvt_root 1");
                 Assert.Empty(fx.Get<WrapPanel>("wp_perBadge").Children);
                 Assert.Equal(10, fx.Get<WrapPanel>("wp_evtBadge").Children.Count);
-                ScrollViewer sv = PhoneHost.Descendants(fx.Get<UIElement>("pi_evtBadge")).OfType<ScrollViewer>().First();
+                ScrollViewer sv = fx.Phone.ScrollerOf("pi_evtBadge");
                 fx.Phone.Do(delegate
                 {
-                    sv.ScrollableHeight = 1000;
-                    sv.VerticalOffset = 1000;
-                    PhoneInput.ManipulationCompleted(sv);
+                    PhoneHost.ScrollToEnd(sv);
                     Dispatcher.Current.Pump();
                     Go("/DPAboutPage.xaml");
                 });

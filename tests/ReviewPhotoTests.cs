@@ -154,14 +154,12 @@ namespace Lantero.Tests
             Assert.Equal("共12次点评", fx.Get<TextBlock>("tb_ReviewCount").Text);
             // A review opened while the next page is on its way (the server holds its answer): back, scrolling loads it.
             UIElement list = fx.Get<UIElement>("lb_ReviewList");
-            ScrollViewer sv = PhoneHost.Descendants(list).OfType<ScrollViewer>().First();
+            ScrollViewer sv = fx.Phone.ScrollerOf("lb_ReviewList");
             fx.Phone.Do(delegate
             {
                 lock (fx.Store.Lock)
                 {
-                    sv.ScrollableHeight = 1000;
-                    sv.VerticalOffset = 1000;
-                    PhoneInput.ManipulationCompleted(sv);
+                    PhoneHost.ScrollToEnd(sv);
                     Dispatcher.Current.Pump();
                     PhoneInput.Select(list, App.ReviewListView.Items[0]);
                 }

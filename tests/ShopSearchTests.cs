@@ -217,13 +217,11 @@ namespace Lantero.Tests
             Assert.Equal(10, dishes.Count);
             Assert.Contains("@老弄堂本帮馆", dishes[0].Text);
             // Scrolled to the end twice before the next page arrives.
-            ScrollViewer sv = PhoneHost.Descendants(fx.Get<UIElement>("LB_LocalDish")).OfType<ScrollViewer>().First();
+            ScrollViewer sv = fx.Phone.ScrollerOf("LB_LocalDish");
             fx.Phone.Do(delegate
             {
-                sv.ScrollableHeight = 1000;
-                sv.VerticalOffset = 1000;
-                PhoneInput.ManipulationCompleted(sv);
-                PhoneInput.ManipulationCompleted(sv);
+                PhoneHost.ScrollToEnd(sv);
+                PhoneHost.ScrollToEnd(sv);
             });
             // The second page is added once (13 dishes within 5 km), not after a repeat of the first.
             dishes = fx.Items<VMIconItem>("LB_LocalDish");

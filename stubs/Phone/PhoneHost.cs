@@ -407,6 +407,15 @@ namespace Phone
 
         public void Scroll(string name)
         {
+            ScrollViewer sv = this.ScrollerOf(name);
+            this.Do(delegate { ScrollToEnd(sv); });
+        }
+
+        /// <summary>
+        /// The ScrollViewer that scrolls the named element: itself, one inside it, or the one it sits in.
+        /// </summary>
+        public ScrollViewer ScrollerOf(string name)
+        {
             UIElement list = this.Element(name);
             ScrollViewer sv = list as ScrollViewer ?? Descendants(list).OfType<ScrollViewer>().FirstOrDefault();
             // A panel inside a page's ScrollViewer (DPPhotoListPage's wp_pic) scrolls with it.
@@ -418,12 +427,18 @@ namespace Phone
             {
                 throw new ArgumentException(name + " does not scroll");
             }
-            this.Do(delegate
-            {
-                sv.ScrollableHeight = 1000;
-                sv.VerticalOffset = 1000;
-                PhoneInput.ManipulationCompleted(sv);
-            });
+            return sv;
+        }
+
+        /// <summary>
+        /// A flick to the end: the viewer ends up at its bottom and raises what the app's paging
+        /// listens to. Nothing is waited for, so a step that follows runs while the next page is on its way.
+        /// </summary>
+        public static void ScrollToEnd(ScrollViewer sv)
+        {
+            sv.ScrollableHeight = 1000;
+            sv.VerticalOffset = 1000;
+            PhoneInput.ManipulationCompleted(sv);
         }
 
         public void Back()
